@@ -1,0 +1,13 @@
+namespace Lanrafen.Trek.Core.Import;
+
+public enum SqlReferenceKind
+{
+    /// <summary>
+    /// Says what a reference in a parsed script points at: an object, a principal, a schema or a
+    /// partition.
+    /// </summary>
+    Object,
+    Principal,
+    Schema,
+    Partition,
+}
