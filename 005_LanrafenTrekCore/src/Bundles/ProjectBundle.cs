@@ -32,7 +32,7 @@ public static class ProjectBundle
     public static BundleManifest Create(string root, string providerId, string outputPath, bool includeConfig, string toolVersion, IScriptIncludes? includes = null)
     {
         root = Path.GetFullPath(root);
-        var project = MigrationProject.Load(root, providerId, variableName: null, includes: includes);
+        var project = MigrationProject.Load(root, providerId, environmentName: null, includes: includes);
         if (project.Problems.Count > 0)
         {
             throw new MigrationException("The project has problems; fix them before bundling:\n  " + string.Join("\n  ", project.Problems));
@@ -252,7 +252,7 @@ public static class ProjectBundle
             }
 
             // the script contents decide the chain ids; the index has to agree, which it does unless something above changed
-            var project = MigrationProject.Load(extractTo, manifest.Provider, variableName: null, includes: includes?.Invoke(manifest.Provider));
+            var project = MigrationProject.Load(extractTo, manifest.Provider, environmentName: null, includes: includes?.Invoke(manifest.Provider));
             if (!string.Equals(project.HeadChainId, manifest.PlanHead, StringComparison.Ordinal))
             {
                 throw new MigrationException($"Bundle '{bundlePath}' failed verification: its plan head is {project.HeadChainId ?? "(empty)"} but the manifest says {manifest.PlanHead ?? "(empty)"}.");

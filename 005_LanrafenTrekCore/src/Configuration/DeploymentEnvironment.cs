@@ -62,8 +62,8 @@ public sealed record DeploymentEnvironment
     /// </summary>
     public IReadOnlyDictionary<string, string> ConnectionProperties { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Script ordering policy: filename (default) versus content-hash.</summary>
-    public OrderingPolicy Ordering { get; init; } = OrderingPolicy.Filename;
+    /// <summary>Script ordering policy: dependency (default) versus strict plan order.</summary>
+    public OrderingPolicy Ordering { get; init; } = OrderingPolicy.Dependency;
 
     /// <summary>When true, destructive operations require explicit confirmation.</summary>
     public bool Protected { get; init; } = false;

@@ -308,7 +308,7 @@ public sealed class MigrationEngine
             reverted.Add(row.Name);
         }
 
-        return new RevertResult(reverted, repeatables, options.DryRun);
+        return new RevertResult(reverted, options.DryRun) { Repeatables = repeatables };
     }
 
     /// <summary>Checks that the database matches the working copy: edits, orphans, drift, and verify.sql.</summary>
@@ -1207,7 +1207,7 @@ public sealed class MigrationEngine
             log.Info($"{action.Description} ({action.ResourceType} {action.Name})");
             try
             {
-                await provider.Resources.ApplyAsync(session, environment, action, cancellationToken).ConfigureAwait(false);
+                await provider.Resources.ApplyAsync(session, environment, [action], cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException and not MigrationException)
             {

@@ -6,17 +6,6 @@ using Lanrafen.Trek.Core.Configuration;
 namespace Lanrafen.Trek.Core.Engine;
 
 /// <summary>
-/// Optional sink for human-readable progress lines.
-/// </summary>
-public interface IMigrationLog
-{
-    void Info(string message);
-    void Success(string message);
-    void Warn(string message);
-    void Detail(string message);
-}
-
-/// <summary>
 /// Shared no-op sink for callers that want no progress output.
 /// </summary>
 public sealed class NullMigrationLog : IMigrationLog
@@ -61,6 +50,7 @@ public sealed record RevertOptions
     public bool DryRun { get; init; }
     public bool Quiet { get; init; }
     public bool AllowVariableDrift { get; init; }
+    public bool SkipRepeatables { get; init; }
 }
 
 public sealed record DeployResult(IReadOnlyList<string> Deployed, IReadOnlyList<string> Repeatables, bool DryRun);

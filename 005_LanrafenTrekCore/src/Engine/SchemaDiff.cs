@@ -12,14 +12,6 @@ namespace Lanrafen.Trek.Core.Engine;
 public sealed record SchemaDifference(SchemaDifferenceKind Kind, string Key, string? Left, string? Right);
 
 
-public enum SchemaDifferenceKind
-{
-    OnlyLeft = 1,
-    OnlyRight = 0,
-    Changed = 2
-}
-
-
 /// <summary>
 /// Compares two schemas object by object.
 ///
@@ -57,7 +49,7 @@ public static class SchemaDiff
                     result.Add(new SchemaDifference(SchemaDifferenceKind.Changed, key, lt, rt));
             }
             else
-                result.Add(new SchemaDifference(hasLeft ? SchemaDifferenceKind.OnlyLeft : SchemaDifferenceKind.OnlyRight, key, lt, rt));
+                result.Add(new SchemaDifference(hasLeft ? SchemaDifferenceKind.Removed : SchemaDifferenceKind.Added, key, lt, rt));
         }
 
         return result;

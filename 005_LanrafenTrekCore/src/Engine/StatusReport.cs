@@ -93,7 +93,7 @@ public sealed class StatusReport
                 // Only the stored hash is compared; the journal's chain id plays no part in the
                 // per-change state.
                 var state = string.Equals(a.ScriptHash, change.ScriptHash, StringComparison.Ordinal)
-                    ? ChangeState.InSync
+                    ? ChangeState.Applied
                     : ChangeState.HashMismatch;
 
                 chanes.Add(new ChangeStatus(change, i, state, a));

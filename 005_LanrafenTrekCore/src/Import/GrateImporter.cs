@@ -113,7 +113,7 @@ public static partial class GrateImporter
                 // scripts and any script that begins its own transaction also skip the surrounding
                 // transaction.
                 var flags = ChangeFlags.Irreversible | (kind == Kind.NoTransactionChange || OwnsTransaction(body) ? ChangeFlags.NoTransaction : 0);
-                var change = new ImportedChange(changeId, body, Apply: null, flags, $"grate {key}/{identity}", source);
+                var change = new ImportedChange(changeId, body, Revert: null, flags, $"grate {key}/{identity}", source);
 
                 if (key == "up") {
                     result.Changes.Add(change);

@@ -101,7 +101,7 @@ public sealed partial class ImportedProject
     }
 
     /// <summary>Converts free text to a change name not yet taken: lower-case, with anything but letters, digits, and '.' turned into '-'.</summary>
-    public string UniqueName(string text, string fallback, string? collisionSuffix)
+    public string UniqueName(string text, string fallback, string? collisionSuffix = null)
     {
         // E.g. "Add Users_Table!" becomes "add-users-table": the run " " and the '_' and '!' each
         // turn into '-', and the trailing '-' is trimmed.

@@ -147,9 +147,9 @@ public static partial class SqitchImporter
             string verifyFile = Path.Combine(verifyDir, file);
 
             string? revert = File.Exists(revertFile) ? Read(revertFile, result) : null;
-            // A missing revert script makes the change NoRevert; a missing verify script only
+            // A missing revert script makes the change Irreversible; a missing verify script only
             // leaves Verify null.
-            var flags = (revert == null ? ChangeFlags.NoRevert : ChangeFlags.None)
+            var flags = (revert == null ? ChangeFlags.Irreversible : ChangeFlags.None)
                 | (OwnsTransaction(deploy) ? ChangeFlags.NoTransaction : ChangeFlags.None);
 
             // a change takes the tags listed directly after it, up to the next change.

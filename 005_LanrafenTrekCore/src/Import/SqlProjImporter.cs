@@ -628,7 +628,7 @@ public static partial class SqlProjImporter {
         // A moved-key unit has no text of its own; its script is the collected ADD statements.
         string deployment = unit.ForeignKeysOf != null ? string.Join("\n", unit.ForeignKeyDeploy) + "\n" : Assemble(unit, false);
         string? revert = Revert(unit);
-        var flags = revert == null ? ChangeFlags.IrreversibleWithoutRestore : ChangeFlags.None;
+        var flags = revert == null ? ChangeFlags.Irreversible : ChangeFlags.None;
         // Requires the named changes it depends on, in plan order.
         HashSet<Unit> inScript = ordered.ToHashSet();
         var requires = edges.Where(e => ReferenceEquals(e.From, unit) && inScript.Contains(e.To) && !e.To.Repeatable && e.To.Name.Length > 0)

@@ -15,6 +15,8 @@ public sealed record VariableInfo(
 /// </summary>
 public sealed record PreprocessorOptions
 {
+    public static PreprocessorOptions Default { get; } = new();
+
     /// <summary>
     /// Policy for unknown variables.
     /// </summary>

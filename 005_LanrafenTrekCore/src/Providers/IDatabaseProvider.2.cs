@@ -1,4 +1,4 @@
-using Lanrafen.Trek.Core.Config;
+using Lanrafen.Trek.Core.Configuration;
 
 namespace Lanrafen.Trek.Core.Providers;
 
