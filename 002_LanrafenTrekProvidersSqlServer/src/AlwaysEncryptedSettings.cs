@@ -13,7 +13,7 @@ namespace Lanrafen.Trek.Providers.SqlServer;
 /// "alwaysEncrypted": {
 ///   "enabled": true,
 ///   "keyStores": {
-///     "azureKeyVault": { "authentication": "entra" },
+///     "azureKeyVault": { "authentication": "entraDefault" },
 ///     "custom": [ { "name": "MYSTORE", "assembly": "Sample.Encryption.dll", "type": "Sample.Encryption.MyStoreKeyStoreProvider" } ]
 ///   },
 ///   "columnMasterKeys": {

@@ -129,7 +129,7 @@ public static class KeyStoreProviders
         }
         else
         {
-            tokens = context.CreateTokenProvider?.Invoke(AuthenticationKind.Entra, environment.Entra)
+            tokens = context.CreateTokenProvider?.Invoke(AuthenticationKind.EntraDefault, environment.Entra)
                 ?? throw new MigrationException("Azure Key Vault needs an Entra identity; set alwaysEncrypted.keyStores.azureKeyVault.authentication.");
         }
 

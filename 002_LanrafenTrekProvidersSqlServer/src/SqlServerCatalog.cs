@@ -10,7 +10,7 @@ public static class SqlServerCatalog
     {
         var rows = await session.QueryAsync(
             "SELECT SCHEMA_NAME(schema_id) + N'.' + name AS name FROM sys.tables",
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            null, cancellationToken).ConfigureAwait(false);
         return rows.Select(r => (string)r["name"]).ToList();
     }
 
@@ -19,7 +19,7 @@ public static class SqlServerCatalog
     {
         var rows = await session.QueryAsync(
             "SELECT definition FROM sys.sql_modules WHERE definition IS NOT NULL",
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            null, cancellationToken).ConfigureAwait(false);
         return rows.Select(r => (string)r["definition"]).ToList();
     }
 }

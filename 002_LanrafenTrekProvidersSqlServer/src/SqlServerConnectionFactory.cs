@@ -327,11 +327,11 @@ public static class SqlServerConnectionFactory
         // Unknown or unset modes leave Encrypt as the connection string or driver has it.
         switch (tls.Mode)
         {
-            case TlsMode.Off:
-            case TlsMode.Loose:
+            case TlsMode.Disabled:
+            case TlsMode.Optional:
                 builder.Encrypt = SqlConnectionEncryptOption.Optional;
                 break;
-            case TlsMode.Required:
+            case TlsMode.Mandatory:
                 builder.Encrypt = SqlConnectionEncryptOption.Mandatory;
                 break;
             case TlsMode.Strict:

@@ -81,7 +81,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
 
         var dbCmks = (await session.QueryAsync(
                 "SELECT name, key_store_provider_name, key_path, " + (enclaves ? "allow_enclave_computations" : "CAST(0 AS bit) AS allow_enclave_computations") + " FROM sys.column_master_keys;",
-                cancellationToken: cancellationToken).ConfigureAwait(false))
+                null, cancellationToken).ConfigureAwait(false))
             .ToDictionary(r => (string)r["name"], StringComparer.Ordinal);
         // Inner joins list only keys that have at least one value; a CEK appears once per wrapping
         // CMK, so during a rotation its list holds two or more names.
@@ -92,7 +92,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
                 JOIN sys.column_encryption_key_values v ON v.column_encryption_key_id = k.column_encryption_key_id
                 JOIN sys.column_master_keys m ON m.column_master_key_id = v.column_master_key_id;
                 """,
-                cancellationToken: cancellationToken).ConfigureAwait(false))
+                null, cancellationToken).ConfigureAwait(false))
             .GroupBy(r => (string)r["cek"], StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.Select(r => (string)r["cmk"]).ToList(), StringComparer.Ordinal);
 
@@ -106,12 +106,12 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
             // CMK of that name already exists.
             if (cmk.EnclaveComputations && !enclaves)
                 actions.Add(new(
-                    ResourceActionKind.CannotMatch,
+                    ResourceActionKind.Conflict,
                     CmkType,
                     name,
                     "enclaveComputations needs Always Encrypted with secure enclaves (SQL Server 2019 or later, or Azure SQL); this server does not support it. Remove enclaveComputations for this environment or use a newer server."));
             else if (!dbCmks.TryGetValue(name, out var dbCmk))
-                actions.Add(new(ResourceActionKind.Create, CmkType, name, $"create {CmkType} in {store}{(cmk.EnclaveComputations ? " (enclave-enabled)" : string.Empty)}"));
+                actions.Add(new(ResourceActionKind.Apply, CmkType, name, $"create {CmkType} in {store}{(cmk.EnclaveComputations ? " (enclave-enabled)" : string.Empty)}"));
             else
             {
                 var dbStore = (string)dbCmk["key_store_provider_name"];
@@ -124,13 +124,13 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
                     || !string.Equals(dbPath, cmk.KeyPath, StringComparison.OrdinalIgnoreCase)
                     || dbEnclave != cmk.EnclaveComputations)
                     actions.Add(new(
-                        ResourceActionKind.CannotMatch,
+                        ResourceActionKind.Conflict,
                         CmkType,
                         name,
                         $"database has {dbStore} '{dbPath}'{(dbEnclave ? " (enclave)" : string.Empty)} but this environment configures {store} '{cmk.KeyPath}'{(cmk.EnclaveComputations ? " (enclave)" : string.Empty)}. "
                             + "Column master key metadata cannot be changed; define a new column master key name and point the column encryption keys at it to rotate."));
                 else
-                    actions.Add(new(ResourceActionKind.None, CmkType, name, $"{store} key path matches"));
+                    actions.Add(new(ResourceActionKind.InSync, CmkType, name, $"{store} key path matches"));
             }
         }
 
@@ -140,7 +140,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
             {
                 // No row for this CEK means it is absent from the database, so a fresh key is
                 // planned and nothing is dropped for it.
-                actions.Add(new(ResourceActionKind.Create, CekType, name, $"create {CekType} (new random key protected by {cek.ColumnMasterKey})", Payload(new("create", cek.ColumnMasterKey, null))));
+                actions.Add(new(ResourceActionKind.Apply, CekType, name, $"create {CekType} (new random key protected by {cek.ColumnMasterKey})", Payload(new("create", cek.ColumnMasterKey, null))));
                 continue;
             }
 
@@ -148,19 +148,19 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
             // exists before any old one is removed and the key never loses every value.
             if (!dbCmks2.Contains(cek.ColumnMasterKey, StringComparer.Ordinal))
                 actions.Add(new(
-                    ResourceActionKind.Create,
+                    ResourceActionKind.Apply,
                     CekType,
                     name,
                     $"add value protected by {cek.ColumnMasterKey} (rotation from {string.Join(", ", dbCmks2)})",
                     Payload(new("add", cek.ColumnMasterKey, dbCmks2[0]))));
             else
-                actions.Add(new(ResourceActionKind.None, CekType, name, $"protected by {cek.ColumnMasterKey}"));
+                actions.Add(new(ResourceActionKind.InSync, CekType, name, $"protected by {cek.ColumnMasterKey}"));
 
             // Every value not wrapped by the configured CMK is dropped, including extras left by
             // an earlier, interrupted rotation.
             foreach (var oldCmk in dbCmks2.Where(c => !string.Equals(c, cek.ColumnMasterKey, StringComparison.Ordinal)))
                 actions.Add(new(
-                    ResourceActionKind.Update,
+                    ResourceActionKind.Destructive,
                     CekType,
                     name,
                     $"drop value protected by old column master key {oldCmk} (rotation complete)",
@@ -174,12 +174,12 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
         // configured one shows up as unconfigured.
         foreach (var name in dbCmks.Keys.Where(n => !settings.ColumnMasterKeys.ContainsKey(n)).Order(StringComparer.Ordinal))
             actions.Add(new(
-                ResourceActionKind.Delete,
+                ResourceActionKind.Info,
                 CmkType,
                 name,
                 attachedCmks.Contains(name) ? "exists in the database but not in this environment's configuration" : "exists in the database, is not configured and protects no column encryption key; drop it manually when no longer needed"));
         foreach (var name in dbCekValues.Keys.Where(n => !settings.ColumnEncryptionKeys.ContainsKey(n)).Order(StringComparer.Ordinal))
-            actions.Add(new(ResourceActionKind.Delete, CekType, name, "exists in the database but not in this environment's configuration"));
+            actions.Add(new(ResourceActionKind.Info, CekType, name, "exists in the database but not in this environment's configuration"));
 
         return actions;
     }
@@ -217,7 +217,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
                             await AddCekValueAsync(session, stores, settings, action.Name, payload.ColumnMasterKey, payload.FromColumnMasterKey!, cancellationToken).ConfigureAwait(false);
                             break;
                         case "drop":
-                            await session.ExecuteAsync($"ALTER COLUMN ENCRYPTION KEY {Quote(action.Name)} DROP VALUE (COLUMN_MASTER_KEY = {Quote(payload.ColumnMasterKey)});", cancellationToken: cancellationToken).ConfigureAwait(false);
+                            await session.ExecuteAsync($"ALTER COLUMN ENCRYPTION KEY {Quote(action.Name)} DROP VALUE (COLUMN_MASTER_KEY = {Quote(payload.ColumnMasterKey)});", null, cancellationToken).ConfigureAwait(false);
                             break;
                     }
                     break;
@@ -238,7 +238,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
         {
             // The signature covers the key path and the enclave flag, so it is computed with the
             // exact path being created; a later change to either would invalidate it.
-            var signature = await KeyStoreProviders.Get(stores, store).SignColumnMasterKeyMetadataAsync(cmk.KeyPath, allowEnclaveComputations: true, cancellationToken).ConfigureAwait(false);
+            var signature = KeyStoreProviders.Get(stores, store).SignColumnMasterKeyMetadata(cmk.KeyPath, allowEnclaveComputations: true);
             // The signature goes into the statement as a hex binary literal, e.g. bytes 0xAB 0x01
             // become 0xAB01.
             enclave = ", ENCLAVE_COMPUTATIONS (SIGNATURE = 0x" + Convert.ToHexString(signature) + ")";
@@ -246,7 +246,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
 
         await session.ExecuteAsync(
             $"CREATE COLUMN MASTER KEY {Quote(name)} WITH (KEY_STORE_PROVIDER_NAME = {Literal(store)}, KEY_PATH = {Literal(cmk.KeyPath)}{enclave});",
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            null, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Creates a column encryption key: random AES-256, wrapped by the configured CMK.</summary>
@@ -266,11 +266,11 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
         {
             // The configured store name is passed as written, while CreateCmkAsync normalizes it
             // first.
-            var wrapped = await KeyStoreProviders.Get(stores, cmk.KeyStore)
-                .EncryptColumnEncryptionKeyAsync(cmk.KeyPath, Algorithm, key, cancellationToken).ConfigureAwait(false);
+            var wrapped = KeyStoreProviders.Get(stores, cmk.KeyStore)
+                .EncryptColumnEncryptionKey(cmk.KeyPath, Algorithm, key);
             await session.ExecuteAsync(
                 $"CREATE COLUMN ENCRYPTION KEY {Quote(name)} WITH VALUES (COLUMN_MASTER_KEY = {Quote(cmkName)}, ALGORITHM = '{Algorithm}', ENCRYPTED_VALUE = 0x{Convert.ToHexString(wrapped)});",
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                null, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -308,17 +308,17 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
         var wrapped = existing[0];
         // Unwrapping uses the store, path and algorithm recorded in the database for the old
         // value, not the configuration, so an old CMK no longer configured can still be read.
-        var key = await KeyStoreProviders.Get(stores, (string)wrapped["key_store_provider_name"]).DecryptColumnEncryptionKeyAsync(
-            (string)wrapped["key_path"], (string)wrapped["encryption_algorithm_name"], (byte[])wrapped["encrypted_value"], cancellationToken).ConfigureAwait(false);
+        var key = KeyStoreProviders.Get(stores, (string)wrapped["key_store_provider_name"]).DecryptColumnEncryptionKey(
+            (string)wrapped["key_path"], (string)wrapped["encryption_algorithm_name"], (byte[])wrapped["encrypted_value"]);
         try
         {
             // The new CMK must be configured; Validate ensures every CEK names a defined CMK.
             var newCmk = settings.ColumnMasterKeys[newCmkName];
-            var rewrapped = await KeyStoreProviders.Get(stores, newCmk.KeyStore)
-                .EncryptColumnEncryptionKeyAsync(newCmk.KeyPath, Algorithm, key, cancellationToken).ConfigureAwait(false);
+            var rewrapped = KeyStoreProviders.Get(stores, newCmk.KeyStore)
+                .EncryptColumnEncryptionKey(newCmk.KeyPath, Algorithm, key);
             await session.ExecuteAsync(
                 $"ALTER COLUMN ENCRYPTION KEY {Quote(name)} ADD VALUE (COLUMN_MASTER_KEY = {Quote(newCmkName)}, ALGORITHM = '{Algorithm}', ENCRYPTED_VALUE = 0x{Convert.ToHexString(rewrapped)});",
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                null, cancellationToken).ConfigureAwait(false);
         }
         finally
         {

@@ -2,11 +2,10 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using Lanrafen.Trek.Core;
 using Lanrafen.Trek.Core.Configuration;
 using Lanrafen.Trek.Core.Conversion;
-using Lanrafen.Trek.Core.Main;
 using Lanrafen.Trek.Core.Providers;
-using Lanrafen.Trek.Core.Scripting;
 using Microsoft.Data.SqlClient;
 
 namespace Lanrafen.Trek.Providers.SqlServer;
@@ -114,10 +113,10 @@ public sealed class SqlServerProvider : IDatabaseProvider
         ArgumentNullException.ThrowIfNull(environment);
         ArgumentNullException.ThrowIfNull(context);
 
-        // Tenant ids from the session context go into the connection string build, and
-        // authentication is configured before the connection is opened.
-        var connection = new SqlConnection(SqlServerConnectionFactory.Build(environment, context.AzureTenantIds));
-        SqlServerAuth.Configure(connection, environment);
+        // The fingerprint settings are read first, so a bad section fails before connecting; the
+        // factory configures authentication before the connection is opened.
+        var fingerprint = SchemaFingerprintSettings.From(environment);
+        var (connection, target, keyStores) = SqlServerConnectionFactory.Create(environment, context);
 
         // Only failures while the connection is still not open are translated; any other exception
         // propagates unchanged.
@@ -130,19 +129,20 @@ public sealed class SqlServerProvider : IDatabaseProvider
         {
             // A client-side error with number 0 that mentions Always Encrypted is reported as a
             // missing key store provider reference rather than a generic connection failure.
-            throw new DeployException("OPEN_FAILED",
-                $"Connecting to '{environment.Id}' needs the Azure Key Vault provider for Always Encrypted: reference Lanrafen.Trek.Providers.SqlServer.AzureKeyVault in this consumer",
-                ex.Message);
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw new MigrationException(
+                $"Connecting to '{environment.Name}' needs the Azure Key Vault provider for Always Encrypted: reference Lanrafen.Trek.Providers.SqlServer.AzureKeyVault in this consumer: {ex.Message}",
+                ex);
         }
         catch (SqlException ex) when (connection.State != ConnectionState.Open && ex.Number != 0)
         {
-            // Server-side errors (non-zero number) are wrapped with the environment id; a number-0
+            // Server-side errors (non-zero number) are wrapped with the environment name; a number-0
             // error without the Always Encrypted text is not caught here.
-            throw DeployException.Wrap("OPEN_FAILED", $"Cannot connect to '{environment.Id}'", ex);
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw new MigrationException($"Cannot connect to '{environment.Name}' ({target}): {ex.Message}", ex);
         }
 
-        // Captured output is isolated per environment id so separate sessions do not mix messages.
-        return new SqlServerSession(connection, CapturedOutput.Isolate(environment.Id), SqlServerErrorMap.To);
+        return new SqlServerSession(connection, target, keyStores) { Fingerprint = fingerprint };
     }
 
     /// <inheritdoc/>
@@ -169,7 +169,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
                                CAST(CONNECTIONPROPERTY('auth_scheme') AS nvarchar(40)) AS auth_scheme;
                            """;
 
-        var rows = await session.QueryAsync(Sql, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var rows = await session.QueryAsync(Sql, null, cancellationToken).ConfigureAwait(false);
 
         // The batch always ends with a single-row SELECT, so the first row holds every value.
         var row = rows[0];

@@ -184,7 +184,7 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
 
         // History tables named by the server embed an object id, which differs between databases,
         // so they are renamed after their parent table.
-        var anonymous = await session.QueryAsync(AnonymousHistorySql, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var anonymous = await session.QueryAsync(AnonymousHistorySql, null, cancellationToken).ConfigureAwait(false);
         // Longer names are replaced first so a shorter history name that is a prefix of a longer
         // one cannot corrupt it.
         var renames = anonymous

@@ -137,11 +137,11 @@ public sealed partial class SqlServerStateStore : IStateStore
                 [dump] nvarchar(max) NOT NULL,
                 [captured_at] datetimeoffset(3) NOT NULL,
                 [head_chain_id] char(64) NULL);
-            """, cancellationToken: cancellationToken).ConfigureAwait(false);
+            """, null, cancellationToken).ConfigureAwait(false);
 
         // The version check runs after creation so that a freshly created meta table gets its row
         // in the same call.
-        var version = await session.QueryAsync($"SELECT [value] FROM {s}.[meta] WHERE [key] = N'state_version';", cancellationToken: cancellationToken).ConfigureAwait(false);
+        var version = await session.QueryAsync($"SELECT [value] FROM {s}.[meta] WHERE [key] = N'state_version';", null, cancellationToken).ConfigureAwait(false);
         // No row means the tables are new or predate the version row, so the current version is
         // recorded.
         if (version.Count == 0)
@@ -181,7 +181,7 @@ public sealed partial class SqlServerStateStore : IStateStore
     /// </summary>
     public async Task<IReadOnlyList<AppliedChange>> GetAppliedChangesAsync(IDatabaseSession session, string schema, CancellationToken cancellationToken)
     {
-        var rows = await session.QueryAsync($"SELECT * FROM {Quote(schema)}.[changes] ORDER BY [sequence];", cancellationToken: cancellationToken).ConfigureAwait(false);
+        var rows = await session.QueryAsync($"SELECT * FROM {Quote(schema)}.[changes] ORDER BY [sequence];", null, cancellationToken).ConfigureAwait(false);
         return rows.Select(r => new AppliedChange
         {
             Sequence = (long)r["sequence"]!,
@@ -259,7 +259,7 @@ public sealed partial class SqlServerStateStore : IStateStore
     /// </summary>
     public async Task<IReadOnlyList<AppliedRepeatable>> GetRepeatablesAsync(IDatabaseSession session, string schema, CancellationToken cancellationToken)
     {
-        var rows = await session.QueryAsync($"SELECT * FROM {Quote(schema)}.[repeatables] ORDER BY [name];", cancellationToken: cancellationToken).ConfigureAwait(false);
+        var rows = await session.QueryAsync($"SELECT * FROM {Quote(schema)}.[repeatables] ORDER BY [name];", null, cancellationToken).ConfigureAwait(false);
         return rows.Select(r => new AppliedRepeatable
         {
             Name = (string)r["name"]!, Hash = (string)r["hash"]!, Script = (string)r["script"]!,
@@ -328,7 +328,7 @@ public sealed partial class SqlServerStateStore : IStateStore
     /// </summary>
     public async Task<SchemaSnapshot?> GetLatestSchemaSnapshotAsync(IDatabaseSession session, string schema, CancellationToken cancellationToken)
     {
-        var rows = await session.QueryAsync($"SELECT TOP (1) * FROM {Quote(schema)}.[schema_snapshots] ORDER BY [id] DESC;", cancellationToken: cancellationToken).ConfigureAwait(false);
+        var rows = await session.QueryAsync($"SELECT TOP (1) * FROM {Quote(schema)}.[schema_snapshots] ORDER BY [id] DESC;", null, cancellationToken).ConfigureAwait(false);
         if (rows.Count == 0) return null;
         var r = rows[0];
         return new SchemaSnapshot((string)r["fingerprint"]!, (string)r["dump"]!, (DateTimeOffset)r["captured_at"]!, (string?)r["head_chain_id"]);

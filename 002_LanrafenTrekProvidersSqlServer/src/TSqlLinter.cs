@@ -21,8 +21,9 @@ public sealed partial class TSqlLinter : IScriptLinter
         var parser = new TSql170Parser(initialQuotedIdentifiers: true);
 
         TSqlFragment fragment;
+        IList<ParseError> parseErrors;
         using (var reader = new StringReader(neutralized))
-            fragment = parser.Parse(reader, out var parseErrors);
+            fragment = parser.Parse(reader, out parseErrors);
 
         if (parseErrors.Count > 0)
         {

@@ -38,7 +38,7 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
       {
          SqlStatementInfo info = new()
          {
-            Kind = SqlObjectKind.Unknown,
+            Kind = SqlObjectKind.Other,
             Offset = statement.StartOffset,
             Length = statement.FragmentLength,
             Batch = batch,
@@ -50,8 +50,8 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
          info = Describe(statement, info);
          SqlObjectName? self = info.Target;
          List<SqlReference> references = collector.Found
-            .Where(r => r.Kind != SqlReferenceKind.Relation || self == null || info.Kind >= SqlObjectKind.Index || !r.Name.Equals(self))
-            .Where(r => r.Kind != SqlReferenceKind.Relation || r.Name.Schema != null || !collector.CteNames.Contains(r.Name.Name))
+            .Where(r => r.Kind != SqlReferenceKind.Object || self == null || info.Kind >= SqlObjectKind.Index || !r.Name.Equals(self))
+            .Where(r => r.Kind != SqlReferenceKind.Object || r.Name.Schema != null || !collector.CteNames.Contains(r.Name.Name))
             .Distinct().ToList();
          return info with { References = references };
       }
@@ -100,16 +100,16 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
          CreateColumnStoreIndexStatement store => info with { Kind = SqlObjectKind.Index, Target = Name(store.OnName), ChildName = Value(store.Name), Revert = $"DROP INDEX {Text(store.Name)} ON {Text(store.OnName)};" },
          AlterTableAddTableElementStatement added => info with
          {
-            Kind = added.Definition.TableConstraints.Count > 0 && added.Definition.ColumnDefinitions.Count == 0 ? SqlObjectKind.Constraint : SqlObjectKind.Unknown,
+            Kind = added.Definition.TableConstraints.Count > 0 && added.Definition.ColumnDefinitions.Count == 0 ? SqlObjectKind.Constraint : SqlObjectKind.Other,
             Target = Name(added.SchemaObjectName),
             ChildName = added.Definition.TableConstraints.Count == 1 ? added.Definition.TableConstraints[0].ConstraintIdentifier == null ? null : Value(added.Definition.TableConstraints[0].ConstraintIdentifier) : null,
             Revert = added.Definition.TableConstraints.Count == 1 && added.Definition.TableConstraints[0].ConstraintIdentifier != null && added.Definition.ColumnDefinitions.Count == 0 ? $"ALTER TABLE {Text(added.SchemaObjectName)} DROP CONSTRAINT {Text(added.Definition.TableConstraints[0].ConstraintIdentifier)};" : null,
          },
-         AlterTableStatement altered => info with { Kind = altered is AlterTableConstraintModificationStatement ? SqlObjectKind.Constraint : SqlObjectKind.Unknown, Target = Name(altered.SchemaObjectName) },
+         AlterTableStatement altered => info with { Kind = altered is AlterTableConstraintModificationStatement ? SqlObjectKind.Constraint : SqlObjectKind.Other, Target = Name(altered.SchemaObjectName) },
          CreateUserStatement user => info with { Kind = SqlObjectKind.User, Target = new(null, Value(user.Name)), Revert = $"DROP USER {Text(user.Name)};" },
          CreateRoleStatement role => info with { Kind = SqlObjectKind.Role, Target = new(null, Value(role.Name)), Revert = $"DROP ROLE {Text(role.Name)};" },
          CreateApplicationRoleStatement applicationRole => info with { Kind = SqlObjectKind.Role, Target = new(null, Value(applicationRole.Name)), Revert = $"DROP APPLICATION ROLE {Text(applicationRole.Name)};" },
-         AlterRoleStatement { Action: AddMemberAlterRoleAction member } alter => info with { Kind = SqlObjectKind.RoleMember, Target = new(null, Value(alter.Name)), Revert = $"ALTER ROLE {Text(alter.Name)} DROP MEMBER {Text(member.Member)};" },
+         AlterRoleStatement { Action: AddMemberAlterRoleAction member } alter => info with { Kind = SqlObjectKind.RoleMembership, Target = new(null, Value(alter.Name)), Revert = $"ALTER ROLE {Text(alter.Name)} DROP MEMBER {Text(member.Member)};" },
          SecurityStatement security => info with { Kind = SqlObjectKind.Permission, Target = security.SecurityTargetObject?.ObjectName?.MultiPartIdentifier is { } target ? MultiPart(target) : null },
          CreatePartitionFunctionStatement function => info with { Kind = SqlObjectKind.PartitionFunction, Target = new(null, Value(function.Name)), Revert = $"DROP PARTITION FUNCTION {Text(function.Name)};" },
          CreatePartitionSchemeStatement scheme => info with { Kind = SqlObjectKind.PartitionScheme, Target = new(null, Value(scheme.Name)), Revert = $"DROP PARTITION SCHEME {Text(scheme.Name)};" },
@@ -120,8 +120,8 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
             {
                var name when name.Equals("sp_addextendedproperty", StringComparison.OrdinalIgnoreCase) => info with { Kind = SqlObjectKind.ExtendedProperty, Target = ExtendedPropertyTarget(call) },
                var name when name.Equals("sp_addrolemember", StringComparison.OrdinalIgnoreCase) && call.Parameters.Count == 2 && StringValue(call.Parameters[0]) is { } role && StringValue(call.Parameters[1]) is { } member =>
-                  info with { Kind = SqlObjectKind.RoleMember, Target = new(null, role), Revert = $"ALTER ROLE [{role.Replace("]", "]]", StringComparison.Ordinal)}] DROP MEMBER [{member.Replace("]", "]]", StringComparison.Ordinal)}];" },
-               var name when name.Equals("sp_addrolemember", StringComparison.OrdinalIgnoreCase) && call.Parameters.Count == 2 => info with { Kind = SqlObjectKind.RoleMember },
+                  info with { Kind = SqlObjectKind.RoleMembership, Target = new(null, role), Revert = $"ALTER ROLE [{role.Replace("]", "]]", StringComparison.Ordinal)}] DROP MEMBER [{member.Replace("]", "]]", StringComparison.Ordinal)}];" },
+               var name when name.Equals("sp_addrolemember", StringComparison.OrdinalIgnoreCase) && call.Parameters.Count == 2 => info with { Kind = SqlObjectKind.RoleMembership },
                _ => info,
             },
          _ => info,
@@ -281,7 +281,7 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
             // recorded.
             if (reader.Name(node) is { } name && !name.Name.StartsWith('#') && !name.Name.StartsWith('@'))
             {
-               Found.Add(new(SqlReferenceKind.Relation, name));
+               Found.Add(new(SqlReferenceKind.Object, name));
             }
          }
          public override void Visit(CommonTableExpression node) => CteNames.Add(node.ExpressionName.Value);
@@ -291,7 +291,7 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
             // function.
             if (node.CallTarget is MultiPartIdentifierCallTarget { MultiPartIdentifier.Identifiers: [Identifier schema] })
             {
-               Found.Add(new(SqlReferenceKind.Relation, new(reader.Value(schema), reader.Value(node.FunctionName))));
+               Found.Add(new(SqlReferenceKind.Object, new(reader.Value(schema), reader.Value(node.FunctionName))));
             }
          }
          public override void Visit(SecurityPrincipal node)
@@ -317,7 +317,7 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
             {
                // Assembly permissions reference an assembly; other secured objects are treated as
                // relations.
-               Found.Add(new(node.ObjectKind == SecurityObjectKind.Assembly ? SqlReferenceKind.Assembly : SqlReferenceKind.Relation, name));
+               Found.Add(new(node.ObjectKind == SecurityObjectKind.Assembly ? SqlReferenceKind.Assembly : SqlReferenceKind.Object, name));
             }
          }
          public override void Visit(ExecutableProcedureReference node)

@@ -4,7 +4,6 @@ using Lanrafen.Trek.Core;
 using Lanrafen.Trek.Core.Conversion;
 using Lanrafen.Trek.Core.Import;
 using Lanrafen.Trek.Core.Plan;
-using TypeMapping = Lanrafen.Trek.Conversion.TypeMapper.TypeMapping;
 
 namespace Lanrafen.Trek.Conversion;
 
@@ -67,7 +66,7 @@ public static class ConversionProject
                 var t = translated[i];
                 if (t.Source.Kind != PortableCodeKind.View || IsBlank(t.Script)) continue;
                 var blocker = tables.FirstOrDefault(m => Regex.IsMatch(
-                    t.Script, "(?<![\\w$])" + Regex.Escape(m.Name) + (m.GuardParen ? "[`\"\\]]?\\s*\\(" : "(?![\\w$])"), RegexOptions.IgnoreCase)).Name;
+                    WithoutComments(t.Script), "(?<![\\w$])" + Regex.Escape(m.Name) + (m.GuardParen ? "[`\"\\]]?\\s*\\(" : "(?![\\w$])"), RegexOptions.IgnoreCase)).Name;
                 if (blocker == null) continue;
                 var message = $"view uses {blocker}, which was not translated; it is commented out until {blocker} is rewritten";
                 ctx.Issue(t.Source.Name.ToString(), message);
@@ -253,8 +252,11 @@ public static class ConversionProject
         return sb.ToString();
     }
 
-    internal static bool IsBlank(string script) =>
-        Regex.Replace(Regex.Replace(script, @"/\*.*?\*/", string.Empty, RegexOptions.Singleline), @"--[^\n]*", string.Empty).Trim().Length == 0;
+    internal static bool IsBlank(string script) => WithoutComments(script).Trim().Length == 0;
+
+    // Review notes name the objects they are about, so only the code itself is searched for uses.
+    private static string WithoutComments(string script) =>
+        Regex.Replace(Regex.Replace(script, @"/\*.*?\*/", string.Empty, RegexOptions.Singleline), @"--[^\n]*", string.Empty);
 
     /// <summary>Writes the target's DDL from the portable schema.</summary>
     private sealed class DdlWriter(ConversionContext ctx, ITranslator translator)

@@ -16,13 +16,15 @@ public static class DataCopier
         IDataTransfer target, IDatabaseSession targetSession, CopyOptions options,
         Action<string>? progress = null, CancellationToken cancellationToken = default)
     {
-        var order = Order([.. ctx.Model.Tables.Where(t => options.Include(t.Name))]);
+        var order = Order([.. ctx.Schema.Tables.Where(t => options.Include(t.Name))]);
 
+        var targetTables = order.Select(t => ctx.TargetName(t.Name)).ToList();
         // Truncate in reverse order so that tables pointing at others are emptied before the
         // tables they reference.
         if (options.Truncate)
-            foreach (var table in order.Select(t => ctx.TargetName(t.Name)).Reverse())
-                await target.TruncateAsync(targetSession, table, cancellationToken).ConfigureAwait(false);
+            await target.TruncateAsync(targetSession, [.. Enumerable.Reverse(targetTables)], cancellationToken).ConfigureAwait(false);
+        // The target prepares for the bulk load after the truncate and finishes it after the rows.
+        await target.BeginLoadAsync(targetSession, targetTables, cancellationToken).ConfigureAwait(false);
 
         var results = new List<TableCopy>();
         foreach (var table in order)
@@ -30,8 +32,8 @@ public static class DataCopier
             cancellationToken.ThrowIfCancellationRequested();
 
             var targetTable = ctx.TargetName(table.Name);
-            var sourceColumns = await source.GetColumnsAsync(sourceSession, table.Name, cancellationToken).ConfigureAwait(false);
-            var targetColumns = await target.GetColumnsAsync(targetSession, targetTable, cancellationToken).ConfigureAwait(false);
+            var sourceColumns = await source.ColumnsAsync(sourceSession, table.Name, cancellationToken).ConfigureAwait(false);
+            var targetColumns = await target.ColumnsAsync(targetSession, targetTable, cancellationToken).ConfigureAwait(false);
             // Throws if the target reports two columns with the same name.
             var byName = targetColumns.ToDictionary(c => c.Name);
 
@@ -46,18 +48,19 @@ public static class DataCopier
             var targetColumnsList = pairs.Where(p => p.Target is not null).Select(p => p.Target!).ToList();
             var skipped = pairs.Where(p => p.Target is null).Select(p => p.Source.Name).ToList();
 
-            progress?.Invoke($"copying {table.Name.DisplayName} → {targetTable.DisplayName}");
+            progress?.Invoke($"copying {table.Name} → {targetTable}");
 
-            var rows = source.ReadRowsAsync(sourceSession, table.Name, copyColumns, cancellationToken);
-            var targetRows = await target.WriteRowsAsync(targetSession, targetTable, targetColumnsList,
+            var rows = source.ReadAsync(sourceSession, table.Name, copyColumns, cancellationToken);
+            var targetRows = await target.WriteAsync(targetSession, targetTable, targetColumnsList,
                 Arrays(rows, cancellationToken), cancellationToken).ConfigureAwait(false);
 
             // The source is counted after the write, so rows changed during the copy can make the
             // two counts differ.
-            var sourceRows = await source.CountRowsAsync(sourceSession, table.Name, cancellationToken).ConfigureAwait(false);
+            var sourceRows = await source.CountAsync(sourceSession, table.Name, cancellationToken).ConfigureAwait(false);
             results.Add(new TableCopy(table.Name, targetTable, sourceRows, targetRows, skipped));
         }
 
+        await target.EndLoadAsync(targetSession, targetTables, cancellationToken).ConfigureAwait(false);
         return results;
     }
 

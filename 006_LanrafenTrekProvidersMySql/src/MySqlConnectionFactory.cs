@@ -197,11 +197,11 @@ public static class MySqlConnectionFactory
         builder.SslMode = environment.Tls.Mode switch
         {
             TlsMode.Disabled => MySqlSslMode.None,
-            TlsMode.Preferred => MySqlSslMode.Preferred,
-            TlsMode.Required => environment.Tls.ServerCertificate is null
+            TlsMode.Optional => MySqlSslMode.Preferred,
+            TlsMode.Mandatory => environment.Tls.ServerCertificate is null
                 ? MySqlSslMode.Required
                 : MySqlSslMode.VerifyCA,
-            TlsMode.Mandatory => MySqlSslMode.VerifyFull,
+            TlsMode.Strict => MySqlSslMode.VerifyFull,
             _ => builder.SslMode,
         };
 
@@ -236,10 +236,10 @@ public static class MySqlConnectionFactory
     /// <summary>Authentication kinds MySQL accepts.</summary>
     public static readonly IReadOnlySet<AuthenticationKind> Supported = new HashSet<AuthenticationKind>
     {
-        AuthenticationKind.Default, AuthenticationKind.Password, AuthenticationKind.SqlPassword, AuthenticationKind.None,
-        AuthenticationKind.EntraDefault, AuthenticationKind.EntraDeviceFlow, AuthenticationKind.EntraInteractive,
+        AuthenticationKind.Password,
+        AuthenticationKind.EntraDefault, AuthenticationKind.EntraDeviceCode, AuthenticationKind.EntraInteractive,
         AuthenticationKind.EntraManagedIdentity, AuthenticationKind.EntraServicePrincipal,
-        AuthenticationKind.EntraUsernamePassword, AuthenticationKind.EntraWorkloadIdentity,
+        AuthenticationKind.EntraPassword, AuthenticationKind.EntraWorkloadIdentity,
         AuthenticationKind.EntraAzureCli, AuthenticationKind.EntraAzurePowerShell, AuthenticationKind.EntraAzureDeveloperCli,
     };
 

@@ -34,12 +34,10 @@ public static class PostgreSqlConnectionFactory
         AuthenticationKind.EntraWorkloadIdentity,
         AuthenticationKind.EntraManagedIdentity,
         AuthenticationKind.EntraServicePrincipal,
-        AuthenticationKind.EntraClientCertificate,
-        AuthenticationKind.EntraAzDev,
-        AuthenticationKind.EntraAzPowerShell,
-        AuthenticationKind.EntraAzureCli,
-        AuthenticationKind.EntraVisualStudio,
-        AuthenticationKind.EntraVisualStudioCode
+        AuthenticationKind.EntraServicePrincipalCertificate,
+        AuthenticationKind.EntraAzureDeveloperCli,
+        AuthenticationKind.EntraAzurePowerShell,
+        AuthenticationKind.EntraAzureCli
     };
 
     /// <summary>Structural checks that need no network (<c>validate</c>, config tests).</summary>
@@ -234,7 +232,7 @@ public static class PostgreSqlConnectionFactory
 
         builder.SslMode = environment.Tls.Mode switch
         {
-            TlsMode.Disable => SslMode.Disable,
+            TlsMode.Disabled => SslMode.Disable,
             TlsMode.Optional => SslMode.Prefer,
             TlsMode.Mandatory => environment.Tls.ServerCertificate is null ? SslMode.Require : SslMode.VerifyCA,
             TlsMode.Strict => SslMode.VerifyFull,

@@ -83,7 +83,7 @@ public sealed partial class PostgreSqlLinter : IScriptLinter
             if (transactional && EnumAddValueRegex().IsMatch(text))
             {
                 diagnostics.Add(new LintDiagnostic(
-                    LintSeverity.Hint,
+                    LintSeverity.Info,
                     "A value added with ALTER TYPE ... ADD VALUE cannot be used until the transaction commits; statements later in this change that use it will fail. Put them in a later change.",
                     statementLine,
                     "TREK007"));

@@ -144,7 +144,7 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
                    current_setting('server_encoding') AS encoding,
                    current_setting('server_version_num')::int AS version_num
             """,
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            null, cancellationToken).ConfigureAwait(false);
 
         // A SELECT with no FROM clause returns exactly one row, so index 0 is always present.
         var row = rows[0];

@@ -45,8 +45,8 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
     /// token-based unless it is added here.
     /// </summary>
     public static bool IsTokenBased(AuthenticationKind? kind) => kind is not (
-        null or AuthenticationKind.SqlPassword or AuthenticationKind.IntegratedSecurity
-        or AuthenticationKind.ActiveDirectoryPassword or AuthenticationKind.ActiveDirectoryIntegrated);
+        null or AuthenticationKind.Password or AuthenticationKind.Integrated
+        or AuthenticationKind.EntraPassword or AuthenticationKind.EntraIntegrated);
 
     /// <summary>Builds a provider for a token-based authentication kind; null for SQL-auth kinds.</summary>
     public static IAccessTokenProvider? Create(AuthenticationKind? kind, EntraOptions options, string cacheKey, Action<string> prompt)
@@ -68,7 +68,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
 
         switch (kind)
         {
-            case AuthenticationKind.BrowserLogin:
+            case AuthenticationKind.EntraInteractive:
             {
                 // The record file name depends on tenant, client, login hint and authority, so
                 // changing any of these starts a fresh sign-in.
@@ -98,7 +98,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                     browserOptions.AuthenticationRecord is null && persistence is not null ? PromptToSignInAsync : null);
             }
 
-            case AuthenticationKind.DeviceCode:
+            case AuthenticationKind.EntraDeviceCode:
             {
                 var recordPath = RecordPath(cacheKey, options);
                 var deviceOptions = new DeviceCodeCredentialOptions
@@ -129,7 +129,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                     deviceOptions.AuthenticationRecord is null && persistence is not null ? PromptToSignInAsync : null);
             }
 
-            case AuthenticationKind.AzureDefault:
+            case AuthenticationKind.EntraDefault:
             {
                 // DefaultAzureCredential picks up env credentials, managed identity, then cached dev logins.
                 var chainOptions = WithTenants(new DefaultAzureCredentialOptions
@@ -144,7 +144,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new DefaultAzureCredential(chainOptions), options, null);
             }
 
-            case AuthenticationKind.ServicePrincipalSecret:
+            case AuthenticationKind.EntraServicePrincipal:
             {
                 // The required values are checked before the credential is built, so a missing
                 // setting fails at creation rather than at the first token request.
@@ -159,7 +159,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new ClientSecretCredential(tenant, clientId, secret, secretOptions), options, null);
             }
 
-            case AuthenticationKind.ServicePrincipalCertificate:
+            case AuthenticationKind.EntraServicePrincipalCertificate:
             {
                 var tenant = Require(options.TenantId, "tenantId");
                 var clientId = Require(options.ClientId, "clientId");
@@ -173,7 +173,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new ClientCertificateCredential(tenant, clientId, certificate, certificateOptions), options, null);
             }
 
-            case AuthenticationKind.WorkloadIdentity:
+            case AuthenticationKind.EntraWorkloadIdentity:
             {
                 var workloadOptions = WithTenants(new WorkloadIdentityCredentialOptions
                 {
@@ -184,7 +184,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new WorkloadIdentityCredential(workloadOptions), options, null);
             }
 
-            case AuthenticationKind.AzureCli:
+            case AuthenticationKind.EntraAzureCli:
             {
                 var cliOptions = WithTenants(new AzureCliCredentialOptions
                 {
@@ -194,7 +194,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new AzureCliCredential(cliOptions), options, null);
             }
 
-            case AuthenticationKind.AzurePowerShell:
+            case AuthenticationKind.EntraAzurePowerShell:
             {
                 var psOptions = WithTenants(new AzurePowerShellCredentialOptions
                 {
@@ -204,7 +204,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new AzurePowerShellCredential(psOptions), options, null);
             }
 
-            case AuthenticationKind.AzureDeveloperCli:
+            case AuthenticationKind.EntraAzureDeveloperCli:
             {
                 var azdOptions = WithTenants(new AzureDeveloperCliCredentialOptions
                 {
@@ -214,7 +214,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                 return new EntraTokenProvider(new AzureDeveloperCliCredential(azdOptions), options, null);
             }
 
-            case AuthenticationKind.AzureDevOpsPipeline:
+            case AuthenticationKind.EntraAzurePipelines:
             {
                 var tenant = Require(options.TenantId, "tenantId");
                 var clientId = Require(options.ClientId, "clientId");
@@ -232,13 +232,13 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                     options.AccessToken ?? throw new MigrationException("entraAccessToken requires entra.accessToken (e.g. ${env:SQL_ACCESS_TOKEN})."),
                     options.Scope);
 
-            case AuthenticationKind.Environment:
+            case AuthenticationKind.EntraEnvironment:
             {
                 var envOptions = new EnvironmentCredentialOptions { AuthorityHost = authority };
                 return new EntraTokenProvider(new EnvironmentCredential(envOptions), options, null);
             }
 
-            case AuthenticationKind.ManagedIdentity:
+            case AuthenticationKind.EntraManagedIdentity:
             {
                 // No authority, tenant or timeout options are passed to managed identity.
                 return new EntraTokenProvider(new ManagedIdentityCredential(ManagedIdentity(options)), options, null);

@@ -81,8 +81,9 @@ public sealed class SshTunnel : IDisposable
             }
 
             // Used only when no fingerprint is pinned. A missing file means no key is trusted.
+            // known_hosts lists the blob's key type (ssh-rsa), not HostKeyName's algorithm (rsa-sha2-512).
             string knownHostsFile = ExpandHome(options.KnownHostsFile ?? Path.Combine("~", ".ssh", "known_hosts"));
-            e.CanTrust = KnownHosts.Contains(knownHostsFile, options.Host, options.Port, e.HostKeyName, Convert.ToBase64String(e.HostKey));
+            e.CanTrust = KnownHosts.Contains(knownHostsFile, options.Host, options.Port, new Renci.SshNet.Security.SshKeyData(e.HostKey).Name, Convert.ToBase64String(e.HostKey));
         };
 
         // Host-key rejection is caught first so the error hints at known_hosts. Any other SSH or

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Lanrafen.Trek.Core.Identifiers;
 using Microsoft.Data.SqlClient;
 
 namespace Lanrafen.Trek.Providers.SqlServer.Scripting;

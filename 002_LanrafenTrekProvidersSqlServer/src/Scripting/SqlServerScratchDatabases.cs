@@ -31,7 +31,7 @@ internal sealed class SqlServerScratchDatabases : IScratchDatabases
         {
             try
             {
-                await session.ExecuteAsync($"CREATE DATABASE {Sql.Quote(name)};", cancellationToken: cancellationToken).ConfigureAwait(false);
+                await session.ExecuteAsync($"CREATE DATABASE {Sql.Quote(name)};", null, cancellationToken).ConfigureAwait(false);
             }
             catch (SqlException e)
             {
@@ -69,9 +69,9 @@ internal sealed class SqlServerScratchDatabases : IScratchDatabases
                 // Only the edition number is compared; edition 5 skips the single-user step, and
                 // any other value kills open connections first so the drop does not fail on a
                 // database still in use.
-                int engine = Convert.ToInt32((await s.QueryAsync("SELECT CONVERT(int, SERVERPROPERTY('EngineEdition')) AS e;").ConfigureAwait(false))[0]["e"], CultureInfo.InvariantCulture);
+                int engine = Convert.ToInt32((await s.QueryAsync("SELECT CONVERT(int, SERVERPROPERTY('EngineEdition')) AS e;", null, CancellationToken.None).ConfigureAwait(false))[0]["e"], CultureInfo.InvariantCulture);
                 string kill = engine == 5 ? "" : $"ALTER DATABASE {Sql.Quote(catalog)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE; ";
-                await s.ExecuteAsync($"{kill}DROP DATABASE {Sql.Quote(catalog)};").ConfigureAwait(false);
+                await s.ExecuteAsync($"{kill}DROP DATABASE {Sql.Quote(catalog)};", null, CancellationToken.None).ConfigureAwait(false);
             }
             finally
             {

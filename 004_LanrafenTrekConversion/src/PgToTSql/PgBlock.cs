@@ -7,8 +7,8 @@ internal sealed record PgDeclaration(
     string Name,
     string Type,                              // TEXT, INTEGER, BOOLEAN, etc.
     PgExpr? Default,                          // DEFAULT value or := expr
-    bool Constant,                            // CONSTANT keyword
-    bool NotNull                              // NOT NULL
+    bool Constant = false,                    // CONSTANT keyword
+    bool NotNull = false                      // NOT NULL
 )
 {
     /// <summary>

@@ -13,7 +13,7 @@ internal sealed class PgParser
 	private readonly bool mysql;
 
 	public PgParser(string text, bool sqlite = false) : this(text,
-		sqlite ? ParseMode.Sqlite : ParseMode.Postgres)
+		sqlite ? ParseMode.Sqlite : ParseMode.PostgreSql)
 	{
 	}
 

@@ -111,20 +111,20 @@ internal static class PgLexer
                 else if ((sqlite || mysql) && c == '`')
                 {
                     var value = ReadQuoted(text, ref i, '`', escapes: false);
-                    tokens.Add(new Token(TokenKind.QuotedIdentifier, text[start..i], value, start, i));
+                    tokens.Add(new Token(TokenKind.QuotedIdent, text[start..i], value, start, i));
                 }
                 else if (sqlite && c == '[')
                 {
                     // An unclosed bracket identifier extends to the end of the text.
                     var close = text.IndexOf(']', i + 1);
                     var end = close < 0 ? text.Length : close + 1;
-                    tokens.Add(new Token(TokenKind.QuotedIdentifier, text[start..end], text[(i + 1)..(close < 0 ? text.Length : close)], start, end));
+                    tokens.Add(new Token(TokenKind.QuotedIdent, text[start..end], text[(i + 1)..(close < 0 ? text.Length : close)], start, end));
                     i = end;
                 }
                 else if (c == '"')
                 {
                     var value = ReadQuoted(text, ref i, '"', escapes: false);
-                    tokens.Add(new Token(TokenKind.QuotedIdentifier, text[start..i], value, start, i));
+                    tokens.Add(new Token(TokenKind.QuotedIdent, text[start..i], value, start, i));
                 }
                 else if (!mysql && c == '$' && DollarTag(text, i) is { } tag)
                 {
@@ -139,7 +139,7 @@ internal static class PgLexer
                 {
                     i++;
                     while (i < text.Length && char.IsDigit(text[i])) i++;
-                    tokens.Add(new Token(TokenKind.Parameter, text[start..i], text[start..i], start, i));
+                    tokens.Add(new Token(TokenKind.Param, text[start..i], text[start..i], start, i));
                 }
                 else if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(text, i + 1))))
                 {

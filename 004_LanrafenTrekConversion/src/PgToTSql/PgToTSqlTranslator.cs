@@ -628,7 +628,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
         PgWhile w => Writes(w.Body),
         PgForRange r => Writes(r.Body),
         PgForQuery q => Writes(q.Body),
-        PgSelectStatement s => s.Query?.With.Any(c => c.Body is not PgSelectStatement) == true,
+        PgSelectStatement sel => sel.Query?.With.Any(c => c.Body is not PgSelectStatement) == true,
         _ => false,
     });
 
@@ -1817,7 +1817,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
             PgCast c => Cast(c),
             PgTypedLiteral t => TypedLiteral(t),
             PgCase c => "CASE " + (c.Input == null ? string.Empty : Value(c.Input) + " ")
-                + string.Concat(c.Whens.Select(w => $"WHEN {(c.Input == null ? Pred(w.When) : Value(w.When))} THEN {Value(w.Then)} "))
+                + string.Concat(c.Whens.Select(w => $"WHEN {(c.Input == null ? Pred(w.Cond) : Value(w.Cond))} THEN {Value(w.Result)} "))
                 + (c.Else == null ? string.Empty : "ELSE " + Value(c.Else) + " ") + "END",
             PgSubquery s => "(" + Query(s.Query, QueryContext.Subquery) + ")",
             PgExtract x => Extract(x.Field, Value(x.Source)),

@@ -224,7 +224,7 @@ internal sealed partial class SqlPrinter
         }
         // The type is mapped before the text and numeric shortcuts because both depend on the
         // target's type.
-        TypeMapping mapped = TypeMapper.Map(c.Type, gy);
+        TypeMapping mapped = TypeMapper.Map(c.Type, ctx);
         // A string cast to a text type keeps the string it was written as.
         if (mapped.IsText && StringArg(c.Operand) is string text)
         {
@@ -282,7 +282,7 @@ internal sealed partial class SqlPrinter
         // A schema-qualified call or one to a routine of the schema: SQLite has no user
         // functions, so there it is written in place; elsewhere the routine is called by its
         // qualified name. raise goes on to the ported built-ins below.
-        if (c.Function.Parts.Count > 1 || gy.Schema.Code.Any(x => x.Kind == PortableCodeKind.Routine && x.Name.Name.Equals(c.Function.Last, StringComparison.OrdinalIgnoreCase)))
+        if (c.Function.Parts.Count > 1 || ctx.Schema.Code.Any(x => x.Kind == PortableCodeKind.Function && x.Name.Name.Equals(c.Function.Last, StringComparison.OrdinalIgnoreCase)))
         {
             // Into SQLite, a routine named raise skips this branch and is handled by the built-in
             // translation.
@@ -296,12 +296,12 @@ internal sealed partial class SqlPrinter
                 // An unqualified routine of the schema is called in the schema's default schema.
                 string schema = c.Function.Parts.Count > 1
                     ? c.Function.Parts[c.Function.Parts.Count - 2]
-                    : gy.Schema.DefaultSchema;
+                    : ctx.Schema.DefaultSchema;
                 if (toMySql)
                 {
-                    return gy.Qualified(new PortableName(schema, c.Function.Last)) + "(" + string.Join(", ", args.Select(Expr)) + ")";
+                    return ctx.Qualified(new PortableName(schema, c.Function.Last)) + "(" + string.Join(", ", args.Select(Expr)) + ")";
                 }
-                return $"{gy.Quote(gy.Names.Schema(schema))}.{gy.Ident(c.Function.Last)}({string.Join(", ", args.Select(Expr))})";
+                return $"{ctx.Quote(ctx.Names.Schema(schema))}.{ctx.Ident(c.Function.Last)}({string.Join(", ", args.Select(Expr))})";
             }
         }
         return (toSqlite ? ToSqlite(function, args, c)
@@ -316,7 +316,7 @@ internal sealed partial class SqlPrinter
     string Inline(PgCall c)
     {
         // Routines are looked up by the last part of their name alone.
-        PortableCode routine = gy.Schema.Code.FirstOrDefault(x => x.Kind == PortableCodeKind.Routine && x.Name.Name.Equals(c.Function.Last, StringComparison.OrdinalIgnoreCase));
+        PortableCode routine = ctx.Schema.Code.FirstOrDefault(x => x.Kind == PortableCodeKind.Function && x.Name.Name.Equals(c.Function.Last, StringComparison.OrdinalIgnoreCase));
         // The add fails while this routine is already being expanded, so a recursive routine stays
         // a call instead of expanding without end.
         if (routine is null || !inlining.Add(routine.Name.Key))
@@ -366,7 +366,7 @@ internal sealed partial class SqlPrinter
             {
                 NameReplacements[name] = text2;
             }
-            gz.Add(string.Join('.', c.Function.Parts) + "() was written in place (SQLite has no user functions); keep it in step with the original");
+            issues.Add(string.Join('.', c.Function.Parts) + "() was written in place (SQLite has no user functions); keep it in step with the original");
             return text;
         }
         catch (PgParseException)

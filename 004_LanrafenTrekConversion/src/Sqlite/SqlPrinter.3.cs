@@ -198,6 +198,13 @@ internal sealed partial class SqlPrinter
         string ArgList() => Join(", ", args.Select(Expr));
     }
 
+    /// <summary>The to_char() patterns that SQLite's strftime() writes the same, in either case, with its spelling of each.</summary>
+    private static readonly (string Token, string Format)[] DateTokens =
+    [
+        ("YYYY", "%Y"), ("MM", "%m"), ("DDD", "%j"), ("DD", "%d"), ("HH24", "%H"), ("MI", "%M"), ("SS", "%S"),
+        ("yyyy", "%Y"), ("mm", "%m"), ("ddd", "%j"), ("dd", "%d"), ("hh24", "%H"), ("mi", "%M"), ("ss", "%S"),
+    ];
+
     /// <summary>A PostgreSQL to_char() format as a SQLite strftime() format; null if a pattern in it has no counterpart.</summary>
     private static string? ToStrftime(string fmt)
     {
@@ -406,7 +413,7 @@ internal sealed partial class SqlPrinter
         if (q.With.Count > 0)
         {
             b.Append("WITH ").Append(q.Recursive ? "RECURSIVE " : Empty)
-                .Append(Join(", ", q.With.Select(c => gy.Ident(c.Name) + (c.Columns.Count == 0 ? Empty : "(" + Join(", ", c.Columns.Select(gy.Ident)) + ")")
+                .Append(Join(", ", q.With.Select(c => ctx.Ident(c.Name) + (c.Columns.Count == 0 ? Empty : "(" + Join(", ", c.Columns.Select(ctx.Ident)) + ")")
                     + " AS (" + (c.Body is PgToTSql.PgSelectStatement sel ? Query(sel.Query) : Statement(c.Body).TrimEnd(';')) + ")")))
                 .Append(' ');
         }
@@ -446,7 +453,7 @@ internal sealed partial class SqlPrinter
             else b.Append(s.DistinctOn is null ? "DISTINCT " : "DISTINCT ON (" + Join(", ", s.DistinctOn.Select(Expr)) + ") ");
         }
         // A select with no targets prints NULL so that the statement stays valid.
-        b.Append(s.Targets.Count == 0 ? "NULL" : Join(", ", s.Targets.Select(t => Expr(t.Expr) + (t.Alias is null ? Empty : " AS " + gy.Ident(t.Alias)))));
+        b.Append(s.Targets.Count == 0 ? "NULL" : Join(", ", s.Targets.Select(t => Expr(t.Expr) + (t.Alias is null ? Empty : " AS " + ctx.Ident(t.Alias)))));
         if (s.From.Count > 0) b.Append(" FROM ").Append(Join(", ", s.From.Select(From)));
         if (s.Where is not null) b.Append(" WHERE ").Append(Expr(s.Where));
         if (s.GroupBy.Count > 0) b.Append(" GROUP BY ").Append(Join(", ", s.GroupBy.Select(Expr)));
@@ -456,12 +463,12 @@ internal sealed partial class SqlPrinter
 
     /// <summary>A derived table with named columns, written as a common table expression of the same name that is selected from.</summary>
     private string MariaDbColumnAliases(string alias, IReadOnlyList<string> columns, string query) =>
-        $"(WITH {gy.Ident(alias)}({Join(", ", columns.Select(gy.Ident))}) AS ({query}) SELECT * FROM {gy.Ident(alias)}) AS {gy.Ident(alias)}";
+        $"(WITH {ctx.Ident(alias)}({Join(", ", columns.Select(ctx.Ident))}) AS ({query}) SELECT * FROM {ctx.Ident(alias)}) AS {ctx.Ident(alias)}";
 
     /// <summary>
     /// The column list comes after the alias, and it is printed even when there is no alias.
     /// </summary>
     private string Alias(string? alias, IReadOnlyList<string> columns) =>
-        (alias is null ? Empty : " AS " + gy.Ident(alias))
-            + (columns.Count is 0 ? Empty : "(" + Join(", ", columns.Select(gy.Ident)) + ")");
+        (alias is null ? Empty : " AS " + ctx.Ident(alias))
+            + (columns.Count is 0 ? Empty : "(" + Join(", ", columns.Select(ctx.Ident)) + ")");
 }

@@ -16,15 +16,15 @@ internal sealed partial class SqlPrinter
       // Only PostgreSQL keeps table column aliases; on other targets they are dropped, with a
       // warning.
       if (t.ColumnAliases.Count > 0 && !toPg)
-        this.gz.Add($"column aliases on table {string.Join('.', t.Name.Parts)} are not supported in {(this.toMySql ? this.My : "SQLite")}; they were dropped");
+        this.issues.Add($"column aliases on table {string.Join('.', t.Name.Parts)} are not supported in {(this.toMySql ? this.My : "SQLite")}; they were dropped");
       // A single-part name that has a table replacement is aliased with its original name, so
       // column references that qualify it by that name still resolve.
       var renamed = t.Name.Parts.Count == 1 && this.TableReplacements.ContainsKey(t.Name.Last) ? t.Name.Last : null;
       var as_ = t.Alias ?? renamed;
-      return Table(t.Name) + (as_ == null ? string.Empty : " AS " + this.gy.Ident(as_)) + (toPg ? Alias(null, t.ColumnAliases) : string.Empty);
+      return Table(t.Name) + (as_ == null ? string.Empty : " AS " + this.ctx.Ident(as_)) + (toPg ? Alias(null, t.ColumnAliases) : string.Empty);
     case PgSubqueryRef q:
       if (q.Lateral && (toSqlite || toMariaDb))
-        gz.Add("LATERAL is not supported in " + (toSqlite ? "SQLite" : "MariaDB") + "; rewrite as a correlated subquery");
+        issues.Add("LATERAL is not supported in " + (toSqlite ? "SQLite" : "MariaDB") + "; rewrite as a correlated subquery");
       // MariaDB cannot name derived-table columns in the alias, so the body is handed to
       // MariaDbColumnAliases together with the alias and column list.
       if (toMariaDb && q.Alias is not null && q.ColumnAliases.Count > 0)
@@ -45,12 +45,12 @@ internal sealed partial class SqlPrinter
         var col = fr.ColumnAliases.Count > 0 ? fr.ColumnAliases[0] : fr.Alias ?? "value";
         var args = fr.Call.Args.Select(Expr).ToList();
         if (toMySql)
-          gz.Add((toMariaDb
+          issues.Add((toMariaDb
             ? "generate_series() became a recursive CTE: MariaDB stops it after max_recursive_iterations rows"
             : "generate_series() became a recursive CTE: MySQL stops it after cte_max_recursion_depth (1000) rows unless that is raised"));
         // The series stops once the next step would pass the stop value. For example, arguments 1,
         // 10, 3 give 1, 4, 7, 10. This assumes a positive step, and a missing step defaults to 1.
-        return $"(WITH RECURSIVE trek_series(value) AS (SELECT {args[0]} UNION ALL SELECT value + {(args.Count > 2 ? args[2] : "1")} FROM trek_series WHERE value + {(args.Count > 2 ? args[2] : "1")} <= {args[1]}) SELECT value AS {this.gy.Ident(col)} FROM trek_series){Alias(fr.Alias ?? "generate_series", Array.Empty<string>())}";
+        return $"(WITH RECURSIVE trek_series(value) AS (SELECT {args[0]} UNION ALL SELECT value + {(args.Count > 2 ? args[2] : "1")} FROM trek_series WHERE value + {(args.Count > 2 ? args[2] : "1")} <= {args[1]}) SELECT value AS {this.ctx.Ident(col)} FROM trek_series){Alias(fr.Alias ?? "generate_series", Array.Empty<string>())}";
       }
       // No other function can be a set-returning FROM item on a target without its set-returning
       // functions (MySQL, MariaDB): rendering it as a bare expression would be invalid.
@@ -60,7 +60,7 @@ internal sealed partial class SqlPrinter
     case PgJoin j:
       if (toSqlite && j.Kind == "right")
       {
-        var p = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.gy.Ident)) + ")" : string.Empty;
+        var p = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.ctx.Ident)) + ")" : string.Empty;
         // SQLite has no RIGHT JOIN (until 3.39); a left join with the sides exchanged is equivalent.
         var q = j.Left is PgJoin ? "(" + From(j.Left) + ")" : From(j.Left);
         // The ON or USING condition is kept unchanged, since swapping the sides does not change
@@ -68,7 +68,7 @@ internal sealed partial class SqlPrinter
         return From(j.Right) + " " + (j.Natural ? "NATURAL " : string.Empty) + "LEFT JOIN " + q + p;
       }
       var kind = j.Kind switch { "left" => "LEFT JOIN", "right" => "RIGHT JOIN", "full" => "FULL JOIN", "cross" => "CROSS JOIN", _ => "JOIN" };
-      var on = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.gy.Ident)) + ")" : string.Empty;
+      var on = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.ctx.Ident)) + ")" : string.Empty;
       // The warning is appended after the join condition, and the FULL JOIN is still emitted so
       // the statement stays readable.
       if (toSqlite && j.Kind == "full")
@@ -96,7 +96,7 @@ internal sealed partial class SqlPrinter
       return string.Empty;
     // On targets other than SQLite, RETURNING is rendered in full, keeping any output aliases.
     if (!this.toSqlite)
-      return " RETURNING " + string.Join(", ", returning.Select(t => Expr(t.Expr) + (t.Alias is null ? string.Empty : " AS " + this.gy.Ident(t.Alias))));
+      return " RETURNING " + string.Join(", ", returning.Select(t => Expr(t.Expr) + (t.Alias is null ? string.Empty : " AS " + this.ctx.Ident(t.Alias))));
     // SQLite raises "cannot use RETURNING in a trigger", so a table that has one cannot offer it.
     return this.Note("RETURNING was left out: it needs SQLite 3.35, and SQLite does not allow it in a trigger");
   }
@@ -115,7 +115,7 @@ internal sealed partial class SqlPrinter
 
   public string Insert(PgInsert i, string? guard = null)
   {
-    var columns = i.Columns.Count == 0 ? string.Empty : " (" + string.Join(", ", i.Columns.Select(this.gy.Ident)) + ")";
+    var columns = i.Columns.Count == 0 ? string.Empty : " (" + string.Join(", ", i.Columns.Select(this.ctx.Ident)) + ")";
     var keyword = "INSERT";
     var conflict = string.Empty;
     if (i.OnConflict is { } oc)
@@ -142,7 +142,7 @@ internal sealed partial class SqlPrinter
         : "SELECT * FROM (" + Query(i.Rows) + ") WHERE " + guard;
     else
       source = Query(i.Rows);
-    return $"{this.WithPrefix(i.With)}{keyword} INTO {Table(i.Table)}{(i.Alias is null ? string.Empty : " AS " + this.gy.Ident(i.Alias))}{columns} {source}{conflict}{Returning(i.Returning)};";
+    return $"{this.WithPrefix(i.With)}{keyword} INTO {Table(i.Table)}{(i.Alias is null ? string.Empty : " AS " + this.ctx.Ident(i.Alias))}{columns} {source}{conflict}{Returning(i.Returning)};";
   }
 
   public string Update(PgUpdate u, string? guard = null) => this.WithoutTargetAlias(u.Alias, u.Table, @alias => this.Update(u, guard, @alias));
@@ -155,13 +155,13 @@ internal sealed partial class SqlPrinter
       // WHERE match exactly the target rows that PostgreSQL would update.
       var sources = string.Join(", ", u.From.Select(this.From));
       var match = u.Where is null ? string.Empty : " WHERE " + Expr(u.Where);
-      var sets = string.Join(", ", u.Sets.Select(s => this.gy.Ident(s.Column) + " = (SELECT " + Expr(s.Value) + " FROM " + sources + match + ")"));
+      var sets = string.Join(", ", u.Sets.Select(s => this.ctx.Ident(s.Column) + " = (SELECT " + Expr(s.Value) + " FROM " + sources + match + ")"));
       var existence = "EXISTS (SELECT 1 FROM " + sources + match + ")";
       // The EXISTS limits the update to rows that have a match. Without it, unmatched rows would
       // be set to NULL by the correlated subqueries.
       return $"{this.WithPrefix(u.With)}UPDATE {Table(u.Table)}{@alias} SET {sets}{this.Where(new PgRawExpr(existence), guard, existence)}{Returning(u.Returning)};";
     }
-    var pairs = string.Join(", ", u.Sets.Select(s => this.gy.Ident(s.Column) + " = " + Expr(s.Value)));
+    var pairs = string.Join(", ", u.Sets.Select(s => this.ctx.Ident(s.Column) + " = " + Expr(s.Value)));
     var where = this.Where(u.Where, guard);
     var from = u.From.Count == 0 ? string.Empty : " FROM " + string.Join(", ", u.From.Select(this.From));
     return $"{this.WithPrefix(u.With)}UPDATE {Table(u.Table)}{@alias} SET {pairs}{from}{where}{Returning(u.Returning)};";
@@ -194,7 +194,7 @@ internal sealed partial class SqlPrinter
   {
     get
     {
-      var collation = this.gy.Schema.Collation;
+      var collation = this.ctx.Schema.Collation;
       // With no collation known, comparisons are taken as case-insensitive. Only names ending in
       // _bin or _cs count as case-sensitive.
       return !(collation is not null && (collation.EndsWith("_bin", StringComparison.OrdinalIgnoreCase) || collation.EndsWith("_cs", StringComparison.OrdinalIgnoreCase)));
@@ -202,7 +202,7 @@ internal sealed partial class SqlPrinter
   }
 
   // The columns of the source schema with this name, in any table, compared without case.
-  private List<Core.Conversion.PortableColumn> ColumnsNamed(string name) => this.gy.Schema.Tables.SelectMany(t => t.Columns).Where(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+  private List<Core.Conversion.PortableColumn> ColumnsNamed(string name) => this.ctx.Schema.Tables.SelectMany(t => t.Columns).Where(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
 
   // Every column the reference could name is of the accepted type.
   private bool ColumnTypes(PgExpr e, Func<string, bool> test)
@@ -219,7 +219,7 @@ internal sealed partial class SqlPrinter
     // tinyint(1) is stored as BOOLEAN by MariaDB and MySQL.
     var display = type.Replace(" unsigned", string.Empty, StringComparison.Ordinal).Trim();
     var t = display.Split('(')[0].Trim();
-    return this.gy.Source == Dialect.MySql
+    return this.ctx.Source == Dialect.MySql
       ? t is "tinyint" or "integer" or "smallint" or "mediumint" or "int" or "bigint" or "signed" && !display.StartsWith("tinyint(1)", StringComparison.Ordinal)
       : t is "smallint" or "integer" or "int" or "bigint" or "serial" or "signed" or "int2" or "int4" or "int8" or "bigserial" or "smallserial";
   }
@@ -237,7 +237,7 @@ internal sealed partial class SqlPrinter
   };
 
   // A date expression, or a column of the source schema of type date.
-  private bool IsDate(PgExpr e) => this.IsDateLike(e) || this.ColumnTypes(e, t => t == "date");
+  private bool IsDate(PgExpr e) => IsDateLike(e) || this.ColumnTypes(e, t => t == "date");
 
   // A cast or literal of a timestamp type, a function returning the current time, or a
   // timestamp or datetime column of the source schema.
@@ -270,7 +270,7 @@ internal sealed partial class SqlPrinter
   }
 
   // A column the conversion context knows as boolean.
-  private bool IsBooleanColumn(PgExpr e) => Unparen(e) is PgName n && this.gy.ColumnKindOf(n.Last) == ConversionContext.ColumnKind.Boolean;
+  private bool IsBooleanColumn(PgExpr e) => Unparen(e) is PgName n && this.ctx.ColumnKindOf(n.Last) == ConversionContext.ColumnKind.Boolean;
 
   // An ORDER BY term that keeps the placement of NULLs the source gave it.
   private string MySqlOrderTerm(PgOrder o, string term)

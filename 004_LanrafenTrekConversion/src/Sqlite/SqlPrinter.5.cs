@@ -26,7 +26,7 @@ internal sealed partial class SqlPrinter
 				// LIKE is kept as written. When the source schema is case-sensitive, a note warns
 				// that the target may ignore case.
 				return $"{Expr(l.Operand)} {not}LIKE {Expr(l.Pattern)}{escape}"
-					+ (gy.Schema.CaseInsensitive ? string.Empty : Note(My + "'s LIKE ignores case under its default collations"));
+					+ (ctx.Schema.CaseInsensitive ? string.Empty : Note(My + "'s LIKE ignores case under its default collations"));
 			case "ilike":
 				return $"{Expr(l.Operand)} {not}LIKE {Expr(l.Pattern)}{escape}";
 			// Under MySQL, REGEXP_LIKE takes a match type, and 'c' or 'i' makes ~ case-sensitive
@@ -295,14 +295,14 @@ internal sealed partial class SqlPrinter
 		var dot = name.LastIndexOf('.');
 		// An unqualified name is looked up in the schema's default schema, and quotes around
 		// either part are removed.
-		var schema = dot < 0 ? gy.Schema.DefaultSchema : name[..dot].Trim('"');
+		var schema = dot < 0 ? ctx.Schema.DefaultSchema : name[..dot].Trim('"');
 		var local = (dot < 0 ? name : name[(dot + 1)..]).Trim('"');
-		if (gy.Enum(schema, local) is not null || local == "citext")
+		if (ctx.Enum(schema, local) is not null || local == "citext")
 		{
 			text = true;
 			return "CHAR";
 		}
-		if (gy.Domain(schema, local) is PortableDomain d)
+		if (ctx.Domain(schema, local) is PortableDomain d)
 			return MySqlCastType(d.BaseType, out text, depth + 1);
 		switch (local)
 		{

@@ -245,12 +245,12 @@ internal sealed partial class SqlPrinter
             return Unsupported("sequence name " + sequence + " not understood", Show(c), "NULL");
         // An unqualified name is placed in the default schema, so the lookup below has a schema to
         // compare.
-        var named = new PortableName(parts.Count == 2 ? parts[0] : gy.Schema.DefaultSchema, parts[^1]);
+        var named = new PortableName(parts.Count == 2 ? parts[0] : ctx.Schema.DefaultSchema, parts[^1]);
         // The lookup ignores case. When no moved sequence matches, the name as parsed is used.
-        named = gy.Schema.Sequences.Select(s => s.Name)
+        named = ctx.Schema.Sequences.Select(s => s.Name)
             .FirstOrDefault(s => string.Equals(s.Schema, named.Schema, StringComparison.OrdinalIgnoreCase)
                                  && string.Equals(s.Name, named.Name, StringComparison.OrdinalIgnoreCase)) ?? named;
-        var q = gy.Qualified(named);
+        var q = ctx.Qualified(named);
         return name switch
         {
             "nextval" => "NEXTVAL(" + q + ")",
@@ -353,6 +353,41 @@ internal sealed partial class SqlPrinter
         "second" => "CAST(DATE_FORMAT(" + source + ", '%Y-%m-%d %H:%i:%s') AS DATETIME)",
         _ => Unsupported($"date_trunc('{unit}') not translated", Show(c), "NULL"),
     };
+
+    // PostgreSQL's to_char() patterns with MySQL's DATE_FORMAT() spelling of each; a pattern comes
+    // before any shorter one it starts with.
+    private static readonly (string, string)[] DateFormatTokens =
+    [
+        ("FMMonth", "%M"), ("FMDay", "%W"), ("FMDD", "%e"), ("FMMM", "%c"), ("FMHH24", "%k"), ("FMHH12", "%l"), ("FMHH", "%l"),
+        ("YYYY", "%Y"), ("YY", "%y"), ("Month", "%M"), ("Mon", "%b"), ("MM", "%m"), ("MI", "%i"),
+        ("DDD", "%j"), ("DD", "%d"), ("Day", "%W"), ("Dy", "%a"),
+        ("HH24", "%H"), ("HH12", "%h"), ("HH", "%h"), ("SS", "%s"), ("US", "%f"), ("AM", "%p"), ("PM", "%p"),
+        ("yyyy", "%Y"), ("yy", "%y"), ("mm", "%m"), ("mi", "%i"), ("ddd", "%j"), ("dd", "%d"),
+        ("hh24", "%H"), ("hh12", "%h"), ("hh", "%h"), ("ss", "%s"), ("us", "%f"),
+    ];
+
+    // A DATE_FORMAT() format as a to_char() one, through DateFormatTokens read backwards: letters
+    // written as they are go in double quotes; null when a specifier has no pattern.
+    private static string? FromMySqlDateFormat(string fmt)
+    {
+        var result = new StringBuilder();
+        for (var i = 0; i < fmt.Length; i++)
+        {
+            if (fmt[i] == '%' && i + 1 < fmt.Length)
+            {
+                var spec = "%" + (fmt[++i] switch { 'S' => 's', 'I' => 'h', var x => x });
+                if (spec == "%%") { result.Append('%'); continue; }
+                var token = DateFormatTokens.FirstOrDefault(t => t.Item2 == spec);
+                if (token.Item1 == null) return null;
+                result.Append(token.Item1);
+            }
+            else if (fmt[i] == '"')
+                return null;
+            else
+                result.Append(char.IsLetter(fmt[i]) ? "\"" + fmt[i] + "\"" : fmt[i].ToString());
+        }
+        return result.ToString();
+    }
 
     // Walks the pattern against DateFormatTokens: a double-quoted run is
     // literal text, any other letter or digit makes the pattern untranslatable.
@@ -530,4 +565,146 @@ internal sealed partial class SqlPrinter
     // A MySQL condition may be numeric, where PostgreSQL needs a boolean: one
     // not known boolean is tested against zero.
     private string Condition(PgExpr e) => IsBoolean(e) ? Expr(e) : "(" + Expr(e) + ") <> 0";
+
+    // A comparison, a test, a boolean literal or a column known as boolean.
+    private bool IsBoolean(PgExpr e) => Unparen(e) switch
+    {
+        PgBinary { Op: "and" or "or" or "=" or "<>" or "<" or ">" or "<=" or ">=" or "~" or "~*" } => true,
+        PgUnary { Op: "not" } or PgIs or PgIsDistinct or PgBetween or PgInList or PgInQuery or PgLike or PgExists or PgQuantified => true,
+        PgLiteral { Kind: LiteralKind.True or LiteralKind.False } => true,
+        var other => IsBooleanColumn(other),
+    };
+
+    // A MySQL function call in PostgreSQL: the same name where PostgreSQL has it with the same
+    // meaning, its counterpart where the spelling differs, and the call as written with a note
+    // otherwise.
+    private string FromMySql(string name, List<PgExpr> args, PgCall c)
+    {
+        switch (name)
+        {
+            // MySQL's current time is a plain date and time in the session's time zone.
+            case "now" or "current_timestamp" or "localtime" or "localtimestamp":
+                return "LOCALTIMESTAMP" + (args.Count > 0 ? "(" + Text(0) + ")" : "");
+            case "sysdate":
+                return "CAST(clock_timestamp() AS timestamp)";
+            case "curdate" or "current_date":
+                return "CURRENT_DATE";
+            case "curtime" or "current_time":
+                return "LOCALTIME" + (args.Count > 0 ? "(" + Text(0) + ")" : "");
+            case "utc_timestamp":
+                return "(now() AT TIME ZONE 'utc')";
+            case "utc_date":
+                return "CAST(now() AT TIME ZONE 'utc' AS date)";
+            case "unix_timestamp":
+                return "CAST(extract(epoch FROM " + (args.Count == 0 ? "now()" : Text(0)) + ") AS bigint)";
+            case "from_unixtime" when args.Count == 1:
+                return "CAST(to_timestamp(" + Text(0) + ") AS timestamp)";
+            case "date" or "time":
+                return "CAST(" + Text(0) + " AS " + name + ")";
+            case "year" or "month" or "day" or "dayofmonth" or "hour" or "minute" or "second" or "microsecond" or "quarter":
+                return ExtractFromMySql(name == "dayofmonth" ? "day" : name, args[0]);
+            case "week" when args.Count == 1:
+                return ExtractFromMySql(name, args[0]);
+            case "dayofweek":
+                // MySQL counts Sunday as 1, PostgreSQL's dow as 0.
+                return "(EXTRACT(dow FROM " + Text(0) + ") + 1)";
+            case "weekday":
+                // MySQL counts Monday as 0, PostgreSQL's isodow as 1.
+                return "(EXTRACT(isodow FROM " + Text(0) + ") - 1)";
+            case "dayofyear":
+                return "EXTRACT(doy FROM " + Text(0) + ")";
+            case "datediff":
+                return "(CAST(" + Text(0) + " AS date) - CAST(" + Text(1) + " AS date))";
+            // The parser reads INTERVAL n unit as a PostgreSQL interval; a bare number is days.
+            case "date_add" or "adddate" or "date_sub" or "subdate":
+                var interval = IsIntervalValue(args[1]) || Unparen(args[1]) is PgBinary { Op: "*" } ? Text(1) : "(" + Text(1) + ") * interval '1 day'";
+                return "(" + Text(0) + (name is "date_add" or "adddate" ? " + " : " - ") + interval + ")";
+            case "date_format" when args.Count == 2 && StringArg(args[1]) is { } fmt && FromMySqlDateFormat(fmt) is { } pgFmt:
+                return "to_char(" + Text(0) + ", " + Lit(pgFmt) + ")";
+            case "str_to_date" when args.Count == 2 && StringArg(args[1]) is { } fmt && FromMySqlDateFormat(fmt) is { } pgFmt:
+                return "CAST(to_timestamp(" + Text(0) + ", " + Lit(pgFmt) + ") AS timestamp)";
+
+            case "if":
+                return $"CASE WHEN {Condition(args[0])} THEN {Text(1)} ELSE {Text(2)} END";
+            case "ifnull":
+                return "coalesce(" + Args() + ")";
+            // MySQL's CONCAT() is NULL when any argument is, as || is.
+            case "concat":
+                return "(" + string.Join(" || ", args.Select(a => "CAST(" + Expr(a) + " AS text)")) + ")";
+            case "lcase":
+                return "lower(" + Text(0) + ")";
+            case "ucase":
+                return "upper(" + Text(0) + ")";
+            // MySQL's LENGTH() counts bytes.
+            case "length" or "octet_length":
+                return "octet_length(" + Text(0) + ")";
+            case "char_length" or "character_length":
+                return "char_length(" + Text(0) + ")";
+            case "mid" or "substr" or "substring":
+                return "substr(" + Args() + ")";
+            case "locate" when args.Count == 2:
+                return $"strpos({Text(1)}, {Text(0)})";
+            case "instr":
+                return $"strpos({Text(0)}, {Text(1)})";
+            case "space":
+                return "repeat(' ', " + Text(0) + ")";
+            case "rand" when args.Count == 0:
+                return "random()";
+            case "truncate":
+                return "trunc(" + Args() + ")";
+            // A single-argument LOG() is the natural logarithm in MySQL.
+            case "log" when args.Count == 1:
+                return "ln(" + Text(0) + ")";
+            case "pow" or "power":
+                return "power(" + Args() + ")";
+            case "uuid":
+                return "CAST(gen_random_uuid() AS text)";
+            case "last_insert_id":
+                return "lastval()" + Note("LAST_INSERT_ID() became lastval(); prefer INSERT ... RETURNING");
+            case "database" or "schema":
+                return "current_schema()";
+            case "user" or "current_user" or "session_user" or "system_user":
+                return "current_user" + Note($"{MySrc}'s {name.ToUpperInvariant()}() is 'user@host'; PostgreSQL's current_user is a role name");
+            case "least" or "greatest":
+                return name + "(" + Args() + ")" + Note($"PostgreSQL's {name}() skips NULLs; {MySrc}'s {name.ToUpperInvariant()}() is NULL when any argument is NULL");
+
+            case "count" or "sum" or "avg" or "min" or "max" or "bit_and" or "bit_or":
+                return Aggregate(name, c, args);
+            case "std" or "stddev" or "stddev_pop":
+                return Aggregate("stddev_pop", c, args);
+            case "variance" or "var_pop":
+                return Aggregate("var_pop", c, args);
+            case "group_concat":
+                // SEPARATOR arrives as a last argument of that name; MySQL's default is a comma.
+                var separated = c.ArgNames.Count == args.Count && c.ArgNames[^1] == "separator";
+                var values = separated ? args.Take(args.Count - 1).ToList() : args;
+                var value = string.Join(" || ", values.Select(a => "CAST(" + Expr(a) + " AS text)"));
+                return $"string_agg({(c.Distinct ? "DISTINCT " : "")}{value}, {(separated ? Expr(args[^1]) : "','")}{(c.OrderBy.Count > 0 ? " " + OrderBy(c.OrderBy) : "")})";
+
+            case "json_extract" when args.Count == 2 && StringArg(args[1]) is { } path:
+                return JsonPathToPg(args[0], path, false, Show(c));
+            case "json_unquote" when Unparen(args[0]) is PgCall { Function.Last: var inner, Args: [var doc, var p] } && inner.Equals("json_extract", StringComparison.OrdinalIgnoreCase) && StringArg(p) is { } path:
+                return JsonPathToPg(doc, path, true, Show(c));
+            case "json_object":
+                return "json_build_object(" + Args() + ")";
+            case "json_array":
+                return "json_build_array(" + Args() + ")";
+            case "json_arrayagg":
+                return Aggregate("json_agg", c, args);
+            case "json_objectagg":
+                return Aggregate("json_object_agg", c, args);
+
+            case "abs" or "ceil" or "ceiling" or "floor" or "round" or "sign" or "sqrt" or "exp" or "ln" or "log" or "log10"
+                or "pi" or "sin" or "cos" or "tan" or "asin" or "acos" or "atan" or "atan2" or "degrees" or "radians" or "mod"
+                or "coalesce" or "nullif" or "lower" or "upper" or "left" or "right" or "lpad" or "rpad" or "repeat" or "replace"
+                or "reverse" or "ltrim" or "rtrim" or "btrim" or "trim" or "ascii" or "concat_ws" or "md5"
+                or "row_number" or "rank" or "dense_rank" or "percent_rank" or "cume_dist" or "ntile" or "lag" or "lead"
+                or "first_value" or "last_value" or "nth_value":
+                return name + "(" + Args() + ")";
+            default:
+                return c.Function.Last + "(" + Args() + ")" + Note(c.Function.Last + "() was kept as written; check that PostgreSQL has it");
+        }
+        string Args() => string.Join(", ", args.Select(Expr));
+        string Text(int i) => Expr(args[i]);
+    }
 }

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Lanrafen.Trek.Conversion.PgToTSql;
-using Lanrafen.Trek.Provider;
 
 namespace Lanrafen.Trek.Conversion.Sqlite;
 
@@ -152,7 +151,7 @@ internal sealed partial class SqlPrinter
 
         PgCase kase =>
             "CASE " + (kase.Input == null ? string.Empty : Expr(kase.Input) + " ")
-            + string.Concat(kase.Whens.Select(w => $"WHEN {Expr(w.Cond)} THEN {Expr(w.Then)} "))
+            + string.Concat(kase.Whens.Select(w => $"WHEN {Expr(w.Cond)} THEN {Expr(w.Result)} "))
             + (kase.Else == null ? string.Empty : "ELSE " + Expr(kase.Else) + " ")
             + "END",
 

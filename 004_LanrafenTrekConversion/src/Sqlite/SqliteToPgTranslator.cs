@@ -45,7 +45,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
         try
         {
-            var parsed = new PgParser(text, embedded: true).ExpressionOnly();
+            var parsed = new PgParser(text, sqlite: true).ExpressionOnly();
             result = new SqlPrinter(this.context, issues).Expr(parsed);
 
             if (!predicate
@@ -163,7 +163,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         {
             if (code.Kind == PortableCodeKind.View)
             {
-                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition!, embedded: true).SqliteView();
+                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition!, sqlite: true).SqliteView();
 
                 string columnList = columns.Count == 0
                     ? string.Empty
@@ -202,7 +202,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
     private List<(PortableCode Code, string Generated)> Trigger(PortableCode code, SqlPrinter printer, List<string> issues)
     {
-        SqliteTriggerDef definition = new PgParser(code.Definition!, embedded: true).SqliteTrigger();
+        SqliteTriggerDef definition = new PgParser(code.Definition!, sqlite: true).SqliteTrigger();
 
         string schema = this.context.Names.Schema(code.Table?.Schema ?? this.context.Schema.DefaultSchema);
         string table = printer.Table(definition.Table);
@@ -268,7 +268,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
     {
         // A raise() call becomes a raise exception or, ignoring the offence, a return null
         if (statement is PgSelectStatement { Query.Body: PgSelectCore core }
-            && Raise(core) is (string kind, PgExpr? message, PgExpr? when))
+            && Raise(core) is (string kind, var message, var when))
         {
             // raise(ignore) skips the row by returning NULL from the function; any other kind
             // raises an exception carrying the message, or 'error' when none is given.
@@ -353,11 +353,11 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         // The CASE form must have no input, a single WHEN and either no ELSE or ELSE NULL, so that
         // nothing happens when the condition is false.
         if (targets[0].Expr is not PgCase { Input: null, Whens: [var when], Else: null or PgLiteral { Kind: LiteralKind.Null } }
-            || Call(when.Result) is not (string kind, PgExpr? message))
+            || Call(when.Result) is not (string kind, var message))
         {
             return null;
         }
 
-        return (kind, message, when.Condition);
+        return (kind, message, when.Cond);
     }
 }

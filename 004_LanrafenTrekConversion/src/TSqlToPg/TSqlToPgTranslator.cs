@@ -44,12 +44,62 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
     // the text.
     definition = Regex.Replace(definition, "\\ACREATE OR REPLACE VIEW", "CREATE VIEW");
 
-    var result = code with { Name = context.TargetName(code.Name), Definition = definition };
-    // The Table set by the `with` expression is overwritten here so that it carries the target
-    // name rather than the source name.
-    result.Table = code.Table is { } table ? context.TargetName(table) : null;
-    result.Language = code.Kind == PortableCodeKind.View ? "sql" : "plpgsql";
+    var result = code with
+    {
+      Name = context.TargetName(code.Name),
+      Definition = definition,
+      // The Table carries the target name rather than the source name.
+      Table = code.Table is { } table ? context.TargetName(table) : null,
+      Language = code.Kind == PortableCodeKind.View ? "sql" : "plpgsql",
+    };
     return [result];
+  }
+
+  public TranslatedCode Code(PortableCode code, IReadOnlyList<PortableCode> all)
+  {
+    // A fresh scope per object keeps variables and issues from leaking into the next one, and
+    // the trigger parts are those of this object only.
+    scope = new Scope(code.Name.ToString());
+    triggerParts.Clear();
+    var target = context.Qualified(code.Name);
+
+    var parsed = Parser().Parse(new StringReader(code.Definition), out var errors);
+    var statement = (parsed as TSqlScript)?.Batches.SelectMany(b => b.Statements).FirstOrDefault();
+    string definition;
+    if (errors.Count > 0 || statement == null)
+    {
+      scope.Issues.Add("could not parse: " + (errors.FirstOrDefault()?.Message ?? "no statement"));
+      definition = Review.CommentedOut(code.Definition, Review.Comment("not translated; rewrite it for PostgreSQL"));
+    }
+    else
+    {
+      definition = statement switch
+      {
+        CreateViewStatement v => View(v, target),
+        CreateFunctionStatement f => Function(f, target, code),
+        CreateProcedureStatement p => Procedure(p, target),
+        CreateTriggerStatement t => Trigger(t, code),
+        _ => Review.CommentedOut(code.Definition, Review.Comment("not translated; rewrite it for PostgreSQL"))
+          + Track(statement.GetType().Name.Replace("Statement", "", StringComparison.Ordinal) + " not translated"),
+      };
+    }
+
+    var issues = scope.Issues.Distinct().ToList();
+    foreach (var issue in issues)
+    {
+      context.Issue(code.Name.ToString(), issue);
+    }
+
+    var name = context.TargetName(code.Name);
+    var folder = code.Kind switch
+    {
+      PortableCodeKind.View => "views",
+      PortableCodeKind.Procedure => "procedures",
+      PortableCodeKind.Trigger => "triggers",
+      _ => "functions",
+    };
+    return new TranslatedCode(code, folder, name.Schema + "." + name.Name + ".sql",
+      Sqlite.SqliteToPgTranslator.Header(context.SourceDisplay, code, issues) + definition.TrimEnd() + "\n", issues);
   }
 
   // ====  routines  ====
@@ -1001,7 +1051,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
   /// </summary>
   private string VariableName(string tsqlName, string prefix) =>
     prefix + NameMapper.Apply(tsqlName.TrimStart('@'),
-      this.context.Names.Style == NameStyle.Verbatim ? NameStyle.Lower : this.context.Names.Style);
+      this.context.Names.Style == NameStyle.Keep ? NameStyle.Lower : this.context.Names.Style);
 
   // ====  expressions  ====
 

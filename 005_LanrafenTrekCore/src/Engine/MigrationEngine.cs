@@ -27,6 +27,20 @@ public sealed class MigrationEngine
     private readonly IMigrationLog log;
     private readonly Actor actor;
 
+    public MigrationEngine(MigrationProject project, IDatabaseProvider provider, DeploymentEnvironment environment, IDatabaseSession session,
+        Actor actor, IMigrationLog log, IReadOnlyDictionary<string, string>? commandLineVariables = null)
+    {
+        this.project = project;
+        this.provider = provider;
+        this.environment = environment;
+        this.session = session;
+        this.actor = actor;
+        this.log = log;
+        this.commandLineVariables = commandLineVariables ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        runStartedUtc = DateTimeOffset.UtcNow;
+        runId = Guid.NewGuid().ToString("N");
+    }
+
     public const string LegacyStateSchema = "bsm";
 
     private bool legacyChecked;
@@ -264,7 +278,12 @@ public sealed class MigrationEngine
         var status = await StatusAsync(cancellationToken).ConfigureAwait(false);
 
         var applied = status.Applied.ToList();
-        if (!options.All)
+        // Named repeatables go back to their previous definition; no change is reverted.
+        if (options.Repeatables.Count > 0)
+            return new RevertResult([], options.DryRun) { Repeatables = await RevertRepeatablesAsync(options.Repeatables, options.DryRun, options.Quiet, cancellationToken).ConfigureAwait(false) };
+        if (options.Last is { } last)
+            applied = applied.Skip(Math.Max(0, applied.Count - last)).ToList();
+        else if (!options.All)
         {
             var target = ResolveTarget(options.To!);
             // Revert checks the environment even on a dry run, but never claims it.
@@ -291,7 +310,7 @@ public sealed class MigrationEngine
         // changes they were applied on top of are still present.
         var repeatables = options.SkipRepeatables
             ? Array.Empty<string>()
-            : await RevertRepeatablesAsync(names: null, options.DryRun, quiet: false, cancellationToken).ConfigureAwait(false);
+            : await RevertRepeatablesAsync(names: null, options.DryRun, quiet: options.Quiet, cancellationToken).ConfigureAwait(false);
 
         var reverted = new List<string>();
         // Newest first, the reverse of the order they were applied.
@@ -299,7 +318,7 @@ public sealed class MigrationEngine
         {
             if (options.DryRun)
             {
-                log.Info("would revert " + row.Name);
+                if (!options.Quiet) log.Info("would revert " + row.Name);
                 reverted.Add(row.Name);
                 continue;
             }

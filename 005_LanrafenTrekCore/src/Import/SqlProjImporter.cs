@@ -458,6 +458,7 @@ public static partial class SqlProjImporter {
       SqlReferenceKind.Principal => "principal:",
       SqlReferenceKind.Schema => "schema:",
       SqlReferenceKind.Partition => "partition:",
+      SqlReferenceKind.Assembly => "assembly:",
       _ => "object:"
     }) + (reference.Kind == SqlReferenceKind.Object ? Qualified(reference.Name) : reference.Name.Name).ToLowerInvariant();
 

@@ -25,7 +25,7 @@ public interface IDatabaseSession : IAsyncDisposable
     Task ExecuteAsync(string sql, IReadOnlyDictionary<string, object?>? parameters, CancellationToken cancellationToken);
 
     /// <summary>Run one batch that returns rows: one dictionary per row.</summary>
-    Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> QueryAsync(string sql, IReadOnlyDictionary<string, object?>? parameters, CancellationToken cancellationToken);
+    Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> QueryAsync(string sql, IReadOnlyDictionary<string, object?>? parameters = null, CancellationToken cancellationToken = default);
 
     /// <summary>Run one batch, whatever its kind (plain, \copy data or \gexec). By default only plain batches run, through ExecuteAsync; the others are refused.</summary>
     Task ExecuteBatchAsync(ScriptBatch batch, CancellationToken cancellationToken)

@@ -104,6 +104,10 @@ public sealed partial class MySqlDataTransfer : IDataTransfer
         return quoted;
     }
 
+    /// <summary>One cell of the current row as a portable value: NULL becomes null.</summary>
+    private static object? Cell(MySqlDataReader reader, int ordinal, string type) =>
+        reader.IsDBNull(ordinal) ? null : Neutral(reader.GetValue(ordinal), type);
+
     /// <summary>
     /// A MySqlDateTime that is not a valid DateTime, such as a zero date, becomes null rather than
     /// throwing.

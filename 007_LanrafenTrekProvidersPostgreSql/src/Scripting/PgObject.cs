@@ -15,5 +15,5 @@ internal sealed record PgObject(string Key, string Kind, string Definition, stri
 
     public string? ReplaceSignature { get; init; }
 
-    public (string Schema, string Args)? Routine { get; init; }
+    public (string Schema, string Name)? Routine { get; init; }
 }

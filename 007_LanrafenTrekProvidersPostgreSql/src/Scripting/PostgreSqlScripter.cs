@@ -1017,7 +1017,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             {
                 // A comment is rewritten when new, changed, or on an object that is recreated; it
                 // is skipped when its owner does not exist in the target.
-                if (!source.Comments.TryGetValue(key, out var had) || had.Text != comment || !Kept(owner))
+                if (!source.Comments.TryGetValue(key, out var had) || had.Comment != comment || !Kept(owner))
                 {
                     if (Exists(target, owner))
                     {
