@@ -12,7 +12,7 @@ public sealed class SqliteSchemaInspector : ISchemaInspector
 {
     /// <summary>Captures the database's model as its canonical dump.</summary>
     public async Task<string> CaptureAsync(IDatabaseSession session, string? stateSchema, CancellationToken cancellationToken) =>
-        (await SqliteModel.ReadAsync(session, ownerSchema: stateSchema, keep: static _ => false, cancellationToken).ConfigureAwait(false)).Dump();
+        (await SqliteModel.ReadAsync(session, stateSchema: stateSchema, excluded: static _ => false, cancellationToken).ConfigureAwait(false)).Dump();
 
     /// <summary>Splits the canonical dump back into objects and columns; lines read as the object that is open above them.</summary>
     public IReadOnlyList<SchemaEntry> Parse(string dump)

@@ -120,7 +120,7 @@ public static partial class Commands
         List<string> errors, List<string> warnings)
     {
         var config = TrekConfig.Load(Open(g).ConfigDir);
-        if (config.Preprocessor.Unknown == UnknownVariablePolicy.Ignore)
+        if (config.Preprocessor.Unknown == UnknownVariablePolicy.Keep)
         {
             return;
         }

@@ -245,7 +245,7 @@ public static partial class Commands
         foreach (var e in events)
         {
             // Reverted entries are shown yellow, Failed red, and every other event kind green.
-            var shade = e.Kind == MigrationEventKind.Reverted ? "\x1b[33m" : e.Kind == MigrationEventKind.Failed ? "\x1b[31m" : "\x1b[32m";
+            var shade = e.Kind == MigrationEventKind.Revert ? "\x1b[33m" : e.Kind == MigrationEventKind.Fail ? "\x1b[31m" : "\x1b[32m";
             // Multi-line messages are flattened to one line so each event stays on a single row.
             // Padding is applied to the painted kind, so colour escape codes count toward its
             // width of 12.
@@ -329,7 +329,7 @@ public static partial class Commands
                     // --skip-checksums. For grate and roundhouse, passing null instead of a
                     // normaliser does the same.
                     to = ForeignJournal.FlywayTarget(project, rows, !skipChecksums);
-                    repeatables = ForeignJournal.FlywayRepeatables(project, rows, r => ctx.Provider.Script.NormalizeForChecksum(r.Script));
+                    repeatables = ForeignJournal.FlywayRepeatables(project, rows, r => ctx.Engine.Render(r.Name, "repeatable", r.Script).Text);
                     break;
                 }
 
@@ -349,8 +349,8 @@ public static partial class Commands
                 case "roundhouse":
                 {
                     var scripts = await ForeignJournal.ReadGrateAsync(ctx.Session, ctx.Provider, schema, table, ct);
-                    to = ForeignJournal.GrateTarget(project, scripts, skipChecksums ? null : c => ctx.Provider.Script.NormalizeForChecksum(c.Script));
-                    repeatables = ForeignJournal.GrateRepeatables(project, scripts, r => ctx.Provider.Script.NormalizeForChecksum(r.Script));
+                    to = ForeignJournal.GrateTarget(project, scripts, skipChecksums ? null : c => ctx.Engine.Render(c.Name, "deploy", c.DeployScript, c.ScriptHash).Text);
+                    repeatables = ForeignJournal.GrateRepeatables(project, scripts, r => ctx.Engine.Render(r.Name, "repeatable", r.Script).Text);
                     break;
                 }
 
@@ -383,7 +383,7 @@ public static partial class Commands
         if (ctx.Provider.Id == "sqlserver")
         {
             matched.UnionWith(RepeatableDefinitions.Matching(
-                project, await SqlServerCatalog.ReadModuleDefinitionsAsync(ctx.Session, ct), r => ctx.Provider.Script.NormalizeForChecksum(r.Script)));
+                project, await SqlServerCatalog.ReadModuleDefinitionsAsync(ctx.Session, ct), r => ctx.Engine.Render(r.Name, "repeatable", r.Script).Text));
         }
 
         var recordedRepeatables = await ctx.Engine.BaselineRepeatablesAsync(matched, ct);
@@ -419,7 +419,7 @@ public static partial class Commands
         var provider = config.CreateProvider();
         // requireConnection is false so doctor can still report the provider, environment and
         // validation problems when no connection details are configured.
-        var environment = config.ResolveEnvironment(g.Environment, g.ConnectionString, requireConnection: false);
+        var environment = config.ResolveEnvironment(g.Environment, g.ConnectionString);
 
         g.Out.Line("provider", provider.DisplayName);
         g.Out.Line("environment", environment.Name + (environment.Protected ? " (protected)" : string.Empty));
@@ -437,7 +437,7 @@ public static partial class Commands
         }
 
         // Whatever credentials trek itself would use, so the answer matches what `deploy` does.
-        if (environment.Authentication == AuthenticationKind.Kerberos && !OperatingSystem.IsWindows())
+        if (environment.Authentication == AuthenticationKind.Integrated && !OperatingSystem.IsWindows())
         {
             var cache = Environment.GetEnvironmentVariable("KRB5CCNAME");
             g.Out.Line("kerberos", cache is null ? "using default credential cache (run 'kinit user@REALM' first)" : "credential cache " + cache);

@@ -40,7 +40,7 @@ public static partial class Commands
         PrintResources(g, actions);
         // Exit code 1 when any resource change is blocked, so scripts can tell that provisioning
         // cannot finish on its own.
-        return actions.Any(a => a.Kind == ResourceActionKind.Blocked) ? 1 : 0;
+        return actions.Any(a => a.Kind == ResourceActionKind.Conflict) ? 1 : 0;
     }
 
     /// <summary>Brings the target's environment resources up to date: additive by default, destructive only on request.</summary>
@@ -48,11 +48,11 @@ public static partial class Commands
     {
         await using var ctx = await Connect(g, ct);
         var changes = (await ctx.Engine.PlanResourcesAsync(ct))
-            .Where(a => a.Kind == ResourceActionKind.Create || (allowDestructive && a.Kind == ResourceActionKind.Drop))
+            .Where(a => a.Kind == ResourceActionKind.Apply || (allowDestructive && a.Kind == ResourceActionKind.Destructive))
             .ToList();
         if (!dryRun && changes.Count > 0)
         {
-            var destructive = changes.Count(a => a.Kind == ResourceActionKind.Drop);
+            var destructive = changes.Count(a => a.Kind == ResourceActionKind.Destructive);
             // Only drops, or any change to a protected environment, ask first; plain creates on an
             // unprotected environment go ahead without a prompt.
             if (destructive > 0 || ctx.Environment.Protected)
@@ -80,10 +80,10 @@ public static partial class Commands
         {
             var (glyph, color) = action.Kind switch
             {
-                ResourceActionKind.Noop => ("=", "\x1b[32m"),
-                ResourceActionKind.Create => ("+", "\x1b[33m"),
-                ResourceActionKind.Drop => ("-", "\x1b[31m"),
-                ResourceActionKind.Blocked => ("!", "\x1b[31m"),
+                ResourceActionKind.InSync => ("=", "\x1b[32m"),
+                ResourceActionKind.Apply => ("+", "\x1b[33m"),
+                ResourceActionKind.Destructive => ("-", "\x1b[31m"),
+                ResourceActionKind.Conflict => ("!", "\x1b[31m"),
                 _ => (" ", "\x1b[90m"),
             };
             Console.WriteLine($"  {g.Out.Paint(glyph, color)} {action.ResourceType} {action.Name}: {action.Description}");
@@ -167,8 +167,8 @@ public static partial class Commands
         var manifest = ProjectBundle.Extract(file, extracted, id => Providers.Resolve(id).Includes);
         // A bundle carries trek.yaml only when the producer used the default; one deliberately without it
         // takes the provider and base directory from -C, like a folder does.
-        if (!manifest.IncludesConfig && !File.Exists(Path.Combine(dir, TrekLayout.ConfigFile)))
-            throw new MigrationException($"The bundle has no {TrekLayout.ConfigFile} and there is none in '{dir}'. Pass --project <dir with {TrekLayout.ConfigFile}>.");
+        if (!manifest.IncludesConfig && !File.Exists(Path.Combine(dir, TrekConfig.FileName)))
+            throw new MigrationException($"The bundle has no {TrekConfig.FileName} and there is none in '{dir}'. Pass --project <dir with {TrekConfig.FileName}>.");
         g.Out.Muted($"bundle {Short(manifest.ContentHash)}: {manifest.Changes} change(s), plan head {Short(manifest.PlanHead)}, verified");
         // The project files always come from the extracted copy. Config comes from the bundle only
         // when it carries trek.yaml, otherwise from -C; relative paths always resolve against -C.
@@ -333,7 +333,7 @@ public static partial class Commands
     /// </summary>
     static async Task<Source> OpenSource(GlobalOptions g, string? fromProvider, CancellationToken ct)
     {
-        var projectFile = Path.Combine(Path.GetFullPath(g.ProjectDir), TrekLayout.ConfigFile);
+        var projectFile = Path.Combine(Path.GetFullPath(g.ProjectDir), TrekConfig.FileName);
         string baseDir;
         IDatabaseProvider provider;
         DeploymentEnvironment environment;
@@ -350,7 +350,7 @@ public static partial class Commands
         else
         {
             if (fromProvider is null || g.ConnectionString is null)
-                throw new MigrationException($"No {TrekLayout.ConfigFile} in {Path.GetFullPath(g.ProjectDir)}: pass --from-provider and --connection-string for the source database, or -C <project> -e <environment>.");
+                throw new MigrationException($"No {TrekConfig.FileName} in {Path.GetFullPath(g.ProjectDir)}: pass --from-provider and --connection-string for the source database, or -C <project> -e <environment>.");
             provider = Providers.Resolve(fromProvider);
             environment = new DeploymentEnvironment { Name = "source", ConnectionString = g.ConnectionString };
             // With no project, relative database paths resolve against the current directory.
@@ -437,7 +437,7 @@ public static partial class Commands
         if (irreversible && revert is not null)
             throw new MigrationException($"'{name}' is irreversible, so it has no revert script.");
 
-        var planPath = Path.Combine(dir, TrekLayout.PlanFile);
+        var planPath = Path.Combine(dir, PlanFile.FileName);
         var plan = PlanFile.Load(planPath);
         // Names are checked against the plan and against existing folders before anything is
         // written, so a rejected name leaves no files behind.
@@ -463,16 +463,16 @@ public static partial class Commands
         // The folder is created before the plan line is added, so a failure while writing files
         // leaves the plan untouched.
         Directory.CreateDirectory(changeDir);
-        Write(TrekLayout.DeployFile, deploy ?? provider.FormatComment($"Deploy {name}") + "\n\n");
+        Write(MigrationProject.DeployFile, deploy ?? provider.FormatComment($"Deploy {name}") + "\n\n");
         if (!irreversible && (defaults || revert is not null))
-            Write(TrekLayout.RevertFile, revert ?? provider.FormatComment($"Revert {name}: undo everything {TrekLayout.DeployFile} does") + "\n\n");
+            Write(MigrationProject.RevertFile, revert ?? provider.FormatComment($"Revert {name}: undo everything {MigrationProject.DeployFile} does") + "\n\n");
         if (defaults || verify is not null)
-            Write(TrekLayout.VerifyFile, verify ?? provider.FormatComment($"Verify {name}: raise an error if the deploy did not take effect (optional; delete if unused)") + "\n\n");
+            Write(MigrationProject.VerifyFile, verify ?? provider.FormatComment($"Verify {name}: raise an error if the deploy did not take effect (optional; delete if unused)") + "\n\n");
 
         // For example, passing both noTx and irreversible sets NonTransactional | Irreversible;
         // passing neither leaves the flags at their default.
-        var flags = (noTx ? ChangeFlags.NonTransactional : default) | (irreversible ? ChangeFlags.Irreversible : default);
-        var line = PlanFile.FormatChange(new PlanChange(name, requires, flags, DateTimeOffset.UtcNow, Author(dir, author), note));
+        var flags = (noTx ? ChangeFlags.NoTransaction : default) | (irreversible ? ChangeFlags.Irreversible : default);
+        var line = PlanFile.FormatChange(new PlanChange(name, requires, flags, DateTimeOffset.UtcNow, Author(dir, author), note, 0));
         AppendLine(planPath, line);
         return new AddedChange(name, files, line);
     }

@@ -47,8 +47,8 @@ public static partial class Commands
         }
         // Exactly one dialect text is chosen. A provider that is none of PostgreSQL, the MySQL
         // family or SQLite gets the SQL Server wording.
-        var pg = provider.Id == ProviderIds.PostgreSql;
-        var sqlite = provider.Id == ProviderIds.Sqlite;
+        var pg = provider.Id == PostgreSqlProvider.ProviderId;
+        var sqlite = provider.Id == SqliteProvider.ProviderId;
         var mysql = MySqlProvider.IsMySqlFamily(provider.Id);
         var content = ReadResource(AgentsFile.FileName)
             .Replace("{{provider}}", provider.DisplayName, StringComparison.Ordinal)
@@ -103,58 +103,58 @@ public static partial class Commands
         var dir = Path.GetFullPath(projectDir);
         var config = TrekConfig.Load(dir);
         var provider = config.CreateProvider();
-        var planPath = Path.Combine(dir, TrekPaths.PlanFile);
+        var planPath = Path.Combine(dir, PlanFile.FileName);
         var plan = PlanFile.Load(planPath);
         var index = plan.IndexOf(name);
         if (index < 0)
         {
             throw new MigrationException($"Change '{name}' is not in the plan.");
         }
-        var changeDir = Path.Combine(dir, TrekPaths.Changes, name);
-        var deploy = Path.Combine(changeDir, TrekPaths.Deploy);
+        var changeDir = Path.Combine(dir, MigrationProject.ChangesFolder, name);
+        var deploy = Path.Combine(changeDir, MigrationProject.DeployFile);
         if (!File.Exists(deploy))
         {
-            throw new MigrationException($"{TrekPaths.Changes}/{name}/{TrekPaths.Deploy} does not exist.");
+            throw new MigrationException($"{MigrationProject.ChangesFolder}/{name}/{MigrationProject.DeployFile} does not exist.");
         }
         // A generated name must be free both in the plan and on disk. A leftover folder from an
         // earlier fork would otherwise be silently reused.
-        newName ??= NextRevisionName(name, n => plan.IndexOf(n) >= 0 || Directory.Exists(Path.Combine(dir, TrekPaths.Changes, n)));
+        newName ??= NextRevisionName(name, n => plan.IndexOf(n) >= 0 || Directory.Exists(Path.Combine(dir, MigrationProject.ChangesFolder, n)));
         if (!PlanFile.IsValidName(newName))
         {
             throw new MigrationException($"Invalid change name '{newName}'. Use letters, digits, '-', '_' or '.'.");
         }
         // This check runs again after the validity check because a caller-supplied name skipped
         // the free-name search above.
-        if (plan.IndexOf(newName) >= 0 || Directory.Exists(Path.Combine(dir, TrekPaths.Changes, newName)))
+        if (plan.IndexOf(newName) >= 0 || Directory.Exists(Path.Combine(dir, MigrationProject.ChangesFolder, newName)))
         {
             throw new MigrationException($"Change '{newName}' already exists.");
         }
         // Reading the normalized text means the copied deploy script and the revert body share the
         // same line endings as the original content used for hashing.
         var sql = ContentHasher.ReadNormalized(deploy);
-        var newDir = Path.Combine(dir, TrekPaths.Changes, newName);
+        var newDir = Path.Combine(dir, MigrationProject.ChangesFolder, newName);
         var files = new List<string>();
         Directory.CreateDirectory(newDir);
-        File.WriteAllText(Path.Combine(newDir, TrekPaths.Deploy), sql, Utf8NoBom);
-        files.Add($"{TrekPaths.Changes}/{newName}/{TrekPaths.Deploy}");
-        File.WriteAllText(Path.Combine(newDir, TrekPaths.Revert),
+        File.WriteAllText(Path.Combine(newDir, MigrationProject.DeployFile), sql, Utf8NoBom);
+        files.Add($"{MigrationProject.ChangesFolder}/{newName}/{MigrationProject.DeployFile}");
+        File.WriteAllText(Path.Combine(newDir, MigrationProject.RevertFile),
             provider.FormatComment($"Revert {newName}: restore what {name} deployed.") + "\n"
-            + provider.FormatComment($"Copied from {TrekPaths.Changes}/{name}/{TrekPaths.Deploy}; edit it if that script cannot simply be run again.") + "\n\n"
+            + provider.FormatComment($"Copied from {MigrationProject.ChangesFolder}/{name}/{MigrationProject.DeployFile}; edit it if that script cannot simply be run again.") + "\n\n"
             + sql,
             Utf8NoBom);
-        files.Add($"{TrekPaths.Changes}/{newName}/{TrekPaths.Revert}");
-        var verify = Path.Combine(changeDir, TrekPaths.Verify);
+        files.Add($"{MigrationProject.ChangesFolder}/{newName}/{MigrationProject.RevertFile}");
+        var verify = Path.Combine(changeDir, MigrationProject.VerifyFile);
         if (File.Exists(verify))
         {
             // File.Copy without overwrite throws if a verify file exists, but the folder was just
             // created for a name already checked to be unused.
-            File.Copy(verify, Path.Combine(newDir, TrekPaths.Verify));
-            files.Add($"{TrekPaths.Changes}/{newName}/{TrekPaths.Verify}");
+            File.Copy(verify, Path.Combine(newDir, MigrationProject.VerifyFile));
+            files.Add($"{MigrationProject.ChangesFolder}/{newName}/{MigrationProject.VerifyFile}");
         }
         // The irreversible flag is cleared because the fork always gets a revert script. Other
         // flags, such as running outside a transaction, carry over, and the fork requires the
         // original so it is always deployed after it.
-        var fork = new PlanChange(newName, [name], plan.Changes[index].Flags & ~ChangeFlags.Irreversible, DateTimeOffset.UtcNow, Author(projectDir), note ?? "rework of " + name);
+        var fork = new PlanChange(newName, [name], plan.Changes[index].Flags & ~ChangeFlags.Irreversible, DateTimeOffset.UtcNow, Author(projectDir), note ?? "rework of " + name, 0);
         var line = PlanFile.FormatChange(fork);
         AppendLine(planPath, line);
         return new ReworkedChange(newName, name, files, line);
@@ -169,7 +169,7 @@ public static partial class Commands
         {
             throw new MigrationException("Invalid tag name '" + name + "'.");
         }
-        var planPath = Path.Combine(Path.GetFullPath(projectDir), TrekPaths.PlanFile);
+        var planPath = Path.Combine(Path.GetFullPath(projectDir), PlanFile.FileName);
         var plan = PlanFile.Load(planPath);
         if (plan.Changes.Count == 0)
         {
@@ -190,7 +190,7 @@ public static partial class Commands
     /// <summary>Updates a plan line's dependencies, note or flags in place. Returns the rewritten line.</summary>
     public static string UpdateChange(string projectDir, string name, bool? noTx, bool? irreversible, string[]? requires, string? note)
     {
-        var planPath = Path.Combine(Path.GetFullPath(projectDir), TrekPaths.PlanFile);
+        var planPath = Path.Combine(Path.GetFullPath(projectDir), PlanFile.FileName);
         var text = File.ReadAllText(planPath);
         var plan = PlanFile.Parse(text);
         var index = plan.IndexOf(name);
@@ -261,7 +261,7 @@ public static partial class Commands
         CheckVariableReferences(g, project, errors, warnings);
         // Findings of every severity are listed here, with paths built the same way as the report
         // lines.
-        var findings = lints.Select(l => new LintFinding($"{TrekPaths.Changes}/{l.Change}/{l.Kind}.sql", l.Diagnostic.Line, l.Diagnostic.Code, l.Diagnostic.Severity.ToString().ToLowerInvariant(), l.Diagnostic.Message)).ToList();
+        var findings = lints.Select(l => new LintFinding($"{MigrationProject.ChangesFolder}/{l.Change}/{l.Kind}.sql", l.Diagnostic.Line, l.Diagnostic.Code, l.Diagnostic.Severity.ToString().ToLowerInvariant(), l.Diagnostic.Message)).ToList();
         return new CheckReport(errors.Count == 0, project.Changes.Count, project.Repeatables.Count, project.HeadChainId, errors, warnings, findings);
     }
 
@@ -385,12 +385,12 @@ public static partial class Commands
 
     /// <summary>The database providers this tool can deploy to, by id.</summary>
     public static readonly ProviderRegistry Providers = new ProviderRegistry()
-        .Register(ProviderIds.SqlServer, () => new SqlServerProvider())
-        .Register(ProviderIds.PostgreSql, () => new PostgreSqlProvider())
+        .Register(SqlServerProvider.ProviderId, () => new SqlServerProvider())
+        .Register(PostgreSqlProvider.ProviderId, () => new PostgreSqlProvider())
         .Register("postgres", () => new PostgreSqlProvider())
-        .Register(ProviderIds.MySql, () => new MySqlProvider(MySqlFlavor.MySql))
-        .Register(ProviderIds.MariaDb, () => new MySqlProvider(MySqlFlavor.MariaDb))
-        .Register(ProviderIds.Sqlite, "sqlite", settings => new SqliteProvider(SqliteOptions.Parse(settings)))
+        .Register(MySqlProvider.ProviderId, () => new MySqlProvider(MySqlFlavor.MySql))
+        .Register(MySqlProvider.MariaDbProviderId, () => new MySqlProvider(MySqlFlavor.MariaDb))
+        .Register(SqliteProvider.ProviderId, "sqlite", settings => new SqliteProvider(SqliteOptions.Parse(settings)))
         .Register("sqlite3", "sqlite", settings => new SqliteProvider(SqliteOptions.Parse(settings)));
 
     /// <summary>This tool's version: the assembly's informational version without its '+' build metadata, or <c>0.0.0</c> when it has none.</summary>

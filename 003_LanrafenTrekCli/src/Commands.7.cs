@@ -12,8 +12,6 @@ using Lanrafen.Trek.Core.Plan;
 using Lanrafen.Trek.Core.Project;
 using Lanrafen.Trek.Connectivity;
 using Lanrafen.Trek.Core.Providers;
-using Lanrafen.Trek.Core.Providers.Introspection;
-using Lanrafen.Trek.Core.Environments;
 
 /// <summary>Each subcommand's action. Working-copy modifiers open the project; database ones also connect.</summary>
 public static partial class Commands
@@ -81,7 +79,7 @@ public static partial class Commands
 
         // Production environments are refused as a shadow host, and no prompt is shown, so this
         // can run unattended.
-        var shadowTarget = shadowEnvironment == null ? ctx.Environment : ctx.Config.ResolveEnvironment( shadowEnvironment, null, allowProduction: false, prompt: false );
+        var shadowTarget = shadowEnvironment == null ? ctx.Environment : ctx.Config.ResolveEnvironment( shadowEnvironment, null, allowProduction: false );
         ( ISchemaScripter Scripter, IScratchDatabases Scratch, SessionContext Context, SshTunnel? Tunnel ) shadow;
         if( shadowEnvironment != null )
         {
@@ -131,7 +129,7 @@ public static partial class Commands
                 }
 
                 // Repeatable scripts are passed to the scripter along with the two sessions.
-                string[] repeatables = [.. project.Repeatables.Select( s => s.Content )];
+                string[] repeatables = [.. project.Repeatables.Select( s => s.Script )];
                 result = await shadow.Scripter.ScriptAsync(
                     session,
                     ctx.Session,
@@ -190,14 +188,11 @@ public static partial class Commands
         File.WriteAllText( Path.Combine( changeDirectory, "deploy.sql" ), deploy, Utf8NoBom );
         File.WriteAllText( Path.Combine( changeDirectory, "revert.sql" ), revert, Utf8NoBom );
 
-        // A change is flagged inert when either script is blank or holds the scripter's "No
-        // changes" text.
-        var inert = new[] { deploy, revert }.Any( script => script.Trim().Length == 0 || script.Contains( "No changes" ) );
         author = Author( root, author );
         AppendLine(
             planPath,
             PlanFile.FormatChange(
-                new PlanChange( name, requires, inert ? ChangeFlags.Inert : ChangeFlags.None, DateTimeOffset.UtcNow, author, note ?? $"generated from {ctx.Environment.Name}" )
+                new PlanChange( name, requires, ChangeFlags.None, DateTimeOffset.UtcNow, author, note ?? $"generated from {ctx.Environment.Name}", 0 )
             )
         );
         g.Out.Success( $"added {name}: {result.Summary.Count} difference(s){(result.DataLoss ? ", WITH DATA LOSS" : string.Empty)}. Review the scripts before committing." );

@@ -4,7 +4,6 @@ using Lanrafen.Trek.Conversion;
 using Lanrafen.Trek.Core;
 using Lanrafen.Trek.Core.Conversion;
 using Lanrafen.Trek.Core.Engine;
-using Lanrafen.Trek.Core.Migrations;
 
 namespace Lanrafen.Trek.Cli;
 
@@ -34,7 +33,7 @@ public static partial class Commands
 
 		var project         = TrekConfig.Load(target);
 		var targetProvider  = project.CreateProvider();
-		var targetEnv       = project.ResolveEnvironment(targetEnvironment, null, interactive: false);
+		var targetEnv       = project.ResolveEnvironment(targetEnvironment, null);
 		
 		var invalid         = targetProvider.ValidateEnvironment(targetEnv);
 		
@@ -82,7 +81,7 @@ public static partial class Commands
 				{
 					Include  = tables.Length == 0 ? _ => true : Globs(tables),
 					Truncate = truncate
-				}, g.Out.WriteLine, ct);
+				}, g.Out.Muted, ct);
 
 			// A table counts as a problem whenever its source and target row counts differ,
 			// whether the target has fewer rows or more.

@@ -48,17 +48,17 @@ public static partial class Commands
 			{
 				(string glyph, string color) = change.State switch
 				{
-					ChangeState.Deployed => ("+", "\x1b[32m"),
-					ChangeState.Mismatch => ("!", "\x1b[31m"),
+					ChangeState.Applied => ("+", "\x1b[32m"),
+					ChangeState.HashMismatch => ("!", "\x1b[31m"),
 					_ => ("-", "\x1b[33m"),
 				};
-				// Applied is dereferenced with ! only for Deployed; Mismatch and pending rows
+				// Applied is dereferenced with ! only for Applied; HashMismatch and pending rows
 				// never read it.
 				string detail = change.State switch
 				{
-					ChangeState.Deployed =>
+					ChangeState.Applied =>
 						$"{change.Applied!.DeployedAtUtc:yyyy-MM-dd HH:mm}Z {change.Applied.DeployedBy}{(change.Applied.AppliedOutOfOrder ? " (out of order)" : string.Empty)}{(change.Applied.Baselined ? " (baseline)" : string.Empty)}",
-					ChangeState.Mismatch => "EDITED AFTER DEPLOY (hash mismatch)",
+					ChangeState.HashMismatch => "EDITED AFTER DEPLOY (hash mismatch)",
 					_ => "pending",
 				};
 				// The name is padded to 40 columns so the detail lines up; longer names push it

@@ -167,7 +167,6 @@ public static partial class Commands
     public const string ConversionReportFile = "CONVERSION.md";
     public const string ConversionSettingsFile = "convert.json";
 
-    public static readonly ProviderRegistry Providers = new();
 
     // ------------------------------------------------------------------
     // Error handling
@@ -537,6 +536,7 @@ public static partial class Commands
     static int WriteImport(GlobalOptions g, Import.ImportedProject imported, bool dryRun, IDatabaseProvider provider)
     {
         var dir = Path.GetFullPath(g.ProjectDir);
+        var scaffold = new ImportContext(dir, imported, provider, g);
 
         // Refuse to overwrite an existing project or scatter a new one into a populated folder.
         foreach (var file in new[] { "trek.yaml", "trek.plan" })
@@ -565,7 +565,7 @@ public static partial class Commands
         {
             // In JSON mode the scaffold is written before the report, and the project is not
             // reloaded, so plan problems do not change the exit code here, unlike in text mode.
-            if (!dryRun) WriteScaffold(dir, imported, provider);
+            if (!dryRun) WriteScaffold(ref scaffold);
             g.Out.WriteJson(new
             {
                 tool, dryRun,
@@ -583,7 +583,7 @@ public static partial class Commands
         {
             var flags = string.Join(' ', new[]
             {
-                change.Flags.HasFlag(ChangeFlags.NonTransactional) ? "!notx" : null,
+                change.Flags.HasFlag(ChangeFlags.NoTransaction) ? "!notx" : null,
                 change.Flags.HasFlag(ChangeFlags.Irreversible) ? "!irreversible" : null,
                 change.Revert is not null ? "(revert)" : null,
             }.Where(f => f is not null));
@@ -623,7 +623,7 @@ public static partial class Commands
             return Ok;
         }
 
-        WriteScaffold(dir, imported, provider);
+        WriteScaffold(ref scaffold);
 
         // The project is reloaded from disk after writing, so the plan head and any problems shown
         // are what trek itself will read, not what the importer produced in memory.
@@ -651,7 +651,7 @@ public static partial class Commands
         for (var i = 0; i < imported.Changes.Count; i++)
         {
             var change = imported.Changes[i];
-            if (change.Flags.HasFlag(ChangeFlags.NonTransactional)) continue;
+            if (change.Flags.HasFlag(ChangeFlags.NoTransaction)) continue;
             var scripts = new[] { ("deploy", change.Deploy), ("revert", change.Revert), ("verify", change.Verify) };
             // TREK001 is the linter code that marks a statement which cannot run in a transaction.
             // Deploy, revert and verify are all checked, and a missing script is skipped. A change
@@ -660,7 +660,7 @@ public static partial class Commands
             {
                 // The change is replaced with a copy that has the added flag, rather than edited
                 // in place, and it goes back into the same index so the plan order stays the same.
-                imported.Changes[i] = change with { Flags = change.Flags | ChangeFlags.NonTransactional };
+                imported.Changes[i] = change with { Flags = change.Flags | ChangeFlags.NoTransaction };
                 marked.Add(change.Name);
             }
         }

@@ -57,7 +57,7 @@ addCmd.Add(addFromDiff); addCmd.Add(addShadowEnv); addCmd.Add(addKeepShadow); ad
 // record flag is passed as the inverse of '--no-record', so recording is the default.
 addCmd.SetAction((r, ct) => !r.GetValue(addFromDiff)
     ? Commands.Run(BuildGlobalOptions(r), g => Commands.Add(g, r.GetValue(addName)!, r.GetValue(addRequires) ?? [], r.GetValue(addNote), r.GetValue(addNoTx), r.GetValue(addIrreversible), r.GetValue(addAuthor)))
-    : Commands.Run(BuildGlobalOptions(r), g => Commands.AddFromDiff(g, r.GetValue(addName)!, r.GetValue(addRequires) ?? [], r.GetValue(addNote), r.GetValue(addShadowEnv), r.GetValue(addKeepShadow), r.GetValue(addExclude) ?? [], r.GetValue(addDryRun), !r.GetValue(addNoRecord), ct, r.GetValue(addAuthor))));
+    : Commands.Run(BuildGlobalOptions(r), g => Commands.AddAsync(r.GetValue(addName)!, g, r.GetValue(addRequires) ?? [], r.GetValue(addShadowEnv), r.GetValue(addKeepShadow), r.GetValue(addExclude) ?? [], r.GetValue(addDryRun), r.GetValue(addAuthor), r.GetValue(addNote), !r.GetValue(addNoRecord), ct)));
 root.Subcommands.Add(addCmd);
 
 var tagName = new Argument<string>("name") { Description = "Tag name, e.g. release-1.4." };
@@ -253,7 +253,7 @@ var convertExclude = new Option<string[]>("--exclude") { Description = "schema.n
 var convertDryRun = new Option<bool>("--dry-run") { Description = "Show what would be written without writing anything." };
 var convertSchemaCmd = new Command("schema", "Read the source database's catalog and write a new project for the --to provider: changes for schemas, types, sequences, tables, keys and indexes; views, routines and triggers translated as repeatables; CONVERSION.md listing what to review.");
 foreach (var o in new Option[] { convertOut, convertTo, convertFrom, convertNames, convertCaseSensitive, convertExclude, convertDryRun }) convertSchemaCmd.Add(o);
-convertSchemaCmd.SetAction((r, ct) => Commands.Run(BuildGlobalOptions(r), g => Commands.ConvertSchema(g, r.GetValue(convertOut)!, r.GetValue(convertTo)!, r.GetValue(convertFrom), r.GetValue(convertNames), r.GetValue(convertCaseSensitive), r.GetValue(convertExclude) ?? [], r.GetValue(convertDryRun), ct)));
+convertSchemaCmd.SetAction((r, ct) => Commands.Run(BuildGlobalOptions(r), g => Commands.ConvertSchemaAsync(g, r.GetValue(convertFrom), r.GetValue(convertTo)!, r.GetValue(convertExclude) ?? [], r.GetValue(convertNames), r.GetValue(convertCaseSensitive), r.GetValue(convertOut)!, r.GetValue(convertDryRun), ct)));
 convertCmd.Subcommands.Add(convertSchemaCmd);
 // Required, so the null-forgiving read in the data action holds.
 var convertTarget = new Option<string>("--target") { Description = "The project 'convert schema' wrote (already deployed).", Required = true };
@@ -262,7 +262,7 @@ var convertTables = new Option<string[]>("--tables") { Description = "schema.nam
 var convertTruncate = new Option<bool>("--truncate") { Description = "Empty the target tables first (otherwise they must be empty)." };
 var convertDataCmd = new Command("data", "Copy every table's rows from the source database into the converted, deployed target: parents first, identities and sequences moved past the copied values, row counts compared.");
 foreach (var o in new Option[] { convertTarget, convertTargetEnv, convertFrom, convertTables, convertTruncate }) convertDataCmd.Add(o);
-convertDataCmd.SetAction((r, ct) => Commands.Run(BuildGlobalOptions(r), g => Commands.ConvertData(g, r.GetValue(convertTarget)!, r.GetValue(convertTargetEnv), r.GetValue(convertFrom), r.GetValue(convertTables) ?? [], r.GetValue(convertTruncate), ct)));
+convertDataCmd.SetAction((r, ct) => Commands.Run(BuildGlobalOptions(r), g => Commands.ConvertAsync(g, r.GetValue(convertTarget)!, r.GetValue(convertTargetEnv), r.GetValue(convertFrom), r.GetValue(convertTables) ?? [], r.GetValue(convertTruncate), ct)));
 convertCmd.Subcommands.Add(convertDataCmd);
 root.Subcommands.Add(convertCmd);
 

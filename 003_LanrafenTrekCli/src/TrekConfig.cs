@@ -144,7 +144,7 @@ public sealed class TrekConfig
     }
 
     /// <summary>The environment to use: explicit request, then TREK_ENV, then defaultEnvironment, then the only deployable one.</summary>
-    public string SelectEnvironmentName(string? requested)
+    public string SelectEnvironmentName(string? requested, bool allowTemplate = false)
     {
         // The first non-null source wins: the explicit request, then TREK_ENV, then
         // defaultEnvironment.
@@ -162,7 +162,7 @@ public sealed class TrekConfig
             throw new MigrationException($"Environment '{name}' is not defined in {FileName}. Available: {string.Join(", ", DeployableEnvironments)}.");
         // Checked after existence, so an undefined name gets the "not defined" message even if it
         // starts with "_".
-        if (IsTemplate(name))
+        if (IsTemplate(name) && !allowTemplate)
             throw new MigrationException($"'{name}' is a template (names starting with '_' are only for 'extends').");
         return name;
     }
@@ -195,9 +195,9 @@ public sealed class TrekConfig
 
     /// <summary>Resolves an environment (secrets via cid:, :offline) into a DeploymentEnvironment whose other
     /// JSON settings stay raw for the provider to read when it opens the connection.</summary>
-    public DeploymentEnvironment ResolveEnvironment(string? requested, string? connectionStringOverride, bool offline = false, bool keepUnresolved = false)
+    public DeploymentEnvironment ResolveEnvironment(string? requested, string? connectionStringOverride, bool offline = false, bool keepUnresolved = false, bool allowTemplate = false, bool allowProduction = true)
     {
-        var name = SelectEnvironmentName(requested);
+        var name = SelectEnvironmentName(requested, allowTemplate);
         var merged = Merge(name);
 
         // :offline means no network, vault included: secret-bearing settings are removed instead - every step
@@ -222,6 +222,7 @@ public sealed class TrekConfig
         EnvironmentDto dto;
         try { dto = JsonSerializer.Deserialize<EnvironmentDto>(merged, JsonOptions) ?? new EnvironmentDto(); }
         catch (JsonException ex) { throw new MigrationException($"environment '{name}': {ex.Message}", ex); }
+        if (!allowProduction && dto.Protected == true) throw new MigrationException($"environment '{name}' is protected and cannot be used here.");
 
         // The copy starts from the project variables, and the environment's flattened variables
         // then override them key by key, case-insensitively.
@@ -237,8 +238,8 @@ public sealed class TrekConfig
             Port = dto.Port,
             Database = dto.Database,
 
-            // Authentication is optional: a user and password imply table authentication; otherwise it stays unset.
-            Authentication = dto.Authentication ?? (dto.User is not null && dto.Password is not null ? AuthenticationKind.Table : null),
+            // Authentication is optional: a user and password imply password authentication; otherwise it stays unset.
+            Authentication = dto.Authentication ?? (dto.User is not null && dto.Password is not null ? AuthenticationKind.Password : null),
             User = dto.User,
             Password = dto.Password,
             Entra = dto.Entra ?? new EntraOptions(),
@@ -246,7 +247,7 @@ public sealed class TrekConfig
             Ssh = dto.Ssh,
             ConnectionProperties = (dto.ConnectionProperties ?? new()).ToDictionary(kv => kv.Key, kv => Scalar(kv.Value)!, StringComparer.OrdinalIgnoreCase),
 
-            Ordering = dto.Ordering ?? OrderingPolicy.JournalFile,
+            Ordering = dto.Ordering ?? OrderingPolicy.Dependency,
             Protected = dto.Protected ?? false,
             AllowRevert = dto.AllowRevert ?? true,
             StateSchema = dto.StateSchema ?? "trek",

@@ -40,7 +40,7 @@ internal sealed record SqliteColumn(
 /// <param name="Virtual">whether it is a virtual table, whose arguments are opaque.</param>
 /// <param name="Order"><c>sqlite_master.rowid</c>, creation order as a tiebreaker.</param>
 /// <param name="References">
-/// the tables its <c>REFERENCES</c> terms point at, foreign key first.
+/// the tables its <c>REFERENCES</c> terms point at, each with its <c>ON DELETE</c> action.
 /// </param>
 internal sealed record SqliteTable(
     string Name,
@@ -51,7 +51,7 @@ internal sealed record SqliteTable(
     string Options,
     bool Virtual,
     long Order,
-    IReadOnlyList<(string Foreign, string To)> References)
+    IReadOnlyList<(string Table, string OnDelete)> References)
 {
     /// <summary>The statement lexed, comments stripped, whitespace collapsed.</summary>
     public string Normalized { get; } = SqliteLexer.Normalize(Sql);
