@@ -339,6 +339,9 @@ public static partial class Commands
 
     public static async Task<int> Revert(GlobalOptions g, string to, int? last, bool all, string[] repeatables, bool dryRun, bool yes, bool allowVariableDrift, CancellationToken ct)
     {
+        // The engine leaves the choice of target to the caller: without one it has nothing to go by.
+        if (to == null && last == null && !all && repeatables.Length == 0)
+            throw new MigrationException("Say what to revert: --to <change|@tag>, --last N or --all.");
         await using var ctx = await Connect(g, ct);
         // The probe and the real run derive from the same options with `with`, so the confirmed
         // list and the applied list come from the same selection.
