@@ -2,6 +2,7 @@ namespace Lanrafen.Trek.Conversion;
 
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Lanrafen.Trek.Core;
 using Lanrafen.Trek.Core.Conversion;
 using Lanrafen.Trek.Core.Providers;
 
@@ -23,6 +24,11 @@ public static class DataCopier
         // tables they reference.
         if (options.Truncate)
             await target.TruncateAsync(targetSession, [.. Enumerable.Reverse(targetTables)], cancellationToken).ConfigureAwait(false);
+        // Without truncating, the target tables must be empty: rows are loaded, never merged.
+        else
+            foreach (var table in targetTables)
+                if (await target.CountAsync(targetSession, table, cancellationToken).ConfigureAwait(false) > 0)
+                    throw new MigrationException($"{table} is not empty: copy into empty tables, or empty them first (--truncate).");
         // The target prepares for the bulk load after the truncate and finishes it after the rows.
         await target.BeginLoadAsync(targetSession, targetTables, cancellationToken).ConfigureAwait(false);
 

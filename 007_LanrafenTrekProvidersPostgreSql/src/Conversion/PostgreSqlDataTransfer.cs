@@ -154,7 +154,7 @@ public sealed partial class PostgreSqlDataTransfer : IDataTransfer
         // the caller already had is left for the caller to finish.
         ownTransaction = !session.InTransaction;
         if (ownTransaction) await session.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // Deferrable foreign keys are checked at commit, once every table is in.
+        // Deferrable foreign keys are checked once every table is in (EndLoadAsync).
         await session.ExecuteAsync("SET CONSTRAINTS ALL DEFERRED;", null, cancellationToken).ConfigureAwait(false);
         foreach (var table in tables)
         {
@@ -165,6 +165,8 @@ public sealed partial class PostgreSqlDataTransfer : IDataTransfer
 
     public async Task EndLoadAsync(IDatabaseSession session, IReadOnlyList<PortableName> tables, CancellationToken cancellationToken)
     {
+        // The deferred checks run now: a table with pending trigger events refuses ALTER TABLE.
+        await session.ExecuteAsync("SET CONSTRAINTS ALL IMMEDIATE;", null, cancellationToken).ConfigureAwait(false);
         foreach (var table in tables)
         {
             await session.ExecuteAsync($"ALTER TABLE {Name(table)} ENABLE TRIGGER USER;", null, cancellationToken).ConfigureAwait(false);
