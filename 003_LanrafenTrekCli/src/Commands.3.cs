@@ -318,8 +318,9 @@ public static partial class Commands
         else if (from is not null)
         {
             // The journal table location comes from --journal, with the provider's default schema
-            // used when none is given.
-            var (schema, table) = SplitTable(journal, from, ctx.Provider.DefaultSchema);
+            // used when none is given (MySQL has none: there the tools keep it in the current database).
+            var (schema, table) = SplitTable(journal, from, ctx.Provider.DefaultSchema is { Length: > 0 } defaultSchema ? defaultSchema
+                : (string)(await ctx.Session.QueryAsync("SELECT DATABASE() AS name", null, ct))[0]["name"]!);
             switch (from.ToLowerInvariant())
             {
                 case "flyway":
