@@ -202,6 +202,8 @@ public static partial class Commands
         try
         {
             var session = await provider.OpenSessionAsync(environment, context, ct);
+            session.Message += g.Out.Detail;
+            if (environment.CommandTimeoutSeconds is { } seconds) session.CommandTimeout = TimeSpan.FromSeconds(seconds);
             var engine = new MigrationEngine(project, provider, environment, session, Actor.Current(ToolVersion), g.Out, ParseVariables(g.Variables))
             {
                 AllowEnvironmentMismatch = g.ClaimEnvironment,

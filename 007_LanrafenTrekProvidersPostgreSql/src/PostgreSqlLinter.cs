@@ -45,8 +45,8 @@ public sealed partial class PostgreSqlLinter : IScriptLinter
             // Comments are blanked and the result trimmed, so the \A anchors in the statement
             // regexes land on the batch's first keyword.
             var text = StripComments(batch.Text);
-            // Where the batch's first keyword is, not the batch's first byte.
-            var statementLine = batch.StartLine + LeadingLines(batch.Text);
+            // The splitter already starts a batch at its first keyword, past leading comments.
+            var statementLine = batch.StartLine;
 
             // These refuse to run in a transaction at all. Left in a transactional
             // change they fail at apply time.
@@ -101,31 +101,10 @@ public sealed partial class PostgreSqlLinter : IScriptLinter
     /// </summary>
     private static string StripComments(string sql) => CommentRegex().Replace(sql, " ").Trim();
 
-    /// <summary>
-    /// How many lines precede the code of a statement's leading comment block, so a
-    /// diagnostic can point past the comments on a statement's first lines rather than
-    /// at them.
-    /// </summary>
-    private static int LeadingLines(string sql)
-    {
-        var match = LeadingCommentRegex().Match(sql);
-        // Counts the newlines in the leading whitespace and comments. For example, "--
-        // note\n\nVACUUM" gives 2, so the diagnostic points two lines below the batch's start
-        // line.
-        return match.Success ? match.Value.Count(c => c == '\n') : 0;
-    }
-
     private static string Collapse(string text) => WhitespaceRegex().Replace(text.Trim(), " ");
 
     [GeneratedRegex(@"--[^\n]*|/\*.*?\*/", RegexOptions.Singleline)]
     private static partial Regex CommentRegex();
-
-    /// <summary>
-    /// Whitespace is part of the repeated group, so blank lines are counted too. An unterminated
-    /// block comment does not match, and the scan stops before it.
-    /// </summary>
-    [GeneratedRegex(@"\A(?:\s+|--[^\n]*\n|/\*.*?\*/)*", RegexOptions.Singleline)]
-    private static partial Regex LeadingCommentRegex();
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();
