@@ -142,6 +142,34 @@ public class SqliteJobsTests
     }
 
     [Fact]
+    public void AnEnvironmentWithoutAllowRevertRefusesRevertAndRebase()
+    {
+        var p = Deployed();
+        File.WriteAllText(Path.Combine(p, "trek.yaml"), File.ReadAllText(Path.Combine(p, "trek.yaml")).Replace("local.db\n", "local.db\n    allowRevert: false\n"));
+        Assert.Contains("Environment 'local' does not allow revert", Trek.Expect(1, "-C", p, "revert", "--last", "1", "--yes"));
+        Assert.Contains("Environment 'local' does not allow revert", Trek.Expect(1, "-C", p, "rebase", "--to", "001-users", "--yes"));
+        Assert.Contains("certified", Trek.Ok("-C", p, "status", "--exit-code"));
+    }
+
+    [Fact]
+    public void RevertRefusesARevertScriptThatRendersDifferentlyUnlessDriftIsAllowed()
+    {
+        var p = Deployed();
+        var refused = Trek.Expect(1, "-C", p, "revert", "--all", "--yes", "--var", "prefix=b");
+        Assert.Contains("001-users. Use --allow-variable-drift", refused);
+        Assert.Equal(1L, Sql(p, "local.db", "select count(*) from sqlite_master where name = 'app_users'"));
+        Assert.Contains("no such table: b_users", Trek.Expect(1, "-C", p, "revert", "--all", "--yes", "--var", "prefix=b", "--allow-variable-drift"));
+    }
+
+    [Fact]
+    public void VerifyIsCleanAfterARevert()
+    {
+        var p = Deployed();
+        Trek.Ok("-C", p, "revert", "--last", "1", "--yes");
+        Assert.Contains("verified.", Trek.Ok("-C", p, "verify"));
+    }
+
+    [Fact]
     public void RebaseAndReworkRedeploy()
     {
         var p = Deployed();

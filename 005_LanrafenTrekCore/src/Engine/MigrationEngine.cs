@@ -273,6 +273,11 @@ public sealed class MigrationEngine
     /// <summary>Reverts applied changes in reverse order, stopping at the target when given.</summary>
     public async Task<RevertResult> RevertAsync(RevertOptions options, CancellationToken cancellationToken = default)
     {
+        if (!environment.AllowRevert)
+        {
+            throw new MigrationException($"Environment '{environment.Name}' does not allow revert (allowRevert: false); fix forward instead.");
+        }
+
         await using var lockHandle = await AcquireLockAsync(options.DryRun, cancellationToken).ConfigureAwait(false);
         await CheckEnvironmentAsync(cancellationToken).ConfigureAwait(false);
         var status = await StatusAsync(cancellationToken).ConfigureAwait(false);
@@ -280,7 +285,12 @@ public sealed class MigrationEngine
         var applied = status.Applied.ToList();
         // Named repeatables go back to their previous definition; no change is reverted.
         if (options.Repeatables.Count > 0)
-            return new RevertResult([], options.DryRun) { Repeatables = await RevertRepeatablesAsync(options.Repeatables, options.DryRun, options.Quiet, cancellationToken).ConfigureAwait(false) };
+        {
+            var restored = await RevertRepeatablesAsync(options.Repeatables, options.DryRun, options.Quiet, cancellationToken).ConfigureAwait(false);
+            if (!options.DryRun && restored.Count > 0) await CaptureSnapshotAsync(cancellationToken).ConfigureAwait(false);
+            return new RevertResult([], options.DryRun) { Repeatables = restored };
+        }
+
         if (options.Last is { } last)
             applied = applied.Skip(Math.Max(0, applied.Count - last)).ToList();
         else if (!options.All)
@@ -306,6 +316,17 @@ public sealed class MigrationEngine
             throw new MigrationException($"These changes have no revert.sql: {string.Join(", ", unrevertible)}.");
         }
 
+        // A revert script that renders differently now than at deploy would undo something else, so
+        // it is refused unless drift is allowed; as in verify, a null render is no difference.
+        var drifted = options.DryRun || options.AllowVariableDrift ? [] : applied.Where(a => a.RenderedRevertHash != null
+            && RenderedHash(a.Name, a.ScriptHash, ("revert", a.RevertScript)) is { } rendered
+            && !string.Equals(rendered, a.RenderedRevertHash, StringComparison.Ordinal)).Select(a => a.Name).ToList();
+        if (drifted.Count > 0)
+        {
+            throw new MigrationException($"These changes' revert.sql renders differently now than when deployed (variable values changed): "
+                + $"{string.Join(", ", drifted)}. Use --allow-variable-drift to revert anyway.");
+        }
+
         // Repeatables go back to their previous versions before any change is reverted, while the
         // changes they were applied on top of are still present.
         var repeatables = options.SkipRepeatables
@@ -325,6 +346,11 @@ public sealed class MigrationEngine
 
             await RevertChangeAsync(row, cancellationToken).ConfigureAwait(false);
             reverted.Add(row.Name);
+        }
+
+        if (!options.DryRun && (reverted.Count > 0 || repeatables.Count > 0))
+        {
+            await CaptureSnapshotAsync(cancellationToken).ConfigureAwait(false);
         }
 
         return new RevertResult(reverted, options.DryRun) { Repeatables = repeatables };
