@@ -177,7 +177,8 @@ public class SqliteJobsTests
     public void AddFromDiffWritesRecordsAndExcludes()
     {
         var p = Deployed();
-        Sql(p, "local.db", "create table products(id integer primary key, title text); create table audit_log(x int);");
+        Sql(p, "local.db", "create table products(id integer primary key, title text); create table audit_log(x int);"
+            + "alter table app_users add column email text; insert into app_users(name) values('ann');");
         var dry = Trek.Ok("-C", p, "add", "004-products", "--from-diff", "--dry-run", "--exclude", "main.audit*");
         Assert.Contains("CREATE TABLE products", dry);
         Assert.DoesNotContain("audit_log", dry);
@@ -189,6 +190,9 @@ public class SqliteJobsTests
         File.Delete(shadow);
         Assert.Contains("DROP TABLE \"products\"", File.ReadAllText(Path.Combine(p, "changes/004-products/revert.sql")));
         Assert.Contains("certified", Trek.Ok("-C", p, "status", "--exit-code"));
+        Trek.Ok("-C", p, "revert", "--last", "1", "--yes");
+        Trek.Ok("-C", p, "deploy");
+        Assert.Equal("ann", Sql(p, "local.db", "select name from app_users where email is null"));
 
         Sql(p, "local.db", "create table t5(x int)");
         Trek.Ok("-C", p, "add", "005-t5", "--from-diff", "--no-record", "--exclude", "main.audit*");

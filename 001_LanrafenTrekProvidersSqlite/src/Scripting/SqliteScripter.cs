@@ -148,7 +148,7 @@ public sealed class SqliteScripter : ISchemaScripter
                     return false;
             }
 
-            if (added.Any(c => !Addable(c)) || dropped.Any(c => Says(c.Rest, "PRIMARY") || Says(c.Rest, "UNIQUE") || Says(c.Rest, "REFERENCES")))
+            if (added.Any(c => !Addable(c)) || dropped.Any(c => !sqlite.Supports(SqliteOptions.DropColumn) || Says(c.Rest, "PRIMARY") || Says(c.Rest, "UNIQUE") || Says(c.Rest, "REFERENCES")))
                 return false;
 
             string name = Q(table.Name);
@@ -160,12 +160,6 @@ public sealed class SqliteScripter : ISchemaScripter
 
             foreach (SqliteColumn column in dropped)
             {
-                if (!sqlite.Supports(SqliteOptions.DropColumn))
-                {
-                    warnings.Add($"Column {table.Name}.{column.Name} is gone from the other database, but DROP COLUMN needs SQLite {SqliteOptions.DropColumn}, newer than sqlite.minVersion ({sqlite.MinVersion}): it is left in place.");
-                    continue;
-                }
-
                 alterTables.Add($"ALTER TABLE {name} DROP COLUMN {Q(column.Name)};");
                 summary.Add($"- column {table.Name}.{column.Name}");
                 Loss($"column {table.Name}.{column.Name} is dropped");
