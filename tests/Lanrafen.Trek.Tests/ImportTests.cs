@@ -290,7 +290,7 @@ public class ImportTests
                 <Project DefaultTargets="Build" xmlns="http://schemas.microsoft.com/developer/msbuild/2003" ToolsVersion="4.0">
                   <PropertyGroup><Name>Shop</Name><DSP>Microsoft.Data.Tools.Schema.Sql.Sql160DatabaseSchemaProvider</DSP></PropertyGroup>
                   <ItemGroup>
-                    <Build Include="Tables\Customers.sql" /><Build Include="Tables\Orders.sql" />
+                    <Build Include="Indexes\IX_Customers_Region.sql" /><Build Include="Tables\Customers.sql" /><Build Include="Tables\Orders.sql" />
                     <Build Include="Views\vOrders.sql" /><Build Include="Procs\GetOrders.sql" />
                   </ItemGroup>
                   <ItemGroup><PostDeploy Include="Scripts\Script.PostDeployment.sql" /></ItemGroup>
@@ -299,17 +299,19 @@ public class ImportTests
                 """,
             ["Tables/Orders.sql"] = "CREATE TABLE [dbo].[Orders] ([Id] INT NOT NULL PRIMARY KEY, [CustomerId] INT NOT NULL CONSTRAINT [FK_Orders_Customers] REFERENCES [dbo].[Customers]([Id]))\n",
             ["Tables/Customers.sql"] = "CREATE TABLE [dbo].[Customers] ([Id] INT NOT NULL PRIMARY KEY, [Region] NVARCHAR(10) NOT NULL)\n",
+            ["Indexes/IX_Customers_Region.sql"] = "CREATE INDEX [IX_Customers_Region] ON [dbo].[Customers] ([Region])\n",
             ["Views/vOrders.sql"] = "CREATE VIEW [dbo].[vOrders] AS SELECT o.Id, c.Region FROM [dbo].[Orders] o JOIN [dbo].[Customers] c ON c.Id = o.CustomerId\n",
             ["Procs/GetOrders.sql"] = "CREATE PROCEDURE [dbo].[GetOrders] AS\nBEGIN\n    SELECT * FROM [dbo].[vOrders];\nEND\n",
             ["Scripts/Script.PostDeployment.sql"] = "IF NOT EXISTS (SELECT 1 FROM [dbo].[Customers])\n    INSERT INTO [dbo].[Customers] ([Id], [Region]) VALUES (1, N'$(Region)');\n",
         });
         Assert.Contains("repeatable/post-deploy/Script.PostDeployment.sql", Trek.Ok("-C", Path.Combine(src, "dry"), "import", "sqlproj", Path.Combine(src, "Shop.sqlproj"), "--dry-run"));
         var dir = Trek.NewDir();
-        Trek.Ok("-C", dir, "import", "sqlproj", src);
-        // No SQL Server runs here: the tables come in dependency order, the view and procedure as repeatables, and the plan checks.
+        Assert.DoesNotContain("also created", Trek.Ok("-C", dir, "import", "sqlproj", src));
+        // No SQL Server runs here: the tables and the index come in dependency order, the view and procedure as repeatables, and the plan checks.
         Assert.Contains("create-dbo-orders [create-dbo-customers]", File.ReadAllText(Path.Combine(dir, "trek.plan")));
+        Assert.Contains("create-index-dbo-customers [create-dbo-customers]", File.ReadAllText(Path.Combine(dir, "trek.plan")));
         Assert.StartsWith("-- trek:requires views/dbo.vOrders.sql", File.ReadAllText(Path.Combine(dir, "repeatable/procedures/dbo.GetOrders.sql")));
-        Assert.Contains("plan ok: 2 changes, 3 repeatables", Trek.Ok("-C", dir, "plan", "check"));
+        Assert.Contains("plan ok: 3 changes, 3 repeatables", Trek.Ok("-C", dir, "plan", "check"));
         Assert.Contains("VALUES (1, N'EU')", Trek.Ok("-C", dir, "render", "post-deploy/Script.PostDeployment.sql"));
     }
 

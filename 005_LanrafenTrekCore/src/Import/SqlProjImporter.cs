@@ -446,7 +446,7 @@ public static partial class SqlProjImporter {
 
     /// <summary>The key a statement is listed under, or null for children trek models otherwise.</summary>
     private string? Key(SqlObjectKind kind, SqlObjectName? target) => target == null ? null : kind switch {
-      _ when kind >= SqlObjectKind.Constraint => null,
+      _ when kind >= SqlObjectKind.Index => null,
       SqlObjectKind.Schema => "schema:" + target.Name.ToLowerInvariant(),
       SqlObjectKind.User or SqlObjectKind.Role => "principal:" + target.Name.ToLowerInvariant(),
       SqlObjectKind.PartitionFunction or SqlObjectKind.PartitionScheme => "partition:" + target.Name.ToLowerInvariant(),
