@@ -347,9 +347,9 @@ public static partial class SqlProjImporter {
       var ofFile = new List<Unit>();
       foreach (SqlStatementInfo statement in parse.Statements) {
         Unit? owner = null;
-        // This relies on the enum order: kinds from Constraint upward are children of another
+        // This relies on the enum order: kinds from Index upward are children of another
         // object and never start their own unit while the file already has one.
-        if (statement.Kind >= SqlObjectKind.Constraint && ofFile.Count > 0) {
+        if (statement.Kind >= SqlObjectKind.Index && ofFile.Count > 0) {
           // Children join the last object of this file they name; permissions and extended
           // properties otherwise join the last object, as do children that name none.
           owner = statement.Target is { } of
@@ -655,7 +655,7 @@ public static partial class SqlProjImporter {
         SqlObjectKind.Table => "create-" + (unit.Target!.Schema ?? defaultSchema) + "-" + unit.Target.Name,
         _ when unit.Kind is >= SqlObjectKind.Constraint and < SqlObjectKind.Permission && unit.Primary.ChildName is { } child => "create-" + kind + "-" + child,
         _ when unit.Kind >= SqlObjectKind.Constraint => $"{kind}-{unit.Target!.Schema ?? defaultSchema}-{unit.Target.Name}",
-        _ when unit.Target!.Schema is null && Key(unit.Kind, unit.Target)?.StartsWith("object:", StringComparison.Ordinal) != true => "create-" + kind + "-" + unit.Target.Name,
+        _ when unit.Target!.Schema is null && unit.Kind != SqlObjectKind.Index && Key(unit.Kind, unit.Target)?.StartsWith("object:", StringComparison.Ordinal) != true => "create-" + kind + "-" + unit.Target.Name,
         _ => $"create-{kind}-{unit.Target!.Schema ?? defaultSchema}-{unit.Target.Name}"
       };
       return name;
@@ -663,7 +663,7 @@ public static partial class SqlProjImporter {
 
     private string Describe(Unit unit) {
       if (unit.Target == null) return KindWord(unit.Kind) == "other" ? "script" : KindWord(unit.Kind);
-      string name = Key(unit.Kind, unit.Target)?.StartsWith("object:", StringComparison.Ordinal) == true || unit.Kind >= SqlObjectKind.Constraint
+      string name = Key(unit.Kind, unit.Target)?.StartsWith("object:", StringComparison.Ordinal) == true || unit.Kind >= SqlObjectKind.Index
         ? Qualified(unit.Target) : unit.Target.Name;
       return unit.Primary.ChildName is { } child ? $"{KindWord(unit.Kind)} {child} on {name}" : KindWord(unit.Kind) + " " + name;
     }
