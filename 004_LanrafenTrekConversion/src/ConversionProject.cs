@@ -98,8 +98,8 @@ public static class ConversionProject
 
         // Functions that the table DDL calls are installed by their own change, before the tables, so a
         // DEFAULT, a CHECK or a computed column can call them. Everything else is a repeatable script.
-        var translated = CommentOutBrokenViews(ctx, schema.Code.Select(c => translator.Code(c, schema.Code))
-            .Where(t => t.Script.Length > 0).ToList());
+        var translated = CommentOutBrokenViews(ctx, schema.Code.Select(c => translator.Code(c, schema.Code)).ToList())
+            .Where(t => t.Script.Length > 0).ToList();
         var tableDdl = ddl.Tables();
         // A function moves into the convert-functions change only if its target name is followed
         // by "(" somewhere in the table DDL. Tables() runs here, before the other DDL methods, and

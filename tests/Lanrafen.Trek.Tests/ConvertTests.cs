@@ -72,7 +72,9 @@ public class ConvertTests
     [Fact]
     public void MariaDbConvertsToPostgreSqlAndThroughItWithNamesExcludeAndDryRun()
     {
-        using var maria = Db.Maria(MariaSample);
+        using var maria = Db.Maria([.. MariaSample,
+            "CREATE FUNCTION LineTotal(t decimal(10,2)) RETURNS decimal(10,2) BEGIN DECLARE r decimal(10,2); SET r = t * 2; RETURN r; END",
+            "CREATE VIEW OrderLines AS SELECT Id, LineTotal(Total) AS Line FROM CustomerOrder"]);
         string[] from = ["--from-provider", "mariadb", "--connection-string", maria.Conn];
 
         var dry = Path.Combine(Trek.NewDir(), "dry");
@@ -94,7 +96,10 @@ public class ConvertTests
         Assert.Contains("CREATE TABLE \"customerorder\"", Read(lite, "changes/convert-tables/deploy.sql"));
         Assert.Contains("CREATE VIEW \"customertotals\"", Read(lite, "repeatable/views/customertotals.sql"));
         Assert.Contains("CREATE OR ALTER VIEW [dbo].[CustomerTotals]", Read(Convert(from, "sqlserver"), "repeatable/views/dbo.CustomerTotals.sql"));
-        Assert.Contains("CREATE OR REPLACE VIEW `CustomerTotals`", Read(Convert(from, "mysql"), "repeatable/views/CustomerTotals.sql"));
+        var my = Convert(from, "mysql");
+        Assert.Contains("CREATE OR REPLACE VIEW `CustomerTotals`", Read(my, "repeatable/views/CustomerTotals.sql"));
+        // The view that calls the untranslated function is commented out.
+        Assert.StartsWith("/* REVIEW trek convert: view uses LineTotal, which was not translated", Read(my, "repeatable/views/OrderLines.sql"));
     }
 
     [Fact]
