@@ -247,7 +247,7 @@ public sealed class MariaDbJobsTests : IDisposable
         Assert.Equal(("fk_orders_users", "app_users", "id"), (fk.ConstraintName, fk.ReferencedTableName, fk.ReferencedColumnName));
         var trigger = Assert.Single(orders.Triggers);
         Assert.Equal(("trg_orders_total", TriggerPlacement.Before), (trigger.Name, trigger.Placement));
-        Assert.Contains("SET NEW.total = 0", trigger.ActionDefinition);
+        Assert.Equal("IF NEW.total IS NULL THEN SET NEW.total = 0; END IF;\nEND", trigger.ActionDefinition);
         Assert.Equal("VIEW", schema.Tables.Single(t => t.Name == "v_totals").Type);
         Assert.Empty(schema.Triggers);
     }

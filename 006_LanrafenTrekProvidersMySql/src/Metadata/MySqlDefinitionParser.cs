@@ -328,7 +328,8 @@ public sealed partial class MySqlDefinitionParser
                         if ((Position == 0 || !char.IsLetterOrDigit(_text[Position - 1])) &&
                             (endEnd == _text.Length || !char.IsLetterOrDigit(_text[endEnd])))
                         {
-                            depth--;
+                            // END IF, END CASE, END LOOP, END WHILE and END REPEAT close no BEGIN.
+                            if (!EndOfCompoundRegex().IsMatch(_text, endEnd)) depth--;
                             if (depth == 0)
                             {
                                 // Include the END keyword
@@ -471,6 +472,9 @@ public sealed partial class MySqlDefinitionParser
     /// </summary>
     [GeneratedRegex(@"/\*!\d+\s+PARTITION\b.*?\*/|\bPARTITION\s+BY\b.*", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
     private static partial Regex PartitionByRegex();
+
+    [GeneratedRegex(@"\G\s+(IF|CASE|LOOP|WHILE|REPEAT)\b", RegexOptions.IgnoreCase)]
+    private static partial Regex EndOfCompoundRegex();
 
     [GeneratedRegex(@"\bDEFAULT\s+CHARSET\s*=\s*(\w+)", RegexOptions.IgnoreCase)]
     internal static partial Regex DefaultCharsetRegex();
