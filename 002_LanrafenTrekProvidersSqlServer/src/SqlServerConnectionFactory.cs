@@ -241,7 +241,7 @@ public static class SqlServerConnectionFactory
             case AuthenticationKind.Integrated:
                 builder.IntegratedSecurity = true;
                 break;
-            case AuthenticationKind.EntraInteractive:
+            case AuthenticationKind.EntraIntegrated:
                 builder.IntegratedSecurity = false;
                 builder.Authentication = SqlAuthenticationMethod.ActiveDirectoryIntegrated;
                 if (environment.User is not null)

@@ -229,6 +229,10 @@ public class OfflineJobsTests
             Assert.Contains("SQL Server", text);
             Assert.DoesNotContain("   at ", text);
         }
+
+        // entraIntegrated is left to SqlClient's own sign-in, which first reaches for the server.
+        Edit(dir, "trek.yaml", "authentication: password", "authentication: entraIntegrated");
+        Assert.Contains("establishing a connection to SQL Server", Trek.Expect(1, "-C", dir, "status"));
     }
 
     [Fact]
