@@ -279,6 +279,18 @@ public class PostgresJobsTests
     }
 
     [Fact]
+    public void AScriptThatEndsTreksTransactionFailsCleanlyAndIsLogged()
+    {
+        using var dbs = new Databases();
+        var dir = Project(dbs.New());
+        File.WriteAllText(Path.Combine(dir, "changes/001-users/deploy.sql"), "BEGIN;\nCREATE TABLE users (id int);\nCOMMIT;\n");
+        var text = Trek.Expect(1, "-C", dir, "deploy", "--to", "001-users");
+        Assert.Contains("error: The script ended trek's transaction", text);
+        Assert.DoesNotContain("   at ", text);
+        Assert.Matches(@"fail\s+001-users", Trek.Ok("-C", dir, "log"));
+    }
+
+    [Fact]
     public void SshTunnelWithKnownHostsAndSecretsFromEnvAndFile()
     {
         using var dbs = new Databases();
