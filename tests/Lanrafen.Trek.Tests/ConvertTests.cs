@@ -167,6 +167,16 @@ public class ConvertTests
         Assert.Contains("copied 3 row(s) in 1 table(s)", one);
         Assert.DoesNotContain("public.customer ", one);
 
+        // MariaDB -> SQLite: a TIME of a day or more, or below zero, keeps its hours and sign.
+        maria.Scalar("CREATE TABLE Shift (Id int PRIMARY KEY, Span time)");
+        maria.Scalar("INSERT INTO Shift VALUES (1, '-26:03:04')");
+        var shift = Convert(fromMaria, "sqlite");
+        Target(shift, $"Data Source={Path.Combine(shift, "shift.db")}");
+        Trek.Ok("-C", shift, "deploy");
+        Trek.Ok(["convert", "data", .. fromMaria, "--target", shift]);
+        using (var db = new SqliteConnection($"Data Source={Path.Combine(shift, "shift.db")};Pooling=false"))
+            Assert.Equal("-26:03:04", Scalar(db, "SELECT Span FROM Shift"));
+
         // PostgreSQL -> SQLite: AUTOINCREMENT counters follow the copied ids.
         using var src = Db.Pg(PgSample);
         var lite = Convert(["--from-provider", "postgresql", "--connection-string", src.Conn], "sqlite");

@@ -101,7 +101,8 @@ public sealed class SqliteDataTransfer : IDataTransfer
             ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture), SqliteType.Text),
         DateOnly d => (d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), SqliteType.Text),
         TimeOnly t => (t.ToString("HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture), SqliteType.Text),
-        TimeSpan t => (t.ToString("hh\\:mm\\:ss\\.FFFFFFF", CultureInfo.InvariantCulture).TrimEnd('.'), SqliteType.Text),
+        TimeSpan t => (((t < TimeSpan.Zero ? "-" : string.Empty) + Math.Abs((long)t.TotalHours).ToString("00", CultureInfo.InvariantCulture)
+            + t.ToString("\\:mm\\:ss\\.FFFFFFF", CultureInfo.InvariantCulture)).TrimEnd('.'), SqliteType.Text),
         IFormattable f => (f.ToString(null, CultureInfo.InvariantCulture), SqliteType.Text),
         _ => (Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty, SqliteType.Text),
     };
