@@ -39,13 +39,27 @@ internal sealed class SqlServerScratchDatabases : IScratchDatabases
             }
 
             // Wait until the database is online.
-            for (int attempt = 0; attempt < 300; attempt++)
+            try
             {
-                IReadOnlyList<IReadOnlyDictionary<string, object?>> rows = await session.QueryAsync("SELECT state_desc FROM sys.databases WHERE name = @name;", new Dictionary<string, object?> { ["name"] = name }, cancellationToken).ConfigureAwait(false);
-                // No matching row reads as an empty state and keeps polling.
-                string state = rows.Count == 0 ? "" : Convert.ToString(rows[0]["state_desc"], CultureInfo.InvariantCulture) ?? "";
-                if (string.Equals(state, "ONLINE", StringComparison.OrdinalIgnoreCase)) break;
-                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken).ConfigureAwait(false);
+                for (int attempt = 0; attempt < 300; attempt++)
+                {
+                    IReadOnlyList<IReadOnlyDictionary<string, object?>> rows = await session.QueryAsync("SELECT state_desc FROM sys.databases WHERE name = @name;", new Dictionary<string, object?> { ["name"] = name }, cancellationToken).ConfigureAwait(false);
+                    // No matching row reads as an empty state and keeps polling.
+                    string state = rows.Count == 0 ? "" : Convert.ToString(rows[0]["state_desc"], CultureInfo.InvariantCulture) ?? "";
+                    if (string.Equals(state, "ONLINE", StringComparison.OrdinalIgnoreCase)) break;
+                    await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch
+            {
+                try
+                {
+                    await session.ExecuteAsync($"DROP DATABASE {Sql.Quote(name)};", null, CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                }
+                throw;
             }
         }
         finally
