@@ -90,6 +90,7 @@ public sealed partial class SqlServerScripter : ISchemaScripter
 		private readonly List<string> summary = [];
 		private readonly List<string> warnings = [];
 		private readonly HashSet<string> rebuildForeignKeys = new(StringComparer.OrdinalIgnoreCase);
+		private readonly HashSet<string> droppedForeignKeys = new(StringComparer.OrdinalIgnoreCase);
 		private readonly HashSet<string> owned;
 		private bool dataLoss;
 
@@ -255,7 +256,7 @@ public sealed partial class SqlServerScripter : ISchemaScripter
 					// Foreign keys are matched by their Match key, not by their position in the
 					// list.
 					ForeignKey? other = after.ForeignKeys.FirstOrDefault(f => f.Match.Equals(fk.Match, StringComparison.OrdinalIgnoreCase));
-					if (other is not null && other.Shape == fk.Shape)
+					if (other is not null && other.Shape == fk.Shape && !droppedForeignKeys.Contains(table.Name.Key + "\n" + fk.Match))
 					{
 						// A changed or removed foreign key is handled with its own table.
 						Add(DropForeignKey, DropForeignKeySql(table.Name, fk));
@@ -527,7 +528,7 @@ public sealed partial class SqlServerScripter : ISchemaScripter
 			// An unnamed unique constraint has no name to match, so its shape stands in as the
 			// key.
 			Pair(old.Uniques, now.Uniques, u => u.Name ?? "<uq>" + u.Shape, (u1, u2) => !KeyChanged(u1, u2) && !Touched(u1.Columns.Select(c => c.Name)),
-				u => Add(DropKey, DropKeySql(name, u)),
+				u => { Add(DropKey, DropKeySql(name, u)); rebuildForeignKeys.Add(name.Key); },
 				u => Add(AddKey, $"ALTER TABLE {name.Quoted} ADD {KeyClause(u)};"),
 				u => $"unique constraint {name}.{u.Name ?? string.Join(",", u.Columns.Select(c => c.Name))}");
 			Pair(old.Indexes, now.Indexes, i => i.Name, (i1, i2) => i1.Shape == i2.Shape && !Touched(i1.Columns.Select(c => c.Name).Concat(i1.Included)),
@@ -538,7 +539,7 @@ public sealed partial class SqlServerScripter : ISchemaScripter
 			Pair(old.Checks, now.Checks, c => c.Match, (c1, c2) => c1.Definition == c2.Definition && c1.Disabled == c2.Disabled && !retyped.Any(r => c1.Definition.Contains("[" + r + "]", StringComparison.OrdinalIgnoreCase)),
 				c => Add(DropCheck, DropCheckSql(name, c)), c => Add(AddCheck, AddCheckSql(name, c)), c => $"check {name}.{c.Name ?? c.Definition}");
 			Pair(old.ForeignKeys, now.ForeignKeys, f => f.Match, (f1, f2) => f1.Shape == f2.Shape && !Touched(f1.Columns),
-				f => Add(DropForeignKey, DropForeignKeySql(name, f)), f => Add(AddForeignKey, AddForeignKeySql(name, f)), f => $"foreign key {name}.{f.Name ?? string.Join(",", f.Columns)}");
+				f => { Add(DropForeignKey, DropForeignKeySql(name, f)); droppedForeignKeys.Add(name.Key + "\n" + f.Match); }, f => Add(AddForeignKey, AddForeignKeySql(name, f)), f => $"foreign key {name}.{f.Name ?? string.Join(",", f.Columns)}");
 
 			if (retyped.Count > 0 || renames.Count > 0)
 			{
