@@ -26,7 +26,7 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
                                WHERE s.schema_id > 4 AND s.schema_id < 16384 AND s.name <> @state
 
                                UNION ALL
-                               SELECT CONCAT(N'column|' COLLATE Latin1_General_BIN2, s.name, '.', o.name, '|', ROW_NUMBER() OVER (PARTITION BY c.object_id ORDER BY c.column_id), '|', c.name, '|', TYPE_NAME(c.user_type_id),
+                               SELECT CONCAT(N'column|' COLLATE Latin1_General_BIN2, s.name, '.', ISNULL(tt.name, o.name), '|', ROW_NUMBER() OVER (PARTITION BY c.object_id ORDER BY c.column_id), '|', c.name, '|', TYPE_NAME(c.user_type_id),
                                       '|', c.max_length, '|', c.precision, '|', c.scale, '|', c.is_nullable, '|', c.is_identity,
                                       '|', ISNULL(c.collation_name, ''), '|', ISNULL(cc.definition, ''), '|', ISNULL(dc.definition, ''),
                                       '|', CASE WHEN dc.is_system_named = 1 THEN '<system>' ELSE ISNULL(dc.name, '') END,
@@ -38,6 +38,7 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
                                LEFT JOIN sys.computed_columns cc ON cc.object_id = c.object_id AND cc.column_id = c.column_id
                                LEFT JOIN sys.default_constraints dc ON dc.object_id = c.default_object_id
                                LEFT JOIN sys.column_encryption_keys cek ON cek.column_encryption_key_id = c.column_encryption_key_id
+                               LEFT JOIN sys.table_types tt ON tt.type_table_object_id = o.object_id
                                WHERE o.type IN ('U', 'TT') AND o.is_ms_shipped = 0 AND s.name <> @state
 
                                UNION ALL
@@ -73,10 +74,11 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
                                WHERE s.name <> @state
 
                                UNION ALL
-                               SELECT CONCAT(N'check|' COLLATE Latin1_General_BIN2, s.name, '.', o.name, '|', CASE WHEN ck.is_system_named = 1 THEN '<system>' ELSE ck.name END, '|', ck.definition, '|', ck.is_disabled)
+                               SELECT CONCAT(N'check|' COLLATE Latin1_General_BIN2, s.name, '.', ISNULL(tt.name, o.name), '|', CASE WHEN ck.is_system_named = 1 THEN '<system>' ELSE ck.name END, '|', ck.definition, '|', ck.is_disabled)
                                FROM sys.check_constraints ck
                                JOIN sys.objects o ON o.object_id = ck.parent_object_id
                                JOIN sys.schemas s ON s.schema_id = o.schema_id
+                               LEFT JOIN sys.table_types tt ON tt.type_table_object_id = o.object_id
                                WHERE s.name <> @state
 
                                UNION ALL
@@ -150,9 +152,10 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
                                WHERE o.is_ms_shipped = 0 AND s.name <> @state
 
                                UNION ALL
-                               SELECT CONCAT(N'object|' COLLATE Latin1_General_BIN2, o.type, '|', s.name, '.', o.name)
+                               SELECT CONCAT(N'object|' COLLATE Latin1_General_BIN2, o.type, '|', s.name, '.', ISNULL(tt.name, o.name))
                                FROM sys.objects o
                                JOIN sys.schemas s ON s.schema_id = o.schema_id
+                               LEFT JOIN sys.table_types tt ON tt.type_table_object_id = o.object_id
                                WHERE o.is_ms_shipped = 0 AND o.parent_object_id = 0 AND o.type IN ('U', 'V', 'P', 'FN', 'IF', 'TF', 'SO', 'SN', 'TT') AND s.name <> @state;
                                """;
 
