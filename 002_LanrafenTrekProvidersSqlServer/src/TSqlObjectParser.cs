@@ -239,14 +239,14 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
       /// Accepts a string literal or a single bare identifier, as procedure arguments may be
       /// written unquoted; anything else gives null.
       /// </summary>
-      private static string? StringValue(ExecuteParameter parameter) => parameter.ParameterValue switch
+      private string? StringValue(ExecuteParameter parameter) => parameter.ParameterValue switch
       {
-         StringLiteral literal => literal.Value,
-         ColumnReferenceExpression { MultiPartIdentifier.Identifiers: [Identifier name] } => name.Value,
+         StringLiteral literal => Text(literal).TrimStart('N', 'n')[1..^1].Replace("''", "'", StringComparison.Ordinal),
+         ColumnReferenceExpression { MultiPartIdentifier.Identifiers: [Identifier name] } => Value(name),
          _ => null,
       };
 
-      private static SqlObjectName? ExtendedPropertyTarget(ExecutableProcedureReference call)
+      private SqlObjectName? ExtendedPropertyTarget(ExecutableProcedureReference call)
       {
          // Named arguments are matched case-insensitively with the @ removed; a repeated name
          // throws on ToDictionary.
@@ -325,7 +325,7 @@ public sealed partial class TSqlObjectParser : ISqlObjectParser
             if (string.Equals(node.ProcedureReference?.ProcedureReference?.Name?.BaseIdentifier?.Value, "sp_addrolemember", StringComparison.OrdinalIgnoreCase))
             {
                // Both role and member arguments become principal references.
-               foreach (string principal in node.Parameters.Select(Reader.StringValue).OfType<string>())
+               foreach (string principal in node.Parameters.Select(reader.StringValue).OfType<string>())
                {
                   Found.Add(new(SqlReferenceKind.Principal, new(null, principal)));
                }

@@ -291,7 +291,7 @@ public class ImportTests
                   <PropertyGroup><Name>Shop</Name><DSP>Microsoft.Data.Tools.Schema.Sql.Sql160DatabaseSchemaProvider</DSP></PropertyGroup>
                   <ItemGroup>
                     <Build Include="Indexes\IX_Customers_Region.sql" /><Build Include="Tables\Customers.sql" /><Build Include="Tables\Orders.sql" />
-                    <Build Include="Views\vOrders.sql" /><Build Include="Procs\GetOrders.sql" />
+                    <Build Include="Views\vOrders.sql" /><Build Include="Procs\GetOrders.sql" /><Build Include="Security\Readers.sql" />
                   </ItemGroup>
                   <ItemGroup><PostDeploy Include="Scripts\Script.PostDeployment.sql" /></ItemGroup>
                   <ItemGroup><SqlCmdVariable Include="Region"><DefaultValue>EU</DefaultValue><Value>$(SqlCmdVar__1)</Value></SqlCmdVariable></ItemGroup>
@@ -302,6 +302,8 @@ public class ImportTests
             ["Indexes/IX_Customers_Region.sql"] = "CREATE INDEX [IX_Customers_Region] ON [dbo].[Customers] ([Region])\n",
             ["Views/vOrders.sql"] = "CREATE VIEW [dbo].[vOrders] AS SELECT o.Id, c.Region FROM [dbo].[Orders] o JOIN [dbo].[Customers] c ON c.Id = o.CustomerId\n",
             ["Procs/GetOrders.sql"] = "CREATE PROCEDURE [dbo].[GetOrders] AS\nBEGIN\n    SELECT * FROM [dbo].[vOrders];\nEND\n",
+            // A role named with a SQLCMD variable keeps its sp_addrolemember in its own change.
+            ["Security/Readers.sql"] = "CREATE ROLE [$(Region)Readers]\nGO\nEXEC sp_addrolemember N'$(Region)Readers', N'dbo'\n",
             ["Scripts/Script.PostDeployment.sql"] = "IF NOT EXISTS (SELECT 1 FROM [dbo].[Customers])\n    INSERT INTO [dbo].[Customers] ([Id], [Region]) VALUES (1, N'$(Region)');\n",
         });
         Assert.Contains("repeatable/post-deploy/Script.PostDeployment.sql", Trek.Ok("-C", Path.Combine(src, "dry"), "import", "sqlproj", Path.Combine(src, "Shop.sqlproj"), "--dry-run"));
@@ -311,7 +313,7 @@ public class ImportTests
         Assert.Contains("create-dbo-orders [create-dbo-customers]", File.ReadAllText(Path.Combine(dir, "trek.plan")));
         Assert.Contains("create-index-dbo-customers [create-dbo-customers]", File.ReadAllText(Path.Combine(dir, "trek.plan")));
         Assert.StartsWith("-- trek:requires views/dbo.vOrders.sql", File.ReadAllText(Path.Combine(dir, "repeatable/procedures/dbo.GetOrders.sql")));
-        Assert.Contains("plan ok: 3 changes, 3 repeatables", Trek.Ok("-C", dir, "plan", "check"));
+        Assert.Contains("plan ok: 4 changes, 3 repeatables", Trek.Ok("-C", dir, "plan", "check"));
         Assert.Contains("VALUES (1, N'EU')", Trek.Ok("-C", dir, "render", "post-deploy/Script.PostDeployment.sql"));
     }
 
