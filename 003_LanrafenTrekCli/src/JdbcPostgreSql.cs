@@ -15,7 +15,7 @@ namespace Lanrafen.Trek.Cli;
 /// </remarks>
 public static partial class JdbcPostgreSql
 {
-    [GeneratedRegex(@"^jdbc:postgresql://(?<hosts>[^/?]*)(?:/(?<db>[^?]*))?(?:\?(?<query>.*))?$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^jdbc:postgresql://(?:(?<userinfo>[^/?]*)@)?(?<hosts>[^/?]*)(?:/(?<db>[^?]*))?(?:\?(?<query>.*))?$", RegexOptions.IgnoreCase)]
     private static partial Regex UrlRegex();
 
     [GeneratedRegex(@"^\$\{(?:env\.)?(?<name>[A-Za-z_][A-Za-z0-9_]*)\}$")]
@@ -83,8 +83,12 @@ public static partial class JdbcPostgreSql
 
         // Values passed in on the connection take precedence over those in the query; Take still
         // removes the query copy only when it is consulted.
-        var user = Env(connection.User) ?? Take(props, "user");
-        var password = connection.Password ?? Take(props, "password");
+        var userInfo = match.Groups["userinfo"].Value;
+        var infoColon = userInfo.IndexOf(':');
+        var urlUser = Uri.UnescapeDataString(infoColon < 0 ? userInfo : userInfo[..infoColon]);
+        string? urlPassword = infoColon < 0 ? null : Uri.UnescapeDataString(userInfo[(infoColon + 1)..]);
+        var user = Env(connection.User) ?? Take(props, "user") ?? (urlUser.Length > 0 ? urlUser : null);
+        var password = connection.Password ?? Take(props, "password") ?? urlPassword;
         var plugin = Take(props, "authenticationPluginClassName");
         // An Azure plugin means token sign-in, so any password is dropped rather than written.
         if (plugin != null && plugin.Contains("azure", StringComparison.OrdinalIgnoreCase))

@@ -32,7 +32,7 @@ public class ImportTests
                 [flyway.placeholders]
                 owner = "bob"
                 """,
-            ["flyway.conf"] = "flyway.locations=filesystem:sql\nflyway.placeholders.owner=carol\n",
+            ["flyway.conf"] = "flyway.locations=filesystem:sql\nflyway.placeholders.owner=carol\nflyway.url=jdbc:postgresql://bob:pw@db.example/app\n",
             ["sql/V1__users.sql"] = "create table users (id int primary key, owner text default '${owner}');\n",
             ["sql/U1__users.sql"] = "drop table users;\n",
             ["sql/V2__orders.sql"] = "create table orders (id int);\n",
@@ -43,6 +43,7 @@ public class ImportTests
         var dry = Path.Combine(src, "dry");
         var text = Trek.Ok("-C", dry, "import", "flyway", src, "--config", Path.Combine(src, "flyway.conf"), "--provider", "postgresql", "--dry-run");
         Assert.Contains("carol", text);
+        Assert.Contains("reads it from the FLYWAY_PASSWORD environment variable", text);
         Assert.Contains("changes/orders !notx !irreversible", text);
         Assert.DoesNotContain("V3__extra", text);
         Assert.False(Directory.Exists(dry));
