@@ -286,6 +286,8 @@ public class OfflineJobsTests
         Assert.Contains("!notx", await Call("update_change", new { name = "add-t", notx = true }));
         Assert.Contains("add-t-v2", await Call("rework_change", new { name = "add-t" }));
         await Call("write_repeatable", new { path = "views/v.sql", sql = "DROP VIEW IF EXISTS v;\nCREATE VIEW v AS SELECT id FROM t;" });
+        var escaped = await Send("tools/call", new { name = "write_repeatable", arguments = new { path = "@../changes/add-t/deploy.sql", sql = "SELECT 1;" } });
+        Assert.True(escaped.GetProperty("isError").GetBoolean());
         Assert.Contains("\"ok\":true", await Call("check", new { }));
         Assert.Contains("TREK003", await Call("lint_sql", new { sql = "BEGIN;" }));
         Assert.Contains("CREATE VIEW v", await Call("render", new { name = "views/v.sql" }));

@@ -230,6 +230,12 @@ public sealed class ProjectTools(string projectDir)
             }
 
             baseDir = Path.Combine(root, "environments", rel[1..slash]);
+            // The environment name must be a single folder directly under environments/.
+            if (Path.GetDirectoryName(Path.GetFullPath(baseDir)) != Path.GetFullPath(Path.Combine(root, "environments")))
+            {
+                throw new MigrationException("Environment scripts are named @<environment>/<path>.sql.");
+            }
+
             rel = rel[(slash + 1)..];
         }
         else
