@@ -47,7 +47,8 @@ public class ConvertTests
     [Fact]
     public void PostgreSqlEnvironmentConvertsToEveryTarget()
     {
-        using var pg = Db.Pg(PgSample);
+        // A body PostgreSQL did not check is kept for review rather than failing the run.
+        using var pg = Db.Pg(PgSample, "SET check_function_bodies = off; CREATE FUNCTION pick() RETURNS int LANGUAGE sql AS $$ CASE WHEN true THEN 1 END $$");
         var src = Trek.NewDir();
         Trek.Ok("-C", src, "init", "--provider", "postgresql", "--no-agents-file");
         Target(src, pg.Conn);
@@ -60,6 +61,7 @@ public class ConvertTests
         var tsql = Convert(from, "sqlserver");
         Assert.Contains("CREATE OR ALTER TRIGGER [dbo].[orders_note] ON [dbo].[orders]", Read(tsql, "repeatable/triggers/dbo.orders_note.sql"));
         Assert.Contains("[id] int IDENTITY(1, 1)", Read(tsql, "changes/convert-tables/deploy.sql"));
+        Assert.Contains("REVIEW trek convert", Read(tsql, "repeatable/functions/dbo.pick.sql"));
         // PgToMySql, for both flavours
         foreach (var (to, collation) in new[] { ("mysql", "utf8mb4_bin"), ("mariadb", "utf8mb4_uca1400_as_cs") })
         {

@@ -429,8 +429,8 @@ internal sealed class PgParser
 			Token t = Next();
 
 			// Block openers count unless they follow END, as in END IF or END CASE.
-			if (t.Is("begin") || t.Is("loop") || t.Is("if") && !Peek(-2).Is("end") ||
-				t.Is("case") && !Peek(-2).Is("end"))
+			if (t.Is("begin") || t.Is("loop") || t.Is("if") && (pos < 2 || !Peek(-2).Is("end")) ||
+				t.Is("case") && (pos < 2 || !Peek(-2).Is("end")))
 			{
 				depth++;
 			}
@@ -1819,7 +1819,7 @@ internal sealed class PgParser
 			// Keep negative literals as literals rather than negations, to match PostgreSQL's numeric types.
 			if (op == "-" && operand is PgLiteral {Kind: LiteralKind.Number} number)
 			{
-				return new PgLiteral(LiteralKind.Number, "-" + number.Value);
+				return new PgLiteral(LiteralKind.Number, number.Value.StartsWith('-') ? number.Value[1..] : "-" + number.Value);
 			}
 
 			return new PgUnary(op, operand);
