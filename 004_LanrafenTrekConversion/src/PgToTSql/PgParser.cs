@@ -100,7 +100,8 @@ internal static class PgLexer
                 if (!mysql && (c == 'E' || c == 'e') && At(text, i + 1) == '\'')
                 {
                     i++;
-                    tokens.Add(new Token(TokenKind.String, text[start..i], ReadQuoted(text, ref i, '\'', escapes: true), start, i));
+                    var escapedValue = ReadQuoted(text, ref i, '\'', escapes: true);
+                    tokens.Add(new Token(TokenKind.String, text[start..i], escapedValue, start, i));
                     continue;
                 }
                 if (c == '\'')
