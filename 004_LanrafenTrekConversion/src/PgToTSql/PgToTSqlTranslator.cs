@@ -2449,7 +2449,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
 
         // A template with number placeholders and no date tokens is treated as a number format.
         // For example, '999,999.99' becomes the .NET pattern '###,###.##'.
-        if (Regex.IsMatch(f.Value, @"[9D0G]") && !Regex.IsMatch(f.Value, @"YY|MM|DD|HH|MI|SS"))
+        if (Regex.IsMatch(f.Value, @"[9D0G]") && !Regex.IsMatch(f.Value, @"YY|MM|DD|HH|MI|SS|Day|Dy"))
         {
             // to_char(n, '999,999.99') formats to its own pattern; .NET formats the value.
             return $"FORMAT({Value(args[0])}, {ctx.Literal(f.Value.Replace('9', '#').Replace('D', '.').Replace('G', ','))})"
