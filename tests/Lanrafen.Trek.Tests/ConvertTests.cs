@@ -48,7 +48,8 @@ public class ConvertTests
     public void PostgreSqlEnvironmentConvertsToEveryTarget()
     {
         // A body PostgreSQL did not check is kept for review rather than failing the run.
-        using var pg = Db.Pg(PgSample, "SET check_function_bodies = off; CREATE FUNCTION pick() RETURNS int LANGUAGE sql AS $$ CASE WHEN true THEN 1 END $$");
+        using var pg = Db.Pg(PgSample, "SET check_function_bodies = off; CREATE FUNCTION pick() RETURNS int LANGUAGE sql AS $$ CASE WHEN true THEN 1 END $$",
+            "CREATE TRIGGER orders_note_upd BEFORE UPDATE ON orders FOR EACH ROW WHEN (NEW.note IS NULL) EXECUTE FUNCTION trg_note()");
         var src = Trek.NewDir();
         Trek.Ok("-C", src, "init", "--provider", "postgresql", "--no-agents-file");
         Target(src, pg.Conn);
@@ -57,6 +58,8 @@ public class ConvertTests
         // PgToSqlite: a BEFORE trigger that sets NEW becomes an AFTER trigger that updates the row.
         var lite = Convert(from, "sqlite");
         Assert.Contains("CREATE TRIGGER \"orders_note\" AFTER INSERT ON \"orders\"", Read(lite, "repeatable/triggers/orders_note.sql"));
+        // The trigger's WHEN tests the row as it came, not the value the function assigns.
+        Assert.Contains("FOR EACH ROW WHEN NEW.\"note\" IS NULL\n", Read(lite, "repeatable/triggers/orders_note_upd.sql"));
         // PgToTSql
         var tsql = Convert(from, "sqlserver");
         Assert.Contains("CREATE OR ALTER TRIGGER [dbo].[orders_note] ON [dbo].[orders]", Read(tsql, "repeatable/triggers/dbo.orders_note.sql"));

@@ -146,6 +146,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                         : "(SELECT " + (columns.Count == 0 ? "NULL" : string.Join(", ", columns.Select(c => "NULL AS " + gu.Ident(c)))) + " WHERE 0)";
                 }
             }
+            string when = definition.Condition is null ? string.Empty : " WHEN " + printer.Expr(new PgParser(definition.Condition).ExpressionOnly());
             var flattener = new Flattener(gu, printer, issues, definition.When, table, source);
             flattener.Block(block, null);
             string timing = definition.When;
@@ -157,7 +158,6 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                 timing = "AFTER";
             }
             string events = ev + (ev == "UPDATE" && definition.UpdateOf.Count > 0 ? " OF " + string.Join(", ", definition.UpdateOf.Select(gu.Ident)) : string.Empty);
-            string when = definition.Condition is null ? string.Empty : " WHEN " + printer.Expr(new PgParser(definition.Condition).ExpressionOnly());
             sql.Append($"DROP TRIGGER IF EXISTS {name};\n");
             sql.Append($"CREATE TRIGGER {name} {timing} {events} ON {table} FOR EACH ROW{when}\nBEGIN\n");
             // SQLite rejects an empty trigger body, so a no-op SELECT stands in when nothing was
@@ -276,6 +276,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                     {
                         string column = parts[1];
                         string actual = printer.Expr(assignNew.Value);
+                        string previous = printer.NameReplacements.GetValueOrDefault("new." + column, "NEW." + gu.Ident(column));
                         WritesNew = true;
                         string? key = source?.PrimaryKey?.Columns is { Count: > 0 } keys
                             ? string.Join(" AND ", keys.Select(k => gu.Ident(k) + " = NEW." + gu.Ident(k)))
@@ -285,11 +286,11 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                         // would have run.
                         Statements.Add($"UPDATE {table} SET {gu.Ident(column)} = {actual} WHERE {And(key, effective)};");
                         // Later reads of NEW.column must see the assigned value. Under a guard, a
-                        // CASE keeps the old NEW value when the branch did not run, because SQLite
+                        // CASE keeps the previous NEW value when the branch did not run, because SQLite
                         // cannot change NEW itself.
                         printer.NameReplacements["new." + column] = effective is null
                             ? "(" + actual + ")"
-                            : $"(CASE WHEN {effective} THEN {actual} ELSE NEW.{gu.Ident(column)} END)";
+                            : $"(CASE WHEN {effective} THEN {actual} ELSE {previous} END)";
                     }
                     break;
 
