@@ -183,14 +183,18 @@ public class ConvertTests
             Assert.Equal("-26:03:04", Scalar(db, "SELECT Span FROM Shift"));
 
         // PostgreSQL -> SQLite: AUTOINCREMENT counters follow the copied ids.
-        using var src = Db.Pg(PgSample);
+        using var src = Db.Pg(PgSample,
+            "CREATE VIEW week_of AS SELECT extract(week FROM date '2021-01-03') AS w");
         var lite = Convert(["--from-provider", "postgresql", "--connection-string", src.Conn], "sqlite");
         var file = Path.Combine(lite, "copy.db");
         Target(lite, $"Data Source={file}");
         Trek.Ok("-C", lite, "deploy");
         Assert.Contains("copied 5 row(s)", Trek.Ok("convert", "data", "--from-provider", "postgresql", "--connection-string", src.Conn, "--target", lite));
         using (var db = new SqliteConnection($"Data Source={file};Pooling=false"))
+        {
             Assert.Equal(3L, Scalar(db, "SELECT seq FROM sqlite_sequence WHERE name = 'orders'"));
+            Assert.Equal(53L, Scalar(db, "SELECT w FROM week_of")); // ISO week
+        }
 
         // SQLite -> MariaDB
         var srcFile = Path.Combine(Trek.NewDir(), "src.db");

@@ -2038,6 +2038,13 @@ internal sealed class PgToTSqlTranslator : ITranslator
             lower = lower[..clock.Index];
         }
 
+        // Other text than the pieces, such as "ago", rejects the interval; spaces, commas, '@'
+        // and the clock's '+' are noise.
+        if (Regex.Replace(lower, @"(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)|[\s,@+]", string.Empty).Length > 0)
+        {
+            return null;
+        }
+
         foreach (System.Text.RegularExpressions.Match m in Regex.Matches(lower, @"(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)"))
         {
             var part = m.Groups["u"].Value switch
@@ -2088,7 +2095,9 @@ internal sealed class PgToTSqlTranslator : ITranslator
         "doy" => "DATEPART(dayofyear, " + source + ")",
         "milliseconds" => "DATEPART(millisecond, " + source + ")",
         "microseconds" => "DATEPART(microsecond, " + source + ")",
-        "month" or "day" or "minute" or "second" or "year" or "week" or "hour" or "quarter" => $"DATEPART({field}, {source})",
+        // PostgreSQL's week is the ISO week.
+        "week" => $"DATEPART(iso_week, {source})",
+        "month" or "day" or "minute" or "second" or "year" or "hour" or "quarter" => $"DATEPART({field}, {source})",
         "isoyear" => $"YEAR(DATEADD(day, 26 - DATEPART(iso_week, {source}), {source}))",
         _ => Unsupported("date field " + field + " not translated", "extract(" + field + " from ...)", "NULL"),
     };

@@ -132,6 +132,12 @@ internal sealed partial class SqlPrinter
     static List<(string Unit, string Count)> ParseInterval(string text)
     {
         List<(string, string)> parts = [];
+        // Text outside the number-unit pairs, such as a clock part or 'ago', rejects the whole
+        // literal; spaces, commas and '@' are noise to PostgreSQL.
+        if (Regex.Replace(text.ToLowerInvariant(), @"(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)|[\s,@]", string.Empty).Length > 0)
+        {
+            return null;
+        }
         // Each number-unit pair is read in order; signs and decimals are kept as written, so '-1.5
         // hours' gives (hours, -1.5).
         foreach (Match m in Regex.Matches(text.ToLowerInvariant(), @"(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)"))
@@ -191,7 +197,7 @@ internal sealed partial class SqlPrinter
         "second" => "CAST(strftime('%f', " + source + ") AS REAL)",
         "dow" => "CAST(strftime('%w', " + source + ") AS INTEGER)",
         "doy" => "CAST(strftime('%j', " + source + ") AS INTEGER)",
-        "week" => "CAST(strftime('%W', " + source + ") AS INTEGER)",
+        "week" => "((CAST(strftime('%j', date(" + source + ", '-3 days', 'weekday 4')) AS INTEGER) - 1) / 7 + 1)",
         "epoch" => "CAST(strftime('%s', " + source + ") AS INTEGER)",
         // strftime has no quarter: January through March are quarter 1
         "quarter" => "((CAST(strftime('%m', " + source + ") AS INTEGER) + 2) / 3)",
@@ -346,11 +352,12 @@ internal sealed partial class SqlPrinter
             }
             // The caller's own mappings are put back once the body is translated.
             Dictionary<string, string> callers = new(NameReplacements, StringComparer.OrdinalIgnoreCase);
+            // Each argument is translated in the caller's context and parenthesised, so
+            // operator precedence in the body cannot split it.
+            List<string> translated = c.Args.Select(x => "(" + Expr(x) + ")").ToList();
             for (int i = 0; i < header.Args.Count; i++)
             {
-                // Each argument is translated in the caller's context and parenthesised, so
-                // operator precedence in the body cannot split it.
-                string a = "(" + Expr(c.Args[i]) + ")";
+                string a = translated[i];
                 if (header.Args[i].Name is string name)
                 {
                     NameReplacements[name] = a;
