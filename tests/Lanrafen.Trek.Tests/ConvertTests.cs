@@ -184,7 +184,8 @@ public class ConvertTests
 
         // PostgreSQL -> SQLite: AUTOINCREMENT counters follow the copied ids.
         using var src = Db.Pg(PgSample,
-            "CREATE VIEW week_of AS SELECT extract(week FROM date '2021-01-03') AS w");
+            "CREATE VIEW week_of AS SELECT extract(week FROM date '2021-01-03') AS w",
+            "CREATE VIEW ann_names AS SELECT string_agg(DISTINCT c.name, '; ') AS names FROM orders o JOIN customer c ON c.id = o.customer_id WHERE o.customer_id = 1");
         var lite = Convert(["--from-provider", "postgresql", "--connection-string", src.Conn], "sqlite");
         var file = Path.Combine(lite, "copy.db");
         Target(lite, $"Data Source={file}");
@@ -194,6 +195,7 @@ public class ConvertTests
         {
             Assert.Equal(3L, Scalar(db, "SELECT seq FROM sqlite_sequence WHERE name = 'orders'"));
             Assert.Equal(53L, Scalar(db, "SELECT w FROM week_of")); // ISO week
+            Assert.Equal("Ann", Scalar(db, "SELECT names FROM ann_names"));
         }
 
         // SQLite -> MariaDB

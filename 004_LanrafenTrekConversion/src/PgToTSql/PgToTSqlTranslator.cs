@@ -2375,7 +2375,8 @@ internal sealed class PgToTSqlTranslator : ITranslator
             "random" => "RAND()",
             "gen_random_uuid" or "uuid_generate_v4" => "NEWID()",
             "nextval" => NextVal(args),
-            "string_agg" => $"STRING_AGG({A(0)}, {A(1)})" + (c.OrderBy.Count > 0 ? " WITHIN GROUP (" + OrderBy(c.OrderBy) + ")" : string.Empty),
+            "string_agg" => $"STRING_AGG({A(0)}, {A(1)})" + (c.OrderBy.Count > 0 ? " WITHIN GROUP (" + OrderBy(c.OrderBy) + ")" : string.Empty)
+                + (c.Distinct ? Note("STRING_AGG has no DISTINCT: repeated values are joined again") : string.Empty),
 
             "bool_and" or "every" => "MIN(CASE WHEN " + Pred(args[0]) + " THEN 1 ELSE 0 END)",
             "bool_or" => "MAX(CASE WHEN " + Pred(args[0]) + " THEN 1 ELSE 0 END)",

@@ -81,7 +81,12 @@ internal sealed partial class SqlPrinter
                 // Only the value is passed as an aggregate argument, so a FILTER wraps the value
                 // and never the separator. PostgreSQL's separator becomes group_concat's second
                 // argument, and a missing one defaults to a comma.
-                return Aggregate("group_concat", c, [.. args.Take(1)], args.Count > 1 ? Arg(1) : "','");
+                // Under DISTINCT a comma separator is left to group_concat's default, since SQLite
+                // takes only one argument there; another separator joins the distinct values that
+                // json_group_array collects.
+                if (c.Distinct && args.Count > 1 && StringArg(args[1]) != ",")
+                    return "(SELECT group_concat(value, " + Arg(1) + ") FROM json_each(" + Aggregate("json_group_array", c, [.. args.Take(1)]) + "))";
+                return Aggregate("group_concat", c, [.. args.Take(1)], c.Distinct && (args.Count < 2 || StringArg(args[1]) == ",") ? null : args.Count > 1 ? Arg(1) : "','");
             case "array_agg" or "jsonb_agg" or "json_agg":
                 return Aggregate("json_group_array", c, args);
 
@@ -114,7 +119,8 @@ internal sealed partial class SqlPrinter
                 // Each operand is therefore coalesced to an empty string.
                 return "(" + Join(" || ", args.Select(e => "COALESCE(" + Expr(e) + ", '')")) + ")";
             case "concat_ws":
-                return "(" + Join(" || " + Arg(0) + " || ", args.Skip(1).Select(e => "COALESCE(" + Expr(e) + ", '')")) + ")";
+                // Each non-NULL value gets the separator in front of it, and the first separator is cut off.
+                return "substr(" + Join(" || ", args.Skip(1).Select(e => "COALESCE((" + Arg(0) + ") || (" + Expr(e) + "), '')")) + ", length(" + Arg(0) + ") + 1)";
             case "repeat":
                 // hex(zeroblob(n)) is n pairs of zeros, and each pair is replaced by the text.
                 return $"replace(hex(zeroblob({Arg(1)})), '00', {Arg(0)})";
@@ -182,7 +188,8 @@ internal sealed partial class SqlPrinter
             case "jsonb_build_array" or "json_build_array":
                 return "json_array(" + ArgList() + ")";
             case "to_jsonb" or "to_json":
-                return "json(" + Arg(0) + ")";
+                // json_quote() turns NULL into 'null', where to_json() gives NULL.
+                return "nullif(json_quote(" + Arg(0) + "), 'null')";
 
             case "current_catalog" or "current_schema" or "current_user" or "current_role"
                 or "session_user" or "user" or "current_database":
@@ -239,7 +246,7 @@ internal sealed partial class SqlPrinter
                 return $"strpos({Fx(0)}, {Fx(1)})";
             case "group_concat":
                 // string_agg's separator has no default, and SQLite's default is a comma.
-                return $"string_agg(CAST({Fx(0)} AS text), {(args.Count > 1 ? Fx(1) : "','")}{(c.OrderBy.Count > 0 ? " " + OrderBy(c.OrderBy) : Empty)})";
+                return $"string_agg({(c.Distinct ? "DISTINCT " : Empty)}CAST({Fx(0)} AS text), {(args.Count > 1 ? Fx(1) : "','")}{(c.OrderBy.Count > 0 ? " " + OrderBy(c.OrderBy) : Empty)}){(c.Filter is null ? Empty : " FILTER (WHERE " + Expr(c.Filter) + ")")}";
             case "total":
                 // SQLite's total() returns 0 over no rows or only NULLs, where sum() returns NULL,
                 // hence the coalesce.
@@ -334,16 +341,25 @@ internal sealed partial class SqlPrinter
         e is not null && StringArg(e) != "now" ? "CAST(" + Expr(e) + " AS timestamp)" : "now()";
 
     /// <summary>
-    /// '%S' is replaced before '%f', so the SS that '%f' produces is not converted again. '%%' is
-    /// handled last, so an escaped percent ends up as a single '%'.
+    /// Each directive is read once, so the SS that '%f' produces is not converted again, and an
+    /// escaped percent ends up as a single '%'. Other letters are quoted so that to_char copies them.
     /// </summary>
-    private static string FromStrftime(string fmt) =>
-        fmt.Replace("%Y", "YYYY", StringComparison.Ordinal).Replace("%m", "MM", StringComparison.Ordinal)
-            .Replace("%d", "DD", StringComparison.Ordinal).Replace("%H", "HH24", StringComparison.Ordinal)
-            .Replace("%M", "MI", StringComparison.Ordinal).Replace("%S", "SS", StringComparison.Ordinal)
-            .Replace("%f", "SS.MS", StringComparison.Ordinal).Replace("%j", "DDD", StringComparison.Ordinal)
-            .Replace("%w", "D", StringComparison.Ordinal).Replace("%W", "WW", StringComparison.Ordinal)
-            .Replace("%%", "%", StringComparison.Ordinal);
+    private static string FromStrftime(string fmt)
+    {
+        var b = new StringBuilder();
+        for (int i = 0; i < fmt.Length; ++i)
+        {
+            var d = fmt[i] == '%' && i + 1 < fmt.Length ? fmt[i + 1] switch
+            {
+                'Y' => "YYYY", 'm' => "MM", 'd' => "DD", 'H' => "HH24", 'M' => "MI", 'S' => "SS",
+                'f' => "SS.MS", 'j' => "DDD", 'w' => "D", 'W' => "WW", '%' => "%", _ => null,
+            } : null;
+            if (d is not null) { b.Append(d); ++i; }
+            else if (char.IsLetter(fmt[i])) b.Append('"').Append(fmt[i]).Append('"');
+            else b.Append(fmt[i] == '"' ? "\\\"" : fmt[i].ToString());
+        }
+        return b.ToString();
+    }
 
     private string SqliteDate(string function, List<PgToTSql.PgExpr> args)
     {
