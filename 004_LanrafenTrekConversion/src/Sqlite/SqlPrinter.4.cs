@@ -126,6 +126,8 @@ internal sealed partial class SqlPrinter
       {
         if (this.toSqlite)
           keyword = "INSERT " + oc;
+        else if (this.toMySql && oc == "OR IGNORE")
+          keyword = "INSERT IGNORE";
         else
           conflict = oc == "OR IGNORE" ? " ON CONFLICT DO NOTHING" : this.Note("INSERT " + oc + " has no direct counterpart: use ON CONFLICT (...) DO UPDATE");
       }
