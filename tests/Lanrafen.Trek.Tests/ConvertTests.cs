@@ -49,7 +49,8 @@ public class ConvertTests
     {
         // A body PostgreSQL did not check is kept for review rather than failing the run.
         using var pg = Db.Pg(PgSample, "SET check_function_bodies = off; CREATE FUNCTION pick() RETURNS int LANGUAGE sql AS $$ CASE WHEN true THEN 1 END $$",
-            "CREATE TRIGGER orders_note_upd BEFORE UPDATE ON orders FOR EACH ROW WHEN (NEW.note IS NULL) EXECUTE FUNCTION trg_note()");
+            "CREATE TRIGGER orders_note_upd BEFORE UPDATE ON orders FOR EACH ROW WHEN (NEW.note IS NULL) EXECUTE FUNCTION trg_note()",
+            "CREATE VIEW next_day AS SELECT date '2024-12-31' + 1 AS d");
         var src = Trek.NewDir();
         Trek.Ok("-C", src, "init", "--provider", "postgresql", "--no-agents-file");
         Target(src, pg.Conn);
@@ -71,6 +72,7 @@ public class ConvertTests
             var my = Convert(from, to);
             Assert.Contains("CREATE OR REPLACE VIEW `customer_totals`", Read(my, "repeatable/views/customer_totals.sql"));
             Assert.Contains("COLLATE=" + collation, Read(my, "changes/convert-tables/deploy.sql"));
+            Assert.Contains("CAST('2024-12-31' AS DATE) + INTERVAL (1) DAY", Read(my, "repeatable/views/next_day.sql"));
         }
     }
 

@@ -1914,6 +1914,17 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 return Unsupported("operator " + b.Op + " has no SQL Server counterpart", Show(b), "NULL");
         }
 
+        // date ± integer counts days in PostgreSQL; SQL Server cannot add an int to a date.
+        if (b.Op is "+" or "-" && IsDateLike(b.Left) && !IsDateLike(b.Right))
+        {
+            return DateAdd(Value(b.Left), [("day", Value(b.Right))], negate: b.Op == "-");
+        }
+
+        if (b.Op == "+" && IsDateLike(b.Right) && !IsDateLike(b.Left))
+        {
+            return DateAdd(Value(b.Right), [("day", Value(b.Left))], negate: false);
+        }
+
         // Subtracting two dates gives days in PostgreSQL.
         if (b.Op == "-" && IsDateLike(b.Left) && IsDateLike(b.Right))
         {

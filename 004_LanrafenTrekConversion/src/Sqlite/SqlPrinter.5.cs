@@ -67,6 +67,11 @@ internal sealed partial class SqlPrinter
 			return Unsupported("interval arithmetic not translated (only literal intervals and n * interval are)", Show(b), "NULL");
 		if (b.Op == "-" && IsDate(b.Left) && IsDate(b.Right))
 			return $"DATEDIFF({Expr(b.Left)}, {Expr(b.Right)})";
+		// date ± integer counts days in PostgreSQL; MySQL needs an INTERVAL to keep a date.
+		if (b.Op is "+" or "-" && IsDate(b.Left) && IsInteger(b.Right))
+			return $"{Expr(b.Left)} {b.Op} INTERVAL ({Expr(b.Right)}) DAY";
+		if (b.Op == "+" && IsInteger(b.Left) && IsDate(b.Right))
+			return $"{Expr(b.Right)} + INTERVAL ({Expr(b.Left)}) DAY";
 		if (b.Op == "-" && IsTimestamp(b.Left) && IsTimestamp(b.Right))
 			return Unsupported("subtracting timestamps gives an interval in PostgreSQL; in " + My
 				+ " use TIMESTAMPDIFF()", Show(b), "NULL");

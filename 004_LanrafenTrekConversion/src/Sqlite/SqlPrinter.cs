@@ -283,6 +283,11 @@ internal sealed partial class SqlPrinter
         // days becomes 2.
         if (toSqlite && b.Op == "-" && IsDateLike(b.Left) && IsDateLike(b.Right))
             return $"CAST(julianday({Expr(b.Left)}) - julianday({Expr(b.Right)}) AS INTEGER)";
+        // date ± integer counts days in PostgreSQL; SQLite would read the date text as a number.
+        if (toSqlite && b.Op is "+" or "-" && IsDate(b.Left) && IsInteger(b.Right))
+            return $"date({Expr(b.Left)}, {(b.Op == "-" ? "-" : string.Empty)}({Expr(b.Right)}) || ' days')";
+        if (toSqlite && b.Op == "+" && IsInteger(b.Left) && IsDate(b.Right))
+            return $"date({Expr(b.Right)}, ({Expr(b.Left)}) || ' days')";
         // This check must run after the date checks, so it only sees JSON path operators and not
         // arithmetic.
         if (toSqlite && b.Op is "->" or "->>" or "#>" or "#>>") return Json(b);
