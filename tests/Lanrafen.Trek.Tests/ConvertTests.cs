@@ -73,6 +73,8 @@ public class ConvertTests
             Assert.Contains("CREATE OR REPLACE VIEW `customer_totals`", Read(my, "repeatable/views/customer_totals.sql"));
             Assert.Contains("COLLATE=" + collation, Read(my, "changes/convert-tables/deploy.sql"));
             Assert.Contains("CAST('2024-12-31' AS DATE) + INTERVAL (1) DAY", Read(my, "repeatable/views/next_day.sql"));
+            // (0)::numeric stays 0, not a DECIMAL(65,30) that prints thirty zeros.
+            Assert.Contains("COALESCE(SUM(`o`.`total`), 0)", Read(my, "repeatable/views/customer_totals.sql"));
         }
     }
 

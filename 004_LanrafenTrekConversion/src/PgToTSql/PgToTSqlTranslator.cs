@@ -2140,6 +2140,13 @@ internal sealed class PgToTSqlTranslator : ITranslator
             return "NULL";
         }
 
+        // A fraction cast to an integer type is rounded, as PostgreSQL does; CAST alone truncates.
+        if (Unparen(c.Operand) is PgLiteral { Kind: LiteralKind.Number } fraction && !fraction.Value.All(char.IsDigit)
+            && t is "integer" or "int" or "int4" or "int8" or "bigint" or "smallint")
+        {
+            return $"CAST(ROUND({fraction.Value}, 0) AS {TypeMapper.PgToTSql(c.Type, ctx).Type})";
+        }
+
         // A cast on a numeric literal (::bigint) is dropped: the literal keeps its own type.
         if (Unparen(c.Operand) is PgLiteral { Kind: LiteralKind.Number } num
             && t is "numeric" or "decimal" or "integer" or "int" or "int4" or "int8" or "real" or "bigint" or "smallint" or "double precision")

@@ -237,10 +237,10 @@ internal sealed partial class SqlPrinter
             return Lit(text);
         }
         // Into SQLite a numeric literal stays as it is written; the column's affinity
-        // converts it on assignment.
+        // converts it on assignment. A fraction cast to an integer is rounded, as PostgreSQL does.
         if (toSqlite && Unparen(c.Operand) is PgLiteral { Kind: LiteralKind.Number } n)
         {
-            return n.Value;
+            return Affinity(mapped.Type) == "INTEGER" && !n.Value.All(char.IsDigit) ? $"CAST(round({n.Value}) AS INTEGER)" : n.Value;
         }
         // SQLite only casts to its five affinities, so the mapped type is reduced to one; other
         // targets get the mapped type name.

@@ -55,9 +55,10 @@ internal sealed partial class SqlPrinter
         // JSON produces: only a string needs converting.
         if (toMariaDb && t == "JSON")
             return Expr(c.Operand);
-        // A literal that can be written back as a number is the literal itself.
-        if ((t == "SIGNED" || t == "FLOAT" || t == "DOUBLE" || t?.StartsWith("DECIMAL", StringComparison.Ordinal) == true)
-            && Unparen(c.Operand) is PgLiteral lit && lit.Kind == LiteralKind.Number)
+        // A literal that can be written back as a number is the literal itself; so is one cast
+        // to an unbounded numeric, which rounds nothing.
+        if (Unparen(c.Operand) is PgLiteral lit && lit.Kind == LiteralKind.Number
+            && (t == "FLOAT" || t == "DOUBLE" || t == "DECIMAL(65,30)" || (t == "SIGNED" && lit.Value.TrimStart('-').All(char.IsDigit))))
             return lit.Value;
         if (t != null)
             return $"CAST({Expr(c.Operand)} AS {t})";
@@ -255,6 +256,7 @@ internal sealed partial class SqlPrinter
         {
             "nextval" => "NEXTVAL(" + q + ")",
             "currval" => "LASTVAL(" + q + ")",
+            _ when args.Count == 2 => "SETVAL(" + q + ", " + Expr(args[1]) + ")",
             _ when args.Count == 3 && Unparen(args[2]) is PgLiteral flag
                    && flag.Kind is LiteralKind.True or LiteralKind.False
                 => "SETVAL(" + q + ", " + Expr(args[1])
