@@ -138,7 +138,8 @@ public class ConvertTests
         schema.Code.Add(new(PortableCodeKind.Function, new("dbo", "OrderCount"),
             "CREATE FUNCTION dbo.OrderCount(@min decimal(10,2)) RETURNS int AS BEGIN RETURN (SELECT COUNT(*) FROM dbo.Orders WHERE Total >= @min); END"));
         schema.Code.Add(new(PortableCodeKind.Trigger, new("dbo", "OrdersNote"),
-            "CREATE TRIGGER dbo.OrdersNote ON dbo.Orders AFTER INSERT AS BEGIN SET NOCOUNT ON; UPDATE o SET Note = N'none' FROM dbo.Orders o JOIN inserted i ON i.Id = o.Id WHERE i.Note IS NULL; END")
+            "CREATE TRIGGER dbo.OrdersNote ON dbo.Orders AFTER INSERT AS BEGIN SET NOCOUNT ON; UPDATE o SET Note = N'none' FROM dbo.Orders o JOIN inserted i ON i.Id = o.Id WHERE i.Note IS NULL;"
+            + " UPDATE dbo.Orders SET Total = DATEPART(weekday, GETDATE()) FROM inserted i WHERE Orders.Id = i.Id; DELETE FROM dbo.Orders FROM inserted i WHERE Orders.Id = i.Id AND i.Total < 0; END")
             { Table = new("dbo", "Orders") });
         string Script(string target, string path) =>
             ConversionProject.Build(schema, new ConversionOptions { TargetProvider = target }).Project.Repeatables.Single(r => r.Path == path).Script;
@@ -151,6 +152,8 @@ public class ConvertTests
         var trigger = Script("postgresql", "triggers/public.ordersnote.sql");
         Assert.Contains("REFERENCING NEW TABLE AS inserted", trigger);
         Assert.Contains("FOR EACH STATEMENT EXECUTE FUNCTION \"public\".\"ordersnote_fn\"()", trigger);
+        Assert.Contains("UPDATE \"public\".\"orders\" SET \"total\" = CAST(date_part('dow', LOCALTIMESTAMP) + 1 AS integer) FROM inserted AS \"i\" WHERE (\"orders\".\"id\" = \"i\".\"id\");", trigger);
+        Assert.Contains("DELETE FROM \"public\".\"orders\" USING inserted AS \"i\" WHERE (", trigger);
         // SQL Server to SQLite and to MySQL go through PostgreSQL.
         Assert.Contains("CREATE VIEW \"BigOrders\" AS\nSELECT \"Id\", coalesce(\"Note\", '') AS \"Note\" FROM \"Orders\" WHERE \"Total\" > 100 LIMIT 10;", Script("sqlite", "views/BigOrders.sql"));
         Assert.Contains("CREATE OR REPLACE VIEW `BigOrders` AS\nSELECT `Id`, COALESCE(`Note`, '') AS `Note` FROM `Orders` WHERE `Total` > 100 LIMIT 10;", Script("mysql", "views/BigOrders.sql"));

@@ -800,6 +800,16 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
     return null;
   }
 
+  // true when the FROM clause names the table itself without an alias
+  private static bool NamesTable(IEnumerable<TableReference> references, string name) =>
+    references.Any(reference => reference switch
+    {
+      NamedTableReference named => named.Alias == null && named.SchemaObject.BaseIdentifier.Value.Equals(name, StringComparison.OrdinalIgnoreCase),
+      JoinTableReference join => NamesTable([join.FirstTableReference, join.SecondTableReference], name),
+      JoinParenthesisTableReference parenthesis => NamesTable([parenthesis.Join], name),
+      _ => false,
+    });
+
   private void Update(UpdateStatement update, Body body)
   {
     var spec = update.UpdateSpecification;
@@ -829,11 +839,13 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
 
     if (spec.FromClause != null)
     {
-      // the FROM clause names the target again, so the written row is matched to it by ctid
+      // when the FROM clause names the target again, the written row is matched to it by ctid
+      var repeated = alias != table || spec.Target is not NamedTableReference named
+        || NamesTable(spec.FromClause.TableReferences, named.SchemaObject.BaseIdentifier.Value);
       var from = " FROM " + string.Join(", ", spec.FromClause.TableReferences.Select(TableRef));
-      var where = " WHERE trek_target.ctid = " + alias + ".ctid"
-        + (spec.WhereClause?.SearchCondition is { } condition ? " AND (" + Bool(condition) + ")" : "");
-      body.Line($"{with}UPDATE {table} AS trek_target SET {string.Join(", ", assignments)}{from}{where}{Output(spec.OutputClause, spec.OutputIntoClause)};");
+      var where = (repeated ? " WHERE trek_target.ctid = " + alias + ".ctid" : "")
+        + (spec.WhereClause?.SearchCondition is { } condition ? (repeated ? " AND (" : " WHERE (") + Bool(condition) + ")" : "");
+      body.Line($"{with}UPDATE {table}{(repeated ? " AS trek_target" : "")} SET {string.Join(", ", assignments)}{from}{where}{Output(spec.OutputClause, spec.OutputIntoClause)};");
     }
     else
     {
@@ -858,9 +870,11 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
 
     if (spec.FromClause != null)
     {
-      var where = " WHERE trek_target.ctid = " + alias + ".ctid"
-        + (spec.WhereClause?.SearchCondition is { } condition ? " AND (" + Bool(condition) + ")" : "");
-      body.Line($"{with}DELETE FROM {table} AS trek_target USING {string.Join(", ", spec.FromClause.TableReferences.Select(TableRef))}{where}{Output(spec.OutputClause, spec.OutputIntoClause)};");
+      var repeated = alias != table || spec.Target is not NamedTableReference named
+        || NamesTable(spec.FromClause.TableReferences, named.SchemaObject.BaseIdentifier.Value);
+      var where = (repeated ? " WHERE trek_target.ctid = " + alias + ".ctid" : "")
+        + (spec.WhereClause?.SearchCondition is { } condition ? (repeated ? " AND (" : " WHERE (") + Bool(condition) + ")" : "");
+      body.Line($"{with}DELETE FROM {table}{(repeated ? " AS trek_target" : "")} USING {string.Join(", ", spec.FromClause.TableReferences.Select(TableRef))}{where}{Output(spec.OutputClause, spec.OutputIntoClause)};");
     }
     else
     {
@@ -1359,7 +1373,11 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
       "SCOPE_IDENTITY" or "IDENT_CURRENT" =>
         "lastval()" + Note($"{name} becomes lastval(): the last sequence value this session used; prefer INSERT ... RETURNING"),
       "MONTH" or "DAY" or "YEAR" => $"CAST(date_part('{name.ToLowerInvariant()}', {arg(0)}) AS integer)", // the T-SQL date functions reduce to date_part, whose fields are lowercase
-      "DATEPART" => "CAST(date_part('" + DatePart(f.Parameters[0], f) + "', " + arg(1) + ") AS integer)", // DATEPART, DATENAME, DATEADD and DATEDIFF all take the date part as their first argument
+      "DATEPART" => DatePart(f.Parameters[0], f) is var part // DATEPART, DATENAME, DATEADD and DATEDIFF all take the date part as their first argument
+        ? part == "milliseconds"
+          ? "(CAST(floor(date_part('milliseconds', " + arg(1) + ")) AS integer) % 1000)"
+          : "CAST(date_part('" + part + "', " + arg(1) + ")" + (part == "dow" ? " + 1" : "") + " AS integer)"
+        : "",
       "DATENAME" => DateName(f.Parameters.ToList(), f),
       "DATEADD" => $"({arg(2)} + ({arg(1)}) * interval '1 {DatePart(f.Parameters[0], f)}')",
       "DATEDIFF" or "DATEDIFF_BIG" => DateDiff(DatePart(f.Parameters[0], f), arg(1), arg(2)),
@@ -1464,6 +1482,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
     {
       "month" => $"trim(to_char({Expr(args[1])}, 'Month'))",
       "dow" => $"trim(to_char({Expr(args[1])}, 'Day'))",
+      "milliseconds" => $"CAST(CAST(floor(date_part('milliseconds', {Expr(args[1])})) AS integer) % 1000 AS text)",
       _ => $"CAST(date_part('{part}', {Expr(args[1])}) AS text)",
     };
   }
