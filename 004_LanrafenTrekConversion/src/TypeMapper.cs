@@ -344,7 +344,7 @@ public static partial class TypeMapper
                 return new TypeMapping("LONGTEXT", null, null, Text: true);
 
             case "bytea" or "blob" or "image": return new("LONGBLOB");
-            case "binary" when args.Length > 0: return new TypeMapping($"BINARY({Arg(0, 1)})");
+            case "binary" when args.Length > 0 && Arg(0, 1) <= 255: return new TypeMapping($"BINARY({Arg(0, 1)})");
             case "binary":
                 return new("LONGBLOB");
             case "varbinary" when args.Length == 0 || Max():
@@ -691,7 +691,7 @@ public static partial class TypeMapper
             case "VARCHAR" or "NVARCHAR" or "NATIVE CHARACTER" or "CHARACTER VARYING" or "VARYING CHARACTER" when args.Length > 0:
                 return new(pg ? $"varchar({Arg(0, 255)})" : Arg(0, 255) > 4000 ? "nvarchar(max)" : $"nvarchar({Arg(0, 255)})", null, null, Text: true);
             case "CHAR" or "CHARACTER" or "NCHAR" when args.Length > 0:
-                return new(pg ? $"char({Arg(0, 1)})" : $"nchar({Math.Min(Arg(0, 1), 4000)})", null, null, Text: true);
+                return new(pg ? $"char({Arg(0, 1)})" : Arg(0, 1) > 4000 ? "nvarchar(max)" : $"nchar({Arg(0, 1)})", null, null, Text: true);
             case "JSON" or "JSONB":
                 return pg ? new TypeMapping("jsonb") : new TypeMapping("nvarchar(max)", "ISJSON({0}) = 1", null, Text: true);
         }

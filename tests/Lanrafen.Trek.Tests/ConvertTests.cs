@@ -207,7 +207,7 @@ public class ConvertTests
 
         // SQLite -> MariaDB
         var srcFile = Path.Combine(Trek.NewDir(), "src.db");
-        using (var db = new SqliteConnection($"Data Source={srcFile};Pooling=false")) Exec(db, SqliteSample);
+        using (var db = new SqliteConnection($"Data Source={srcFile};Pooling=false")) Exec(db, SqliteSample + "CREATE TABLE blobs (id INTEGER PRIMARY KEY, hash BINARY(300));");
         using var target = Db.Maria();
         string[] fromLite = ["--from-provider", "sqlite", "--connection-string", $"Data Source={srcFile}"];
         var my = Convert(fromLite, "mariadb");
