@@ -190,11 +190,15 @@ public class OfflineJobsTests
         Trek.Ok("-C", dir, "bundle", "create", "-o", bundle);
         Assert.Contains("bundle verified", Trek.Ok("bundle", "verify", bundle));
         var noConfig = Path.Combine(Path.GetDirectoryName(bundle)!, "n.zip");
+        File.WriteAllBytes(Path.Combine(dir, "changes/a/data.bin"), [0xFF, 0x0D, 0x0A, 0x00]);
         Trek.Ok("-C", dir, "bundle", "create", "-o", noConfig, "--no-config");
         using (var zip = ZipFile.OpenRead(noConfig))
         {
             Assert.Null(zip.GetEntry("trek.yaml"));
             Assert.NotNull(zip.GetEntry("changes/a/deploy.sql"));
+            using var data = new MemoryStream();
+            zip.GetEntry("changes/a/data.bin")!.Open().CopyTo(data);
+            Assert.Equal([0xFF, 0x0D, 0x0A, 0x00], data.ToArray());
         }
         using (var zip = ZipFile.Open(bundle, ZipArchiveMode.Update))
         {

@@ -77,7 +77,11 @@ public static class ProjectBundle
             .Order(StringComparer.Ordinal)
             .Select(p => (
                 Path: p,
-                Bytes: Encoding.UTF8.GetBytes(ContentHasher.Normalize(File.ReadAllText(Path.Combine(root, p), Encoding.UTF8)))))
+                // Scripts, the plan and the config ship normalized, so a CRLF checkout packs the same;
+                // any other file in a change folder is data and ships byte for byte.
+                Bytes: p.StartsWith("changes/", StringComparison.Ordinal) && !p.EndsWith(".sql", StringComparison.OrdinalIgnoreCase)
+                    ? File.ReadAllBytes(Path.Combine(root, p))
+                    : Encoding.UTF8.GetBytes(ContentHasher.Normalize(File.ReadAllText(Path.Combine(root, p), Encoding.UTF8)))))
             .ToList();
 
         var files = data
