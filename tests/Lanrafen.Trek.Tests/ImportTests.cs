@@ -168,10 +168,18 @@ public class ImportTests
                 COMMIT;
 
                 """,
+            ["down-idempotent.sql"] = """
+                IF EXISTS (SELECT * FROM [__EFMigrationsHistory] WHERE [MigrationId] = N'20240201000000_AddRating')
+                BEGIN
+                    DELETE FROM [__EFMigrationsHistory] WHERE [MigrationId] = N'20240201000000_AddRating';
+                END;
+
+                """,
             ["App/App.csproj"] = "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>\n",
         });
         string[] scripts = ["import", "ef", Path.Combine(src, "up.sql"), "--down", Path.Combine(src, "down.sql")];
         Assert.Contains("changes/add-rating (revert)", Trek.Ok(["-C", Path.Combine(src, "dry"), .. scripts, "--dry-run"]));
+        Assert.Contains("--idempotent", Trek.Expect(1, "-C", Path.Combine(src, "dry"), "import", "ef", Path.Combine(src, "up.sql"), "--down", Path.Combine(src, "down-idempotent.sql"), "--dry-run"));
         var dir = Trek.NewDir();
         Trek.Ok(["-C", dir, .. scripts]);
         var file = Path.Combine(dir, "new.db");

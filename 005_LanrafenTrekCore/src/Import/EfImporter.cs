@@ -55,6 +55,12 @@ public static partial class EfImporter
                 + "__EFMigrationsHistory first. Write it without: dotnet ef migrations script -o up.sql");
         }
 
+        if (options.DownScript != null && IdempotentRegex().IsMatch(options.DownScript))
+        {
+            throw new MigrationException("The down script was written with --idempotent: every statement checks "
+                + "__EFMigrationsHistory first. Write it without: dotnet ef migrations script <last migration> 0 -o down.sql");
+        }
+
         // The up script is split at each history insert, so the SQL before an insert is that
         // migration's Up(); a script with no insert yields no migration at all.
         var ups = Split(options.UpScript, InsertRegex());
@@ -251,7 +257,7 @@ public static partial class EfImporter
     /// $EF$ block.
     /// </summary>
     [GeneratedRegex(
-        @"IF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+\*\s+FROM\s+[\[""]?__EFMigrationsHistory|\bDO\s+\$EF\$",
+        @"IF\s+(?:NOT\s+)?EXISTS\s*\(\s*SELECT\s+\*\s+FROM\s+[\[""]?__EFMigrationsHistory|\bDO\s+\$EF\$",
         RegexOptions.IgnoreCase)]
     private static partial Regex IdempotentRegex();
 
