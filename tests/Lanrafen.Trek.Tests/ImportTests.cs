@@ -254,12 +254,13 @@ public class ImportTests
                 appschema {who} # Add schema for flipr objects.
                 users [appschema] {who} # Creates table to track our users.
                 @v1.0 {who} # Tag v1.0.
+                @v1.1 {who} # Tag v1.1.
                 users [users@v1.0] {who} # Adds email to users.
                 """,
             ["deploy/appschema.sql"] = "BEGIN;\nCREATE SCHEMA flipr;\nCOMMIT;\n",
             ["revert/appschema.sql"] = "BEGIN;\nDROP SCHEMA flipr;\nCOMMIT;\n",
-            ["deploy/users@v1.0.sql"] = "CREATE TABLE flipr.users (nickname TEXT PRIMARY KEY);\n",
-            ["revert/users@v1.0.sql"] = "DROP TABLE flipr.users;\n",
+            ["deploy/users@v1.1.sql"] = "CREATE TABLE flipr.users (nickname TEXT PRIMARY KEY);\n",
+            ["revert/users@v1.1.sql"] = "DROP TABLE flipr.users;\n",
             ["deploy/users.sql"] = "ALTER TABLE flipr.users ADD email TEXT;\n",
             ["revert/users.sql"] = "ALTER TABLE flipr.users DROP COLUMN email;\n",
             ["verify/users.sql"] = "SELECT email FROM flipr.users WHERE false;\n",
@@ -269,7 +270,7 @@ public class ImportTests
         Trek.Ok("-C", dir, "import", "sqitch", src);
         var plan = File.ReadAllText(Path.Combine(dir, "trek.plan"));
         Assert.Contains("appschema !notx", plan);
-        Assert.Contains("\n@v1.0\nusers-v2 [users]", plan);
+        Assert.Contains("\n@v1.0\n@v1.1\nusers-v2 [users]", plan);
         Trek.Ok("-C", dir, "--connection-string", PgCs(db.Name), "deploy");
         Assert.Equal(["nickname", "email"], Pg(db.Name, "select column_name from information_schema.columns where table_schema = 'flipr' order by ordinal_position"));
 
@@ -282,7 +283,7 @@ public class ImportTests
                 planned_at TIMESTAMPTZ NOT NULL, planner_name TEXT NOT NULL, planner_email TEXT NOT NULL, UNIQUE(project, script_hash));
             INSERT INTO sqitch.changes (change_id, script_hash, change, project, committer_name, committer_email, planned_at, planner_name, planner_email) VALUES
                 ('c1', '{Sha1("appschema.sql")}', 'appschema', 'flipr', 'A', 'a@x', now(), 'A', 'a@x'),
-                ('c2', '{Sha1("users@v1.0.sql")}', 'users', 'flipr', 'A', 'a@x', now(), 'A', 'a@x'),
+                ('c2', '{Sha1("users@v1.1.sql")}', 'users', 'flipr', 'A', 'a@x', now(), 'A', 'a@x'),
                 ('c3', '{new string('0', 40)}', 'users', 'flipr', 'A', 'a@x', now(), 'A', 'a@x');
             """);
         string[] at = ["-C", dir, "--connection-string", PgCs(old.Name), "baseline", "--from", "sqitch", "--yes"];

@@ -74,15 +74,15 @@ public static partial class SqitchImporter
             int occurrence = seen[entry.Name] = seen.GetValueOrDefault(entry.Name) + 1;
 
             // an entry whose name comes back later in the plan was reworked; its scripts sit under name@tag,
-            // named after the first tag that follows it (deploy/reprice-order@v1.1.sql).
+            // named after the last tag before the rework (deploy/reprice-order@v1.1.sql).
             bool reworked = plan.Entries.Skip(i + 1).Any(e => e.Name == entry.Name);
             string? reworkedAs = null;
 
             if (reworked)
             {
-                // The tag is the first one anywhere after this entry, even past other changes,
-                // since Sqitch files the old script under the tag that closed that version.
-                string? next = plan.Entries.Skip(i + 1).FirstOrDefault(e => e.Tag != null)?.Tag;
+                // The tag is the last one after this entry and before the rework, even past other changes,
+                // since Sqitch files the old script under the latest tag before the rework.
+                string? next = plan.Entries.Skip(i + 1).TakeWhile(e => e.Name != entry.Name).LastOrDefault(e => e.Tag != null)?.Tag;
 
                 if (next == null)
                     throw new MigrationException($"{planFile} line {entry.Line}: '{entry.Name}' is reworked later but no tag follows it.");
