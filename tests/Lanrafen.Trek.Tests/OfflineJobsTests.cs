@@ -133,7 +133,7 @@ public class OfflineJobsTests
     public void VarsAndRenderResolveConfigAndCommandLineVariables()
     {
         var dir = Init("postgresql");
-        Edit(dir, "trek.yaml", "variables: {}", "variables:\n  schema: app\n  greeting: hi {schema}");
+        Edit(dir, "trek.yaml", "variables: {}", "variables:\n  schema: app\n  greeting: hi {schema}\n  changelog: audit");
         Trek.Ok("-C", dir, "add", "c");
         Write(dir, "changes/c/deploy.sql", "SELECT '{schema}', '$(greeting)', '{{lit}}', '{env}';\n");
         Write(dir, "changes/c/revert.sql", "SELECT '{nope}';\n");
@@ -147,6 +147,7 @@ public class OfflineJobsTests
         Assert.Contains("unknown variable {nope}", Trek.Expect(1, "-C", dir, "render", "c", "--kind", "revert"));
         Assert.Contains("variable 'nope' is not defined", Trek.Expect(1, "-C", dir, "plan", "check"));
         Assert.Matches(@"\{greeting\}\s+hi app", Trek.Ok("-C", dir, "vars"));
+        Assert.Matches(@"\{changelog\}\s+audit", Trek.Ok("-C", dir, "vars"));
     }
 
     [Fact]

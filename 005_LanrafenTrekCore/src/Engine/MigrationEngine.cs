@@ -800,7 +800,7 @@ public sealed class MigrationEngine
         // Volatile variables and those starting with "change" are left out, because these values
         // are resolved once, with no change context, and shared by every script.
         foreach (var variable in Preprocessor.Describe()
-                     .Where(v => !v.Volatile && !v.Name.StartsWith("change", StringComparison.OrdinalIgnoreCase)))
+                     .Where(v => !v.Volatile && !v.Name.Equals("change", StringComparison.OrdinalIgnoreCase) && !v.Name.StartsWith("change.", StringComparison.OrdinalIgnoreCase)))
         {
             try
             {

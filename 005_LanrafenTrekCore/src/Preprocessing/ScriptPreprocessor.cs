@@ -249,7 +249,7 @@ public sealed partial class ScriptPreprocessor
 
         // The placeholder values registered for change.* built-ins are never returned as real
         // values when no context is given.
-        if (!variables.TryGetValue(canonical, out var info) || (canonical.StartsWith("change", StringComparison.OrdinalIgnoreCase) && context is null))
+        if (!variables.TryGetValue(canonical, out var info) || ((canonical.Equals("change", StringComparison.OrdinalIgnoreCase) || canonical.StartsWith("change.", StringComparison.OrdinalIgnoreCase)) && context is null))
         {
             return null;
         }
