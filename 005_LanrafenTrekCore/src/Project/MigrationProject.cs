@@ -280,7 +280,7 @@ public sealed partial class MigrationProject
                 var name = prefix + Path.GetRelativePath(dir, path).Replace('\\', '/');
                 var text = read(path);
                 return new RepeatableScript(name, text, ContentHasher.Hash(text),
-                    RequiresHeader().Matches(text).SelectMany(m => m.Groups[1].Value.Split(' ', ',', StringSplitOptions.RemoveEmptyEntries)).ToList());
+                    RequiresHeader().Matches(text).SelectMany(m => m.Groups[1].Value.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)).ToList());
             })
             .ToList(), prefix, problems, alreadyApplied ?? new HashSet<string>());
     }
