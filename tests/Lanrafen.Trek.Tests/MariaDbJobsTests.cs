@@ -250,5 +250,8 @@ public sealed class MariaDbJobsTests : IDisposable
         Assert.Equal("IF NEW.total IS NULL THEN SET NEW.total = 0; END IF;\nEND", trigger.ActionDefinition);
         Assert.Equal("VIEW", schema.Tables.Single(t => t.Name == "v_totals").Type);
         Assert.Empty(schema.Triggers);
+        Exec("ALTER TABLE app_users ADD email TEXT; CREATE TRIGGER `audit on insert` AFTER INSERT ON app_users FOR EACH ROW DO 0", db);
+        var users = (await provider.LoadSchemaAsync(request)).Tables.Single(t => t.Name == "app_users");
+        Assert.Equal((3, "audit on insert"), (users.Columns.Count, Assert.Single(users.Triggers).Name));
     }
 }

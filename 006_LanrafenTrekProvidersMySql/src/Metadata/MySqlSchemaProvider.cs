@@ -15,6 +15,7 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
         CancellationToken cancellationToken = default)
     {
         var normalizedDatabaseIdentity = BuildDatabaseIdentity(request);
+        ColumnRowsCache.TryRemove(normalizedDatabaseIdentity, out _);
         var columnRows = await GetColumnRowsAsync(request, normalizedDatabaseIdentity, cancellationToken)
             .ConfigureAwait(false);
         await using var connection = DatabaseConnectionFactory.CreateOpenConnection(request);
@@ -218,7 +219,7 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
     {
         var targetTokenMatch = Regex.Match(
             actionDefinition,
-            @"on\s+(?<qualifiedName>`?[A-Za-z0-9_$]+`?(?:\s*\.\s*`?[A-Za-z0-9_$]+`?)*)",
+            @"\A\s*CREATE\s+(?:DEFINER\s*=\s*\S+\s+)?TRIGGER\s+(?:`(?:``|[^`])*`|[A-Za-z0-9_$]+)\s+(?:BEFORE|AFTER)\s+(?:INSERT|UPDATE|DELETE)\s+ON\s+(?<qualifiedName>`?[A-Za-z0-9_$]+`?(?:\s*\.\s*`?[A-Za-z0-9_$]+`?)*)",
             RegexOptions.IgnoreCase);
 
         if (!targetTokenMatch.Success)
