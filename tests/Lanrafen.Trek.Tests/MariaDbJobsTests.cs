@@ -195,11 +195,13 @@ public sealed class MariaDbJobsTests : IDisposable
     public void AddFromDiffBuildsAShadowAndRecordsTheChange()
     {
         Trek_("deploy");
-        Exec("CREATE TABLE app_notes (id INT PRIMARY KEY, body TEXT)", db);
+        Exec("CREATE TABLE app_lists (id INT PRIMARY KEY); CREATE TABLE app_notes (id INT PRIMARY KEY, body TEXT, list_id INT, FOREIGN KEY (list_id) REFERENCES app_lists(id))", db);
         Trek_("add", "004-notes", "--from-diff");
         Assert.Contains("CREATE TABLE `app_notes`", File.ReadAllText(Path.Combine(dir, "changes", "004-notes", "deploy.sql")));
         Assert.Contains("DROP TABLE `app_notes`", File.ReadAllText(Path.Combine(dir, "changes", "004-notes", "revert.sql")));
         Assert.Contains("up to date and certified", Trek_("status"));
+        Trek_("revert", "--last", "1", "-y");
+        Assert.DoesNotContain("app_lists", Objects(db));
     }
 
     [Fact]

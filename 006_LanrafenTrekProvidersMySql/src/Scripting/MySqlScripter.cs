@@ -137,6 +137,11 @@ public sealed partial class MySqlScripter : ISchemaScripter
             // the same script.
             foreach (var table in old.Tables.Values.Where(t => !now.Tables.ContainsKey(t.Name)).OrderBy(t => t.Name, StringComparer.Ordinal))
             {
+                foreach (var fk in table.Constraints.Where(c => c.ForeignKey))
+                {
+                    dropForeignKeys.Add($"ALTER TABLE {Q(table.Name)} DROP FOREIGN KEY {Q(fk.Name)};");
+                }
+
                 dropTables.Add($"DROP TABLE {Q(table.Name)};");
                 summary.Add($"- table {table.Name}");
                 Loss($"table {table.Name} is dropped");
