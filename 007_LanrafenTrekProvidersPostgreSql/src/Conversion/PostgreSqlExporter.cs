@@ -158,7 +158,7 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
         JOIN ns n ON n.oid = c.relnamespace
         JOIN pg_proc p ON p.oid = tg.tgfoid
         JOIN pg_namespace pn ON pn.oid = p.pronamespace
-        WHERE NOT tg.tgisinternal
+        WHERE NOT tg.tgisinternal AND NOT c.relispartition
         ORDER BY n.nspname, c.relname, tg.tgname;
         """;
 
