@@ -179,7 +179,7 @@ WHERE d.oid NOT IN (SELECT objid FROM ext)
 
 UNION ALL
 SELECT 'policy|' || n.nspname || '.' || c.relname || '|' || pol.polname || '|' || pol.polcmd::text || '|' || pol.polpermissive::text
-       || '|' || COALESCE((SELECT string_agg(CASE WHEN r = 0 THEN 'public' ELSE (SELECT rolname FROM pg_roles WHERE oid = r) END, ',' ORDER BY 1) FROM unnest(pol.polroles) r), '')
+       || '|' || COALESCE((SELECT string_agg(CASE WHEN r = 0 THEN 'public' ELSE (SELECT rolname FROM pg_roles WHERE oid = r) END, ',' ORDER BY CASE WHEN r = 0 THEN 'public' ELSE (SELECT rolname FROM pg_roles WHERE oid = r) END) FROM unnest(pol.polroles) r), '')
        || '|' || COALESCE(pg_get_expr(pol.polqual, pol.polrelid), '') || '|' || COALESCE(pg_get_expr(pol.polwithcheck, pol.polrelid), '')
 FROM pg_policy pol
 JOIN rel c ON c.oid = pol.polrelid
@@ -187,7 +187,7 @@ JOIN ns n ON n.oid = c.relnamespace
 
 UNION ALL
 SELECT 'publication|' || p.pubname || '|' || p.puballtables::text || '|' || p.pubinsert::text || ',' || p.pubupdate::text || ',' || p.pubdelete::text || ',' || p.pubtruncate::text
-       || '|' || COALESCE((SELECT string_agg(pt.schemaname || '.' || pt.tablename, ',' ORDER BY 1) FROM pg_publication_tables pt WHERE pt.pubname = p.pubname), '')
+       || '|' || COALESCE((SELECT string_agg(pt.schemaname || '.' || pt.tablename, ',' ORDER BY pt.schemaname, pt.tablename) FROM pg_publication_tables pt WHERE pt.pubname = p.pubname), '')
 FROM pg_publication p
 
 UNION ALL

@@ -210,6 +210,11 @@ public class PostgresJobsTests
             tx.Commit();
         }
         Assert.Contains("schemas are identical", Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--exit-code"));
+        Scalar(db, "CREATE POLICY p ON users TO CURRENT_USER, pg_monitor USING (true)");
+        Scalar(empty, "CREATE POLICY p ON users TO pg_monitor, CURRENT_USER USING (true)");
+        Assert.Contains("schemas are identical", Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--exit-code"));
+        Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--script", script);
+        Assert.DoesNotContain("POLICY", File.ReadAllText(script));
     }
 
     [Fact]

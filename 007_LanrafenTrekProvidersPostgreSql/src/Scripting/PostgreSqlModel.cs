@@ -519,7 +519,7 @@ FROM pg_statistic_ext st JOIN ns n ON n.oid = st.stxnamespace JOIN rel c ON c.oi
         foreach (var row in await QueryRowsAsync(
             @"SELECT (pg_identify_object('pg_policy'::regclass, pol.oid, 0)).identity AS id, (pg_identify_object('pg_class'::regclass, c.oid, 0)).identity AS tbl,
        quote_ident(pol.polname) AS name, pol.polcmd::text AS cmd, pol.polpermissive,
-       (SELECT string_agg(CASE WHEN r = 0 THEN 'PUBLIC' ELSE quote_ident(pg_get_userbyid(r)) END, ', ' ORDER BY 1) FROM unnest(pol.polroles) r) AS roles,
+       (SELECT string_agg(CASE WHEN r = 0 THEN 'PUBLIC' ELSE quote_ident(pg_get_userbyid(r)) END, ', ' ORDER BY CASE WHEN r = 0 THEN 'PUBLIC' ELSE quote_ident(pg_get_userbyid(r)) END) FROM unnest(pol.polroles) r) AS roles,
        pg_get_expr(pol.polqual, pol.polrelid) AS qual, pg_get_expr(pol.polwithcheck, pol.polrelid) AS wcheck
 FROM pg_policy pol JOIN rel c ON c.oid = pol.polrelid;"))
         {
@@ -533,7 +533,7 @@ FROM pg_policy pol JOIN rel c ON c.oid = pol.polrelid;"))
         // Publications. Subscriptions are not managed: CREATE SUBSCRIPTION's connection string holds a password.
         foreach (var row in await QueryRowsAsync(
             @"SELECT p.pubname, p.puballtables, concat_ws(', ', CASE WHEN p.pubinsert THEN 'insert' END, CASE WHEN p.pubupdate THEN 'update' END, CASE WHEN p.pubdelete THEN 'delete' END, CASE WHEN p.pubtruncate THEN 'truncate' END) AS publish,
-       (SELECT string_agg(quote_ident(pt.schemaname) || '.' || quote_ident(pt.tablename), ', ' ORDER BY 1) FROM pg_publication_tables pt WHERE pt.pubname = p.pubname) AS tables
+       (SELECT string_agg(quote_ident(pt.schemaname) || '.' || quote_ident(pt.tablename), ', ' ORDER BY pt.schemaname, pt.tablename) FROM pg_publication_tables pt WHERE pt.pubname = p.pubname) AS tables
 FROM pg_publication p;"))
         {
             string name = Sql.Ident(S(row["pubname"])!);
