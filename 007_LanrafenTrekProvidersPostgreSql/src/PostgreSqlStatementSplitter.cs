@@ -338,8 +338,9 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
         // terminator ends at the script end).
         private string ReadCopyData()
         {
-            // Skip the rest of the statement's line.
-            var nl = s.IndexOf('\n', i);
+            // Skip the rest of the statement's line, unless a metacommand line was already consumed.
+            var atLineStart = i > 0 && s[i - 1] == '\n';
+            var nl = atLineStart ? i - 1 : s.IndexOf('\n', i);
             if (nl < 0)
             {
                 i = s.Length;
@@ -348,7 +349,8 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
             }
 
             i = nl + 1;
-            line++;
+            if (!atLineStart)
+                line++;
 
             var data = new StringBuilder();
 

@@ -34,6 +34,8 @@ public class PostgresRulesTests
         Assert.Contains("done", batches[4].Text);
         Assert.True(batches[5].ExecuteResults);
         Assert.Throws<MigrationException>(() => new PostgreSqlStatementSplitter().Split("\\connect other\nSELECT 1;"));
+        var copy = new PostgreSqlStatementSplitter().Split("COPY t (v) FROM STDIN\n\\g\nz\n\\.\nSELECT 1;");
+        Assert.Equal(("z\n", 5), (copy[0].CopyData, copy[1].StartLine));
     }
 
     [Fact]
