@@ -197,6 +197,7 @@ public class PostgresJobsTests
         Trek.Ok("-C", dir, "deploy");
         Trek.Ok("-C", dir, "diff-schema", "--exit-code");
         Scalar(db, "ALTER TABLE users ADD COLUMN email text");
+        Scalar(db, "CREATE SCHEMA \"Stats\"; CREATE AGGREGATE \"Stats\".total(int) (SFUNC = int4pl, STYPE = int)");
         Assert.Contains("+ column public.users.email", Trek.Expect(3, "-C", dir, "diff-schema", "--exit-code"));
 
         var script = Path.Combine(dir, "diff.sql");

@@ -239,7 +239,7 @@ WHERE p.prokind IN ('f', 'p', 'w') AND p.oid NOT IN (SELECT objid FROM ext);"))
             @"SELECT (pg_identify_object('pg_proc'::regclass, p.oid, 0)).identity AS id, n.nspname, p.proname, a.aggkind::text AS aggkind,
        a.aggtransfn::regproc::text AS sfunc, format_type(a.aggtranstype, NULL) AS stype, a.aggfinalfn::regproc::text AS ffunc,
        a.aggcombinefn::regproc::text AS cfunc, a.agginitval, a.aggsortop::regoperator::text AS sortop,
-       pg_get_function_identity_arguments(p.oid) AS args, n.nspname || '.' || quote_ident(p.proname) AS qname
+       pg_get_function_identity_arguments(p.oid) AS args, quote_ident(n.nspname) || '.' || quote_ident(p.proname) AS qname
 FROM pg_proc p JOIN pg_aggregate a ON a.aggfnoid = p.oid JOIN ns n ON n.oid = p.pronamespace
 WHERE p.prokind = 'a' AND p.oid NOT IN (SELECT objid FROM ext);"))
         {
@@ -256,8 +256,7 @@ WHERE p.prokind = 'a' AND p.oid NOT IN (SELECT objid FROM ext);"))
             // OPERATOR(<), because SORTOP takes the name alone.
             if (S(row["sortop"]) is {} sortop && sortop != "0")
                 options.Add("SORTOP = OPERATOR(" + sortop[..sortop.IndexOf('(', StringComparison.Ordinal)] + ")");
-            // qname uses the raw schema name, not quote_ident, so only the routine name is quoted
-            // here.
+            // qname quotes both the schema name and the routine name through quote_ident.
             string sql = $"CREATE AGGREGATE {S(row["qname"])}({S(row["args"])}) ({string.Join(", ", options)});";
             Add(m, new("aggregate " + id, "aggregate", sql, sql, "DROP AGGREGATE IF EXISTS " + id + ";", 52, null));
         }
