@@ -211,6 +211,9 @@ public class PostgresJobsTests
             tx.Commit();
         }
         Assert.Contains("schemas are identical", Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--exit-code"));
+        Scalar(db, "ALTER TABLE users ALTER COLUMN note DROP DEFAULT, ALTER COLUMN note TYPE int USING 0, ALTER COLUMN note SET DEFAULT 7");
+        Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--script", script);
+        Scalar(empty, File.ReadAllText(script));
         Scalar(db, "CREATE POLICY p ON users TO CURRENT_USER, pg_monitor USING (true)");
         Scalar(empty, "CREATE POLICY p ON users TO pg_monitor, CURRENT_USER USING (true)");
         Assert.Contains("schemas are identical", Trek.Ok("-C", dir, "-e", "empty", "diff-schema", "--against", "local", "--exit-code"));

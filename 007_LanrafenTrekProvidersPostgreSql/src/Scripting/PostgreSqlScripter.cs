@@ -862,13 +862,12 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 var defaultLast = column.Generated == 0 && previous.Generated == 0 && previous.Default != column.Default;
 
                 if (previous.Identity != 0 && column.Identity == 0) { Alter(alter + " DROP IDENTITY;"); what.Add("identity dropped"); }
-                // When the default changes anyway, defaultLast already drops or sets it after the
-                // type change; otherwise an unchanged default is dropped here and, if present, set
-                // again after.
-                if (typeRewrites && previous.Default is not null && previous.Generated == 0 && !defaultLast)
+                // The old default is dropped here whether or not it changes; defaultLast then sets
+                // the new one, if present, after the type change.
+                if (typeRewrites && previous.Default is not null && previous.Generated == 0)
                 {
                     Alter(alter + " DROP DEFAULT;");
-                    defaultLast = column.Default is not null;
+                    defaultLast |= column.Default is not null;
                 }
                 // The USING cast converts existing rows; a value that cannot be cast fails the
                 // statement.
