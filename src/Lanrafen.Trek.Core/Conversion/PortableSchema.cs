@@ -1,24 +1,40 @@
 namespace Lanrafen.Trek.Core.Conversion;
 
-
 /// <summary>
-/// A reference to an object by schema and name, with the casing preserved for display and keyed
-/// case-insensitively.
+/// The shared import/export contract describing a source database's structure.
 /// </summary>
-public sealed record PortableName(string Schema, string Name)
+public sealed class PortableSchema
 {
-    /// <summary>
-    /// The key is lower-cased with the invariant culture, so "Sales.Orders" and "SALES.orders" give
-    /// the same key "sales.orders" on every machine, while ToString keeps the original casing.
-    /// </summary>
-    public string Key => $"{Schema}.{Name}".ToLowerInvariant();
+    /// <summary>A provenance tag for the source provider.</summary>
+    public required string SourceProvider { get; init; }
 
-    public override string ToString() => $"{Schema}.{Name}";
+    /// <summary>The source's default schema.</summary>
+    public required string DefaultSchema { get; init; }
+
+    /// <summary>Whether name matching is case-insensitive.</summary>
+    public bool CaseInsensitive { get; init; }
+
+    /// <summary>The source collation, if any.</summary>
+    public string? Collation { get; init; }
+
+    /// <summary>Every non-system schema, including empty ones.</summary>
+    public List<string> Schemas { get; } = [];
+
+    /// <summary>The tables.</summary>
+    public List<PortableTable> Tables { get; } = [];
+
+    /// <summary>User-defined sequences.</summary>
+    public List<PortableSequence> Sequences { get; } = [];
+
+    /// <summary>User-defined enumerated types.</summary>
+    public List<PortableEnum> Enums { get; } = [];
+
+    /// <summary>User-defined scalar domains.</summary>
+    public List<PortableDomain> Domains { get; } = [];
+
+    /// <summary>Non-table code objects.</summary>
+    public List<PortableCode> Code { get; } = [];
+
+    /// <summary>Non-fatal findings.</summary>
+    public List<string> Warnings { get; } = [];
 }
-
-
-/// <summary>
-/// The identity policy of a column: its seed, its increment, and whether the value is always
-/// generated.
-/// </summary>
-public sealed record PortableIdentity(long Seed, long Increment, bool Always);
