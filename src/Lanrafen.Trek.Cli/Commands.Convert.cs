@@ -31,9 +31,9 @@ public static partial class Commands
 		// the source is opened.
 		if (settings == null) throw new MigrationException($"{settingsFile} not found: --target must be the project 'trek convert schema' wrote.");
 
-		var project         = TrekConfig.Load(target);
-		var targetProvider  = project.CreateProvider();
-		var targetEnv       = project.ResolveEnvironment(targetEnvironment, null);
+		var targetConfig    = TrekConfig.Load(target);
+		var targetProvider  = targetConfig.CreateProvider();
+		var targetEnv       = targetConfig.ResolveEnvironment(targetEnvironment, null);
 		
 		var invalid         = targetProvider.ValidateEnvironment(targetEnv);
 		
@@ -44,12 +44,12 @@ public static partial class Commands
 
 		await using var source  = await OpenSource(g, fromProvider, ct);
 		var from                = source.Provider;
-		var copyData            = from.Data ?? throw new MigrationException($"{from.DisplayName} cannot export data.");
-		var writeData           = targetProvider.Data ?? throw new MigrationException($"{targetProvider.DisplayName} cannot load data.");
+		var sourceData          = from.Data ?? throw new MigrationException($"{from.DisplayName} cannot export data.");
+		var targetData          = targetProvider.Data ?? throw new MigrationException($"{targetProvider.DisplayName} cannot load data.");
 		var exporter            = from.Exporter ?? throw new MigrationException($"{from.DisplayName} databases cannot be converted.");
 		// The same exclusions used when the schema was converted are applied again, so the
-		// exported script matches the tables the target project was built from.
-		var script              = await exporter.ExportAsync(source.Session, new ExportOptions
+		// exported schema matches the tables the target project was built from.
+		var schema              = await exporter.ExportAsync(source.Session, new ExportOptions
 									{
 										StateSchema = source.Environment.StateSchema,
 										
@@ -60,7 +60,7 @@ public static partial class Commands
 									}, ct);
 		// Names is parsed with Enum.Parse, so a settings file whose names value matches no
 		// NameStyle member throws here, after the source has been exported.
-		var context             = new ConversionContext(script, new ConversionOptions
+		var context             = new ConversionContext(schema, new ConversionOptions
 									{
 										TargetProvider = targetProvider.Id,
 										Names          = Enum.Parse<NameStyle>(settings.Names, ignoreCase: true),
@@ -77,7 +77,7 @@ public static partial class Commands
 
 			g.Out.Muted($"copying {source.Session.Description} -> {destination.Description}");
 
-			var copies = await DataCopier.CopyAsync(context, copyData, source.Session, writeData, destination, new CopyOptions
+			var copies = await DataCopier.CopyAsync(context, sourceData, source.Session, targetData, destination, new CopyOptions
 				{
 					Include  = tables.Length == 0 ? _ => true : Globs(tables),
 					Truncate = truncate
@@ -117,7 +117,7 @@ public static partial class Commands
     {
         RequireWorkingCopy(g, "convert");
 
-        PortableSchema script;
+        PortableSchema schema;
         string target;
 
         await using (var source = await OpenSource(g, fromProvider, ct))
@@ -130,22 +130,22 @@ public static partial class Commands
 
             g.Out.Muted($"reading {source.Session.Description}");
 
-            script = await exporter.ExportAsync(source.Session, new ExportOptions
+            schema = await exporter.ExportAsync(source.Session, new ExportOptions
 					{
 						StateSchema = source.Environment.StateSchema,
 						Excluded    = Globs([..DefaultScriptExclusions, ..exclude])
 					}, ct);
         }
         
-        var project = ConversionProject.Build(script, new ConversionOptions
+        var project = ConversionProject.Build(schema, new ConversionOptions
 			{
 				TargetProvider = target,
 				Names          = names == null ? null : Enum.Parse<NameStyle>(names, ignoreCase: true),
 				CaseSensitive  = caseSensitive
 			});
 
-        // Views, routines and triggers all come from script.Code, so they are counted together.
-        if (!g.Out.Json) g.Out.Muted($"{script.Tables.Count} table(s), {script.Sequences.Count} sequence(s), " + $"{script.Code.Count} view(s), routine(s) and trigger(s) -> {target}");
+        // Views, routines and triggers all come from schema.Code, so they are counted together.
+        if (!g.Out.Json) g.Out.Muted($"{schema.Tables.Count} table(s), {schema.Sequences.Count} sequence(s), " + $"{schema.Code.Count} view(s), routine(s) and trigger(s) -> {target}");
 
 		// Output goes to outDir through a copy of the options, leaving g itself unchanged.
 		var written = WriteImport(g with { ProjectDir = outDir }, project.Project, dryRun, Providers.Resolve(target));
@@ -160,7 +160,7 @@ public static partial class Commands
 
 			// The resolved name style is saved, not the raw --names value, so a later data copy
 			// maps names exactly as this run did, even when --names was omitted.
-			var settings = new ConversionSettings(script.SourceProvider, project.Context.Names.Style.ToString().ToLowerInvariant(), caseSensitive, exclude);
+			var settings = new ConversionSettings(schema.SourceProvider, project.Context.Names.Style.ToString().ToLowerInvariant(), caseSensitive, exclude);
 			var file     = Path.Combine(Path.GetFullPath(outDir), ConversionSettingsFile);
 
 			await File.WriteAllTextAsync(file,

@@ -281,10 +281,10 @@ public static partial class Commands
             {
                 // If --to names no change in the plan, the index is -1 and this ordering check is
                 // skipped.
-                var beyond = project.Changes.ToList().FindIndex(c => c.Name == to);
+                var toIndex = project.Changes.ToList().FindIndex(c => c.Name == to);
                 // The import position is the index of the last imported change. Stopping before it
                 // is refused, because a published database already has every imported change.
-                if (beyond >= 0 && beyond < project.Changes.ToList().FindIndex(c => c.Name == imported))
+                if (toIndex >= 0 && toIndex < project.Changes.ToList().FindIndex(c => c.Name == imported))
                 {
                     throw new MigrationException($"--to '{to}' stops before the last imported change '{imported}'; a database published from the project has all of them.");
                 }

@@ -124,8 +124,8 @@ public sealed class TrekConfig
             providerSettings = node as JsonObject ?? throw new MigrationException($"{FileName}: '{section}' must be a mapping.");
 
         var environments = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
-        if (root["environments"] is JsonObject plist)
-            foreach (var (name, entry) in plist)
+        if (root["environments"] is JsonObject environmentsNode)
+            foreach (var (name, entry) in environmentsNode)
                 environments[name] = entry as JsonObject ?? throw new MigrationException($"{FileName}: environment '{name}' must be a mapping.");
 
         var variables = Flatten(root["variables"] as JsonObject);
