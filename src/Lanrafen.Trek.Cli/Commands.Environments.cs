@@ -90,7 +90,7 @@ public static partial class Commands
         }
     }
 
-    /// <summary>Masks password-bearing entries anywhere in a JSON document (--show-config).</summary>
+    /// <summary>Masks password-bearing entries anywhere in a JSON document (trek env show).</summary>
     static void Mask(JsonNode node)
     {
         switch (node)

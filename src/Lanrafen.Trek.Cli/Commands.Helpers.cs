@@ -397,7 +397,7 @@ public static partial class Commands
     public static string ToolVersion { get; } = (Attribute.GetCustomAttribute(typeof(Commands).Assembly, typeof(AssemblyInformationalVersionAttribute)) as AssemblyInformationalVersionAttribute)
         ?.InformationalVersion.Split('+')[0] ?? "0.0.0";
 
-    /// <summary><c>trek show --json</c>'s options: indented, with null values left out, camelCase member names and enums as camelCase strings.</summary>
+    /// <summary><c>trek env show</c>'s options: indented, with null values left out, camelCase member names and enums as camelCase strings.</summary>
     private static readonly JsonSerializerOptions ShowJsonOptions = new()
     {
         WriteIndented = true,

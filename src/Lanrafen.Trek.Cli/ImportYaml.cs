@@ -11,7 +11,7 @@ namespace Lanrafen.Trek.Cli;
 public static class ImportYaml
 {
 	/// <summary>
-	/// Variables plus every environment's settings, as written to trek.yml.
+	/// Variables plus every environment's settings, as written to trek.yaml.
 	/// </summary>
 	public static string Write(ImportedProject imported, string providerId)
 	{

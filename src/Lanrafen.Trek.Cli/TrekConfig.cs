@@ -9,7 +9,7 @@ using Lanrafen.Trek.Core.Preprocessing;
 namespace Lanrafen.Trek.Cli;
 
 /// <summary>trek.yaml: the per-project file that is part of the deployment protocol.</summary>
-/// <remarks>Anything environment-specific belongs in an environment; CI secrets use &lt;cid:!name&gt;.</remarks>
+/// <remarks>Anything environment-specific belongs in an environment; CI secrets use ${env:NAME} or ${file:path}.</remarks>
 public sealed class TrekConfig
 {
     public const string FileName = "trek.yaml";
@@ -56,7 +56,7 @@ public sealed class TrekConfig
     /// <summary>The engine adapter for this project, built from its provider and provider settings.</summary>
     public Core.Providers.IDatabaseProvider CreateProvider() => Commands.Providers.Resolve(Provider, ProviderSettings);
 
-    /// <summary>Project-level [PreProcessor] behaviour, overridable per environment.</summary>
+    /// <summary>Project-level <c>preprocessor:</c> behaviour, overridable per environment.</summary>
     public PreprocessorOptions Preprocessor { get; }
 
     /// <summary>The environment used when none is requested.</summary>
@@ -193,14 +193,14 @@ public sealed class TrekConfig
         return result;
     }
 
-    /// <summary>Resolves an environment (secrets via cid:, :offline) into a DeploymentEnvironment whose other
+    /// <summary>Resolves an environment (secrets via ${env:NAME} and ${file:path}, offline) into a DeploymentEnvironment whose other
     /// JSON settings stay raw for the provider to read when it opens the connection.</summary>
     public DeploymentEnvironment ResolveEnvironment(string? requested, string? connectionStringOverride, bool offline = false, bool keepUnresolved = false, bool allowTemplate = false, bool allowProduction = true)
     {
         var name = SelectEnvironmentName(requested, allowTemplate);
         var merged = Merge(name);
 
-        // :offline means no network, vault included: secret-bearing settings are removed instead - every step
+        // offline means no network, vault included: secret-bearing settings are removed instead - every step
         // that reaches the server behind them fails on its own, while everything else keeps working.
         if (offline)
             foreach (var secret in new[] { "password", "connectionString", "ssh", "entra", "alwaysEncrypted" })
@@ -303,7 +303,7 @@ public sealed class TrekConfig
         }
     }
 
-    /// <summary>Replaces &lt;cid:!name&gt; anywhere in the merged environment with the secret's value.</summary>
+    /// <summary>Replaces ${env:NAME} and ${file:path} references anywhere in the merged environment with the secret's value.</summary>
     static void ResolveSecrets(JsonNode? node, string environment, bool lenient)
     {
         switch (node)
