@@ -223,7 +223,7 @@ public static partial class Commands
         }
         var updated = change with
         {
-            Requires = requires ?? (IReadOnlyList<string>)change.Requires,
+            Requires = requires ?? change.Requires,
             Flags = flags,
             Note = note ?? change.Note,
         };
