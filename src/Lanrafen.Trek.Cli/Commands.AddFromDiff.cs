@@ -169,7 +169,7 @@ public static partial class Commands
             // An empty deploy script with warnings means differences were found but none could be
             // scripted, so it is not reported as a match.
             g.Out.Success( notices.Count == 0 ? $"no schema differences: '{ctx.Environment.Name}' matches the plan." : "nothing to script." );
-            return 0;
+            return Ok;
         }
 
         var deploy = GeneratedScript( ctx, $"Deploy {name}", result.Summary, notices, result.Deploy );
@@ -178,7 +178,7 @@ public static partial class Commands
         {
             Console.WriteLine( deploy );
             g.Out.Success( $"would add {name} ({result.Summary.Count} difference(s)); nothing written." );
-            return 0;
+            return Ok;
         }
 
         var changeDirectory = Path.Combine( root, "changes", name );
@@ -216,6 +216,6 @@ public static partial class Commands
             g.Out.Info( $"recorded {name} as applied in '{ctx.Environment.Name}' (it already has these changes). If you edit the scripts, use 'trek repair {name}' here or 'trek rebase'." );
         }
 
-        return 0;
+        return Ok;
     }
 }

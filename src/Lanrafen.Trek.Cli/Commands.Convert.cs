@@ -107,7 +107,7 @@ public static partial class Commands
 			// code 1.
 			foreach (var copy in problems) g.Out.Error($"{copy.Target}: {copy.TargetRows} row(s) in the target, {copy.SourceRows} in the source.");
 			
-			return problems.Count == 0 ? 0 : 1;
+			return problems.Count == 0 ? Ok : Failed;
 		}
 	}
 

@@ -228,7 +228,7 @@ public static partial class Commands
 
         // Any problem gives exit code 1. Problems are printed only in text mode; in JSON mode they
         // are part of the output object.
-        return result.Ok ? Ok : 1;
+        return result.Ok ? Ok : Failed;
     }
 
     public static async Task<int> Log(GlobalOptions g, int limit, CancellationToken ct)
@@ -434,7 +434,7 @@ public static partial class Commands
         // Configuration problems stop the command before any network or authentication attempt.
         if (problems.Count > 0)
         {
-            return 1;
+            return Failed;
         }
 
         // Whatever credentials trek itself would use, so the answer matches what `deploy` does.

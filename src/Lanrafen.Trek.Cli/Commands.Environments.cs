@@ -31,7 +31,7 @@ public static partial class Commands
                 recorded,
                 changes = actions.Select(a => new { action = a.Kind.ToString().ToLowerInvariant(), type = a.ResourceType, name = a.Name, description = a.Description })
             });
-            return 0;
+            return Ok;
         }
 
         g.Out.Line("environment", ctx.Environment.Name);
@@ -40,7 +40,7 @@ public static partial class Commands
         PrintResources(g, actions);
         // Exit code 1 when any resource change is blocked, so scripts can tell that provisioning
         // cannot finish on its own.
-        return actions.Any(a => a.Kind == ResourceActionKind.Conflict) ? 1 : 0;
+        return actions.Any(a => a.Kind == ResourceActionKind.Conflict) ? Failed : Ok;
     }
 
     /// <summary>Brings the target's environment resources up to date: additive by default, destructive only on request.</summary>
@@ -63,7 +63,7 @@ public static partial class Commands
         // that was confirmed above; a dry run never prompts.
         var applied = await ctx.Engine.ProvisionAsync(dryRun, allowDestructive, ct);
         g.Out.Success(applied.Count == 0 ? "environment resources are up to date." : $"{(dryRun ? "would apply" : "applied")} {applied.Count} resource change(s).");
-        return 0;
+        return Ok;
     }
 
     /// <summary>Forgets the saved Entra sign-ins so the next run signs in again. Nothing else is touched.</summary>
@@ -71,7 +71,7 @@ public static partial class Commands
     {
         int cleared = EntraTokenProvider.ClearSavedSignIns();
         g.Out.Success($"forgot {cleared} saved Entra sign-in(s). Cached tokens are no longer used; the next run signs in again.");
-        return 0;
+        return Ok;
     }
 
     static void PrintResources(GlobalOptions g, IReadOnlyList<ResourceAction> actions)

@@ -109,7 +109,7 @@ public static partial class Commands
             }
         }
         // The exit code depends only on report.Ok, so warnings alone still give exit code 0.
-        return report.Ok ? 0 : 1;
+        return report.Ok ? Ok : Failed;
     }
 
     /// <summary>

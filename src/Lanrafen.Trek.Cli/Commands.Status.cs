@@ -81,6 +81,6 @@ public static partial class Commands
 		}
 		// Exit code 3 only when the caller asked for it and something is still not up to date;
 		// otherwise 0, even with pending changes.
-		return exitCode && !report.UpToDate ? 3 : 0;
+		return exitCode && !report.UpToDate ? NotUpToDate : Ok;
 	}
 }

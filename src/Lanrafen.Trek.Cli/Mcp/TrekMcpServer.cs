@@ -84,6 +84,6 @@ public static class TrekMcpServer
         // Completes when the client closes stdin or the token is cancelled. The exit code is 0 in
         // both cases.
         await server.RunAsync(cancellationToken).ConfigureAwait(false);
-        return 0;
+        return Commands.Ok;
     }
 }
