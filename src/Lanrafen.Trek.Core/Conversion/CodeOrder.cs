@@ -70,9 +70,9 @@ public static class CodeOrder
             // A trigger's function is visited like any other dependency, so it is emitted before
             // the trigger; a trigger function outside the project adds no edge.
             if (item.TriggerFunction is { } trigger
-                && byKey.TryGetValue(trigger.Key, out var tests))
-                foreach (var test in tests.Where(t => !state.ContainsKey(t)))
-                    Visit(test);
+                && byKey.TryGetValue(trigger.Key, out var functions))
+                foreach (var function in functions.Where(t => !state.ContainsKey(t)))
+                    Visit(function);
 
             state[item] = 2;
 

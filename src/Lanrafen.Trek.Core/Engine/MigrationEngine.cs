@@ -526,16 +526,16 @@ public sealed class MigrationEngine
                 {
                     // The new record is built from the working copy but keeps the row's chain id,
                     // duration and out-of-order mark; the chain id is recomputed just below.
-                    var revert = NewApplied(change, row.ChainId, row.DurationMs, row.AppliedOutOfOrder);
+                    var fromWorkingCopy = NewApplied(change, row.ChainId, row.DurationMs, row.AppliedOutOfOrder);
                     updated = row with
                     {
-                        ScriptHash = revert.ScriptHash,
-                        DeployScript = revert.DeployScript,
-                        RevertScript = revert.RevertScript,
-                        VerifyScript = revert.VerifyScript,
-                        Flags = revert.Flags,
-                        RenderedHash = revert.RenderedHash,
-                        RenderedRevertHash = revert.RenderedRevertHash,
+                        ScriptHash = fromWorkingCopy.ScriptHash,
+                        DeployScript = fromWorkingCopy.DeployScript,
+                        RevertScript = fromWorkingCopy.RevertScript,
+                        VerifyScript = fromWorkingCopy.VerifyScript,
+                        Flags = fromWorkingCopy.Flags,
+                        RenderedHash = fromWorkingCopy.RenderedHash,
+                        RenderedRevertHash = fromWorkingCopy.RenderedRevertHash,
                     };
                 }
 

@@ -80,7 +80,7 @@ public sealed class StatusReport
         // row.
         var byName = applied.ToDictionary(a => a.Name, StringComparer.Ordinal);
 
-        var chanes = new List<ChangeStatus>(project.Changes.Count);
+        var changes = new List<ChangeStatus>(project.Changes.Count);
 
         // The plan index i is kept on each status so callers can relate a pending or mismatched
         // change back to its position in the plan.
@@ -96,10 +96,10 @@ public sealed class StatusReport
                     ? ChangeState.Applied
                     : ChangeState.HashMismatch;
 
-                chanes.Add(new ChangeStatus(change, i, state, a));
+                changes.Add(new ChangeStatus(change, i, state, a));
             }
             else
-                chanes.Add(new ChangeStatus(change, i, ChangeState.Pending, null));
+                changes.Add(new ChangeStatus(change, i, ChangeState.Pending, null));
         }
 
         // Orphans keep journal order, because the filter below runs over the journal rather than
@@ -117,6 +117,6 @@ public sealed class StatusReport
             || (applied.Count <= project.Changes.Count
                 && string.Equals(databaseHead, project.Changes[applied.Count - 1].ChainId, StringComparison.Ordinal));
 
-        return new StatusReport(chanes, orphans, applied, certified, databaseHead, project.HeadChainId);
+        return new StatusReport(changes, orphans, applied, certified, databaseHead, project.HeadChainId);
     }
 }

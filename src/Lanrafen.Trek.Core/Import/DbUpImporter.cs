@@ -88,11 +88,11 @@ public static partial class DbUpImporter
                 name, text, null, ChangeFlags.Irreversible, "dbup " + script.Name, script.Name));
         }
 
-        foreach (var used_ in used)
+        foreach (var variable in used)
         {
-            var name = ImportedProject.VariableName(used_, "dbup");
-            if (options.Variables.TryGetValue(used_, out var value))
-                result.Variables[name] = result.EscapeLiteral(value, $"variable {used_}");
+            var name = ImportedProject.VariableName(variable, "dbup");
+            if (options.Variables.TryGetValue(variable, out var value))
+                result.Variables[name] = result.EscapeLiteral(value, $"variable {variable}");
             else
                 result.UndefinedVariables.Add(name);
         }

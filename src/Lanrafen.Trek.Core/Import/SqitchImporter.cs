@@ -82,12 +82,12 @@ public static partial class SqitchImporter
             {
                 // The tag is the last one after this entry and before the rework, even past other changes,
                 // since Sqitch files the old script under the latest tag before the rework.
-                string? next = plan.Entries.Skip(i + 1).TakeWhile(e => e.Name != entry.Name).LastOrDefault(e => e.Tag != null)?.Tag;
+                string? reworkTag = plan.Entries.Skip(i + 1).TakeWhile(e => e.Name != entry.Name).LastOrDefault(e => e.Tag != null)?.Tag;
 
-                if (next == null)
+                if (reworkTag == null)
                     throw new MigrationException($"{planFile} line {entry.Line}: '{entry.Name}' is reworked later but no tag follows it.");
 
-                reworkedAs = next;
+                reworkedAs = reworkTag;
             }
 
             // Invalid names are renamed by UniqueName, so the deploy file below is still looked up

@@ -47,12 +47,12 @@ public static partial class SqlProjImporter {
     List<string> preDeploy = project.Files("PreDeploy", result).ToList();
 
     // Post-deploy scripts become repeatables; their :r includes are inlined.
-    var trekished = new List<(string File, string Text, List<string> Built)>();
+    var postDeployScripts = new List<(string File, string Text, List<string> Built)>();
     foreach (string file in postDeploy) {
       var built = new List<string>();
       // Post-deploy text is inlined now, before the build files are read. Its :r targets are
       // collected in 'built' so they are not also imported as changes.
-      trekished.Add((file, Inline(file, projectDir, built, result, 0), built));
+      postDeployScripts.Add((file, Inline(file, projectDir, built, result, 0), built));
     }
 
     // Pre-deployment scripts run before the changes; trek has no such step.
@@ -67,7 +67,7 @@ public static partial class SqlProjImporter {
     }
     // Files pulled in by post-deploy scripts leave the build as well, so their content appears
     // once, inside the repeatable.
-    foreach (List<string> built in trekished.Select(t => t.Built)) excluded.UnionWith(built);
+    foreach (List<string> built in postDeployScripts.Select(t => t.Built)) excluded.UnionWith(built);
 
     // Comparison is case-insensitive, so a file listed with different casing is still excluded.
     List<string> buildFiles = project.BuildFiles(result).Where(f => !excluded.Contains(f)).ToList();
@@ -79,7 +79,7 @@ public static partial class SqlProjImporter {
     // byKey and need the repeatable names that Build assigns.
     context.Build();
 
-    foreach ((string file, string text, _) in trekished) context.AddPostDeploy(Relative(projectDir, file), text);
+    foreach ((string file, string text, _) in postDeployScripts) context.AddPostDeploy(Relative(projectDir, file), text);
 
     WarnReferences(project, result);
     // Runs last so that $(DefaultDataPath) and the like are caught in both the build and
@@ -144,17 +144,17 @@ public static partial class SqlProjImporter {
       switch (verb) {
         case "r": {
           // The path resolves against the including script's own folder, not the project folder.
-          string? included0 = ProjectPaths.Resolve(Path.GetDirectoryName(path)!, arg);
-          if (included0 == null) {
+          string? includedPath = ProjectPaths.Resolve(Path.GetDirectoryName(path)!, arg);
+          if (includedPath == null) {
             result.Warnings.Add($"{Relative(projectDir, path)}: ':r {arg}' was not found; left as a comment.");
             text.Append("-- ").Append(line).Append('\n');
           } else {
-            included.Add(included0);
+            included.Add(includedPath);
             // A comment records where the inlined text came from.
             text.Append($"-- :r {arg}\n");
             // Trailing newlines of the included file are cut to one, so inlining adds no blank
             // lines.
-            text.Append(Inline(included0, projectDir, included, result, depth + 1).TrimEnd('\n')).Append('\n');
+            text.Append(Inline(includedPath, projectDir, included, result, depth + 1).TrimEnd('\n')).Append('\n');
           }
           break;
         }
@@ -394,11 +394,11 @@ public static partial class SqlProjImporter {
       text = Prepare(text, file);
       SqlParseResult parse = parser.Parse(text);
       // Depending on a repeatable that lost its marker would park the script until that repeatable runs.
-      var built = parse.Statements.SelectMany(s => s.References).Select(r => byKey.GetValueOrDefault(RefKey(r))).OfType<Unit>()
+      var requiredRepeatables = parse.Statements.SelectMany(s => s.References).Select(r => byKey.GetValueOrDefault(RefKey(r))).OfType<Unit>()
         .Where(u => u.Repeatable).Select(u => u.Name).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
       string name = "post-deploy/" + Sanitize(Path.GetFileName(file));
       // The requires line must come first in the content, ahead of the script itself.
-      string content = (built.Count > 0 ? "-- trek:requires " + string.Join(' ', built) + "\n" : "") + text.TrimEnd('\n') + "\n";
+      string content = (requiredRepeatables.Count > 0 ? "-- trek:requires " + string.Join(' ', requiredRepeatables) + "\n" : "") + text.TrimEnd('\n') + "\n";
       result.Repeatables.Add(new ImportedRepeatable(name, Escape(content, file), file));
       result.Warnings.Add($"{file}: the post-deployment script became repeatable/{name}. SSDT ran it on every publish; trek runs it again whenever it changes, so keep it safe to re-run. Data for one environment only belongs in environments/<name>/.");
       if (parse.Errors.Count > 0) result.Warnings.Add($"{file}: could not be parsed ({parse.Errors[0]}), so it has no trek:requires; add them if it uses views or procedures.");
@@ -592,8 +592,8 @@ public static partial class SqlProjImporter {
       }
 
       // Changes run before repeatables, so only edges between changes order them.
-      var members2 = changesOnly.ToHashSet();
-      var outs = changesOnly.ToDictionary(u => u, u => edges.Where(e => ReferenceEquals(e.From, u) && members2.Contains(e.To)).Select(e => e.To).ToHashSet());
+      var changeSet = changesOnly.ToHashSet();
+      var outs = changesOnly.ToDictionary(u => u, u => edges.Where(e => ReferenceEquals(e.From, u) && changeSet.Contains(e.To)).Select(e => e.To).ToHashSet());
       // The ordering is by (Rank, Order). SortedSet treats equal keys as one item, so unique Order
       // values keep units from vanishing.
       var ready = new SortedSet<Unit>(Comparer<Unit>.Create((a, b) => (Rank(a), a.Order).CompareTo((Rank(b), b.Order))));
@@ -602,7 +602,7 @@ public static partial class SqlProjImporter {
       var feeds = changesOnly.ToDictionary(u => u, _ => new List<Unit>());
       // Edges point from a dependent to what it needs. feeds reverses them so that placing a unit
       // releases its dependents.
-      foreach ((Unit fk, HashSet<Unit> tables) in outs) foreach (Unit table in tables) feeds[table].Add(fk);
+      foreach ((Unit dependent, HashSet<Unit> needed) in outs) foreach (Unit neededUnit in needed) feeds[neededUnit].Add(dependent);
 
       var ordered = new List<Unit>();
       while (ready.Count > 0) {
