@@ -75,11 +75,11 @@ internal sealed class SqliteModel
       {
          string sql = (string)row["sql"];
          List<Token> tokens = SqliteLexer.Tokenize(sql).Where(t => !t.IsTrivia).ToList();
-         int created = tokens.FindIndex(t => SqliteLexer.IsWord(sql, t, "USING"));
+         int usingIndex = tokens.FindIndex(t => SqliteLexer.IsWord(sql, t, "USING"));
          // Only CREATE VIRTUAL TABLE ... USING module qualifies; the second meaningful token must
          // be VIRTUAL and a module name must follow USING.
-         if (tokens.Count < 2 || !SqliteLexer.IsWord(sql, tokens[1], "VIRTUAL") || created < 0 || created + 1 >= tokens.Count) continue;
-         string module = SqliteLexer.Identifier(sql, tokens[created + 1]).ToLowerInvariant();
+         if (tokens.Count < 2 || !SqliteLexer.IsWord(sql, tokens[1], "VIRTUAL") || usingIndex < 0 || usingIndex + 1 >= tokens.Count) continue;
+         string module = SqliteLexer.Identifier(sql, tokens[usingIndex + 1]).ToLowerInvariant();
          string[] suffixes = module switch
          {
             "fts3" or "fts4" => ["content", "segments", "segdir", "docsize", "stat"],

@@ -20,8 +20,8 @@ internal sealed class SqliteScratchDatabases : IScratchDatabases
       {
          // The database file and its journal, WAL, shared-memory and lock side files are removed;
          // an IOException on any one does not stop the rest.
-         if (!keep) foreach (string suffix in new[] { path, path + "-journal", path + "-wal", path + "-shm", path + ".trek-lock" })
-            { try { File.Delete(suffix); } catch (IOException) { } }
+         if (!keep) foreach (string file in new[] { path, path + "-journal", path + "-wal", path + "-shm", path + ".trek-lock" })
+            { try { File.Delete(file); } catch (IOException) { } }
          return ValueTask.CompletedTask;
       }));
    }
