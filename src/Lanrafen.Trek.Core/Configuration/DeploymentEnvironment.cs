@@ -40,14 +40,13 @@ public sealed record DeploymentEnvironment
     public string? User { get; init; }
 
     /// <summary>
-    /// Password for this environment. Overrides the TREK_PASSWORD environment variable at the per-environment
-    /// level. Empty means "no per-environment password" and falls through to the env var (when set) or the
-    /// prompt. Password-based connections whose resolved password is the empty string are rejected at
+    /// Password for this environment; trek.yaml usually gives it as ${env:NAME}, read from an environment
+    /// variable. Password-based connections whose resolved password is the empty string are rejected at
     /// provider setup time.
     /// </summary>
     public string? Password { get; init; }
 
-    /// <summary>Microsoft Entra options. Not serialized in environments.json — credentials live in config.json.</summary>
+    /// <summary>Microsoft Entra options, from the environment's entra section in trek.yaml.</summary>
     public EntraOptions Entra { get; init; } = new();
 
     /// <summary>TLS options.</summary>
@@ -69,8 +68,8 @@ public sealed record DeploymentEnvironment
     public bool Protected { get; init; } = false;
 
     /// <summary>
-    /// When false, Lanrafen.Trek.Revert refuses to operate against this environment with
-    /// Category=PermissionDenied, regardless of provider capability or backup artifact presence.
+    /// When false, MigrationEngine.RevertAsync refuses to operate against this environment with a
+    /// MigrationException, regardless of provider capability or backup artifact presence.
     /// Defaults to true.
     /// </summary>
     public bool AllowRevert { get; init; } = true;

@@ -454,7 +454,7 @@ public sealed class MigrationEngine
 
     /// <summary>
     /// Re-records the stored script for changes whose working copy was edited after
-    /// they were deployed. The hash, defined as immutable in app_migration, is
+    /// they were deployed. The hash, defined as immutable in the changes table, is
     /// overwritten: this is the only sanctioned history rewrite, so every repair is
     /// journalled. For genuine fixes - a broken revert, a missing verify, a comment.
     /// </summary>

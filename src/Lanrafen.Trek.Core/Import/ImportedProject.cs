@@ -23,7 +23,7 @@ public sealed partial class ImportedProject
 
     public required string Tool { get; init; }
 
-    /// <summary>The source engine an importer used, to record in <c>trek.json</c>.</summary>
+    /// <summary>The source engine an importer used, to record in <c>trek.yaml</c>.</summary>
     public string? SourceEngine { get; init; }
 
     public List<ImportedChange> Changes { get; } = [];

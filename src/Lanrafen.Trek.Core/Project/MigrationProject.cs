@@ -117,7 +117,7 @@ public sealed partial class MigrationProject
     public IReadOnlyList<string> Problems { get; }
 
     /// <summary>
-    /// Every file any script of this project folded in through <c>--trek:include</c>, relative
+    /// Every file any script of this project folded in through an include directive, relative
     /// to the root and sorted ordinally. Empty when no include expander was given.
     /// </summary>
     public IReadOnlyList<string> IncludedFiles { get; }
@@ -142,7 +142,7 @@ public sealed partial class MigrationProject
     /// exist nothing is loaded for it.
     /// </param>
     /// <param name="includes">
-    /// Expands <c>--trek:include</c> front matter while loading, so every hash, lint, and
+    /// Expands include directives while loading, so every hash, lint, and
     /// verification sees the folded text. Expansion errors are reported as problems. Null
     /// when the include feature is not installed.
     /// </param>

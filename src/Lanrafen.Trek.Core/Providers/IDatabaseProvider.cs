@@ -9,7 +9,7 @@ public interface IDatabaseProvider
     /// Lowercase key that names the provider; the examples show it kept apart from the human-facing
     /// DisplayName.
     /// </summary>
-    string Id { get; }                          // "postgres"
+    string Id { get; }                          // "postgresql"
     string DisplayName { get; }                 // "PostgreSQL"
     /// <summary>
     /// Checked before ValidateEnvironment runs, so an environment asking for transactional DDL,
@@ -71,7 +71,7 @@ public interface IDatabaseProvider
     /// Text written between batches when scripts are rendered, so its form must match what this
     /// provider's Parser splits on.
     /// </summary>
-    string FormatBatchSeparator();              // Postgres new stack: "--#batch --expect N". SQL Server later: "GO".
+    string FormatBatchSeparator();              // Postgres new stack: "". SQL Server later: "GO".
     /// <summary>
     /// Must wrap any text as a comment in this provider's dialect, because the console header is
     /// sanitized through it.
@@ -92,8 +92,8 @@ public sealed record ProviderCapabilities
     /// When false, a failed migration can leave partial DDL committed even after RollbackAsync.
     /// </summary>
     public required bool TransactionalDdl { get; init; }               // Postgres true; SQL Server DDL is implicit-commit
-    public required bool SupportsDeployLock { get; init; }             // TryAcquire (Postgres advisory lock; SQL Server sp_getapplock)
-    public required bool SupportsSchemaFingerprint { get; init; }     // ISchemaInspector.FingerprintAsync
+    public required bool SupportsDeployLock { get; init; }             // IDeployLock.AcquireAsync (Postgres advisory lock; SQL Server sp_getapplock)
+    public required bool SupportsSchemaFingerprint { get; init; }     // ISchemaInspector.CaptureAsync
 
     /// <summary>The auth methods this provider implements. Environments may not ask for others.</summary>
     public IReadOnlySet<AuthenticationKind> SupportedAuthentication { get; init; } = new HashSet<AuthenticationKind>();

@@ -12,7 +12,7 @@ public sealed record SessionContext
     /// <summary>Empty/no-op instance — default when no session context is configured (bundle mode, tests).</summary>
     public static readonly SessionContext Empty = new();
 
-    /// <summary>Optional explicit endpoint override from --server plus any of --port/--dir.</summary>
+    /// <summary>Optional explicit endpoint override: the local end of the ssh tunnel.</summary>
     public Endpoint? EndpointOverride { get; init; }
 
     /// <summary>Injected by Trek's entry point. Bundles running in AOT can pass null.</summary>
@@ -22,8 +22,8 @@ public sealed record SessionContext
     public Action<string>? Warn { get; init; }
 
     /// <summary>
-    /// Anchor directory used to resolve relative <c>FOLDER</c> and
-    /// <c>APPLY FOLDER</c> paths, so that scripts can live alongside the
+    /// Anchor directory used to resolve relative custom key store
+    /// <c>assembly</c> paths, so that they can live alongside the
     /// bundle rather than the user's cwd.
     /// </summary>
     public string? BaseDirectory { get; init; }
