@@ -137,7 +137,7 @@ public sealed class EntraTokenProvider : IAccessTokenProvider
                     TenantId = options.TenantId,
                     ManagedIdentityClientId = options.ClientId,
                     AuthorityHost = authority,
-                    // No browser pop-ups from the background chain; interactive sign-in is an explicit authenticationMode.
+                    // No browser pop-ups from the background chain; interactive sign-in is an explicit authentication setting.
                     ExcludeInteractiveBrowserCredential = true,
                     CredentialProcessTimeout = timeout,
                 }, options);
