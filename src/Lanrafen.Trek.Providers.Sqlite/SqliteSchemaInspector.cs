@@ -5,7 +5,7 @@ using Lanrafen.Trek.Providers.Sqlite.Scripting;
 namespace Lanrafen.Trek.Providers.Sqlite;
 
 /// <summary>
-/// Fingerprints the target database's schema for <c>check --schema-check</c>: the provider's own model, captured the same
+/// Fingerprints the target database's schema for <c>trek verify</c>: the provider's own model, captured the same
 /// way a conversion snapshots a source, which SQLite's shared state schema is — state and target are one file.
 /// </summary>
 public sealed class SqliteSchemaInspector : ISchemaInspector
