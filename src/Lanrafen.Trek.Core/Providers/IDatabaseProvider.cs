@@ -2,7 +2,7 @@ using Lanrafen.Trek.Core.Configuration;
 
 namespace Lanrafen.Trek.Core.Providers;
 
-/// <summary>A database platform, Postgres today, SQL Server later. Non-generic on purpose: the orchestration layer only speaks <see cref="ScriptBatch"/>.</summary>
+/// <summary>A database platform. Non-generic on purpose: the orchestration layer only speaks <see cref="ScriptBatch"/>.</summary>
 public interface IDatabaseProvider
 {
     /// <summary>
@@ -71,7 +71,7 @@ public interface IDatabaseProvider
     /// Text written between batches when scripts are rendered, so its form must match what this
     /// provider's Parser splits on.
     /// </summary>
-    string FormatBatchSeparator();              // Postgres new stack: "". SQL Server later: "GO".
+    string FormatBatchSeparator();              // Postgres: "". SQL Server: "GO".
     /// <summary>
     /// Must wrap any text as a comment in this provider's dialect, because the console header is
     /// sanitized through it.
