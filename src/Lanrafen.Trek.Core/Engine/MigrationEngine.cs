@@ -149,7 +149,7 @@ public sealed class MigrationEngine
         // legacy journal.
         var applied = await JournalExistsAsync(cancellationToken).ConfigureAwait(false)
             ? await provider.StateStore.GetAppliedChangesAsync(session, Schema, cancellationToken).ConfigureAwait(false)
-            : (IReadOnlyList<AppliedChange>)Array.Empty<AppliedChange>();
+            : Array.Empty<AppliedChange>();
         return StatusReport.Build(project, applied);
     }
 

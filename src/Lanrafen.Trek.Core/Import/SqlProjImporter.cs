@@ -650,7 +650,7 @@ public static partial class SqlProjImporter {
       string kind = KindWord(unit.Kind).Replace(' ', '-');
       // Unparsed or unnamed units are named after their file. Unique names come from UniqueName,
       // not from here.
-      string name = unit.Kind switch {
+      return unit.Kind switch {
         _ when unit.Unparsed || unit.Target is not { } target => Path.GetFileNameWithoutExtension(unit.File),
         SqlObjectKind.Table => "create-" + (unit.Target!.Schema ?? defaultSchema) + "-" + unit.Target.Name,
         _ when unit.Kind is >= SqlObjectKind.Constraint and < SqlObjectKind.Permission && unit.Primary.ChildName is { } child => "create-" + kind + "-" + child,
@@ -658,7 +658,6 @@ public static partial class SqlProjImporter {
         _ when unit.Target!.Schema is null && unit.Kind != SqlObjectKind.Index && Key(unit.Kind, unit.Target)?.StartsWith("object:", StringComparison.Ordinal) != true => "create-" + kind + "-" + unit.Target.Name,
         _ => $"create-{kind}-{unit.Target!.Schema ?? defaultSchema}-{unit.Target.Name}"
       };
-      return name;
     }
 
     private string Describe(Unit unit) {
