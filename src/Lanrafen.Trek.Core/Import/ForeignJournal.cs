@@ -119,7 +119,7 @@ public static partial class ForeignJournal
 		// time a script runs again.
 		var rows = await Query(session,
 			$"SELECT script_name, text_hash, one_time_script FROM {full} sr WHERE id = (SELECT MAX(id) FROM {full} sr2 WHERE sr2.script_name = sr.script_name)",
-			schema, table, GrateDefaultSchema, cancellationToken).ConfigureAwait(false);
+			schema, table, GrateImporter.Tool, cancellationToken).ConfigureAwait(false);
 		// A null one_time_script counts as false, which makes the run repeatable.
 		return rows.Select(r => new GrateScriptRun((string)r["script_name"]!, r["text_hash"] as string, Convert.ToBoolean(r["one_time_script"] ?? false, CultureInfo.InvariantCulture))).ToList();
 	}

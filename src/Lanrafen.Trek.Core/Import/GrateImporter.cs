@@ -353,7 +353,7 @@ public static partial class GrateImporter
                 case "schemaname":
                     // The schema variable is always set to "grate", whatever schema grate was run
                     // with.
-                    result.Variables["grate.SchemaName"] = Tool;
+                    result.Variables["grate.SchemaName"] = ForeignJournal.GrateDefaultSchema;
                     return "grate.SchemaName";
 
                 // Names grate's own tables.
