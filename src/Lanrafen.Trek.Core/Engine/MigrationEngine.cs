@@ -149,7 +149,7 @@ public sealed class MigrationEngine
         // legacy journal.
         var applied = await JournalExistsAsync(cancellationToken).ConfigureAwait(false)
             ? await provider.StateStore.GetAppliedChangesAsync(session, Schema, cancellationToken).ConfigureAwait(false)
-            : (IReadOnlyList<AppliedChange>)Array.Empty<AppliedChange>();
+            : Array.Empty<AppliedChange>();
         return StatusReport.Build(project, applied);
     }
 
@@ -454,7 +454,7 @@ public sealed class MigrationEngine
 
     /// <summary>
     /// Re-records the stored script for changes whose working copy was edited after
-    /// they were deployed. The hash, defined as immutable in app_migration, is
+    /// they were deployed. The hash, defined as immutable in the changes table, is
     /// overwritten: this is the only sanctioned history rewrite, so every repair is
     /// journalled. For genuine fixes - a broken revert, a missing verify, a comment.
     /// </summary>
@@ -526,16 +526,16 @@ public sealed class MigrationEngine
                 {
                     // The new record is built from the working copy but keeps the row's chain id,
                     // duration and out-of-order mark; the chain id is recomputed just below.
-                    var revert = NewApplied(change, row.ChainId, row.DurationMs, row.AppliedOutOfOrder);
+                    var fromWorkingCopy = NewApplied(change, row.ChainId, row.DurationMs, row.AppliedOutOfOrder);
                     updated = row with
                     {
-                        ScriptHash = revert.ScriptHash,
-                        DeployScript = revert.DeployScript,
-                        RevertScript = revert.RevertScript,
-                        VerifyScript = revert.VerifyScript,
-                        Flags = revert.Flags,
-                        RenderedHash = revert.RenderedHash,
-                        RenderedRevertHash = revert.RenderedRevertHash,
+                        ScriptHash = fromWorkingCopy.ScriptHash,
+                        DeployScript = fromWorkingCopy.DeployScript,
+                        RevertScript = fromWorkingCopy.RevertScript,
+                        VerifyScript = fromWorkingCopy.VerifyScript,
+                        Flags = fromWorkingCopy.Flags,
+                        RenderedHash = fromWorkingCopy.RenderedHash,
+                        RenderedRevertHash = fromWorkingCopy.RenderedRevertHash,
                     };
                 }
 
