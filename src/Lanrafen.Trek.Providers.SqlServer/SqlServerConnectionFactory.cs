@@ -142,15 +142,15 @@ public static class SqlServerConnectionFactory
         // A port is shown only when one was given explicitly, either as a port setting or as
         // ",port" in a connection string used without a host; otherwise the default 1433 stays
         // implicit.
-        var source = environment.Port is not null
+        var portGiven = environment.Port is not null
             || (string.IsNullOrWhiteSpace(environment.Host)
                 && environment.ConnectionString is { } cs
                 && new SqlConnectionStringBuilder(cs).DataSource.Contains(',', StringComparison.Ordinal));
         // Through a tunnel the local forwarded port always differs from the server's, so it is
         // always shown.
-        var location = source || tunnel ? $":{target.Port}" : string.Empty;
+        var portSuffix = portGiven || tunnel ? $":{target.Port}" : string.Empty;
         var via = tunnel ? " (via ssh)" : string.Empty;
-        return $"sqlserver://{target.Host}{location}/{database}{via}";
+        return $"sqlserver://{target.Host}{portSuffix}/{database}{via}";
     }
 
     /// <summary>Where the connection says the server is, before any tunnel rewrites it.</summary>

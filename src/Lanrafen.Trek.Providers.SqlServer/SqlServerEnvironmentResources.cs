@@ -136,7 +136,7 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
 
         foreach (var (name, cek) in settings.ColumnEncryptionKeys.OrderBy(k => k.Key, StringComparer.Ordinal))
         {
-            if (!dbCekValues.TryGetValue(name, out var dbCmks2))
+            if (!dbCekValues.TryGetValue(name, out var wrappingCmks))
             {
                 // No row for this CEK means it is absent from the database, so a fresh key is
                 // planned and nothing is dropped for it.
@@ -146,19 +146,19 @@ public sealed class SqlServerEnvironmentResources : IEnvironmentResources
 
             // The add and the drops for the same CEK are emitted in that order, so the new value
             // exists before any old one is removed and the key never loses every value.
-            if (!dbCmks2.Contains(cek.ColumnMasterKey, StringComparer.Ordinal))
+            if (!wrappingCmks.Contains(cek.ColumnMasterKey, StringComparer.Ordinal))
                 actions.Add(new(
                     ResourceActionKind.Apply,
                     CekType,
                     name,
-                    $"add value protected by {cek.ColumnMasterKey} (rotation from {string.Join(", ", dbCmks2)})",
-                    Payload(new("add", cek.ColumnMasterKey, dbCmks2[0]))));
+                    $"add value protected by {cek.ColumnMasterKey} (rotation from {string.Join(", ", wrappingCmks)})",
+                    Payload(new("add", cek.ColumnMasterKey, wrappingCmks[0]))));
             else
                 actions.Add(new(ResourceActionKind.InSync, CekType, name, $"protected by {cek.ColumnMasterKey}"));
 
             // Every value not wrapped by the configured CMK is dropped, including extras left by
             // an earlier, interrupted rotation.
-            foreach (var oldCmk in dbCmks2.Where(c => !string.Equals(c, cek.ColumnMasterKey, StringComparison.Ordinal)))
+            foreach (var oldCmk in wrappingCmks.Where(c => !string.Equals(c, cek.ColumnMasterKey, StringComparison.Ordinal)))
                 actions.Add(new(
                     ResourceActionKind.Destructive,
                     CekType,

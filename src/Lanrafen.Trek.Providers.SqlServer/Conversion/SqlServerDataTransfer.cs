@@ -167,9 +167,9 @@ public sealed partial class SqlServerDataTransfer : IDataTransfer
             // WITH CHECK re-validates existing rows, so constraints disabled before the load end
             // up trusted again, and this statement fails if any loaded row breaks one.
             await session.ExecuteAsync($"ALTER TABLE {Name(table)} WITH CHECK CHECK CONSTRAINT ALL;", null, cancellationToken).ConfigureAwait(false);
-            var seed = await session.QueryAsync("SELECT 1 AS x FROM sys.identity_columns WHERE object_id = OBJECT_ID(@name);",
+            var identityColumns = await session.QueryAsync("SELECT 1 AS x FROM sys.identity_columns WHERE object_id = OBJECT_ID(@name);",
                 new Dictionary<string, object?> { ["name"] = Name(table) }, cancellationToken).ConfigureAwait(false);
-            if (seed.Count > 0)
+            if (identityColumns.Count > 0)
             {
                 // Without a new value, CHECKIDENT moves the identity seed up to the column's
                 // current maximum, so inserts after a KeepIdentity load do not collide.

@@ -235,7 +235,7 @@ internal sealed class SqlServerModel
         }
 
         // -- index columns (grouped by index) ----------------------------------
-        var indexColumns = new Dictionary<(int Object, int Index), (List<IndexColumn> Keys, List<string> Included, string? Boundary)>();
+        var indexColumns = new Dictionary<(int Object, int Index), (List<IndexColumn> Keys, List<string> Included, string? PartitionColumn)>();
         foreach (var row in await Q(IndexColumnsSql).ConfigureAwait(false))
         {
             var key = (Int(row["object_id"]), Int(row["index_id"]));
@@ -250,8 +250,8 @@ internal sealed class SqlServerModel
             // column.
             if (Int(row["partition_ordinal"]) == 1)
             {
-                entry.Boundary = Str(row["name"]);
-                // entry is a value tuple, a copy. Setting Boundary on it has to be written back
+                entry.PartitionColumn = Str(row["name"]);
+                // entry is a value tuple, a copy. Setting PartitionColumn on it has to be written back
                 // into the dictionary or the change is lost. The Add calls below need no
                 // write-back, because the lists are shared references.
                 indexColumns[key] = entry;
@@ -277,9 +277,9 @@ internal sealed class SqlServerModel
             var indexId = Int(row["index_id"]);
             // An index with no rows in sys.index_columns (a heap has none) gets empty key and
             // include lists and no partition column.
-            var meta = indexColumns.GetValueOrDefault((objectId, indexId), (Keys: new List<IndexColumn>(), Included: new List<string>(), Boundary: (string?)null));
+            var meta = indexColumns.GetValueOrDefault((objectId, indexId), (Keys: new List<IndexColumn>(), Included: new List<string>(), PartitionColumn: (string?)null));
             var space = Str(row["data_space"]) is { } spaceName
-                ? new DataSpace(spaceName, Str(row["data_space_type"]) == "PS" ? meta.Boundary : null) : null;
+                ? new DataSpace(spaceName, Str(row["data_space_type"]) == "PS" ? meta.PartitionColumn : null) : null;
             // The compression comes from the lowest-numbered partition only, and "NONE" is
             // recorded as null. Per-partition differences are not kept.
             var compression = Str(row["compression"]) is { } codec && codec != "NONE" ? codec : null;
