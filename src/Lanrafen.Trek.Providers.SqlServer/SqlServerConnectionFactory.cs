@@ -316,8 +316,7 @@ public static class SqlServerConnectionFactory
             }
         }
 
-        var describing = Describe(environment, target, builder.InitialCatalog, context.EndpointOverride is not null);
-        return (connection, describing, providers);
+        return (connection, Describe(environment, target, builder.InitialCatalog, context.EndpointOverride is not null), providers);
     }
 
     // Applied only when the configuration says something; otherwise the

@@ -68,7 +68,6 @@ internal sealed class SqlServerScratchDatabases : IScratchDatabases
         }
 
         // The cleanup step captures this name, master and keep after this method has returned.
-        string catalog = name;
         async ValueTask DropAsync()
         {
             if (keep) return;
@@ -84,8 +83,8 @@ internal sealed class SqlServerScratchDatabases : IScratchDatabases
                 // any other value kills open connections first so the drop does not fail on a
                 // database still in use.
                 int engine = Convert.ToInt32((await s.QueryAsync("SELECT CONVERT(int, SERVERPROPERTY('EngineEdition')) AS e;", null, CancellationToken.None).ConfigureAwait(false))[0]["e"], CultureInfo.InvariantCulture);
-                string kill = engine == 5 ? "" : $"ALTER DATABASE {Sql.Quote(catalog)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE; ";
-                await s.ExecuteAsync($"{kill}DROP DATABASE {Sql.Quote(catalog)};", null, CancellationToken.None).ConfigureAwait(false);
+                string kill = engine == 5 ? "" : $"ALTER DATABASE {Sql.Quote(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE; ";
+                await s.ExecuteAsync($"{kill}DROP DATABASE {Sql.Quote(name)};", null, CancellationToken.None).ConfigureAwait(false);
             }
             finally
             {
