@@ -129,7 +129,7 @@ public sealed class CustomKeyStoreSettings
 public sealed class ColumnMasterKeySettings
 {
     /// <summary>The key store holding it (defaults to <c>AZURE_KEY_VAULT</c>).</summary>
-    public string KeyStore { get; set; } = "AZURE_KEY_VAULT";
+    public string KeyStore { get; set; } = KeyStoreProviders.AzureKeyVault;
 
     /// <summary>The key path in the store (the key vault key URL for AKV).</summary>
     public string KeyPath { get; set; } = string.Empty;
