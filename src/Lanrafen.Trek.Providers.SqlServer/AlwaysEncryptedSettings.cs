@@ -118,7 +118,7 @@ public sealed class CustomKeyStoreSettings
     /// <summary>The provider name, e.g. <c>MYSTORE</c>.</summary>
     public string Name { get; set; } = string.Empty;
 
-    /// <summary>Path to the assembly holding the provider type (absolute, or relative to base-dir).</summary>
+    /// <summary>Path to the assembly holding the provider type (absolute, or relative to <c>SessionContext.BaseDirectory</c>).</summary>
     public string Assembly { get; set; } = string.Empty;
 
     /// <summary>Fully qualified provider type (must derive from <c>SqlColumnEncryptionKeyStoreProvider</c> and have a parameterless constructor).</summary>

@@ -18,7 +18,7 @@ namespace Lanrafen.Trek.Providers.SqlServer;
     Justification = "ADR 0008: providers are referenced and constructed by consumers that load this assembly dynamically via the `provider` directive.")]
 public sealed class SqlServerProvider : IDatabaseProvider
 {
-    /// <summary>The provider id stamped on deployment records and the manifest's migrations.provider.</summary>
+    /// <summary>The provider id stamped on deployment records and the manifest's provider.</summary>
     public const string ProviderId = "sqlserver";
 
     /// <summary>Oldest supported major version: SQL Server 2019 and the Azure cloud editions.</summary>
@@ -69,7 +69,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
     /// <inheritdoc/>
     public IScratchDatabases ScratchDatabases => new Scripting.SqlServerScratchDatabases(this);
 
-    /// <summary>Registers a column-encryption key store provider by name (e.g. AzureKeyVaultProvider.Name with the Key Vault provider instance).</summary>
+    /// <summary>Registers a column-encryption key store provider by name (e.g. KeyStoreProviders.AzureKeyVault with the Key Vault provider instance).</summary>
     public static void RegisterKeyStoreProvider(string name, SqlColumnEncryptionKeyStoreProvider provider)
         => KeyStoreProviders.Register(name, provider);
 
