@@ -15,7 +15,7 @@ namespace Lanrafen.Trek.Providers.SqlServer;
 /// linting.
 /// </summary>
 [SuppressMessage("Maintainability", "CA1515:Consider making public types internal",
-    Justification = "ADR 0008: providers are referenced and constructed by consumers that load this assembly dynamically via the `provider` directive.")]
+    Justification = "Providers are referenced and constructed by consumers that load this assembly dynamically via the `provider` directive.")]
 public sealed class SqlServerProvider : IDatabaseProvider
 {
     /// <summary>The provider id stamped on deployment records and the manifest's provider.</summary>

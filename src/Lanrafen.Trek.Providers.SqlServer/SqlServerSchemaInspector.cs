@@ -159,7 +159,7 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
                                WHERE o.is_ms_shipped = 0 AND o.parent_object_id = 0 AND o.type IN ('U', 'V', 'P', 'FN', 'IF', 'TF', 'SO', 'SN', 'TT') AND s.name <> @state;
                                """;
 
-    /// <summary>Hardening FormatVersion (not DSL FormatVersion): normalized definitions + sys.* rows.</summary>
+    /// <summary>Snapshot FormatVersion: normalized definitions + sys.* rows.</summary>
     public int FormatVersion => 2;
 
     /// <summary>System-named temporal history tables together with the table each belongs to.</summary>
