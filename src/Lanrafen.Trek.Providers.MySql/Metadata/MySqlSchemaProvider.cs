@@ -171,28 +171,28 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
 
         var unresolvedTriggers = new List<TriggerMetadata>();
 
-        foreach (var actionDefinition in schema.Triggers)
+        foreach (var trigger in schema.Triggers)
         {
-            var parsed = parser.ParseTriggerDefinition(actionDefinition.ActionDefinition);
+            var parsed = parser.ParseTriggerDefinition(trigger.ActionDefinition);
 
-            var targetTableName = ResolveTriggerTargetTableName(actionDefinition.ActionDefinition, tableNamesByName);
+            var targetTableName = ResolveTriggerTargetTableName(trigger.ActionDefinition, tableNamesByName);
             if (targetTableName is null)
             {
-                unresolvedTriggers.Add(actionDefinition);
+                unresolvedTriggers.Add(trigger);
                 continue;
             }
 
-            var placement = ResolveTriggerPlacement(actionDefinition.ActionOrientation);
+            var placement = ResolveTriggerPlacement(trigger.ActionOrientation);
             if (placement is null)
             {
-                unresolvedTriggers.Add(actionDefinition);
+                unresolvedTriggers.Add(trigger);
                 continue;
             }
 
             var table = schema.Tables.First(candidate => candidate.Name == targetTableName);
             table.Triggers.Add(new TriggerMetadata
             {
-                Name = actionDefinition.Name,
+                Name = trigger.Name,
                 ActionDefinition = parsed.BodyDefinition,
                 Placement = placement.Value,
                 TableName = targetTableName
@@ -245,16 +245,16 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
 
         var tunnelName = request.SshTunnelName;
         var tunnelId = request.SshTunnelId;
-        var sshIdentityComponent = extractSshIdentityComponent(tunnelName, tunnelId);
+        var sshIdentityComponent = SshIdentityComponent(tunnelName, tunnelId);
 
         var combined = $"{configName}|{request.DatabaseName}|{sshIdentityComponent}";
         var normalized = string.IsNullOrWhiteSpace(combined)
             ? $"general|{request.DatabaseName}"
             : combined;
-        return capIdentityToMySqlMaxLength(normalized);
+        return CapLength(normalized);
     }
 
-    private static string extractSshIdentityComponent(string tunnelName, string tunnelId)
+    private static string SshIdentityComponent(string tunnelName, string tunnelId)
     {
         var normalizedName = tunnelName;
         var normalizedId = tunnelId;
@@ -272,7 +272,7 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
         return identityComponent.Trim();
     }
 
-    private static string capIdentityToMySqlMaxLength(string identity)
+    private static string CapLength(string identity)
     {
         const int maxLen = 128;
         if (identity.Length <= maxLen)
@@ -290,13 +290,13 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
         var lazy = ColumnRowsCache.GetOrAdd(
             databaseIdentity,
             _ => new Lazy<Task<(List<InformationSchemaColumnRow> Rows, bool FromCache)>>(
-                () => LoadColumnRowsFromEntityAsync(request, cancellationToken),
+                () => LoadColumnRowsAsync(request, cancellationToken),
                 LazyThreadSafetyMode.ExecutionAndPublication));
 
         return lazy.Value;
     }
 
-    private static async Task<(List<InformationSchemaColumnRow> Rows, bool FromCache)> LoadColumnRowsFromEntityAsync(
+    private static async Task<(List<InformationSchemaColumnRow> Rows, bool FromCache)> LoadColumnRowsAsync(
         ConnectionRequest request,
         CancellationToken cancellationToken)
     {
