@@ -87,9 +87,9 @@ public sealed partial class MySqlExporter : ISchemaExporter
         }
 
         // Indexes. CHECK constraints are separate named constraints, not part of this.
-        var indexColumn = isMariaDb ? "NULL" : "expression";
+        var expressionColumn = isMariaDb ? "NULL" : "expression";
         foreach (var group in (await session.QueryAsync($@"SELECT table_name AS t, index_name AS name, non_unique AS nu, seq_in_index AS seq, column_name AS col, sub_part AS sub,
-       collation AS dir, index_type AS type, {indexColumn} AS expr
+       collation AS dir, index_type AS type, {expressionColumn} AS expr
   FROM information_schema.statistics
  WHERE table_schema = DATABASE()
  ORDER BY table_name, index_name, seq_in_index;", cancellationToken: cancellationToken).ConfigureAwait(false))

@@ -30,21 +30,21 @@ public sealed partial class MySqlScripter : ISchemaScripter
         var target = await MySqlModel.ReadAsync(to, options.StateSchema, name => patterns.Any(p => p.IsMatch(name)), cancellationToken).ConfigureAwait(false);
 
         var owned = OwnedObjects(options.RepeatableScripts);
-        var created = new Generator(source, target, owned).Run();
+        var up = new Generator(source, target, owned).Run();
         // The reverse script comes from the same generator with the two models swapped, so it
         // undoes the upgrade with the same rules. Its warnings, summary and data-loss flag are not
         // returned.
-        var dropped = new Generator(target, source, owned).Run();
+        var down = new Generator(target, source, owned).Run();
 
-        var warnings = created.Warnings.ToList();
+        var warnings = up.Warnings.ToList();
         // The non-transactional DDL warning is added only when there is at least one step, so an
         // empty upgrade reports no warning of its own.
-        if (created.Steps.Count > 0)
+        if (up.Steps.Count > 0)
         {
             warnings.Add("MySQL commits each DDL statement as it runs: if a statement fails, the ones before it stay applied. Review the script, and keep it to what this change needs.");
         }
 
-        return new(Render(created.Steps), Render(dropped.Steps), created.Summary, warnings, created.DataLoss);
+        return new(Render(up.Steps), Render(down.Steps), up.Summary, warnings, up.DataLoss);
     }
 
     private static string Render(IReadOnlyList<string> steps) =>
