@@ -77,7 +77,7 @@ public static class MySqlConnectionFactory
 
             // Every kind whose name starts with "Entra" is a token flow; a new kind must keep that
             // prefix to be treated as one.
-            var entraFlow = environment.Authentication is { } again && again.ToString().StartsWith("Entra", StringComparison.Ordinal);
+            var entraFlow = supplied.ToString().StartsWith("Entra", StringComparison.Ordinal);
             if (environment.Authentication is AuthenticationKind.Password || entraFlow)
             {
                 // A user inside the connection string counts too, so 'user' may be left out when

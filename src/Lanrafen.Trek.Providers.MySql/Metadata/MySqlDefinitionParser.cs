@@ -15,8 +15,7 @@ public sealed partial class MySqlDefinitionParser
             };
         }
 
-        var normalized = actionDefinition.Trim();
-        return ParseTriggerTokens(normalized);
+        return ParseTriggerTokens(actionDefinition.Trim());
     }
 
     private ParsedTriggerDefinition ParseTriggerTokens(string actionDefinition)

@@ -243,9 +243,7 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
             ? $"{Environment.MachineName}-{Environment.UserName}-{request.Server}:{request.Port}"
             : request.ConfigName.Trim();
 
-        var tunnelName = request.SshTunnelName;
-        var tunnelId = request.SshTunnelId;
-        var sshIdentityComponent = SshIdentityComponent(tunnelName, tunnelId);
+        var sshIdentityComponent = SshIdentityComponent(request.SshTunnelName, request.SshTunnelId);
 
         var combined = $"{configName}|{request.DatabaseName}|{sshIdentityComponent}";
         var normalized = string.IsNullOrWhiteSpace(combined)
@@ -256,19 +254,16 @@ public sealed class MySqlSchemaProvider : ISchemaProvider
 
     private static string SshIdentityComponent(string tunnelName, string tunnelId)
     {
-        var normalizedName = tunnelName;
-        var normalizedId = tunnelId;
-
-        if (string.IsNullOrWhiteSpace(normalizedName) && string.IsNullOrWhiteSpace(normalizedId))
+        if (string.IsNullOrWhiteSpace(tunnelName) && string.IsNullOrWhiteSpace(tunnelId))
         {
             return "general";
         }
 
-        var identityComponent = string.IsNullOrWhiteSpace(normalizedName)
-            ? normalizedId
-            : string.IsNullOrWhiteSpace(normalizedId)
-                ? normalizedName
-                : $"{normalizedName}-{normalizedId}";
+        var identityComponent = string.IsNullOrWhiteSpace(tunnelName)
+            ? tunnelId
+            : string.IsNullOrWhiteSpace(tunnelId)
+                ? tunnelName
+                : $"{tunnelName}-{tunnelId}";
         return identityComponent.Trim();
     }
 

@@ -24,14 +24,14 @@ internal sealed class MySqlScratchDatabases : IScratchDatabases
     IDatabaseSession session = await this.provider.OpenSessionAsync(server, context, cancellationToken).ConfigureAwait(false);
     try
     {
-      string sqlText = "CREATE DATABASE " + MySqlModel.Q(name) + " CHARACTER SET @@character_set_database COLLATE @@collation_database;";
+      string createSql = "CREATE DATABASE " + MySqlModel.Q(name) + " CHARACTER SET @@character_set_database COLLATE @@collation_database;";
       string characterSet = await Setting(session, "character_set_database", cancellationToken).ConfigureAwait(false);
       // The server's own character set and collation are spliced into the statement as text,
       // because CREATE DATABASE does not accept variables there; Setting only returns values
       // matching [A-Za-z0-9_]+, so the splice cannot break out of the statement.
-      string sqlText2 = sqlText.Replace("@@character_set_database", characterSet, StringComparison.Ordinal);
+      createSql = createSql.Replace("@@character_set_database", characterSet, StringComparison.Ordinal);
       string collation = await Setting(session, "collation_database", cancellationToken).ConfigureAwait(false);
-      await session.ExecuteAsync(sqlText2.Replace("@@collation_database", collation, StringComparison.Ordinal), null, cancellationToken).ConfigureAwait(false);
+      await session.ExecuteAsync(createSql.Replace("@@collation_database", collation, StringComparison.Ordinal), null, cancellationToken).ConfigureAwait(false);
     }
     catch (MySqlException ex)
     {
