@@ -213,20 +213,20 @@ public sealed partial class MySqlProvider : IDatabaseProvider
             ?? string.Empty;
         // Null columns, such as DATABASE() with no default database, become an empty string rather
         // than null.
-        static string Get(string key, ref System.Collections.Generic.IReadOnlyDictionary<string, object?> r) =>
+        static string Get(string key, System.Collections.Generic.IReadOnlyDictionary<string, object?> r) =>
             Convert.ToString(r[key], System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
 
-        var version = Get("version", ref row);
+        var version = Get("version", row);
         // The note starts with " - " so it reads as a suffix after the server text, and adds
         // nothing when the version is supported.
         return new[]
         {
-            new KeyValuePair<string, string>("server", $"{DisplayName} {version} ({Get("comment", ref row)})" +
-                UnsupportedVersionNote(version + " " + Get("comment", ref row))),
-            new KeyValuePair<string, string>("login", Get("login", ref row)),
-            new KeyValuePair<string, string>("database", Get("db", ref row)),
+            new KeyValuePair<string, string>("server", $"{DisplayName} {version} ({Get("comment", row)})" +
+                UnsupportedVersionNote(version + " " + Get("comment", row))),
+            new KeyValuePair<string, string>("login", Get("login", row)),
+            new KeyValuePair<string, string>("database", Get("db", row)),
             new KeyValuePair<string, string>("encrypted", ssl.Length > 0 ? "yes (" + ssl + ")" : "no"),
-            new KeyValuePair<string, string>("charset", Get("charset", ref row) + " (" + Get("coll", ref row) + ")"),
+            new KeyValuePair<string, string>("charset", Get("charset", row) + " (" + Get("coll", row) + ")"),
         };
     }
 

@@ -35,7 +35,7 @@ internal sealed class MySqlScratchDatabases : IScratchDatabases
     }
     catch (MySqlException ex)
     {
-      throw new MigrationException("Could not create the shadow database on " + session.Description + ": " + ex.Message + " Pass --shadow-env with a server where you may create databases (a local MySQL container works well).", (Exception)ex);
+      throw new MigrationException("Could not create the shadow database on " + session.Description + ": " + ex.Message + " Pass --shadow-env with a server where you may create databases (a local MySQL container works well).", ex);
     }
     finally
     {
