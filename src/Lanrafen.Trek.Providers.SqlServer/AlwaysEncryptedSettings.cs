@@ -118,7 +118,7 @@ public sealed class CustomKeyStoreSettings
     /// <summary>The provider name, e.g. <c>MYSTORE</c>.</summary>
     public string Name { get; set; } = string.Empty;
 
-    /// <summary>Path to the assembly holding the provider type (absolute, or relative to base-dir).</summary>
+    /// <summary>Path to the assembly holding the provider type (absolute, or relative to <c>SessionContext.BaseDirectory</c>).</summary>
     public string Assembly { get; set; } = string.Empty;
 
     /// <summary>Fully qualified provider type (must derive from <c>SqlColumnEncryptionKeyStoreProvider</c> and have a parameterless constructor).</summary>
@@ -129,7 +129,7 @@ public sealed class CustomKeyStoreSettings
 public sealed class ColumnMasterKeySettings
 {
     /// <summary>The key store holding it (defaults to <c>AZURE_KEY_VAULT</c>).</summary>
-    public string KeyStore { get; set; } = "AZURE_KEY_VAULT";
+    public string KeyStore { get; set; } = KeyStoreProviders.AzureKeyVault;
 
     /// <summary>The key path in the store (the key vault key URL for AKV).</summary>
     public string KeyPath { get; set; } = string.Empty;
