@@ -95,7 +95,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
         private readonly HashSet<string> created = new(StringComparer.Ordinal);
         private readonly HashSet<string> reshaped = new(StringComparer.Ordinal);
         private bool dataLoss;
-        private bool functions;
+        private bool createsFunctions;
 
         public Result Run()
         {
@@ -137,7 +137,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 .ToList();
 
             // A function body may reference objects that the script creates after it.
-            if (ordered.Count > 0 && functions)
+            if (ordered.Count > 0 && createsFunctions)
             {
                 // SET LOCAL lasts only for the current transaction, so the script is expected to
                 // run inside one.
@@ -161,10 +161,10 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
 
         private void Create(string key, string sql, int? phase = null)
         {
-            var (shape, depth) = after.Of(key);
+            var (graphPhase, depth) = after.Of(key);
 
             // An explicit phase can only move a statement later, never before its dependencies.
-            steps.Add(new(1, Math.Max(phase ?? shape, shape), depth, steps.Count, sql));
+            steps.Add(new(1, Math.Max(phase ?? graphPhase, graphPhase), depth, steps.Count, sql));
         }
 
         // Runs before every other drop.
@@ -264,7 +264,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             .Concat(source.Tables.Keys.Where(k => !target.Tables.ContainsKey(k)));
 
         // An object whose replace signature is unchanged can be replaced in place.
-        private static bool Replaceable(PgObject old, PgObject now) => old.ReplaceSignature is { } @sig && @sig == now.ReplaceSignature;
+        private static bool Replaceable(PgObject old, PgObject now) => old.ReplaceSignature is { } signature && signature == now.ReplaceSignature;
 
         /// <summary>
         /// Dependents are built only from objects and tables, so "used" means referenced by one of
@@ -369,7 +369,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
         private void CreateObject(PgObject obj)
         {
             created.Add(obj.Key);
-            functions |= obj.Kind is "function" or "procedure";
+            createsFunctions |= obj.Kind is "function" or "procedure";
             Create(obj.Key, obj.Create);
         }
 
@@ -377,24 +377,24 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
         // is altered in place.
         private void Extension(PgObject old, PgObject now)
         {
-            var @o = old.Definition.Split('|');
-            var n = now.Definition.Split('|');
+            var oldParts = old.Definition.Split('|');
+            var newParts = now.Definition.Split('|');
             // The key is assumed to start with "extension "; the remainder is used verbatim as the
             // name.
             var name = old.Key["extension ".Length..];
 
             // Positions 1 and 2 are schema and version; a definition with fewer than three fields
             // would throw here.
-            if (@o[1] != n[1])
+            if (oldParts[1] != newParts[1])
             {
-                Create(now.Key, $"ALTER EXTENSION {name} SET SCHEMA {Sql.Ident(n[1])};");
+                Create(now.Key, $"ALTER EXTENSION {name} SET SCHEMA {Sql.Ident(newParts[1])};");
             }
 
-            if (@o[2] != n[2])
+            if (oldParts[2] != newParts[2])
             {
                 // The new version must be available on the server.
-                Create(now.Key, $"ALTER EXTENSION {name} UPDATE TO {Sql.Literal(n[2])};");
-                warnings.Add($"extension {name}: updated from {@o[2]} to {n[2]}; the version must be installed on the server.");
+                Create(now.Key, $"ALTER EXTENSION {name} UPDATE TO {Sql.Literal(newParts[2])};");
+                warnings.Add($"extension {name}: updated from {oldParts[2]} to {newParts[2]}; the version must be installed on the server.");
             }
         }
 
@@ -722,7 +722,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
 
         private void AlterTable(PgTable old, PgTable now)
         {
-            var limit = now.Name;
+            var table = now.Name;
             var key = now.Key;
             var changes = new List<string>();
 
@@ -736,7 +736,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             }
             if (old.Persistence != now.Persistence)
             {
-                Alter($"ALTER TABLE {limit} SET {(now.Persistence == 'u' ? "UNLOGGED" : "LOGGED")};");
+                Alter($"ALTER TABLE {table} SET {(now.Persistence == 'u' ? "UNLOGGED" : "LOGGED")};");
                 changes.Add(now.Persistence == 'u' ? "unlogged" : "logged");
             }
             if (old.Options != now.Options)
@@ -745,26 +745,26 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 var after = Options(now.Options);
                 var gone = before.Keys.Where(k => !after.ContainsKey(k)).ToList();
                 // RESET removes keys that vanished; SET alone would leave them in place.
-                if (gone.Count > 0) Alter($"ALTER TABLE {limit} RESET ({string.Join(", ", gone)});");
-                if (after.Count > 0) Alter($"ALTER TABLE {limit} SET ({now.Options});");
+                if (gone.Count > 0) Alter($"ALTER TABLE {table} RESET ({string.Join(", ", gone)});");
+                if (after.Count > 0) Alter($"ALTER TABLE {table} SET ({now.Options});");
                 changes.Add("options (" + now.Options + ")");
             }
             if (old.Tablespace != now.Tablespace)
             {
-                Alter($"ALTER TABLE {limit} SET TABLESPACE {now.Tablespace ?? "pg_default"};");
+                Alter($"ALTER TABLE {table} SET TABLESPACE {now.Tablespace ?? "pg_default"};");
                 changes.Add("tablespace " + (now.Tablespace ?? "pg_default"));
             }
             // Inheritance is removed before any other drop and added once the parent exists.
             foreach (var parent in old.Parents.Except(now.Parents))
             {
-                DropFirst($"ALTER TABLE {limit} NO INHERIT {parent};");
+                DropFirst($"ALTER TABLE {table} NO INHERIT {parent};");
                 changes.Add("no inherit " + parent);
             }
             foreach (var parent in now.Parents.Except(old.Parents))
             {
                 // Phase 61 puts INHERIT and ATTACH after plain tables (60) are created, so the
                 // parent already exists.
-                Alter($"ALTER TABLE {limit} INHERIT {parent};", 61);
+                Alter($"ALTER TABLE {table} INHERIT {parent};", 61);
                 changes.Add("inherit " + parent);
             }
             // Detach from the old parent first, attach to the new one once it exists.
@@ -774,11 +774,11 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 // link, so no DETACH is issued.
                 if (old.PartitionOf is { } previous && target.Tables.ContainsKey("table " + previous))
                 {
-                    DropFirst($"ALTER TABLE {previous} DETACH PARTITION {limit};");
+                    DropFirst($"ALTER TABLE {previous} DETACH PARTITION {table};");
                 }
                 if (now.PartitionOf is { } next)
                 {
-                    Alter($"ALTER TABLE {next} ATTACH PARTITION {limit} {now.Bound};", 61);
+                    Alter($"ALTER TABLE {next} ATTACH PARTITION {table} {now.Bound};", 61);
                 }
                 changes.Add(now.PartitionOf is null ? "detached" : "partition of " + now.PartitionOf + " " + now.Bound);
             }
@@ -789,13 +789,13 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             }
             if (old.Rls != now.Rls)
             {
-                Alter($"ALTER TABLE {limit} {(now.Rls ? "ENABLE" : "DISABLE")} ROW LEVEL SECURITY;");
+                Alter($"ALTER TABLE {table} {(now.Rls ? "ENABLE" : "DISABLE")} ROW LEVEL SECURITY;");
                 changes.Add(now.Rls ? "row level security on" : "row level security off");
             }
-            if (old.ForceRls != now.ForceRls) Alter($"ALTER TABLE {limit} {(now.ForceRls ? "FORCE" : "NO FORCE")} ROW LEVEL SECURITY;");
+            if (old.ForceRls != now.ForceRls) Alter($"ALTER TABLE {table} {(now.ForceRls ? "FORCE" : "NO FORCE")} ROW LEVEL SECURITY;");
             if (old.ReplicaIdentity != now.ReplicaIdentity)
             {
-                Alter($"ALTER TABLE {limit} REPLICA IDENTITY {now.ReplicaIdentity};", ReplicaIdentity);
+                Alter($"ALTER TABLE {table} REPLICA IDENTITY {now.ReplicaIdentity};", ReplicaIdentity);
                 changes.Add("replica identity " + now.ReplicaIdentity.ToLowerInvariant());
             }
 
@@ -809,32 +809,32 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
         private void Columns(PgTable old, PgTable now)
         {
             var key = now.Key;
-            var limit = now.Name;
+            var table = now.Name;
             var renames = Renames(old, now);
 
             // Renames first, so that an added column does not collide with a name that is about to go.
             foreach (var (from, to) in renames)
             {
-                Alter($"ALTER TABLE {limit} RENAME COLUMN {Sql.Ident(from)} TO {Sql.Ident(to)};");
-                summary.Add($"~ column {limit}.{from} renamed to {to}");
-                warnings.Add($"{limit}: column {from} was replaced by {to} with the same definition; scripted as a rename. If it really is a new column, replace the rename with DROP/ADD.");
+                Alter($"ALTER TABLE {table} RENAME COLUMN {Sql.Ident(from)} TO {Sql.Ident(to)};");
+                summary.Add($"~ column {table}.{from} renamed to {to}");
+                warnings.Add($"{table}: column {from} was replaced by {to} with the same definition; scripted as a rename. If it really is a new column, replace the rename with DROP/ADD.");
             }
 
             foreach (var column in old.Columns.Where(c => now.Columns.All(n => n.Name != c.Name) && !renames.ContainsKey(c.Name)))
             {
-                Drop(key, $"ALTER TABLE {limit} DROP COLUMN IF EXISTS {Sql.Ident(column.Name)};");
-                summary.Add("- column " + limit + "." + column.Name);
-                Loss("drops column " + limit + "." + column.Name);
+                Drop(key, $"ALTER TABLE {table} DROP COLUMN IF EXISTS {Sql.Ident(column.Name)};");
+                summary.Add("- column " + table + "." + column.Name);
+                Loss("drops column " + table + "." + column.Name);
             }
 
             foreach (var column in now.Columns.Where(c => old.Columns.All(o => o.Name != c.Name) && !renames.ContainsValue(c.Name)))
             {
-                Alter($"ALTER TABLE {limit} ADD COLUMN {column.Definition()};");
-                summary.Add("+ column " + limit + "." + column.Name + " " + column.Type);
+                Alter($"ALTER TABLE {table} ADD COLUMN {column.Definition()};");
+                summary.Add("+ column " + table + "." + column.Name + " " + column.Type);
 
                 if (column.NotNull && column.Default is null && column.Identity == 0)
                 {
-                    warnings.Add(limit + ": column " + column.Name + " is NOT NULL without a default; adding it fails if the table has rows. Add a default, or add it nullable, fill it, then SET NOT NULL.");
+                    warnings.Add(table + ": column " + column.Name + " is NOT NULL without a default; adding it fails if the table has rows. Add a default, or add it nullable, fill it, then SET NOT NULL.");
                 }
             }
 
@@ -845,14 +845,14 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 // there is nothing more to alter.
                 if (old.Columns.FirstOrDefault(c => c.Name == fromName) is not { } previous || renames.ContainsValue(column.Name)) continue;
 
-                var alter = "ALTER TABLE " + limit + " ALTER COLUMN " + Sql.Ident(column.Name);
+                var alter = "ALTER TABLE " + table + " ALTER COLUMN " + Sql.Ident(column.Name);
                 var what = new List<string>();
 
                 // For a generated column the Default field carries the expression, so a changed
                 // default there means a changed expression.
                 if (previous.Generated != column.Generated || (column.Generated != 0 && previous.Default != column.Default))
                 {
-                    warnings.Add(limit + ": the generated expression of column " + column.Name + " changed; PostgreSQL cannot change it in place on every version. Drop and re-add the column (and anything that uses it), or on PostgreSQL 17+ use ALTER COLUMN ... SET EXPRESSION AS (...).");
+                    warnings.Add(table + ": the generated expression of column " + column.Name + " changed; PostgreSQL cannot change it in place on every version. Drop and re-add the column (and anything that uses it), or on PostgreSQL 17+ use ALTER COLUMN ... SET EXPRESSION AS (...).");
                     what.Add("generated expression");
                 }
 
@@ -906,7 +906,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                     what.Add("options");
                 }
 
-                if (what.Count > 0) summary.Add($"~ column {limit}.{column.Name}: {string.Join(", ", what)}");
+                if (what.Count > 0) summary.Add($"~ column {table}.{column.Name}: {string.Join(", ", what)}");
             }
 
             // An unchanged default on a table that depends on a rebuilt object is dropped before
@@ -918,9 +918,9 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 // runs with the creates.
                 foreach (var column in old.Columns.Where(c => c.Default is not null && c.Generated == 0 && now.Columns.Any(n => n.Name == c.Name && n.Default == c.Default)))
                 {
-                    var limit2 = old.Name;
-                    Drop(key, $"ALTER TABLE {limit2} ALTER COLUMN {Sql.Ident(column.Name)} DROP DEFAULT;");
-                    Alter($"ALTER TABLE {limit} ALTER COLUMN {Sql.Ident(column.Name)} SET DEFAULT {column.Default};");
+                    var oldTable = old.Name;
+                    Drop(key, $"ALTER TABLE {oldTable} ALTER COLUMN {Sql.Ident(column.Name)} DROP DEFAULT;");
+                    Alter($"ALTER TABLE {table} ALTER COLUMN {Sql.Ident(column.Name)} SET DEFAULT {column.Default};");
                 }
             }
 
@@ -1058,7 +1058,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             }
 
             // A default-privileges entry is `scope|privileges`.
-            static (string TargetRole, string TargetOption) SplitPair(string entry)
+            static (string Scope, string Privilege) SplitPair(string entry)
             {
                 var i = entry.IndexOf('|', StringComparison.Ordinal);
                 // Splits at the first '|', so the scope must contain none; an entry without one
@@ -1067,17 +1067,17 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             }
             foreach (var entry in source.DefaultPrivileges.Except(target.DefaultPrivileges))
             {
-                var (scope, option) = SplitPair(entry);
+                var (scope, privilege) = SplitPair(entry);
                 // Default-privilege steps get depth 0 and phase 98, after grants and before
                 // nothing else but later phases.
-                steps.Add(new(1, DefaultPrivileges, 0, steps.Count, $"ALTER DEFAULT PRIVILEGES {scope} REVOKE {Revoke(option)};"));
-                summary.Add("- default privileges " + scope + ": " + option);
+                steps.Add(new(1, DefaultPrivileges, 0, steps.Count, $"ALTER DEFAULT PRIVILEGES {scope} REVOKE {Revoke(privilege)};"));
+                summary.Add("- default privileges " + scope + ": " + privilege);
             }
             foreach (var entry in target.DefaultPrivileges.Except(source.DefaultPrivileges))
             {
-                var (scope, option) = SplitPair(entry);
-                steps.Add(new(1, DefaultPrivileges, 0, steps.Count, $"ALTER DEFAULT PRIVILEGES {scope} GRANT {option};"));
-                summary.Add("+ default privileges " + scope + ": " + option);
+                var (scope, privilege) = SplitPair(entry);
+                steps.Add(new(1, DefaultPrivileges, 0, steps.Count, $"ALTER DEFAULT PRIVILEGES {scope} GRANT {privilege};"));
+                summary.Add("+ default privileges " + scope + ": " + privilege);
             }
         }
 
