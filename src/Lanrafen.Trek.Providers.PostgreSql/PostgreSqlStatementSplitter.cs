@@ -303,7 +303,7 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
         {
             // Comments are blanked first so a commented-out FROM STDIN does not make the following
             // lines be read as copy data.
-            bool hasCopyData(string sql)
+            bool HasCopyData(string sql)
                 => CopyFromStdinRegex().IsMatch(CommentRegex().Replace(sql, " "));
 
             var sql = current.ToString().Trim();
@@ -319,7 +319,7 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
             if (!emit)
             {
                 // A dropped batch still consumes its copy data.
-                if (hasCopyData(sql))
+                if (HasCopyData(sql))
                     ReadCopyData();
 
                 return;
@@ -327,7 +327,7 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
 
             var batch = new ScriptBatch(sql, at) { ExecuteResults = executeResults };
 
-            if (hasCopyData(sql))
+            if (HasCopyData(sql))
                 batch = batch with { CopyData = ReadCopyData() };
 
             batches.Add(batch);
@@ -566,7 +566,7 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
                                 Flush(false);
                             }
 
-                            var replacement = name switch
+                            var message = name switch
                             {
                                 "copy" => "\\copy can only read a file or STDIN into a table (\\copy ... from 'file'); writing files on the client is not supported.",
                                 "ir" or "include" or "include_relative" or "i" => $"\\{name} is expanded when the project loads; this script was split without it.",
@@ -579,7 +579,7 @@ public sealed partial class PostgreSqlStatementSplitter : IScriptParser
                                 _ => $"\\{name} is not supported in trek scripts (it would {(Interactive.Contains(name) ? "ask for input or open an editor" : "act outside the database")}).",
                             };
 
-                            Problem(where, replacement);
+                            Problem(where, message);
 
                             break;
                     }

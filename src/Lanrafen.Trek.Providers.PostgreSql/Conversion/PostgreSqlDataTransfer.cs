@@ -30,7 +30,7 @@ public sealed partial class PostgreSqlDataTransfer : IDataTransfer
 
     private static string Name(PortableName table) => $"{Sql.Ident(table.Schema)}.{Sql.Ident(table.Name)}";
 
-    private static Dictionary<string, object?> Table(PortableName table) => new() { ["name"] = Name(table) };
+    private static Dictionary<string, object?> NameParameter(PortableName table) => new() { ["name"] = Name(table) };
 
     public async Task<IReadOnlyList<TransferColumn>> ColumnsAsync(IDatabaseSession session, PortableName table, CancellationToken cancellationToken)
     {
@@ -41,7 +41,7 @@ public sealed partial class PostgreSqlDataTransfer : IDataTransfer
               FROM pg_attribute
              WHERE attrelid = to_regclass(@name) AND attnum > 0 AND NOT attisdropped AND attgenerated = ''
              ORDER BY attnum;
-            """, Table(table), cancellationToken).ConfigureAwait(false);
+            """, NameParameter(table), cancellationToken).ConfigureAwait(false);
         return rows.Select(r => new TransferColumn((string)r["name"]!, (string)r["type"]!)).ToList();
     }
 
@@ -183,7 +183,7 @@ public sealed partial class PostgreSqlDataTransfer : IDataTransfer
                   JOIN pg_depend d ON d.classid = 'pg_attrdef'::regclass AND d.objid = ad.oid AND d.refclassid = 'pg_class'::regclass
                   JOIN pg_class s ON s.oid = d.refobjid AND s.relkind = 'S'
                  WHERE ad.adrelid = to_regclass(@name);
-                """, Table(table), cancellationToken).ConfigureAwait(false);
+                """, NameParameter(table), cancellationToken).ConfigureAwait(false);
             foreach (var row in sequences)
             {
                 // Only sequences that count upward are moved, and only forward: the next value lands

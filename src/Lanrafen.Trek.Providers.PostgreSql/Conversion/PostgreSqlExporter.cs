@@ -199,14 +199,14 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
         }
     }
 
-    private static async Task<PortableSchema> ReadAsync(IDatabaseSession session, ExportOptions options, CancellationToken Token)
+    private static async Task<PortableSchema> ReadAsync(IDatabaseSession session, ExportOptions options, CancellationToken cancellationToken)
     {
-        var StateParameters = new Dictionary<string, object?> { ["state"] = options.StateSchema };
+        var stateParameters = new Dictionary<string, object?> { ["state"] = options.StateSchema };
         // Every query is prefixed with the Ns CTEs, so each statement can join on ns and filter
         // against ext. Each one also receives the @state parameter, so the state schema is always
         // left out.
         async Task<IReadOnlyList<IReadOnlyDictionary<string, object>>> QueryRowsAsync(string sql)
-            => await session.QueryAsync(Ns + sql, StateParameters, Token).ConfigureAwait(false);
+            => await session.QueryAsync(Ns + sql, stateParameters, cancellationToken).ConfigureAwait(false);
         bool IsExcluded(string s, string n) => options.Excluded(new PortableName(s, n));
 
         var schema = new PortableSchema { SourceProvider = "postgresql", DefaultSchema = "public" };
@@ -238,15 +238,15 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
             string identity = S(r["attidentity"])!;
             // Identity columns carry 'a' (ALWAYS) or 'd' (BY DEFAULT). Their start and increment
             // come from the sequence joined in ColumnsSql, and L turns a missing value into 0.
-            PortableIdentity? pi = identity is "a" or "d" ? new PortableIdentity(L(r["seqstart"]), L(r["seqincrement"]), S(r["attidentity"]) == "a") : null;
-            if (pi is null)
+            PortableIdentity? portableIdentity = identity is "a" or "d" ? new PortableIdentity(L(r["seqstart"]), L(r["seqincrement"]), S(r["attidentity"]) == "a") : null;
+            if (portableIdentity is null)
             {
                 string? seq = S(r["serial_seq"]);
                 // A serial column owns its sequence through an 'a' or 'i' dependency and defaults
                 // to nextval(...). It becomes a non-always identity, its default is dropped, and
                 // the sequence is recorded so it is not exported a second time as a standalone
                 // sequence.
-                if (seq is not null && def is not null && def.StartsWith("nextval(", StringComparison.Ordinal)) { pi = new PortableIdentity(L(r["seqstart"]), L(r["seqincrement"]), false); ownedSequences.Add(seq); def = null; }
+                if (seq is not null && def is not null && def.StartsWith("nextval(", StringComparison.Ordinal)) { portableIdentity = new PortableIdentity(L(r["seqstart"]), L(r["seqincrement"]), false); ownedSequences.Add(seq); def = null; }
             }
             bool generated = S(r["attgenerated"]) == "s";
             if (!columns.TryGetValue(oid, out List<PortableColumn>? list)) columns[oid] = list = [];
@@ -255,7 +255,7 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
                 Default = generated ? null : def,
                 Computed = generated ? def : null,
                 ComputedStored = generated,
-                Identity = pi,
+                Identity = portableIdentity,
                 Collation = S(r["collation"]),
                 Comment = S(r["comment"])
             });

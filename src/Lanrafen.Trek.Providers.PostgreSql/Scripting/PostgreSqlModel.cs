@@ -55,9 +55,9 @@ internal sealed class PostgreSqlModel
     {
         // Every query shares this parameter set; @state in Common drops the state schema from the
         // managed schemas.
-        Dictionary<string, object?> Parameters = new() { ["state"] = stateSchema };
+        Dictionary<string, object?> parameters = new() { ["state"] = stateSchema };
         async Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> QueryRowsAsync(string sql)
-            => await session.QueryAsync(Common + sql, Parameters, ct).ConfigureAwait(false);
+            => await session.QueryAsync(Common + sql, parameters, ct).ConfigureAwait(false);
         // A null schema is never excluded. The filter sees "schema.name" joined from the raw
         // catalog names, not quoted identifiers.
         bool IsExcluded(string schema, string name) => schema is not null && excluded(schema + "." + name);
@@ -189,10 +189,10 @@ WHERE s.oid NOT IN (SELECT objid FROM ext);"))
         {
             // The usename "public" marks a mapping for PUBLIC, and it must be written unquoted.
             string user = S(row["usename"]) == "public" ? "PUBLIC" : Sql.Ident(S(row["usename"])!);
-            string name = $"CREATE USER MAPPING FOR {user} SERVER {Sql.Ident(S(row["srvname"])!)};";
+            string sql = $"CREATE USER MAPPING FOR {user} SERVER {Sql.Ident(S(row["srvname"])!)};";
             // The key uses the raw user and server names, while the statements use quoted
             // identifiers.
-            Add(m, new("user mapping for " + S(row["usename"]) + " on server " + S(row["srvname"]), "user mapping", name, name,
+            Add(m, new("user mapping for " + S(row["usename"]) + " on server " + S(row["srvname"]), "user mapping", sql, sql,
                 $"DROP USER MAPPING IF EXISTS FOR {user} SERVER {Sql.Ident(S(row["srvname"])!)};", 32, null));
         }
 
