@@ -201,8 +201,7 @@ public static class PostgreSqlConnectionFactory
             builder.Username = environment.User;
         }
 
-        AuthenticationKind? requestedAuthentication = environment.Authentication;
-        switch (requestedAuthentication)
+        switch (environment.Authentication)
         {
             case AuthenticationKind.Password:
                 builder.Password = environment.Password;
@@ -251,11 +250,10 @@ public static class PostgreSqlConnectionFactory
 
         foreach ((string key, string value) in environment.ConnectionProperties)
         {
-            ((DbConnectionStringBuilder)builder)[key] = value;
+            builder[key] = value;
         }
 
-        string reported = $"postgresql://{target.Host}:{target.Port}/{builder.Database}{(context.EndpointOverride is null ? string.Empty : " (via ssh)")}";
-        return (builder, reported);
+        return (builder, $"postgresql://{target.Host}:{target.Port}/{builder.Database}{(context.EndpointOverride is null ? string.Empty : " (via ssh)")}");
     }
 
     /// <summary>The user may also come from the connection string.</summary>

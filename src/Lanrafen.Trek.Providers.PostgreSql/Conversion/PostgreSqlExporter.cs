@@ -318,18 +318,16 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
             { Comment = pair.Value.Comment });
 
         // enums
-        IReadOnlyList<IReadOnlyDictionary<string, object>> enumRows = await QueryRowsAsync(EnumLabelsSql);
-        var labels = enumRows.GroupBy(r => L(r["enumtypid"])).ToDictionary(g => g.Key, g => g.Select(r => S(r["enumlabel"])!).ToList());
+        var labels = (await QueryRowsAsync(EnumLabelsSql)).GroupBy(r => L(r["enumtypid"])).ToDictionary(g => g.Key, g => g.Select(r => S(r["enumlabel"])!).ToList());
         foreach (IReadOnlyDictionary<string, object> r in await QueryRowsAsync(EnumsSql))
             schema.Enums.Add(new PortableEnum(new PortableName(S(r["nspname"])!, S(r["typname"])!), labels.GetValueOrDefault(L(r["oid"])) ?? []));
 
         // domains
-        IReadOnlyList<IReadOnlyDictionary<string, object>> domainRows = await QueryRowsAsync(DomainChecksSql);
         // pg_get_constraintdef returns "CHECK (expr)", and the regex keeps only the inner
         // expression. The greedy group with the \z anchor strips just the outermost parentheses:
         // for "CHECK ((VALUE > 0))" the group is "(VALUE > 0)". When the text does not match, the
         // full definition is kept.
-        var domainChecks = domainRows.GroupBy(r => L(r["contypid"])).ToDictionary(g => g.Key, g => g.Select(r => { string n = S(r["conname"])!; var m = CheckRegex().Match(S(r["def"])!); return new PortableCheck(n, m.Success ? m.Groups[1].Value : S(r["def"])); }).ToList());
+        var domainChecks = (await QueryRowsAsync(DomainChecksSql)).GroupBy(r => L(r["contypid"])).ToDictionary(g => g.Key, g => g.Select(r => { string n = S(r["conname"])!; var m = CheckRegex().Match(S(r["def"])!); return new PortableCheck(n, m.Success ? m.Groups[1].Value : S(r["def"])); }).ToList());
         foreach (IReadOnlyDictionary<string, object> r in await QueryRowsAsync(DomainsSql))
             schema.Domains.Add(new PortableDomain(new PortableName(S(r["nspname"])!, S(r["typname"])!), S(r["base"])!, !B(r["typnotnull"]), S(r["typdefault"]), domainChecks.GetValueOrDefault(L(r["oid"])) ?? []));
 
@@ -355,14 +353,12 @@ public sealed partial class PostgreSqlExporter : ISchemaExporter
             string prokind = S(r["prokind"])!;
             if (prokind is "a" or "w") { schema.Warnings.Add($"{(prokind == "a" ? "aggregate" : "window function")} {name} is not converted."); continue; }
             if (lang is not "plpgsql" and not "sql") { schema.Warnings.Add($"function {name} is written in {lang} and is not converted."); continue; }
-            var portableCode = new PortableCode(prokind == "p" ? PortableCodeKind.Procedure : PortableCodeKind.Function, name, S(r["def"])!) { Language = lang };
-            (lang == "plpgsql" ? code : later).Add(portableCode);
+            (lang == "plpgsql" ? code : later).Add(new PortableCode(prokind == "p" ? PortableCodeKind.Procedure : PortableCodeKind.Function, name, S(r["def"])!) { Language = lang });
         }
-        IReadOnlyList<IReadOnlyDictionary<string, object>> viewDependencyRows = await QueryRowsAsync(ViewDependenciesSql);
         // ViewDependenciesSql reads the dependencies of the view's rewrite rule, leaving out the
         // view itself. These include the tables, views and functions the view uses, and the list
         // lets CodeOrder place each view after what it reads. Duplicate keys are removed.
-        var viewDependencies = viewDependencyRows.GroupBy(r => L(r["view_oid"])).ToDictionary(g => g.Key, g => g.Select(r => new PortableName(S(r["ref_schema"])!, S(r["ref_name"])!).Key).Distinct().ToList());
+        var viewDependencies = (await QueryRowsAsync(ViewDependenciesSql)).GroupBy(r => L(r["view_oid"])).ToDictionary(g => g.Key, g => g.Select(r => new PortableName(S(r["ref_schema"])!, S(r["ref_name"])!).Key).Distinct().ToList());
         foreach (IReadOnlyDictionary<string, object> r in await QueryRowsAsync(ViewsSql))
         {
             var name = new PortableName(S(r["nspname"])!, S(r["relname"])!);

@@ -537,8 +537,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 {
                     summary.Add("+ " + key);
                     created.Add(key);
-                    var t = key;
-                    Create(t, $"CREATE TYPE {now.Name} AS ({string.Join(", ", now.Attributes.Select(a => a.Name + " " + a.Type))});");
+                    Create(key, $"CREATE TYPE {now.Name} AS ({string.Join(", ", now.Attributes.Select(a => a.Name + " " + a.Type))});");
                     continue;
                 }
 
@@ -569,8 +568,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 {
                     summary.Add("+ " + key);
                     created.Add(key);
-                    var t = key;
-                    Create(t, $"CREATE SEQUENCE {now.Name} AS {now.Type} START WITH {now.Start} INCREMENT BY {now.Increment} MINVALUE {now.Min} MAXVALUE {now.Max} CACHE {now.Cache}{(now.Cycle ? " CYCLE" : string.Empty)};");
+                    Create(key, $"CREATE SEQUENCE {now.Name} AS {now.Type} START WITH {now.Start} INCREMENT BY {now.Increment} MINVALUE {now.Min} MAXVALUE {now.Max} CACHE {now.Cache}{(now.Cycle ? " CYCLE" : string.Empty)};");
                     if (now.OwnedBy is not null)
                     {
                         // Ownership is set once the owning column exists.
@@ -662,8 +660,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 // A partition that leaves with its parent is already gone with the parent.
                 if (old.PartitionOf is null || target.Tables.ContainsKey("table " + old.PartitionOf))
                 {
-                    var old_ = key;
-                    Drop(old_, $"DROP {(old.Kind == 'f' ? "FOREIGN TABLE" : "TABLE")} IF EXISTS {old.Name};");
+                    Drop(key, $"DROP {(old.Kind == 'f' ? "FOREIGN TABLE" : "TABLE")} IF EXISTS {old.Name};");
                 }
             }
         }
