@@ -76,7 +76,7 @@ internal sealed class PostgreSqlModel
             string ident = S(row["ident"])!;
             // Rank 10 puts schemas ahead of everything that can live in them; the ranks below rise
             // in the order objects must be created.
-            Add(m, new("schema " + ident, "schema", name, "CREATE SCHEMA " + ident + ";", "DROP SCHEMA IF EXISTS " + ident + ";", 10, null));
+            Add(m, new("schema " + ident, "schema", name, "CREATE SCHEMA " + ident + ";", "DROP SCHEMA IF EXISTS " + ident + ";", Phase.Schema, null));
         }
 
         // Extensions.
@@ -87,7 +87,7 @@ internal sealed class PostgreSqlModel
             // shows as a changed extension.
             Add(m, new("extension " + Sql.Ident(name), "extension", $"{name}|{row["nspname"]}|{row["extversion"]}",
                 $"CREATE EXTENSION IF NOT EXISTS {Sql.Ident(name)} WITH SCHEMA {Sql.Ident(S(row["nspname"])!)} VERSION {Sql.Literal(S(row["extversion"])!)};",
-                "DROP EXTENSION IF EXISTS " + Sql.Ident(name) + ";", 12, null));
+                "DROP EXTENSION IF EXISTS " + Sql.Ident(name) + ";", Phase.Extension, null));
         }
 
         // Collations.
@@ -111,7 +111,7 @@ FROM pg_collation co JOIN ns n ON n.oid = co.collnamespace WHERE co.oid NOT IN (
             // The nondeterministic flag is written only when it is false, since deterministic is
             // the server's default.
             string sql = $"CREATE COLLATION {id} (provider = {provider}, {locale}{(B(row["det"]) ? string.Empty : ", deterministic = false")});";
-            Add(m, new("collation " + id, "collation", sql, sql, "DROP COLLATION IF EXISTS " + id + ";", 14, null));
+            Add(m, new("collation " + id, "collation", sql, sql, "DROP COLLATION IF EXISTS " + id + ";", Phase.Collation, null));
         }
 
         // User-defined enum, domain, range and composite types.
@@ -145,7 +145,7 @@ WHERE (t.typtype IN ('e', 'd', 'r') OR (t.typtype = 'c' AND (SELECT relkind FROM
                     break;
                 case "r":
                     string rangeSql = $"CREATE TYPE {identity} AS RANGE (SUBTYPE = {S(row["subtype"])});";
-                    Add(m, new("type " + identity, "range", rangeSql, rangeSql, "DROP TYPE IF EXISTS " + identity + ";", 21, null));
+                    Add(m, new("type " + identity, "range", rangeSql, rangeSql, "DROP TYPE IF EXISTS " + identity + ";", Phase.Range, null));
                     break;
                 default:
                     // Any kind not handled above is a composite type. The query admits only
@@ -167,7 +167,7 @@ FROM pg_foreign_data_wrapper w WHERE w.oid NOT IN (SELECT objid FROM ext);"))
             // A regproc of oid 0 prints as "-", which means no handler or validator.
             string sql = $"CREATE FOREIGN DATA WRAPPER {name}{(S(row["handler"]) is {} handler && handler != "-" ? " HANDLER " + handler : string.Empty)}"
                 + $"{(S(row["validator"]) is {} validator && validator != "-" ? " VALIDATOR " + validator : string.Empty)}{Options(row["fdwoptions"])};";
-            Add(m, new("foreign-data wrapper " + name, "foreign data wrapper", sql, sql, "DROP FOREIGN DATA WRAPPER IF EXISTS " + name + ";", 30, null));
+            Add(m, new("foreign-data wrapper " + name, "foreign data wrapper", sql, sql, "DROP FOREIGN DATA WRAPPER IF EXISTS " + name + ";", Phase.Wrapper, null));
         }
 
         // Servers with their user mappings.
@@ -179,7 +179,7 @@ WHERE s.oid NOT IN (SELECT objid FROM ext);"))
             string sql = $"CREATE SERVER {name}" + (S(row["srvtype"]) is {} type ? " TYPE " + Sql.Literal(type) : string.Empty)
                 + (S(row["srvversion"]) is {} version ? " VERSION " + Sql.Literal(version) : string.Empty) + " FOREIGN DATA WRAPPER "
                 + Sql.Ident(S(row["fdwname"])!) + Options(row["srvoptions"]) + ";";
-            Add(m, new("server " + name, "server", sql, sql, "DROP SERVER IF EXISTS " + name + ";", 31, null));
+            Add(m, new("server " + name, "server", sql, sql, "DROP SERVER IF EXISTS " + name + ";", Phase.Server, null));
         }
 
         // User mappings are not filtered by ext or by the exclusion filter; every mapping in the
@@ -193,7 +193,7 @@ WHERE s.oid NOT IN (SELECT objid FROM ext);"))
             // The key uses the raw user and server names, while the statements use quoted
             // identifiers.
             Add(m, new("user mapping for " + S(row["usename"]) + " on server " + S(row["srvname"]), "user mapping", sql, sql,
-                $"DROP USER MAPPING IF EXISTS FOR {user} SERVER {Sql.Ident(S(row["srvname"])!)};", 32, null));
+                $"DROP USER MAPPING IF EXISTS FOR {user} SERVER {Sql.Ident(S(row["srvname"])!)};", Phase.UserMapping, null));
         }
 
         // Sequences that stand alone: identity sequences come back with their column, so they are skipped here.
@@ -230,7 +230,7 @@ WHERE p.prokind IN ('f', 'p', 'w') AND p.oid NOT IN (SELECT objid FROM ext);"))
             string def = S(row["def"])!.TrimEnd();
             // ReplaceSignature holds kind, result and arguments; two reads whose signatures differ
             // cannot be swapped by CREATE OR REPLACE alone.
-            Add(m, new(kind + " " + id, kind, def, def + ";", $"DROP {kind.ToUpperInvariant()} IF EXISTS {id};", 50, null)
+            Add(m, new(kind + " " + id, kind, def, def + ";", $"DROP {kind.ToUpperInvariant()} IF EXISTS {id};", Phase.Function, null)
             { ReplaceSignature = $"{S(row["prokind"])}|{S(row["result"])}|{S(row["args"])}", Routine = (S(row["nspname"])!, S(row["proname"])!) });
         }
 
@@ -258,7 +258,7 @@ WHERE p.prokind = 'a' AND p.oid NOT IN (SELECT objid FROM ext);"))
                 options.Add("SORTOP = OPERATOR(" + sortop[..sortop.IndexOf('(', StringComparison.Ordinal)] + ")");
             // qname quotes both the schema name and the routine name through quote_ident.
             string sql = $"CREATE AGGREGATE {S(row["qname"])}({S(row["args"])}) ({string.Join(", ", options)});";
-            Add(m, new("aggregate " + id, "aggregate", sql, sql, "DROP AGGREGATE IF EXISTS " + id + ";", 52, null));
+            Add(m, new("aggregate " + id, "aggregate", sql, sql, "DROP AGGREGATE IF EXISTS " + id + ";", Phase.Aggregate, null));
         }
 
         // Operators.
@@ -287,7 +287,7 @@ FROM pg_operator o JOIN ns n ON n.oid = o.oprnamespace WHERE o.oid NOT IN (SELEC
             if (B(row["oprcanhash"])) options.Add("HASHES");
             if (B(row["oprcanmerge"])) options.Add("MERGES");
             string sql = $"CREATE OPERATOR {name} ({string.Join(", ", options)});";
-            Add(m, new("operator " + id, "operator", sql, sql, "DROP OPERATOR IF EXISTS " + id + ";", 54, null));
+            Add(m, new("operator " + id, "operator", sql, sql, "DROP OPERATOR IF EXISTS " + id + ";", Phase.Operator, null));
         }
 
         // User-defined casts.
@@ -302,7 +302,7 @@ FROM pg_cast c WHERE c.oid >= 16384 AND c.oid NOT IN (SELECT objid FROM ext);"))
             // needs no clause.
             string context = S(row["ctx"]) switch { "a" => " AS ASSIGNMENT", "i" => " AS IMPLICIT", _ => string.Empty };
             string sql = $"CREATE CAST ({S(row["src"])} AS {S(row["tgt"])}) {via}{context};";
-            Add(m, new("cast " + S(row["id"]), "cast", sql, sql, $"DROP CAST IF EXISTS ({S(row["src"])} AS {S(row["tgt"])});", 56, null));
+            Add(m, new("cast " + S(row["id"]), "cast", sql, sql, $"DROP CAST IF EXISTS ({S(row["src"])} AS {S(row["tgt"])});", Phase.Cast, null));
         }
 
         // Text-search dictionaries and configurations; mappings are dumped as ALTER statements after the configuration exists.
@@ -313,7 +313,7 @@ FROM pg_ts_dict d JOIN ns n ON n.oid = d.dictnamespace WHERE d.oid NOT IN (SELEC
         {
             if (IsExcluded(S(row["nspname"])!, S(row["dictname"])!)) continue;
             string sql = $"CREATE TEXT SEARCH DICTIONARY {S(row["id"])} (TEMPLATE = {S(row["template"])}{(S(row["dictinitoption"]) is {} opt ? ", " + opt : string.Empty)});";
-            Add(m, new("text search dictionary " + S(row["id"]), "text search dictionary", sql, sql, "DROP TEXT SEARCH DICTIONARY IF EXISTS " + S(row["id"]) + ";", 58, null));
+            Add(m, new("text search dictionary " + S(row["id"]), "text search dictionary", sql, sql, "DROP TEXT SEARCH DICTIONARY IF EXISTS " + S(row["id"]) + ";", Phase.TextSearchDictionary, null));
         }
 
         foreach (var row in await QueryRowsAsync(
@@ -330,7 +330,7 @@ FROM pg_ts_config c JOIN ns n ON n.oid = c.cfgnamespace WHERE c.oid NOT IN (SELE
             string sql = $"CREATE TEXT SEARCH CONFIGURATION {S(row["id"])} (PARSER = {S(row["parser"])});\n"
                 + $"ALTER TEXT SEARCH CONFIGURATION {S(row["id"])} DROP MAPPING IF EXISTS FOR {string.Join(", ", aliases)};"
                 + (S(row["mappings"]) is { } map ? "\n" + map : string.Empty);
-            Add(m, new("text search configuration " + S(row["id"]), "text search configuration", sql, sql, "DROP TEXT SEARCH CONFIGURATION IF EXISTS " + S(row["id"]) + ";", 59, null));
+            Add(m, new("text search configuration " + S(row["id"]), "text search configuration", sql, sql, "DROP TEXT SEARCH CONFIGURATION IF EXISTS " + S(row["id"]) + ";", Phase.TextSearchConfig, null));
         }
 
         // ---- Tables ----
@@ -407,7 +407,7 @@ WHERE con.contype IN ('p', 'u', 'f', 'c', 'x') AND con.conislocal AND con.conpar
             if (FindTableKey(S(row["tbl"])!) is not {} table) continue;
             // Foreign keys rank after checks and keys, so the tables and unique keys they point to
             // exist first.
-            int rank = S(row["contype"]) switch { "f" => 75, "c" => 71, _ => 70 };
+            int rank = S(row["contype"]) switch { "f" => Phase.ForeignKey, "c" => Phase.Check, _ => Phase.Key };
             string def = S(row["def"])!;
             string sql = $"ALTER TABLE {S(row["tbl"])} ADD CONSTRAINT {S(row["name"])} {def};";
             Add(m, new("table constraint " + S(row["id"]), S(row["contype"]) == "f" ? "foreign key" : "constraint", def, sql,
@@ -438,7 +438,7 @@ WHERE NOT EXISTS (SELECT 1 FROM pg_constraint con WHERE con.conindid = i.indexre
             }
             // Indexes on materialized views rank 82, after the views at 80; table indexes rank 72.
             Add(m, new("index " + S(row["id"]), "index", sql, sql + ";", "DROP INDEX IF EXISTS " + S(row["id"]) + ";",
-                materialized ? 82 : 72, table));
+                materialized ? Phase.ViewIndex : Phase.Index, table));
         }
 
         // ---- Library Objects ----
@@ -459,7 +459,7 @@ FROM rel c JOIN ns n ON n.oid = c.relnamespace WHERE c.relkind IN ('v', 'm');"))
             string sql = kind == "view"
                 ? $"CREATE VIEW {id}{options} AS\n{def};"
                 : $"CREATE MATERIALIZED VIEW {id}{options} AS\n{def}\nWITH DATA;";
-            Add(m, new(kind + " " + id, kind, sql, sql, $"DROP {kind.ToUpperInvariant()} IF EXISTS {id};", 80, null)
+            Add(m, new(kind + " " + id, kind, sql, sql, $"DROP {kind.ToUpperInvariant()} IF EXISTS {id};", Phase.View, null)
             { Routine = (S(row["nspname"])!, S(row["relname"])!) });
         }
 
@@ -484,7 +484,7 @@ WHERE NOT tg.tgisinternal AND COALESCE((to_jsonb(tg) ->> 'tgparentid')::oid, 0) 
             };
             string sql = S(row["def"]) + ";" + state;
             Add(m, new("trigger " + S(row["id"]), "trigger", sql, sql, $"DROP TRIGGER IF EXISTS {S(row["name"])} ON {tbl};",
-                87, table));
+                Phase.Trigger, table));
         }
 
         foreach (var row in await QueryRowsAsync(
@@ -500,7 +500,7 @@ FROM pg_rewrite rw JOIN rel c ON c.oid = rw.ev_class WHERE rw.rulename <> '_RETU
             // The stored definition keeps pg_get_ruledef's own text; only the statement is made to
             // end with ";".
             Add(m, new("rule " + S(row["id"]), "rule", def, def.EndsWith(';') ? def : def + ";", $"DROP RULE IF EXISTS {S(row["name"])} ON {tbl};",
-                86, table));
+                Phase.Rule, table));
         }
 
         // Extended statistics.
@@ -511,7 +511,7 @@ FROM pg_statistic_ext st JOIN ns n ON n.oid = st.stxnamespace JOIN rel c ON c.oi
         {
             if (FindTableKey(S(row["tbl"])!) is not {} table) continue;
             Add(m, new("statistics object " + S(row["id"]), "statistics", S(row["def"])!, S(row["def"]) + ";", "DROP STATISTICS IF EXISTS " + S(row["id"]) + ";",
-                85, table));
+                Phase.Statistics, table));
         }
 
         // Policies.
@@ -526,7 +526,7 @@ FROM pg_policy pol JOIN rel c ON c.oid = pol.polrelid;"))
             string cmd = S(row["cmd"]) switch { "r" => "SELECT", "a" => "INSERT", "w" => "UPDATE", "d" => "DELETE", _ => "ALL" };
             string sql = $"CREATE POLICY {S(row["name"])} ON {S(row["tbl"])} AS {(B(row["polpermissive"]) ? "PERMISSIVE" : "RESTRICTIVE")} FOR {cmd} TO {S(row["roles"]) ?? "PUBLIC"}"
                 + $"{(S(row["qual"]) is {} qual ? " USING (" + qual + ")" : string.Empty)}{(S(row["wcheck"]) is {} wcheck ? " WITH CHECK (" + wcheck + ")" : string.Empty)};";
-            Add(m, new("policy " + S(row["id"]), "policy", sql, sql, $"DROP POLICY IF EXISTS {S(row["name"])} ON {S(row["tbl"])};", 88, table));
+            Add(m, new("policy " + S(row["id"]), "policy", sql, sql, $"DROP POLICY IF EXISTS {S(row["name"])} ON {S(row["tbl"])};", Phase.Policy, table));
         }
 
         // Publications. Subscriptions are not managed: CREATE SUBSCRIPTION's connection string holds a password.
@@ -552,7 +552,7 @@ FROM pg_event_trigger e WHERE e.oid NOT IN (SELECT objid FROM ext);"))
             // state.
             string sql = $"CREATE EVENT TRIGGER {name} ON {S(row["evtevent"])}{(S(row["tags"]) is {} tags ? " WHEN TAG IN (" + tags + ")" : string.Empty)} EXECUTE FUNCTION {S(row["func"])};"
                 + S(row["enabled"]) switch { "D" => "\nALTER EVENT TRIGGER " + name + " DISABLE;", "R" => "\nALTER EVENT TRIGGER " + name + " ENABLE REPLICA;", "A" => "\nALTER EVENT TRIGGER " + name + " ENABLE ALWAYS;", _ => string.Empty };
-            Add(m, new("event trigger " + name, "event trigger", sql, sql, "DROP EVENT TRIGGER IF EXISTS " + name + ";", 92, null));
+            Add(m, new("event trigger " + name, "event trigger", sql, sql, "DROP EVENT TRIGGER IF EXISTS " + name + ";", Phase.EventTrigger, null));
         }
 
         // Subscriptions are listed only for the current database, since pg_subscription is shared

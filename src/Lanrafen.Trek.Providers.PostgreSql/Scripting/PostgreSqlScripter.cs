@@ -303,7 +303,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 if (obj.Parent is not { } parent || ((target.Objects.ContainsKey(parent) || target.Tables.ContainsKey(parent)) && !rebuilt.Contains(parent)))
                 {
                     // A child whose parent is dropped or rebuilt goes with the parent.
-                    Drop(key, obj.Drop, late: obj.Phase < 60 && obj.Parent is null && !obj.Depends.Overlaps(rebuilt));
+                    Drop(key, obj.Drop, late: obj.Phase < Phase.Table && obj.Parent is null && !obj.Depends.Overlaps(rebuilt));
                 }
             }
 
@@ -572,7 +572,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                     if (now.OwnedBy is not null)
                     {
                         // Ownership is set once the owning column exists.
-                        Create(key, $"ALTER SEQUENCE {now.Name} OWNED BY {now.OwnedBy};", 65);
+                        Create(key, $"ALTER SEQUENCE {now.Name} OWNED BY {now.OwnedBy};", Phase.SequenceOwner);
                     }
                     continue;
                 }
@@ -594,7 +594,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 {
                     // A column can own only one sequence: release the old one before taking the new one.
                     if (old.OwnedBy is not null) DropFirst("ALTER SEQUENCE " + now.Name + " OWNED BY NONE;");
-                    if (now.OwnedBy is not null) Create(key, $"ALTER SEQUENCE {now.Name} OWNED BY {now.OwnedBy};", 65);
+                    if (now.OwnedBy is not null) Create(key, $"ALTER SEQUENCE {now.Name} OWNED BY {now.OwnedBy};", Phase.SequenceOwner);
                 }
 
                 if (alteration.Count > 0 || old.OwnedBy != now.OwnedBy) summary.Add("~ " + key);
@@ -761,7 +761,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             {
                 // Phase 61 puts INHERIT and ATTACH after plain tables (60) are created, so the
                 // parent already exists.
-                Alter($"ALTER TABLE {table} INHERIT {parent};", 61);
+                Alter($"ALTER TABLE {table} INHERIT {parent};", Phase.Partition);
                 changes.Add("inherit " + parent);
             }
             // Detach from the old parent first, attach to the new one once it exists.
@@ -775,7 +775,7 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
                 }
                 if (now.PartitionOf is { } next)
                 {
-                    Alter($"ALTER TABLE {next} ATTACH PARTITION {table} {now.Bound};", 61);
+                    Alter($"ALTER TABLE {next} ATTACH PARTITION {table} {now.Bound};", Phase.Partition);
                 }
                 changes.Add(now.PartitionOf is null ? "detached" : "partition of " + now.PartitionOf + " " + now.Bound);
             }
@@ -1171,12 +1171,12 @@ public sealed partial class PostgreSqlScripter : ISchemaScripter
             if (model.Objects.TryGetValue(key, out var obj)) return obj.Phase;
             // Foreign tables come after partitions, which come after plain tables, so a
             // partition's parent and a foreign table's inheritance parent exist first.
-            if (model.Tables.TryGetValue(key, out var table)) return table.Kind == 'f' ? 62 : table.IsPartition ? 61 : 60;
-            if (model.Sequences.ContainsKey(key)) return 40;
-            if (model.Enums.ContainsKey(key)) return 20;
-            if (model.Domains.ContainsKey(key)) return 22;
-            if (model.Composites.ContainsKey(key)) return 23;
-            if (model.Publications.ContainsKey(key)) return 90;
+            if (model.Tables.TryGetValue(key, out var table)) return table.Kind == 'f' ? Phase.ForeignTable : table.IsPartition ? Phase.Partition : Phase.Table;
+            if (model.Sequences.ContainsKey(key)) return Phase.Sequence;
+            if (model.Enums.ContainsKey(key)) return Phase.Enum;
+            if (model.Domains.ContainsKey(key)) return Phase.Domain;
+            if (model.Composites.ContainsKey(key)) return Phase.Composite;
+            if (model.Publications.ContainsKey(key)) return Phase.Publication;
             // Keys in no collection, such as schemas not listed as objects, take phase 0.
             return 0;
         }
