@@ -7,7 +7,7 @@ using Npgsql;
 namespace Lanrafen.Trek.Providers.PostgreSql;
 
 /// <summary>
-/// Translates an environment's <c>connectionSettings</c> into an
+/// Translates an environment's connection settings into an
 /// <see cref="NpgsqlConnectionStringBuilder"/> — the single place where
 /// configuration meets the driver, shared by validation and execution.
 /// </summary>
@@ -142,7 +142,7 @@ public static class PostgreSqlConnectionFactory
 
     /// <summary>
     /// The database this environment deploys to — from configuration alone,
-    /// no network: explicit <c>connectionSettings.database</c>, else
+    /// no network: explicit <c>database</c>, else
     /// <c>connectionProperties.Database</c>, else connectionString's
     /// <c>Database=</c>. Null when none is configured.
     /// </summary>
