@@ -7,7 +7,7 @@ using Npgsql;
 namespace Lanrafen.Trek.Providers.PostgreSql;
 
 /// <summary>
-/// Translates an environment's <c>connectionSettings</c> into an
+/// Translates an environment's connection settings into an
 /// <see cref="NpgsqlConnectionStringBuilder"/> — the single place where
 /// configuration meets the driver, shared by validation and execution.
 /// </summary>
@@ -142,7 +142,7 @@ public static class PostgreSqlConnectionFactory
 
     /// <summary>
     /// The database this environment deploys to — from configuration alone,
-    /// no network: explicit <c>connectionSettings.database</c>, else
+    /// no network: explicit <c>database</c>, else
     /// <c>connectionProperties.Database</c>, else connectionString's
     /// <c>Database=</c>. Null when none is configured.
     /// </summary>
@@ -201,8 +201,7 @@ public static class PostgreSqlConnectionFactory
             builder.Username = environment.User;
         }
 
-        AuthenticationKind? requestedAuthentication = environment.Authentication;
-        switch (requestedAuthentication)
+        switch (environment.Authentication)
         {
             case AuthenticationKind.Password:
                 builder.Password = environment.Password;
@@ -251,11 +250,10 @@ public static class PostgreSqlConnectionFactory
 
         foreach ((string key, string value) in environment.ConnectionProperties)
         {
-            ((DbConnectionStringBuilder)builder)[key] = value;
+            builder[key] = value;
         }
 
-        string reported = $"postgresql://{target.Host}:{target.Port}/{builder.Database}{(context.EndpointOverride is null ? string.Empty : " (via ssh)")}";
-        return (builder, reported);
+        return (builder, $"postgresql://{target.Host}:{target.Port}/{builder.Database}{(context.EndpointOverride is null ? string.Empty : " (via ssh)")}");
     }
 
     /// <summary>The user may also come from the connection string.</summary>
