@@ -190,19 +190,19 @@ internal sealed class PgToTSqlTranslator : ITranslator
             var a = header.Args[i];
             // A parameter without a name is given "p1", "p2" and so on by position. It is still
             // reachable as $n through Positional, which is filled in parameter order.
-            var pgName = "@" + SafeVar(ctx.Names.Name(a.Name ?? $"p{i + 1}"));
+            var parameterName = "@" + SafeVar(ctx.Names.Name(a.Name ?? $"p{i + 1}"));
             var typed = TypeMapper.PgToTSql(a.Type, ctx).Type;
             // Positional is indexed by $n minus 1, so every parameter has to be added here, named
             // or not.
-            scope.Positional.Add(pgName);
+            scope.Positional.Add(parameterName);
             if (a.Name != null)
             {
-                scope.Variables[a.Name] = (pgName, typed);
+                scope.Variables[a.Name] = (parameterName, typed);
             }
 
             var output = a.Mode is "out" or "inout";
             hasOut |= output;
-            parameters.Add($"{pgName} {typed}" + (a.Default != null ? " = " + Value(a.Default) : string.Empty)
+            parameters.Add($"{parameterName} {typed}" + (a.Default != null ? " = " + Value(a.Default) : string.Empty)
                 + (output ? " OUTPUT" : string.Empty));
         }
 
@@ -492,13 +492,13 @@ internal sealed class PgToTSqlTranslator : ITranslator
         var fetchInto = "FETCH NEXT FROM trek_rows INTO "
             + string.Join(", ", newFields.Values.Select(v => v.Name).Concat(oldFields.Values.Select(v => v.Name))) + ";";
 
-        var body_w = new Writer();
-        body_w.Line("DECLARE trek_rows CURSOR LOCAL FAST_FORWARD FOR " + rowQuery + ";");
-        body_w.Line("OPEN trek_rows;");
-        body_w.Line(fetchInto);
-        body_w.Line("WHILE @@FETCH_STATUS = 0");
-        body_w.Line("BEGIN");
-        body_w.Indent();
+        var bodyWriter = new Writer();
+        bodyWriter.Line("DECLARE trek_rows CURSOR LOCAL FAST_FORWARD FOR " + rowQuery + ";");
+        bodyWriter.Line("OPEN trek_rows;");
+        bodyWriter.Line(fetchInto);
+        bodyWriter.Line("WHILE @@FETCH_STATUS = 0");
+        bodyWriter.Line("BEGIN");
+        bodyWriter.Indent();
 
         foreach (var k in keys)
         {
@@ -507,24 +507,24 @@ internal sealed class PgToTSqlTranslator : ITranslator
             // The key is captured per row from NEW, or from OLD when NEW is NULL (a DELETE). The
             // write-back UPDATE then finds the row even after the body has reassigned NEW's key
             // fields.
-            body_w.Line($"SET {target} = COALESCE({newFields[k].Name}, {oldFields[k].Name});");
+            bodyWriter.Line($"SET {target} = COALESCE({newFields[k].Name}, {oldFields[k].Name});");
         }
 
         if (m.Groups["cond"].Success)
         {
-            body_w.Line("IF NOT (" + Pred(new PgParser(m.Groups["cond"].Value).ExpressionOnly()) + ") GOTO trek_next_row;");
+            bodyWriter.Line("IF NOT (" + Pred(new PgParser(m.Groups["cond"].Value).ExpressionOnly()) + ") GOTO trek_next_row;");
         }
 
         // The row loop is pushed as a loop frame whose continue prelude is the next FETCH. An EXIT
         // or CONTINUE that targets it jumps past a row instead of breaking out of the cursor
         // incorrectly. The exit label here is never emitted.
         loops.Add(new LoopFrame(null, fetchInto, "trek_rows_end"));
-        Statement(body, body_w);
+        Statement(body, bodyWriter);
         loops.RemoveAt(loops.Count - 1);
 
         // trek_apply is the target of RETURN NEW and must come before trek_next_row. Returning
         // NULL or anything else skips the write-back and goes straight to the next FETCH.
-        body_w.Line("trek_apply:");
+        bodyWriter.Line("trek_apply:");
         // The write-back only happens for a trigger that was BEFORE in the source and assigned NEW
         // fields. Only the assigned columns are set, keyed by the captured @trek_key_ variables.
         if (when == "BEFORE" && scope.AssignedNew.Count > 0)
@@ -536,26 +536,26 @@ internal sealed class PgToTSqlTranslator : ITranslator
             else
             {
                 // A DELETE has no NEW row to write back.
-                body_w.Line("IF @tg_op <> N'DELETE'");
-                body_w.Line($"    UPDATE {qualified} SET "
+                bodyWriter.Line("IF @tg_op <> N'DELETE'");
+                bodyWriter.Line($"    UPDATE {qualified} SET "
                     + string.Join(", ", scope.AssignedNew.Select(c => Q(ctx.Names.Name(c)) + " = " + newFields[c].Name))
                     + " WHERE " + string.Join(" AND ", keys.Select(k => Q(ctx.Names.Name(k)) + " = @trek_key_" + SafeVar(ctx.Names.Name(k))))
                     + ";");
             }
         }
 
-        body_w.Line("trek_next_row:");
-        body_w.Line(fetchInto);
-        body_w.Outdent();
-        body_w.Line("END;");
-        body_w.Line("CLOSE trek_rows;");
-        body_w.Line("DEALLOCATE trek_rows;");
+        bodyWriter.Line("trek_next_row:");
+        bodyWriter.Line(fetchInto);
+        bodyWriter.Outdent();
+        bodyWriter.Line("END;");
+        bodyWriter.Line("CLOSE trek_rows;");
+        bodyWriter.Line("DEALLOCATE trek_rows;");
 
         scope.Issues.Add("row-level trigger runs row by row with a cursor over inserted/deleted; rewrite it set-based if statements touch many rows");
 
         w.Append(string.Concat(declarations.Select(d => "    " + d + "\n")));
         w.Append(Declarations());
-        w.Append(body_w.Render(scope.UsesRowCount));
+        w.Append(bodyWriter.Render(scope.UsesRowCount));
         w.Append("END;\n");
         return w.ToString();
     }
@@ -926,9 +926,9 @@ internal sealed class PgToTSqlTranslator : ITranslator
                         // Each column of a %ROWTYPE record becomes its own variable named
                         // record_column, because T-SQL has no record variables.
                         var varName = "@" + SafeVar(d.Name) + "_" + SafeVar(c.Name);
-                        var ct = TypeMapper.PgToTSql(c.Type, ctx).Type;
-                        fields[c.Name] = (varName, ct);
-                        scope.Declarations.Add($"DECLARE {varName} {ct};");
+                        var columnType = TypeMapper.PgToTSql(c.Type, ctx).Type;
+                        fields[c.Name] = (varName, columnType);
+                        scope.Declarations.Add($"DECLARE {varName} {columnType};");
                     }
 
                     scope.Records[d.Name] = fields;
@@ -1415,14 +1415,14 @@ internal sealed class PgToTSqlTranslator : ITranslator
             return col == null ? null : TypeMapper.PgToTSql(col.Type, ctx).Type;
         });
 
-        var unknown = types.ToList();
+        var columnTypes = types.ToList();
         // The shared counter makes each OUTPUT table variable name unique within the routine,
         // since all declarations are hoisted to the top.
         var variable = $"@trek_out_{++scope.Counter}";
         // Every RETURNING column gets a slot c1..cN in the table variable. A column is typed from
         // the target table only when it is a plain name found there; anything else is sql_variant.
-        var names = returning.Select((r, i) => unknown[i] ?? "sql_variant").ToList();
-        scope.Declarations.Add($"DECLARE {variable} TABLE ({string.Join(", ", names.Select((t, i) => $"c{i + 1} {t}"))});");
+        var slotTypes = returning.Select((r, i) => columnTypes[i] ?? "sql_variant").ToList();
+        scope.Declarations.Add($"DECLARE {variable} TABLE ({string.Join(", ", slotTypes.Select((t, i) => $"c{i + 1} {t}"))});");
 
         string readback;
         if (into.Count > 0)
@@ -1994,30 +1994,30 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 return Interval(c.Args[0]);
             case PgBinary { Op: "*" } b:
             {
-                var left = Interval(b.Right);
+                var interval = Interval(b.Right);
                 PgExpr multiplier;
                 // Either side of * may be the interval. Only an interval made of one part can be
                 // scaled, because DATEADD takes one unit.
-                if (left is { Count: 1 })
+                if (interval is { Count: 1 })
                 {
                     multiplier = b.Left;
                 }
                 else
                 {
-                    var right = Interval(b.Left);
-                    if (right is not { Count: 1 })
+                    var leftInterval = Interval(b.Left);
+                    if (leftInterval is not { Count: 1 })
                     {
                         return null;
                     }
 
-                    left = right;
+                    interval = leftInterval;
                     multiplier = b.Right;
                 }
 
                 // ('1 hour'::interval * 2): DATEADD takes the count per unit, so the part is kept
                 // and the number scaled.
-                var times = left[0].Count == "1" ? Value(multiplier) : "(" + Value(multiplier) + ") * " + left[0].Count;
-                return new List<(string, string)> { (left[0].Part, times) };
+                var times = interval[0].Count == "1" ? Value(multiplier) : "(" + Value(multiplier) + ") * " + interval[0].Count;
+                return new List<(string, string)> { (interval[0].Part, times) };
             }
             default:
                 return null;
@@ -2307,7 +2307,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
         var name = c.Function.Last.ToLowerInvariant();
         var args = c.Args.ToList();
 
-        string A(int i) => Value(args[i]);
+        string Arg(int i) => Value(args[i]);
         string All() => string.Join(", ", args.Select(Value));
 
         if (c.Function.Parts.Count == 1 && name == "(")
@@ -2335,7 +2335,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
             var condition = Pred(c.Filter);
             // FILTER becomes a CASE inside the aggregate. For count(*) the CASE yields 1, so only
             // rows meeting the condition are counted.
-            var inner = c.StarArg || args.Count == 0 ? "1" : A(0);
+            var inner = c.StarArg || args.Count == 0 ? "1" : Arg(0);
             return (name == "count" ? "COUNT" : name.ToUpperInvariant())
                 + $"({(c.Distinct ? "DISTINCT " : string.Empty)}CASE WHEN {condition} THEN {inner} END)" + Over(c);
         }
@@ -2362,47 +2362,47 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 => $"{name.ToUpperInvariant()}({distinct}{All()})",
             "count" => c.StarArg ? "COUNT(*)" : "COUNT(" + distinct + All() + ")",
 
-            "length" or "char_length" or "character_length" => "LEN(" + A(0) + ")",
-            "octet_length" => "DATALENGTH(" + A(0) + ")",
-            "btrim" => args.Count == 1 ? "TRIM(" + A(0) + ")" : $"TRIM({A(1)} FROM {A(0)})",
-            "trim" => "TRIM(" + A(0) + ")",
-            "ltrim" or "rtrim" => args.Count == 1 ? name.ToUpperInvariant() + "(" + A(0) + ")" : $"{name.ToUpperInvariant()}({A(0)}, {A(1)})",
-            "chr" => "NCHAR(" + A(0) + ")",
-            "substring" or "substr" => $"SUBSTRING({A(0)}, {A(1)}, {(args.Count > 2 ? A(2) : "2147483647")})",
-            "strpos" => $"CHARINDEX({A(1)}, {A(0)})",
-            "repeat" => $"REPLICATE({A(0)}, {A(1)})",
-            "lpad" => $"RIGHT(REPLICATE({(args.Count > 2 ? A(2) : "N' '")}, {A(1)}) + {A(0)}, {A(1)})",
-            "rpad" => $"LEFT({A(0)} + REPLICATE({(args.Count > 2 ? A(2) : "N' '")}, {A(1)}), {A(1)})",
-            "md5" => "LOWER(CONVERT(varchar(32), HASHBYTES('MD5', " + A(0) + "), 2))",
+            "length" or "char_length" or "character_length" => "LEN(" + Arg(0) + ")",
+            "octet_length" => "DATALENGTH(" + Arg(0) + ")",
+            "btrim" => args.Count == 1 ? "TRIM(" + Arg(0) + ")" : $"TRIM({Arg(1)} FROM {Arg(0)})",
+            "trim" => "TRIM(" + Arg(0) + ")",
+            "ltrim" or "rtrim" => args.Count == 1 ? name.ToUpperInvariant() + "(" + Arg(0) + ")" : $"{name.ToUpperInvariant()}({Arg(0)}, {Arg(1)})",
+            "chr" => "NCHAR(" + Arg(0) + ")",
+            "substring" or "substr" => $"SUBSTRING({Arg(0)}, {Arg(1)}, {(args.Count > 2 ? Arg(2) : "2147483647")})",
+            "strpos" => $"CHARINDEX({Arg(1)}, {Arg(0)})",
+            "repeat" => $"REPLICATE({Arg(0)}, {Arg(1)})",
+            "lpad" => $"RIGHT(REPLICATE({(args.Count > 2 ? Arg(2) : "N' '")}, {Arg(1)}) + {Arg(0)}, {Arg(1)})",
+            "rpad" => $"LEFT({Arg(0)} + REPLICATE({(args.Count > 2 ? Arg(2) : "N' '")}, {Arg(1)}), {Arg(1)})",
+            "md5" => "LOWER(CONVERT(varchar(32), HASHBYTES('MD5', " + Arg(0) + "), 2))",
             "format" => Format(args),
             "to_char" => ToChar(args),
-            "date_trunc" when StringArg(args[0]) is { } unit => $"DATETRUNC({DatePartName(unit)}, {A(1)})",
-            "date_part" when StringArg(args[0]) is { } field => Extract(field.ToLowerInvariant(), A(1)),
-            "to_timestamp" when args.Count == 1 => "DATEADD(second, " + A(0) + ", CAST('1970-01-01' AS datetime2))",
+            "date_trunc" when StringArg(args[0]) is { } unit => $"DATETRUNC({DatePartName(unit)}, {Arg(1)})",
+            "date_part" when StringArg(args[0]) is { } field => Extract(field.ToLowerInvariant(), Arg(1)),
+            "to_timestamp" when args.Count == 1 => "DATEADD(second, " + Arg(0) + ", CAST('1970-01-01' AS datetime2))",
             "make_date" => "DATEFROMPARTS(" + All() + ")",
 
-            "ceil" or "ceiling" => "CEILING(" + A(0) + ")",
-            "round" => args.Count == 1 ? "ROUND(" + A(0) + ", 0)" : $"ROUND({A(0)}, {A(1)})",
-            "trunc" => args.Count == 1 ? "ROUND(" + A(0) + ", 0, 1)" : $"ROUND({A(0)}, {A(1)}, 1)",
-            "ln" => "LOG(" + A(0) + ")",
-            "log" => args.Count == 1 ? "LOG10(" + A(0) + ")" : $"LOG({A(1)}, {A(0)})",
-            "log10" => "LOG10(" + A(0) + ")",
-            "mod" => $"({A(0)} % {A(1)})",
-            "div" => $"({A(0)} / {A(1)})",
-            "atan2" => $"ATN2({A(0)}, {A(1)})",
+            "ceil" or "ceiling" => "CEILING(" + Arg(0) + ")",
+            "round" => args.Count == 1 ? "ROUND(" + Arg(0) + ", 0)" : $"ROUND({Arg(0)}, {Arg(1)})",
+            "trunc" => args.Count == 1 ? "ROUND(" + Arg(0) + ", 0, 1)" : $"ROUND({Arg(0)}, {Arg(1)}, 1)",
+            "ln" => "LOG(" + Arg(0) + ")",
+            "log" => args.Count == 1 ? "LOG10(" + Arg(0) + ")" : $"LOG({Arg(1)}, {Arg(0)})",
+            "log10" => "LOG10(" + Arg(0) + ")",
+            "mod" => $"({Arg(0)} % {Arg(1)})",
+            "div" => $"({Arg(0)} / {Arg(1)})",
+            "atan2" => $"ATN2({Arg(0)}, {Arg(1)})",
             "random" => "RAND()",
             "gen_random_uuid" or "uuid_generate_v4" => "NEWID()",
             "nextval" => NextVal(args),
-            "string_agg" => $"STRING_AGG({A(0)}, {A(1)})" + (c.OrderBy.Count > 0 ? " WITHIN GROUP (" + OrderBy(c.OrderBy) + ")" : string.Empty)
+            "string_agg" => $"STRING_AGG({Arg(0)}, {Arg(1)})" + (c.OrderBy.Count > 0 ? " WITHIN GROUP (" + OrderBy(c.OrderBy) + ")" : string.Empty)
                 + (c.Distinct ? Note("STRING_AGG has no DISTINCT: repeated values are joined again") : string.Empty),
 
             "bool_and" or "every" => "MIN(CASE WHEN " + Pred(args[0]) + " THEN 1 ELSE 0 END)",
             "bool_or" => "MAX(CASE WHEN " + Pred(args[0]) + " THEN 1 ELSE 0 END)",
 
-            "stddev" or "stddev_samp" => "STDEV(" + distinct + A(0) + ")",
-            "stddev_pop" => "STDEVP(" + distinct + A(0) + ")",
-            "variance" or "var_samp" => "VAR(" + distinct + A(0) + ")",
-            "var_pop" => "VARP(" + distinct + A(0) + ")",
+            "stddev" or "stddev_samp" => "STDEV(" + distinct + Arg(0) + ")",
+            "stddev_pop" => "STDEVP(" + distinct + Arg(0) + ")",
+            "variance" or "var_samp" => "VAR(" + distinct + Arg(0) + ")",
+            "var_pop" => "VARP(" + distinct + Arg(0) + ")",
             "isfinite" => "1",
 
             _ => Unsupported(c.Function.Last + "() has no SQL Server counterpart", Show(c), "NULL"),
@@ -2576,7 +2576,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 .Append(' ');
         }
 
-        var orderByDone = q.OrderBy.Count > 0;
+        var hasOrderBy = q.OrderBy.Count > 0;
         // A query that only LIMITs a plain SELECT becomes SELECT TOP: the ORDER BY stays where
         // T-SQL allows sorting (anywhere there is no OFFSET).
         var top = q.Limit != null && q.Offset == null && q.Body is PgSelectCore ? Value(q.Limit) : null;
@@ -2587,14 +2587,14 @@ internal sealed class PgToTSqlTranslator : ITranslator
         {
             // ORDER BY is mandatory for OFFSET/FETCH; omitting it when Postgres had none at
             // least matches the row contents except for ties, which were unordered already.
-            sb.Append(' ').Append(orderByDone ? OrderBy(q.OrderBy) : "ORDER BY (SELECT NULL)");
+            sb.Append(' ').Append(hasOrderBy ? OrderBy(q.OrderBy) : "ORDER BY (SELECT NULL)");
             sb.Append($" OFFSET {(q.Offset == null ? "0" : Value(q.Offset))} ROWS");
             if (q.Limit != null)
             {
                 sb.Append($" FETCH NEXT {Value(q.Limit)} ROWS ONLY");
             }
         }
-        else if (orderByDone)
+        else if (hasOrderBy)
         {
             // A statement or a TOP query keeps its sort; a view or subquery cannot have one.
             if (context != QueryContext.Subquery || top != null)
@@ -2662,10 +2662,10 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 e = Value(t.Expr);
             }
 
-            var output = t.Alias == null ? string.Empty : " AS " + Q(ctx.Names.Name(t.Alias));
+            var aliasText = t.Alias == null ? string.Empty : " AS " + Q(ctx.Names.Name(t.Alias));
             // With INTO variables, the i-th target becomes "@var = expr" and its alias is dropped.
             // Targets beyond the variable list keep their aliases.
-            return into != null && i < into.Count ? into[i] + " = " + e : e + output;
+            return into != null && i < into.Count ? into[i] + " = " + e : e + aliasText;
         }).ToList();
         // "NULL AS trek_empty" is also the text With() splits on to cut the CTE prefix away, so
         // changing it here breaks that split.
@@ -2781,10 +2781,10 @@ internal sealed class PgToTSqlTranslator : ITranslator
 
         // LATERAL becomes T-SQL's APPLY operators; a subquery reference carries its alias and
         // column aliases directly, and a set-returning function carries its own AS column list.
-        var laterial = j.Right is PgSubqueryRef { Lateral: true } or PgFunctionRef { Lateral: true };
+        var lateral = j.Right is PgSubqueryRef { Lateral: true } or PgFunctionRef { Lateral: true };
         // APPLY is used whenever the right side is LATERAL. An explicit ON condition has no place
         // in APPLY and is reported, not emitted.
-        if (laterial)
+        if (lateral)
         {
             var apply = j.Kind == "left" ? "OUTER APPLY" : "CROSS APPLY";
             if (j.On != null && j.On is not PgLiteral { Kind: LiteralKind.True })
