@@ -369,9 +369,9 @@ internal sealed partial class SqlPrinter
             string text = "(" + Expr(body) + ")";
             // Cleared and refilled rather than reassigned, so the same dictionary object is kept.
             NameReplacements.Clear();
-            foreach ((string name, string text2) in callers)
+            foreach ((string name, string replacement) in callers)
             {
-                NameReplacements[name] = text2;
+                NameReplacements[name] = replacement;
             }
             issues.Add(string.Join('.', c.Function.Parts) + "() was written in place (SQLite has no user functions); keep it in step with the original");
             return text;

@@ -36,7 +36,7 @@ internal sealed partial class SqlPrinter
             if (oby.Length > 0 && !(toMariaDb && name == "JSON_ARRAYAGG"))
             {
                 oby = Empty;
-                note = Note(My + " has no ORDER BY inside " + name + "(); it was left out: the values are in no particular order");
+                note = Note(TargetDisplay + " has no ORDER BY inside " + name + "(); it was left out: the values are in no particular order");
             }
         }
         else if (toSqlite)
@@ -236,23 +236,23 @@ internal sealed partial class SqlPrinter
     private string FromSqlite(string name, List<PgToTSql.PgExpr> args, PgToTSql.PgCall c)
     {
         // Arguments already printed as PostgreSQL, in order.
-        string Fx(int i) => Expr(args[i]);
+        string Arg(int i) => Expr(args[i]);
 
         switch (name)
         {
             case "ifnull":
                 return $"coalesce({ArgList()})";
             case "instr":
-                return $"strpos({Fx(0)}, {Fx(1)})";
+                return $"strpos({Arg(0)}, {Arg(1)})";
             case "group_concat":
                 // string_agg's separator has no default, and SQLite's default is a comma.
-                return $"string_agg({(c.Distinct ? "DISTINCT " : Empty)}CAST({Fx(0)} AS text), {(args.Count > 1 ? Fx(1) : "','")}{(c.OrderBy.Count > 0 ? " " + OrderBy(c.OrderBy) : Empty)}){(c.Filter is null ? Empty : " FILTER (WHERE " + Expr(c.Filter) + ")")}";
+                return $"string_agg({(c.Distinct ? "DISTINCT " : Empty)}CAST({Arg(0)} AS text), {(args.Count > 1 ? Arg(1) : "','")}{(c.OrderBy.Count > 0 ? " " + OrderBy(c.OrderBy) : Empty)}){(c.Filter is null ? Empty : " FILTER (WHERE " + Expr(c.Filter) + ")")}";
             case "total":
                 // SQLite's total() returns 0 over no rows or only NULLs, where sum() returns NULL,
                 // hence the coalesce.
-                return $"coalesce(sum({Fx(0)}), 0)";
+                return $"coalesce(sum({Arg(0)}), 0)";
             case "iif":
-                return $"CASE WHEN {Fx(0)} THEN {Fx(1)} ELSE {Fx(2)} END";
+                return $"CASE WHEN {Arg(0)} THEN {Arg(1)} ELSE {Arg(2)} END";
             // These guarded cases must stay above the plain aggregate case below. Otherwise a
             // multi-argument max or min would be printed as an aggregate.
             case "max" when args.Count > 1: // a scalar use of max
@@ -272,9 +272,9 @@ internal sealed partial class SqlPrinter
             case "julianday":
                 // A missing argument or 'now' becomes now(); anything else is cast before julian
                 // is extracted.
-                return "(extract(julian FROM " + (args.Count is 0 || StringArg(args[0]) == "now" ? "now()" : "CAST(" + Fx(0) + " AS timestamp)") + "))";
+                return "(extract(julian FROM " + (args.Count is 0 || StringArg(args[0]) == "now" ? "now()" : "CAST(" + Arg(0) + " AS timestamp)") + "))";
             case "unixepoch":
-                return "CAST(extract(epoch FROM " + (args.Count is 0 || StringArg(args[0]) == "now" ? "now()" : "CAST(" + Fx(0) + " AS timestamptz)") + ") AS bigint)";
+                return "CAST(extract(epoch FROM " + (args.Count is 0 || StringArg(args[0]) == "now" ? "now()" : "CAST(" + Arg(0) + " AS timestamptz)") + ") AS bigint)";
             case "strftime":
                 if (StringArg(args[0]) is { } fmt)
                 {
@@ -291,26 +291,26 @@ internal sealed partial class SqlPrinter
 
                 // Only C-style conversions are rewritten; '%5.2f' and '%d' both become '%s'. A
                 // pattern that is not a string literal is passed through unchanged.
-                return $"format({(pattern is null ? Fx(0) : Lit(Regex.Replace(pattern, @"%[-+ 0#]*[0-9]*(?:\.[0-9]+)?[dioxXucfeEgG]", "%s")))}{Join(Empty, args.Skip(1).Select(e => ", " + Expr(e)))})";
+                return $"format({(pattern is null ? Arg(0) : Lit(Regex.Replace(pattern, @"%[-+ 0#]*[0-9]*(?:\.[0-9]+)?[dioxXucfeEgG]", "%s")))}{Join(Empty, args.Skip(1).Select(e => ", " + Expr(e)))})";
             case "random":
                 return $"floor(random() * 9223372036854775807)::bigint" + Note("random() in SQLite returns a random 64-bit integer; this is an approximation");
             case "typeof":
-                return "pg_typeof(" + Fx(0) + ")::text" + Note("typeof() returns PostgreSQL type names");
+                return "pg_typeof(" + Arg(0) + ")::text" + Note("typeof() returns PostgreSQL type names");
             case "hex":
-                return "upper(encode(CAST(" + Fx(0) + " AS bytea), 'hex'))";
+                return "upper(encode(CAST(" + Arg(0) + " AS bytea), 'hex'))";
             case "quote":
-                return "quote_nullable(" + Fx(0) + ")";
+                return "quote_nullable(" + Arg(0) + ")";
             case "char":
                 return Join(" || ", args.Select(e => "chr(" + Expr(e) + ")"));
             case "unicode":
-                return "ascii(" + Fx(0) + ")";
+                return "ascii(" + Arg(0) + ")";
             case "last_insert_rowid":
                 return "lastval()" + Note("last_insert_rowid() became lastval(); prefer INSERT ... RETURNING");
             case "changes":
                 return Unsupported("changes() has no PostgreSQL counterpart; use GET DIAGNOSTICS", Show(c), "NULL");
 
             case "json_extract" when args.Count == 2:
-                return $"jsonb_path_query_first(CAST({Fx(0)} AS jsonb), CAST({Fx(1)} AS jsonpath)) #>> '{{}}'";
+                return $"jsonb_path_query_first(CAST({Arg(0)} AS jsonb), CAST({Arg(1)} AS jsonpath)) #>> '{{}}'";
             case "json_group_array":
                 return Aggregate("json_agg", c, args);
             case "json_object":
@@ -318,7 +318,7 @@ internal sealed partial class SqlPrinter
             case "json_array":
                 return "json_build_array(" + ArgList() + ")";
             case "json":
-                return "CAST(" + Fx(0) + " AS json)";
+                return "CAST(" + Arg(0) + " AS json)";
             case "raise":
                 return Unsupported("RAISE() outside a trigger", Show(c), "NULL");
 
@@ -364,36 +364,36 @@ internal sealed partial class SqlPrinter
     private string SqliteDate(string function, List<PgToTSql.PgExpr> args)
     {
         // The time value is read as UTC; a modifier with no counterpart is dropped with a note.
-        string b = args.Count is 0 || StringArg(args[0]) == "now" ? "(now() AT TIME ZONE 'utc')" : "CAST(" + Expr(args[0]) + " AS timestamp)";
+        string moment = args.Count is 0 || StringArg(args[0]) == "now" ? "(now() AT TIME ZONE 'utc')" : "CAST(" + Expr(args[0]) + " AS timestamp)";
 
         foreach (var m in args.Skip(1))
         {
             var mod = StringArg(m)?.Trim().ToLowerInvariant();
             // A modifier that is not a string literal cannot be interpreted, so it is noted and
             // skipped.
-            if (mod is null) { b += Note("a computed date modifier was dropped"); continue; }
+            if (mod is null) { moment += Note("a computed date modifier was dropped"); continue; }
 
             // '+2 days', '-1 hours'...
             var add = Regex.Match(mod, @"^(?<n>[-+]?\d+(?:\.\d+)?)\s+(?<u>years?|months?|days?|hours?|minutes?|seconds?)$");
-            if (add.Success) { b = $"({b} + interval {Lit(add.Groups["n"].Value + " " + add.Groups["u"].Value)})"; continue; }
+            if (add.Success) { moment = $"({moment} + interval {Lit(add.Groups["n"].Value + " " + add.Groups["u"].Value)})"; continue; }
             // mod[9..] is the text after "start of ", so 'start of month' becomes
             // date_trunc('month', ...).
-            if (mod.StartsWith("start of ", StringComparison.Ordinal)) { b = $"date_trunc({Lit(mod[9..])}, {b})"; continue; }
+            if (mod.StartsWith("start of ", StringComparison.Ordinal)) { moment = $"date_trunc({Lit(mod[9..])}, {moment})"; continue; }
             // The naive value is treated as UTC and shifted into the session's time zone.
-            if (mod == "localtime") { b = "((" + b + ") AT TIME ZONE 'utc' AT TIME ZONE current_setting('TimeZone'))"; continue; }
+            if (mod == "localtime") { moment = "((" + moment + ") AT TIME ZONE 'utc' AT TIME ZONE current_setting('TimeZone'))"; continue; }
             if (mod is "utc" or "unixepoch")
             {
                 // 'unixepoch' as a modifier means: treat the argument as epoch seconds.
-                if (args.Count == 2 && mod == "unixepoch") { b = "(to_timestamp(" + Expr(args[0]) + ") AT TIME ZONE 'utc')"; continue; }
+                if (args.Count == 2 && mod == "unixepoch") { moment = "(to_timestamp(" + Expr(args[0]) + ") AT TIME ZONE 'utc')"; continue; }
             }
-            b += Note("date modifier '" + mod + "' was dropped");
+            moment += Note("date modifier '" + mod + "' was dropped");
         }
 
         return function switch
         {
-            "date" => "CAST(" + b + " AS date)",
-            "time" => "CAST(" + b + " AS time)",
-            _ => b,
+            "date" => "CAST(" + moment + " AS date)",
+            "time" => "CAST(" + moment + " AS time)",
+            _ => moment,
         };
     }
 

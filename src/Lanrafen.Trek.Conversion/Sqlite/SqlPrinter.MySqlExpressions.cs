@@ -26,7 +26,7 @@ internal sealed partial class SqlPrinter
 				// LIKE is kept as written. When the source schema is case-sensitive, a note warns
 				// that the target may ignore case.
 				return $"{Expr(l.Operand)} {not}LIKE {Expr(l.Pattern)}{escape}"
-					+ (ctx.Schema.CaseInsensitive ? string.Empty : Note(My + "'s LIKE ignores case under its default collations"));
+					+ (ctx.Schema.CaseInsensitive ? string.Empty : Note(TargetDisplay + "'s LIKE ignores case under its default collations"));
 			case "ilike":
 				return $"{Expr(l.Operand)} {not}LIKE {Expr(l.Pattern)}{escape}";
 			// Under MySQL, REGEXP_LIKE takes a match type, and 'c' or 'i' makes ~ case-sensitive
@@ -38,7 +38,7 @@ internal sealed partial class SqlPrinter
 			case "regexp":
 				return $"{Expr(l.Operand)} {not}REGEXP {Expr(l.Pattern)}";
 			default:
-				return Unsupported(l.Op.ToUpperInvariant() + " has no " + My + " counterpart",
+				return Unsupported(l.Op.ToUpperInvariant() + " has no " + TargetDisplay + " counterpart",
 					$"{Show(l.Operand)} {l.Op} {Show(l.Pattern)}", "TRUE");
 		}
 	}
@@ -57,9 +57,9 @@ internal sealed partial class SqlPrinter
 	{
 		/* ts ± interval is written ts + INTERVAL n UNIT in MySQL, which has no interval type.
 		   Only literal intervals (and n * interval) are translated. */
-		if (b.Op is "+" or "-" && MySqlIntervalParts(b.Right) is List<(string V, string U)> rhs)
+		if (b.Op is "+" or "-" && MySqlIntervalParts(b.Right) is List<(string Count, string Unit)> rhs)
 			return Expr(b.Left) + IntervalText(rhs, b.Op == "-");
-		if (b.Op == "+" && MySqlIntervalParts(b.Left) is List<(string V, string U)> lhs)
+		if (b.Op == "+" && MySqlIntervalParts(b.Left) is List<(string Count, string Unit)> lhs)
 			return Expr(b.Right) + IntervalText(lhs, false);
 		// Intervals that could not be split into parts end here, so they are never printed with a
 		// bare + or -.
@@ -73,7 +73,7 @@ internal sealed partial class SqlPrinter
 		if (b.Op == "+" && IsInteger(b.Left) && IsDate(b.Right))
 			return $"{Expr(b.Right)} + INTERVAL ({Expr(b.Left)}) DAY";
 		if (b.Op == "-" && IsTimestamp(b.Left) && IsTimestamp(b.Right))
-			return Unsupported("subtracting timestamps gives an interval in PostgreSQL; in " + My
+			return Unsupported("subtracting timestamps gives an interval in PostgreSQL; in " + TargetDisplay
 				+ " use TIMESTAMPDIFF()", Show(b), "NULL");
 		if (b.Op is "->" or "->>" or "#>" or "#>>")
 			return JsonToMySql(b);
@@ -94,7 +94,7 @@ internal sealed partial class SqlPrinter
 		// These operators are for ranges, containment, full-text search and jsonb keys. Passing
 		// them through would print valid-looking but wrong SQL, so they are marked unsupported.
 		return b.Op is "-|-" or "@>" or "@@" or "<@" or "?" or "?|" or "?&" or "&&"
-			? Unsupported($"operator {b.Op} has no {My} counterpart", Show(b), "NULL")
+			? Unsupported($"operator {b.Op} has no {TargetDisplay} counterpart", Show(b), "NULL")
 			: $"{Expr(b.Left)} {b.Op} {Expr(b.Right)}";
 	}
 
@@ -119,18 +119,18 @@ internal sealed partial class SqlPrinter
 		// Each pass moves one operator to the left, so the path steps are inserted at the front.
 		// For a->'x'->'y' the outer operator adds "y" first and the inner one then puts "x" ahead
 		// of it.
-		while (Unparen(node) is PgBinary b1 && b1.Op is "->" or "->>" or "#>" or "#>>")
+		while (Unparen(node) is PgBinary arrow && arrow.Op is "->" or "->>" or "#>" or "#>>")
 		{
 			// Only the outermost operator may unquote. An inner ->> or #>> yields text, not JSON,
 			// so the walk stops there and that operator is printed as the start of the path.
-			if (!ReferenceEquals(b1, b) && b1.Op is not ("->" or "#>"))
+			if (!ReferenceEquals(arrow, b) && arrow.Op is not ("->" or "#>"))
 				break;
 			// A segment that is not a literal ends the walk, and everything to its left stays an
 			// ordinary operand.
-			if (JsonSegments(b1) is not List<string> segments)
+			if (JsonSegments(arrow) is not List<string> segments)
 				break;
 			steps.InsertRange(0, segments);
-			node = b1.Left;
+			node = arrow.Left;
 		}
 		var unquote = b.Op is "->>" or "#>>";
 		// The walk consumed nothing, so the outermost operator's key is an expression. The path is
@@ -154,7 +154,7 @@ internal sealed partial class SqlPrinter
 	/* The parts of a MySQL interval expression. INTERVAL may only follow + - in MySQL, and an
 	   interval multiplied by an integer is handled by multiplying the count, so the pieces come
 	   back as count and unit pairs, where the count is an expression. */
-	private List<(string V, string U)>? MySqlIntervalParts(PgExpr e)
+	private List<(string Count, string Unit)>? MySqlIntervalParts(PgExpr e)
 	{
 		var u = Unparen(e);
 		switch (u)
@@ -173,25 +173,25 @@ internal sealed partial class SqlPrinter
 				if (parts is null)
 					return null;
 				// A count of 1 is dropped, so n * interval '1 hour' prints INTERVAL (n) HOUR.
-				var c = parts[0].V == "1" ? "(" + Expr(n!) + ")" : "(" + Expr(n!) + ") * " + parts[0].V;
-				return [(c, parts[0].U)];
+				var c = parts[0].Count == "1" ? "(" + Expr(n!) + ")" : "(" + Expr(n!) + ") * " + parts[0].Count;
+				return [(c, parts[0].Unit)];
 			default:
 				return null;
 		}
 	}
 
-	private static string IntervalText(List<(string V, string U)> parts, bool negate)
-		=> string.Concat(parts.Select(p => $" {(negate ? "-" : "+")} INTERVAL {p.V} {p.U}"));
+	private static string IntervalText(List<(string Count, string Unit)> parts, bool negate)
+		=> string.Concat(parts.Select(p => $" {(negate ? "-" : "+")} INTERVAL {p.Count} {p.Unit}"));
 
-	private static List<(string V, string U)>? ParseIntervalText(string text)
+	private static List<(string Count, string Unit)>? ParseIntervalText(string text)
 	{
 		var units = new List<(string, string)>();
 		var t = text.Trim().ToLowerInvariant();
-		var rest = 0;
-		while (rest < t.Length)
+		var pos = 0;
+		while (pos < t.Length)
 		{
 			/* hh:mm[:ss] */
-			var clock = Regex.Match(t[rest..], @"\A(?<sign>[-+]?)(?<h>\d+):(?<m>\d+)(?::(?<s>\d+(?:\.\d+)?))?\s*");
+			var clock = Regex.Match(t[pos..], @"\A(?<sign>[-+]?)(?<h>\d+):(?<m>\d+)(?::(?<s>\d+(?:\.\d+)?))?\s*");
 			if (clock.Success)
 			{
 				// The sign belongs to the whole clock and is copied to each part, so '-1:30'
@@ -201,11 +201,11 @@ internal sealed partial class SqlPrinter
 				units.Add((sign + int.Parse(clock.Groups["m"].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture), "MINUTE"));
 				if (clock.Groups["s"].Success)
 					units.Add((sign + decimal.Parse(clock.Groups["s"].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture), "SECOND"));
-				rest += clock.Length;
+				pos += clock.Length;
 				continue;
 			}
 			/* n unit [n unit ...] */
-			var run = Regex.Match(t[rest..], @"\A(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)\s*");
+			var run = Regex.Match(t[pos..], @"\A(?<n>[-+]?\d+(?:\.\d+)?)\s*(?<u>[a-z]+)\s*");
 			if (!run.Success)
 				return null;
 			var n = run.Groups["n"].Value.TrimStart('+');
@@ -232,7 +232,7 @@ internal sealed partial class SqlPrinter
 			units.Add(unit == "MILLISECOND"
 				? ((decimal.Parse(n, CultureInfo.InvariantCulture) * 1000m).ToString(CultureInfo.InvariantCulture), "MICROSECOND")
 				: (n, unit));
-			rest += run.Length;
+			pos += run.Length;
 		}
 		/* '0 days' adds nothing, so leaving it out avoids a literal = created_at + 0 DAY. */
 		var significant = units.Where(p => decimal.Parse(p.Item1, CultureInfo.InvariantCulture) != decimal.Zero).ToList();
@@ -252,7 +252,7 @@ internal sealed partial class SqlPrinter
 			&& Unparen(z.Operand) is PgCall { Function.Last: "now" or "current_timestamp" or "transaction_timestamp" or "statement_timestamp" };
 		return utc
 			? "UTC_TIMESTAMP(6)"
-			: Unsupported("AT TIME ZONE not translated: use CONVERT_TZ() (it needs " + My + "'s time zone tables loaded)",
+			: Unsupported("AT TIME ZONE not translated: use CONVERT_TZ() (it needs " + TargetDisplay + "'s time zone tables loaded)",
 				Show(z.Operand) + " AT TIME ZONE " + Show(z.Zone), "NULL");
 	}
 

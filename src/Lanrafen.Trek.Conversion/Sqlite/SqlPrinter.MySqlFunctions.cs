@@ -20,7 +20,7 @@ internal sealed partial class SqlPrinter
         if ((named is "regclass" or "regproc" or "regtype" or "oid" or "name") && c.Operand is PgLiteral)
             return Expr(c.Operand);
         if (named == "interval")
-            return Unsupported($"an interval value has no {My} counterpart (only date arithmetic is translated)",
+            return Unsupported($"an interval value has no {TargetDisplay} counterpart (only date arithmetic is translated)",
                                Show(c), "NULL");
         // A cast to boolean: a numeric literal is true when nonzero, a string
         // literal by PostgreSQL's spellings of true; a column whose name marks
@@ -44,8 +44,8 @@ internal sealed partial class SqlPrinter
         }
         // The out flag reports a character target type, so a string literal can be printed as
         // itself without a CAST.
-        var t = MySqlCastType(c.Type, out var text_, 0);
-        if (text_)
+        var t = MySqlCastType(c.Type, out var isText, 0);
+        if (isText)
         {
             var literal = StringArg(c.Operand);
             if (literal != null)
@@ -62,14 +62,14 @@ internal sealed partial class SqlPrinter
             return lit.Value;
         if (t != null)
             return $"CAST({Expr(c.Operand)} AS {t})";
-        return Unsupported($"a cast to {c.Type} has no {My} counterpart", Show(c), "NULL");
+        return Unsupported($"a cast to {c.Type} has no {TargetDisplay} counterpart", Show(c), "NULL");
     }
 
     private string TypedLiteralToMySql(PgTypedLiteral t)
     {
         var name = t.Type.ToLowerInvariant();
         if (name == "interval")
-            return Unsupported($"an interval value has no {My} counterpart (only date arithmetic is translated)",
+            return Unsupported($"an interval value has no {TargetDisplay} counterpart (only date arithmetic is translated)",
                                $"interval '{t.Value}'", "NULL");
         if (name == "date") return $"DATE {Lit(t.Value)}";
         if (name.StartsWith("timestamp", StringComparison.Ordinal)) return $"TIMESTAMP {Lit(t.Value)}";
@@ -135,7 +135,7 @@ internal sealed partial class SqlPrinter
                 return name.ToUpperInvariant() + "(" + Args() + ")";
             case "least": case "greatest":
                 return name.ToUpperInvariant() + "(" + Args() + ")" + Note(
-                    $"{My}'s {name.ToUpperInvariant()}() is NULL when any argument is NULL; PostgreSQL's {name}() skips NULLs");
+                    $"{TargetDisplay}'s {name.ToUpperInvariant()}() is NULL when any argument is NULL; PostgreSQL's {name}() skips NULLs");
             case "lpad": case "rpad":
                 // MySQL's LPAD and RPAD need a pad string, so the two-argument form gets
                 // PostgreSQL's default single space.
@@ -209,12 +209,12 @@ internal sealed partial class SqlPrinter
             case "nextval": case "currval": case "setval":
                 if (toMariaDb && args.Count > 0 && StringArg(args[0]) is { } seq)
                     return SequenceCallToMariaDb(name, seq, args, c);
-                return Unsupported($"{My} has no sequences: {name}() must become AUTO_INCREMENT or application logic",
+                return Unsupported($"{TargetDisplay} has no sequences: {name}() must become AUTO_INCREMENT or application logic",
                                    Show(c), "NULL");
             // MySQL's CURRENT_USER() is the account that owns the running code,
             // 'user@host'; PostgreSQL's is a role name.
             case "current_user": case "current_role": case "session_user": case "user":
-                return "CURRENT_USER()" + Note($"{My}'s CURRENT_USER() is 'user@host', not a role name");
+                return "CURRENT_USER()" + Note($"{TargetDisplay}'s CURRENT_USER() is 'user@host', not a role name");
             case "current_schema": case "current_catalog": case "current_database":
                 return "DATABASE()";
             // JSON_OBJECT takes keys and values alternating, as
@@ -224,7 +224,7 @@ internal sealed partial class SqlPrinter
             case "jsonb_build_array": case "json_build_array":
                 return "JSON_ARRAY(" + Args() + ")";
             default:
-                return c.Function.Last + "(" + Args() + ")" + Note(c.Function.Last + "() was kept as written; check that " + My + " has it");
+                return c.Function.Last + "(" + Args() + ")" + Note(c.Function.Last + "() was kept as written; check that " + TargetDisplay + " has it");
         }
         string Args() => string.Join(", ", args.Select(Expr));
         string Text(int i) => Expr(args[i]);
@@ -294,7 +294,7 @@ internal sealed partial class SqlPrinter
     private string GroupConcat(PgCall c, List<PgExpr> args)
     {
         if (!(args.Count >= 2 && StringArg(args[1]) is { } separator))
-            return Unsupported($"string_agg() with a computed separator: {My}'s GROUP_CONCAT needs a literal one", Show(c), "NULL");
+            return Unsupported($"string_agg() with a computed separator: {TargetDisplay}'s GROUP_CONCAT needs a literal one", Show(c), "NULL");
         var value = Expr(args[0]);
         if (c.Filter != null)
             value = $"CASE WHEN {Expr(c.Filter)} THEN {value} END";
@@ -317,7 +317,7 @@ internal sealed partial class SqlPrinter
             var side = name switch { "ltrim" => "LEADING", "rtrim" => "TRAILING", _ => "BOTH" };
             return $"TRIM({side} {Lit(set)} FROM {Expr(args[0])})";
         }
-        return Unsupported($"trimming a set of characters has no {My} counterpart ({My}'s TRIM removes a whole string)", Show(c), "NULL");
+        return Unsupported($"trimming a set of characters has no {TargetDisplay} counterpart ({TargetDisplay}'s TRIM removes a whole string)", Show(c), "NULL");
     }
 
     // A replacement holding a backslash may refer to a group, which MySQL
@@ -519,7 +519,7 @@ internal sealed partial class SqlPrinter
         {
             "second" => "floor(EXTRACT(second FROM " + text + "))",
             "microsecond" => $"(CAST(EXTRACT(microseconds FROM {text}) AS bigint) % 1000000)",
-            "week" => "EXTRACT(week FROM " + text + ")" + Note($"{MySrc}'s EXTRACT(WEEK) counts weeks from Sunday (mode 0); PostgreSQL's are ISO weeks"),
+            "week" => "EXTRACT(week FROM " + text + ")" + Note($"{SourceDisplay}'s EXTRACT(WEEK) counts weeks from Sunday (mode 0); PostgreSQL's are ISO weeks"),
             "year" or "hour" or "month" or "day" or "minute" or "quarter" => $"EXTRACT({field} FROM {text})",
             _ => Unsupported("EXTRACT(" + field.ToUpperInvariant() + ") not translated", $"EXTRACT({field} FROM {Show(source)})", "NULL"),
         };
@@ -530,10 +530,10 @@ internal sealed partial class SqlPrinter
     {
         text = false;
         var t = mysqlType.Trim().ToLowerInvariant();
-        var length = t.IndexOf('(', StringComparison.Ordinal);
-        var name = (length < 0 ? t : t[..length]).Trim();
+        var paren = t.IndexOf('(', StringComparison.Ordinal);
+        var name = (paren < 0 ? t : t[..paren]).Trim();
         // The text between the parentheses, with spaces removed, gives the length or precision.
-        var args = length < 0 ? "" : t[(length + 1)..t.IndexOf(')', length)].Replace(" ", "", StringComparison.Ordinal);
+        var args = paren < 0 ? "" : t[(paren + 1)..t.IndexOf(')', paren)].Replace(" ", "", StringComparison.Ordinal);
         return name switch
         {
             "signed" or "unsigned" => "bigint",
@@ -666,9 +666,9 @@ internal sealed partial class SqlPrinter
             case "database" or "schema":
                 return "current_schema()";
             case "user" or "current_user" or "session_user" or "system_user":
-                return "current_user" + Note($"{MySrc}'s {name.ToUpperInvariant()}() is 'user@host'; PostgreSQL's current_user is a role name");
+                return "current_user" + Note($"{SourceDisplay}'s {name.ToUpperInvariant()}() is 'user@host'; PostgreSQL's current_user is a role name");
             case "least" or "greatest":
-                return name + "(" + Args() + ")" + Note($"PostgreSQL's {name}() skips NULLs; {MySrc}'s {name.ToUpperInvariant()}() is NULL when any argument is NULL");
+                return name + "(" + Args() + ")" + Note($"PostgreSQL's {name}() skips NULLs; {SourceDisplay}'s {name.ToUpperInvariant()}() is NULL when any argument is NULL");
 
             case "count" or "sum" or "avg" or "min" or "max" or "bit_and" or "bit_or":
                 return Aggregate(name, c, args);

@@ -16,7 +16,7 @@ internal sealed partial class SqlPrinter
       // Only PostgreSQL keeps table column aliases; on other targets they are dropped, with a
       // warning.
       if (t.ColumnAliases.Count > 0 && !toPg)
-        this.issues.Add($"column aliases on table {string.Join('.', t.Name.Parts)} are not supported in {(this.toMySql ? this.My : "SQLite")}; they were dropped");
+        this.issues.Add($"column aliases on table {string.Join('.', t.Name.Parts)} are not supported in {(this.toMySql ? this.TargetDisplay : "SQLite")}; they were dropped");
       // A single-part name that has a table replacement is aliased with its original name, so
       // column references that qualify it by that name still resolve.
       var renamed = t.Name.Parts.Count == 1 && this.TableReplacements.ContainsKey(t.Name.Last) ? t.Name.Last : null;
@@ -55,17 +55,17 @@ internal sealed partial class SqlPrinter
       // No other function can be a set-returning FROM item on a target without its set-returning
       // functions (MySQL, MariaDB): rendering it as a bare expression would be invalid.
       if (toMySql)
-        return Unsupported("set-returning function in FROM has no " + My + " counterpart", Show(fr.Call), string.Empty);
+        return Unsupported("set-returning function in FROM has no " + TargetDisplay + " counterpart", Show(fr.Call), string.Empty);
       return (fr.Lateral && !toSqlite ? "LATERAL " : string.Empty) + Call(fr.Call) + (fr.Ordinality && !toSqlite ? " WITH ORDINALITY" : string.Empty) + Alias(fr.Alias, toSqlite ? Array.Empty<string>() : fr.ColumnAliases);
     case PgJoin j:
       if (toSqlite && j.Kind == "right")
       {
-        var p = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.ctx.Ident)) + ")" : string.Empty;
+        var condition = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.ctx.Ident)) + ")" : string.Empty;
         // SQLite has no RIGHT JOIN (until 3.39); a left join with the sides exchanged is equivalent.
-        var q = j.Left is PgJoin ? "(" + From(j.Left) + ")" : From(j.Left);
+        var left = j.Left is PgJoin ? "(" + From(j.Left) + ")" : From(j.Left);
         // The ON or USING condition is kept unchanged, since swapping the sides does not change
         // which columns it compares.
-        return From(j.Right) + " " + (j.Natural ? "NATURAL " : string.Empty) + "LEFT JOIN " + q + p;
+        return From(j.Right) + " " + (j.Natural ? "NATURAL " : string.Empty) + "LEFT JOIN " + left + condition;
       }
       var kind = j.Kind switch { "left" => "LEFT JOIN", "right" => "RIGHT JOIN", "full" => "FULL JOIN", "cross" => "CROSS JOIN", _ => "JOIN" };
       var on = j.On is not null ? " ON " + Expr(j.On) : j.Using.Count > 0 ? " USING (" + string.Join(", ", j.Using.Select(this.ctx.Ident)) + ")" : string.Empty;
@@ -74,7 +74,7 @@ internal sealed partial class SqlPrinter
       if (toSqlite && j.Kind == "full")
         on += this.Note("FULL JOIN needs SQLite 3.39, newer than sqlite.minVersion (3.26): rewrite it as a LEFT JOIN plus the unmatched rows of the other side (UNION ALL), or raise sqlite.minVersion");
       if (toMySql && j.Kind == "full")
-        on += this.Note(this.My + " has no FULL JOIN: rewrite it as a LEFT JOIN plus the unmatched rows of the other side (UNION ALL)");
+        on += this.Note(this.TargetDisplay + " has no FULL JOIN: rewrite it as a LEFT JOIN plus the unmatched rows of the other side (UNION ALL)");
       return From(j.Left) + " " + (j.Natural ? "NATURAL " : string.Empty) + kind + " " + From(j.Right) + on;
     default:
       return Unsupported("FROM item not translated", f.GetType().Name, string.Empty);

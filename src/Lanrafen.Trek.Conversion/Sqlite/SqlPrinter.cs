@@ -22,8 +22,8 @@ internal sealed partial class SqlPrinter
         toMariaDb = ctx.Target == Dialect.MySql && ctx.TargetMariaDb;
         fromMySql = ctx.Source == Dialect.MySql && ctx.Target == Dialect.PostgreSql; toPg = ctx.Target == Dialect.PostgreSql;
     }
-    private string My => ctx.TargetDisplay;
-    private string MySrc => ctx.SourceDisplay;
+    private string TargetDisplay => ctx.TargetDisplay;
+    private string SourceDisplay => ctx.SourceDisplay;
 
     public Dictionary<string, string> TableReplacements { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, string> NameReplacements { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -188,7 +188,7 @@ internal sealed partial class SqlPrinter
                 : "datetime(" + Expr(atZone.Operand) + ")",
         PgCollate collate when toSqlite && collate.Collation.Trim('"').ToUpperInvariant() is "NOCASE" or "BINARY" or "RTRIM"
             => Expr(collate.Operand) + " COLLATE " + collate.Collation.Trim('"').ToUpperInvariant(),
-        PgCollate collate when toMySql => Expr(collate.Operand) + Note($"COLLATE {collate.Collation} was dropped (PostgreSQL collations have no {My} counterpart)"),
+        PgCollate collate when toMySql => Expr(collate.Operand) + Note($"COLLATE {collate.Collation} was dropped (PostgreSQL collations have no {TargetDisplay} counterpart)"),
         PgCollate collate when toPg && collate.Collation.Trim('"').Equals("NOCASE", StringComparison.OrdinalIgnoreCase)
             => "lower(" + Expr(collate.Operand) + ")" + Note("COLLATE NOCASE became lower(): compare lower-cased text"),
         PgCollate collate => Expr(collate.Operand),
@@ -225,7 +225,7 @@ internal sealed partial class SqlPrinter
 
         // The "true" placeholder keeps a WHERE clause syntactically valid, but it no longer
         // filters anything.
-        return Unsupported($"ANY/ALL comparison has no {(toMySql ? My : "SQLite")} counterpart",
+        return Unsupported($"ANY/ALL comparison has no {(toMySql ? TargetDisplay : "SQLite")} counterpart",
             Show(q.Left) + $" {q.Op} {q.Quantifier}(...)", "true");
     }
 
