@@ -8,7 +8,7 @@ namespace Lanrafen.Trek.Conversion.Sqlite;
 /// <summary>Translates PostgreSQL expressions and code into SQLite.</summary>
 internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
 {
-    private readonly ConversionContext gu = ctx;
+    private readonly ConversionContext ctx = ctx;
 
     public string Expression(string expression, ExpressionSite site)
         => Translate(expression, site.Owner, "NULL");
@@ -20,7 +20,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
     {
         var issues = new List<string>();
         string result;
-        try { result = new SqlPrinter(gu, issues).Expr(new PgParser(text).ExpressionOnly()); }
+        try { result = new SqlPrinter(ctx, issues).Expr(new PgParser(text).ExpressionOnly()); }
         catch (PgParseException parse)
         {
             issues.Add("could not parse " + text + ": " + parse.Message);
@@ -29,7 +29,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
             result = placeholder + " " + Review.Comment("could not translate", text);
         }
         // The printer can report the same problem for many nodes, so each issue is recorded once.
-        foreach (var issue in issues.Distinct()) gu.Issue(owner, issue);
+        foreach (var issue in issues.Distinct()) ctx.Issue(owner, issue);
         return result;
     }
 
@@ -55,8 +55,8 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         // An empty body means nothing is written, and issues collected for it are not reported.
         if (body.Length == 0) return new TranslatedCode(code, string.Empty, string.Empty, string.Empty, Array.Empty<string>());
         var distinct = issues.Distinct().ToList();
-        foreach (var issue in distinct) gu.Issue(code.Name.ToString(), issue);
-        var file = gu.TargetName(code.Name).Name + ".sql";
+        foreach (var issue in distinct) ctx.Issue(code.Name.ToString(), issue);
+        var file = ctx.TargetName(code.Name).Name + ".sql";
         return new TranslatedCode(code, folder, file, SqliteToPgTranslator.Header("PostgreSQL", code, distinct) + body.TrimEnd() + "\n", distinct);
     }
 
@@ -69,11 +69,11 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         var afterAs = head.Success ? code.Definition[(head.Index + head.Length)..] : code.Definition;
         var query = new PgParser(afterAs).QueryOnly();
         if (head.Success && head.Groups["mat"].Success) issues.Add("materialized view became a plain view (SQLite has no materialized views)");
-        string name = gu.Qualified(code.Name);
+        string name = ctx.Qualified(code.Name);
         string columns = head.Success && head.Groups["cols"].Success
-            ? " (" + string.Join(", ", head.Groups["cols"].Value.Split(',').Select(c => gu.Ident(c.Trim().Trim('"')))) + ")"
+            ? " (" + string.Join(", ", head.Groups["cols"].Value.Split(',').Select(c => ctx.Ident(c.Trim().Trim('"')))) + ")"
             : string.Empty;
-        return $"DROP VIEW IF EXISTS {name};\nCREATE VIEW {name}{columns} AS\n{new SqlPrinter(gu, issues).Query(query)};\n";
+        return $"DROP VIEW IF EXISTS {name};\nCREATE VIEW {name}{columns} AS\n{new SqlPrinter(ctx, issues).Query(query)};\n";
     }
 
     private static string Routine(PortableCode code, List<string> issues)
@@ -105,20 +105,20 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         if (definition.Arguments.Length > 0) issues.Add("trigger arguments (" + definition.Arguments + ") are not passed: TG_ARGV is not translated");
 
         var block = new PgParser(header.Body).PlpgsqlBody();
-        var source = gu.Schema.Tables.FirstOrDefault(t => t.Name.Key == owner.Key);
+        var source = ctx.Schema.Tables.FirstOrDefault(t => t.Name.Key == owner.Key);
         var columns = source?.Columns.Select(c => c.Name).ToList() ?? [];
-        string table = gu.Qualified(owner);
+        string table = ctx.Qualified(owner);
         var sql = new StringBuilder();
         foreach (var ev in definition.Events.Where(e => e == "INSERT" || e == "UPDATE" || e == "DELETE"))
         {
             // A trigger on several events is split into one SQLite trigger per event, named with a
             // three-letter suffix such as "_ins", "_upd" or "_del".
-            string name = gu.Quote(gu.Names.Name(definition.Events.Count == 1 ? definition.Name : definition.Name + "_" + ev.ToLowerInvariant()[..3]));
-            var printer = new SqlPrinter(gu, issues);
+            string name = ctx.Quote(ctx.Names.Name(definition.Events.Count == 1 ? definition.Name : definition.Name + "_" + ev.ToLowerInvariant()[..3]));
+            var printer = new SqlPrinter(ctx, issues);
             // TG_* variables are constants per generated trigger, so they are inlined as string
             // literals.
             printer.NameReplacements["tg_op"] = "'" + ev + "'";
-            printer.NameReplacements["tg_table_name"] = "'" + gu.TargetName(owner).Name + "'";
+            printer.NameReplacements["tg_table_name"] = "'" + ctx.TargetName(owner).Name + "'";
             printer.NameReplacements["tg_when"] = "'" + definition.When + "'";
             printer.NameReplacements["tg_name"] = "'" + definition.Name + "'";
             printer.NameReplacements["tg_level"] = "'ROW'";
@@ -137,17 +137,17 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                 foreach (var (alias, which) in definition.TransitionTables)
                 {
                     bool present = which == "new" ? hasNew : hasOld;
-                    string projection = string.Join(", ", columns.Select(c => $"{which.ToUpperInvariant()}.{gu.Ident(c)} AS {gu.Ident(c)}"));
+                    string projection = string.Join(", ", columns.Select(c => $"{which.ToUpperInvariant()}.{ctx.Ident(c)} AS {ctx.Ident(c)}"));
                     // Under a row trigger, a transition table holds just the current row as a
                     // one-row subquery. When that side is absent, or the columns are unknown, it
                     // becomes an empty set via WHERE 0.
                     printer.TableReplacements[alias] = present && columns.Count > 0
                         ? "(SELECT " + projection + ")"
-                        : "(SELECT " + (columns.Count == 0 ? "NULL" : string.Join(", ", columns.Select(c => "NULL AS " + gu.Ident(c)))) + " WHERE 0)";
+                        : "(SELECT " + (columns.Count == 0 ? "NULL" : string.Join(", ", columns.Select(c => "NULL AS " + ctx.Ident(c)))) + " WHERE 0)";
                 }
             }
             string when = definition.Condition is null ? string.Empty : " WHEN " + printer.Expr(new PgParser(definition.Condition).ExpressionOnly());
-            var flattener = new Flattener(gu, printer, issues, definition.When, table, source);
+            var flattener = new Flattener(ctx, printer, issues, definition.When, table, source);
             flattener.Block(block, null);
             string timing = definition.When;
             // SQLite cannot write NEW, so a trigger that assigns to NEW runs AFTER and applies the
@@ -157,7 +157,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                 if (timing == "BEFORE") issues.Add("BEFORE trigger that changes NEW became an AFTER trigger that updates the row (SQLite cannot change NEW)");
                 timing = "AFTER";
             }
-            string events = ev + (ev == "UPDATE" && definition.UpdateOf.Count > 0 ? " OF " + string.Join(", ", definition.UpdateOf.Select(gu.Ident)) : string.Empty);
+            string events = ev + (ev == "UPDATE" && definition.UpdateOf.Count > 0 ? " OF " + string.Join(", ", definition.UpdateOf.Select(ctx.Ident)) : string.Empty);
             sql.Append($"DROP TRIGGER IF EXISTS {name};\n");
             sql.Append($"CREATE TRIGGER {name} {timing} {events} ON {table} FOR EACH ROW{when}\nBEGIN\n");
             // SQLite rejects an empty trigger body, so a no-op SELECT stands in when nothing was
@@ -172,7 +172,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
     /// <summary>Flattens a PL/pgSQL trigger function's statements into a list of SQLite trigger statements.</summary>
     private sealed class Flattener
     {
-        private readonly ConversionContext gu;
+        private readonly ConversionContext ctx;
         private readonly SqlPrinter printer;
         private readonly List<string> issues;
         private readonly string timing;
@@ -183,7 +183,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
 
         public Flattener(ConversionContext ctx, SqlPrinter printer, List<string> issues, string timing, string table, PortableTable? source)
         {
-            this.gu = ctx;
+            this.ctx = ctx;
             this.printer = printer;
             this.issues = issues;
             this.timing = timing;
@@ -258,17 +258,17 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                         // later branch and the ELSE also carry NOT of every earlier test, which
                         // reproduces the first-match behaviour of IF/ELSIF.
                         string text = "(" + printer.Expr(condition) + ") IS TRUE";
-                        var effective_ = new List<string?> { guard };
-                        effective_.AddRange(tested.Select(p => "NOT " + p));
-                        effective_.Add(text);
-                        List(body, And(effective_.ToArray()));
+                        var guards = new List<string?> { guard };
+                        guards.AddRange(tested.Select(p => "NOT " + p));
+                        guards.Add(text);
+                        List(body, And(guards.ToArray()));
                         tested.Add(text);
                     }
                     if (ifStatement.Else is not null)
                     {
-                        var effective_ = new List<string?> { guard };
-                        effective_.AddRange(tested.Select(p => "NOT " + p));
-                        List(ifStatement.Else, And(effective_.ToArray()));
+                        var guards = new List<string?> { guard };
+                        guards.AddRange(tested.Select(p => "NOT " + p));
+                        List(ifStatement.Else, And(guards.ToArray()));
                     }
                     break;
 
@@ -276,15 +276,15 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                     {
                         string column = parts[1];
                         string actual = printer.Expr(assignNew.Value);
-                        string previous = printer.NameReplacements.GetValueOrDefault("new." + column, "NEW." + gu.Ident(column));
+                        string previous = printer.NameReplacements.GetValueOrDefault("new." + column, "NEW." + ctx.Ident(column));
                         WritesNew = true;
                         string? key = source?.PrimaryKey?.Columns is { Count: > 0 } keys
-                            ? string.Join(" AND ", keys.Select(k => gu.Ident(k) + " = NEW." + gu.Ident(k)))
+                            ? string.Join(" AND ", keys.Select(k => ctx.Ident(k) + " = NEW." + ctx.Ident(k)))
                             : "rowid = NEW.rowid";
                         // The row is found by primary key, or by rowid when the table has none;
                         // the guard is ANDed in so the update only hits rows where this branch
                         // would have run.
-                        Statements.Add($"UPDATE {table} SET {gu.Ident(column)} = {actual} WHERE {And(key, effective)};");
+                        Statements.Add($"UPDATE {table} SET {ctx.Ident(column)} = {actual} WHERE {And(key, effective)};");
                         // Later reads of NEW.column must see the assigned value. Under a guard, a
                         // CASE keeps the previous NEW value when the branch did not run, because SQLite
                         // cannot change NEW itself.
@@ -335,7 +335,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                     {
                         string message = raise.Format is PgLiteral { Kind: LiteralKind.String } literal
                             ? literal.Value
-                            : raise.Using.TryGetValue("message", out var value) && value is PgLiteral literal_ ? literal_.Value : "error";
+                            : raise.Using.TryGetValue("message", out var value) && value is PgLiteral messageLiteral ? messageLiteral.Value : "error";
                         // SQLite's RAISE takes a constant message. Placeholders become "?" so a
                         // message such as "bad %" reads "bad ?".
                         if (raise.Args.Count > 0 || message.Contains('%', StringComparison.Ordinal))

@@ -121,9 +121,9 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
         // The body's trailing whitespace is trimmed and exactly one newline appended, so every
         // file ends the same way.
-        string gatherered = Header("SQLite", code, issues) + body.TrimEnd() + "\n";
+        string script = Header("SQLite", code, issues) + body.TrimEnd() + "\n";
 
-        return new TranslatedCode(code, directory, target.Schema + "." + target.Name + ".sql", gatherered, issues);
+        return new TranslatedCode(code, directory, target.Schema + "." + target.Name + ".sql", script, issues);
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
             + (definition.Columns.Count == 0 ? string.Empty : " OF " + string.Join(", ", definition.Columns.Select(this.context.Ident)));
         string condition = definition.When is null ? string.Empty : " WHEN (" + printer.Expr(definition.When) + ")";
 
-        string compatibility =
+        string createTrigger =
             $"CREATE TRIGGER {this.context.Quote(name)} {definition.Timing} {events} ON {table} FOR EACH ROW{condition} EXECUTE FUNCTION {functionName}();";
 
         // Without a known table on the code, the owner is the last part of the trigger's own table
@@ -254,13 +254,13 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
                 Language = "plpgsql",
             },
             functionCode + "\n"),
-            (new PortableCode(PortableCodeKind.Trigger, new PortableName(schema, name), compatibility)
+            (new PortableCode(PortableCodeKind.Trigger, new PortableName(schema, name), createTrigger)
             {
                 Language = "plpgsql",
                 Table = owner,
                 TriggerFunction = function,
             },
-            $"DROP TRIGGER IF EXISTS {this.context.Quote(name)} ON {table};\n{compatibility}\n"),
+            $"DROP TRIGGER IF EXISTS {this.context.Quote(name)} ON {table};\n{createTrigger}\n"),
         ];
     }
 
