@@ -57,7 +57,7 @@ public static class ConversionProject
             changed = false;
             // The names of blocking objects are taken fresh each pass, so views blanked in the
             // previous pass now block their own users.
-            var tables = translated.Where(t => IsBlank(t.Script))
+            var blankObjects = translated.Where(t => IsBlank(t.Script))
                 .Select(t => (Name: ctx.TargetName(t.Source.Name).Name,
                               GuardParen: t.Source.Kind != PortableCodeKind.View))
                 .ToList();
@@ -65,7 +65,7 @@ public static class ConversionProject
             {
                 var t = translated[i];
                 if (t.Source.Kind != PortableCodeKind.View || IsBlank(t.Script)) continue;
-                var blocker = tables.FirstOrDefault(m => Regex.IsMatch(
+                var blocker = blankObjects.FirstOrDefault(m => Regex.IsMatch(
                     WithoutComments(t.Script), "(?<![\\w$])" + Regex.Escape(m.Name) + (m.GuardParen ? "[`\"\\]]?\\s*\\(" : "(?![\\w$])"), RegexOptions.IgnoreCase)).Name;
                 if (blocker == null) continue;
                 var message = $"view uses {blocker}, which was not translated; it is commented out until {blocker} is rewritten";
@@ -270,7 +270,7 @@ public static class ConversionProject
         private readonly bool maria = ctx.TargetMariaDb;
         private readonly Dictionary<string, HashSet<string>> objectNames = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<(string Table, string Deploy, string Revert)> extraIndexes = [];
-        private string My => ctx.TargetDisplay;
+        private string TargetDisplay => ctx.TargetDisplay;
         /// <summary>
         /// The collation is also needed when only some columns carry SQLite's NOCASE, even if the
         /// source as a whole is case-sensitive.
@@ -490,7 +490,7 @@ public static class ConversionProject
                     // MEDIUMTEXT and LONGTEXT also become VARCHAR(255).
                     var narrowed = mapping.Type.EndsWith("TEXT", StringComparison.OrdinalIgnoreCase)
                         ? "VARCHAR(255)" : "VARBINARY(255)";
-                    ctx.Issue(owner, $"column {column.Name} ({column.Type}) is in a key or index, which {My} cannot build on unbounded text: it became {narrowed}; check the longest value");
+                    ctx.Issue(owner, $"column {column.Name} ({column.Type}) is in a key or index, which {TargetDisplay} cannot build on unbounded text: it became {narrowed}; check the longest value");
                     mapping = mapping with { Type = narrowed };
                 }
                 var declaration = new System.Text.StringBuilder(col);
@@ -557,11 +557,11 @@ public static class ConversionProject
                     declaration.Append(" AUTO_INCREMENT");
                     // The comparison ignores case because MySQL column names do, and the generated
                     // key name goes through Unique like any other constraint name.
-                    if (!(table.PrimaryKey?.Columns is { Count: >= 1 } mky && string.Equals(mky[0], column.Name, StringComparison.OrdinalIgnoreCase)))
+                    if (!(table.PrimaryKey?.Columns is { Count: >= 1 } keyColumns && string.Equals(keyColumns[0], column.Name, StringComparison.OrdinalIgnoreCase)))
                         constraints.Add($"KEY {ctx.Quote(Unique(targetSchema, Generated(table.Name.Name, column.Name + "_seq"), table.Name.Name))} ({col})");
                     if (identity.Seed != 1) tableOptions.Add($"AUTO_INCREMENT={identity.Seed}");
                     if (identity.Increment != 1)
-                        ctx.Issue(owner, $"identity column {column.Name} increments by {identity.Increment}; {My} increments by the server's auto_increment_increment (1 by default)");
+                        ctx.Issue(owner, $"identity column {column.Name} increments by {identity.Increment}; {TargetDisplay} increments by the server's auto_increment_increment (1 by default)");
                 }
                 else if (column.Identity is { } id)
                 {
@@ -724,17 +724,17 @@ public static class ConversionProject
 
         private static bool Balanced(string text)
         {
-            var d = 0;
-            var q = false;
+            var depth = 0;
+            var inQuote = false;
             foreach (var c in text)
             {
                 // Parentheses inside single-quoted strings are ignored. A doubled quote '' toggles
                 // the state twice, so it stays correct.
-                if (c == '\'') q = !q;
-                else if (!q && c == '(') d++;
-                else if (!q && c == ')' && --d < 0) return false;
+                if (c == '\'') inQuote = !inQuote;
+                else if (!inQuote && c == '(') depth++;
+                else if (!inQuote && c == ')' && --depth < 0) return false;
             }
-            return d == 0;
+            return depth == 0;
         }
 
         private string Columns(IEnumerable<string> columns) => string.Join(", ", columns.Select(ctx.Ident));
@@ -819,11 +819,11 @@ public static class ConversionProject
                     // On MySQL a filtered unique index is skipped, because dropping its filter
                     // would enforce uniqueness over every row.
                     if (my && index.Filter != null && index.Unique)
-                        ctx.Issue(owner, $"filtered unique index {index.Name} is not converted: {My} has no filtered indexes; enforce the rule with a generated column or a trigger");
+                        ctx.Issue(owner, $"filtered unique index {index.Name} is not converted: {TargetDisplay} has no filtered indexes; enforce the rule with a generated column or a trigger");
                     else
                     {
                         var indexName = Unique(tableSchema, index.Name, table.Name.Name);
-                        var joined = ctx.Quote(indexName);
+                        var quotedIndex = ctx.Quote(indexName);
                         var expressionColumns = 0;
                         string AddExpressionColumn(PortableIndexColumn c)
                         {
@@ -857,18 +857,18 @@ public static class ConversionProject
                         string AddColumn(PortableIndexColumn c) => AddExpressionColumn(c) + (c.Descending ? " DESC" : string.Empty);
                         var columns = string.Join(", ", index.Columns.Select(AddColumn));
                         var sb = new System.Text.StringBuilder(
-                            $"CREATE {(index.Unique ? "UNIQUE " : string.Empty)}{myKeyword}{(ss ? "NONCLUSTERED " : string.Empty)}INDEX {joined} ON {name} ({columns})");
+                            $"CREATE {(index.Unique ? "UNIQUE " : string.Empty)}{myKeyword}{(ss ? "NONCLUSTERED " : string.Empty)}INDEX {quotedIndex} ON {name} ({columns})");
                         if (index.Included.Count > 0)
                         {
-                            if (lite || my) ctx.Issue(owner, $"index {index.Name}: {(my ? My : "SQLite")} has no INCLUDE columns; they were left out");
+                            if (lite || my) ctx.Issue(owner, $"index {index.Name}: {(my ? TargetDisplay : "SQLite")} has no INCLUDE columns; they were left out");
                             else sb.Append($" INCLUDE ({Columns(index.Included)})");
                         }
-                        if (index.Filter != null && my) ctx.Issue(owner, $"index {index.Name}: {My} has no filtered indexes; it indexes every row");
+                        if (index.Filter != null && my) ctx.Issue(owner, $"index {index.Name}: {TargetDisplay} has no filtered indexes; it indexes every row");
                         else if (index.Filter != null) sb.Append(" WHERE ").Append(translator.Predicate(StripParens(index.Filter), new ExpressionSite(owner)));
                         deploy.Add(sb.Append(';').ToString());
                         // PostgreSQL indexes live in the table's schema, so the drop names that
                         // schema. SQL Server and MySQL drop by table.
-                        revert.Add(lite ? $"DROP INDEX {joined};" : pg ? $"DROP INDEX {ctx.Quote(tableSchema)}.{joined};" : $"DROP INDEX {joined} ON {name};");
+                        revert.Add(lite ? $"DROP INDEX {quotedIndex};" : pg ? $"DROP INDEX {ctx.Quote(tableSchema)}.{quotedIndex};" : $"DROP INDEX {quotedIndex} ON {name};");
                     }
                 }
             }

@@ -49,8 +49,8 @@ public static partial class TypeMapper
         // the switch and its default.
         if (user is not null && user.Success)
         {
-            string schema = Unquote(user.Groups["schema"].Value), type2 = Unquote(user.Groups["name"].Value);
-            if (ctx.Enum(schema, type2) is { } enumeration)
+            string schema = Unquote(user.Groups["schema"].Value), typeName = Unquote(user.Groups["name"].Value);
+            if (ctx.Enum(schema, typeName) is { } enumeration)
             {
                 // The width is the longest label and at least 1, e.g. labels 'a' and 'bcd' give
                 // nvarchar(3).
@@ -60,9 +60,9 @@ public static partial class TypeMapper
                 return new TypeMapping($"nvarchar({width})", $"{{0}} IN ({string.Join(", ", enumeration.Labels.Select(l => ctx.Literal(l)))})", null, Text: true);
             }
             // A domain is referenced by its qualified name in the target; no check is added here.
-            if (ctx.Domain(schema, type2) is not null)
-                return new TypeMapping(ctx.QualifiedTarget(ctx.Names.Schema(schema), ctx.Names.Name(type2)));
-            if (type2.Equals("citext", StringComparison.OrdinalIgnoreCase))
+            if (ctx.Domain(schema, typeName) is not null)
+                return new TypeMapping(ctx.QualifiedTarget(ctx.Names.Schema(schema), ctx.Names.Name(typeName)));
+            if (typeName.Equals("citext", StringComparison.OrdinalIgnoreCase))
                 return new TypeMapping("nvarchar(max)", null, "citext becomes nvarchar(max); the database's case-insensitive collation keeps comparisons case-insensitive", Text: true);
             return new TypeMapping("nvarchar(max)", null, $"type {raw} has no SQL Server counterpart; stored as text", Text: true);
         }
@@ -159,12 +159,12 @@ public static partial class TypeMapper
         var user = UserTypeRegex().Match(raw);
         if (user is not null && user.Success)
         {
-            string schema = Unquote(user.Groups["schema"].Value), type2 = Unquote(user.Groups["name"].Value);
+            string schema = Unquote(user.Groups["schema"].Value), typeName = Unquote(user.Groups["name"].Value);
             // The base type's mapping gives the nullability of text and any notes, but its type is
             // replaced by the domain's qualified name and its check dropped, e.g. a tinyint domain
             // loses BETWEEN 0 AND 255.
-            return ctx.Domain(schema, type2) is { } domain
-                ? TSqlToPg(domain.BaseType, ctx) with { Type = ctx.QualifiedTarget(ctx.Names.Schema(schema), ctx.Names.Name(type2)), Check = null }
+            return ctx.Domain(schema, typeName) is { } domain
+                ? TSqlToPg(domain.BaseType, ctx) with { Type = ctx.QualifiedTarget(ctx.Names.Schema(schema), ctx.Names.Name(typeName)), Check = null }
                 : new TypeMapping("text", null, $"type {raw} has no PostgreSQL counterpart; stored as text", Text: true);
         }
 
@@ -261,12 +261,12 @@ public static partial class TypeMapper
             var user = UserTypeRegex().Match(raw);
             if (user is not null && user.Success)
             {
-                string schema = Unquote(user.Groups["schema"].Value), type2 = Unquote(user.Groups["name"].Value);
-                if (ctx.Enum(schema, type2) is { } enumeration)
+                string schema = Unquote(user.Groups["schema"].Value), typeName = Unquote(user.Groups["name"].Value);
+                if (ctx.Enum(schema, typeName) is { } enumeration)
                     return new("ENUM(" + string.Join(", ", enumeration.Labels.Select(ConversionContext.MySqlLiteral)) + ")", null, null, Text: true);
-                if (ctx.Domain(schema, type2) is { } domain)
+                if (ctx.Domain(schema, typeName) is { } domain)
                     return ToMySql(domain.BaseType, ctx);
-                if (type2.Equals("citext", StringComparison.OrdinalIgnoreCase))
+                if (typeName.Equals("citext", StringComparison.OrdinalIgnoreCase))
                     return new("LONGTEXT", null, "citext becomes LONGTEXT; MySQL's default collation compares case-insensitively", Text: true);
                 return new("LONGTEXT", null, $"type {raw} has no MySQL counterpart; stored as text", Text: true);
             }
@@ -510,11 +510,11 @@ public static partial class TypeMapper
                 var labels = EnumLabels(argText);
                 // ENUM width is the longest label; SET width is the sum of each label plus one for
                 // a separator, e.g. SET('a','bc') gives 2 + 3 = 5.
-                int width2 = Math.Max(1, labels.Count == 0 ? 1 : name == "set" ? labels.Sum(l => l.Length + 1) : labels.Max(l => l.Length));
+                int labelWidth = Math.Max(1, labels.Count == 0 ? 1 : name == "set" ? labels.Sum(l => l.Length + 1) : labels.Max(l => l.Length));
                 // A SET gets no check constraint because a value may be any comma-joined
                 // combination of its labels.
                 string? check = name == "enum" ? "{0} IN (" + string.Join(", ", labels.Select(ctx.Literal)) + ")" : null;
-                return new(pg ? $"varchar({width2})" : ss ? $"nvarchar({width2})" : "TEXT", check, name == "set" ? $"{raw}: a SET becomes comma-separated text" : null, Text: true);
+                return new(pg ? $"varchar({labelWidth})" : ss ? $"nvarchar({labelWidth})" : "TEXT", check, name == "set" ? $"{raw}: a SET becomes comma-separated text" : null, Text: true);
             case "polygon" or "geometry" or "point" or "linestring" or "multipoint" or "multilinestring" or "multipolygon" or "geometrycollection":
                 return Pick("text", "nvarchar(max)", "TEXT", $"{raw} is stored as text (WKT); spatial types are not converted", true);
             case "uuid":
@@ -558,10 +558,10 @@ public static partial class TypeMapper
         var user = UserTypeRegex().Match(raw);
         if (user is not null && user.Success)
         {
-            string schema = Unquote(user.Groups["schema"].Value), type2 = Unquote(user.Groups["name"].Value);
-            if (ctx.Enum(schema, type2) is { } enumeration)
+            string schema = Unquote(user.Groups["schema"].Value), typeName = Unquote(user.Groups["name"].Value);
+            if (ctx.Enum(schema, typeName) is { } enumeration)
                 return new("TEXT", "{0} IN (" + string.Join(", ", enumeration.Labels.Select(ctx.Literal)) + ")", null, Text: true);
-            if (ctx.Domain(schema, type2) is { } domain)
+            if (ctx.Domain(schema, typeName) is { } domain)
                 return ToSqlite(domain.BaseType, ctx);
             return new("TEXT", null, $"type {raw} has no SQLite counterpart; stored as text", Text: true);
         }
@@ -576,7 +576,7 @@ public static partial class TypeMapper
         string Args() => args.Length > 0 ? "(" + string.Join(",", args) + ")" : "";
         bool zone = match.Groups["suffix"].Value.Contains("with time zone", StringComparison.OrdinalIgnoreCase);
         // Fifteen significant digits is what a double keeps exactly.
-        string scale = "SQLite stores it as REAL when it has a fraction: exact decimals beyond 15 significant digits are rounded; keep money in integer cents if that matters";
+        string realNote = "SQLite stores it as REAL when it has a fraction: exact decimals beyond 15 significant digits are rounded; keep money in integer cents if that matters";
 
         switch (name)
         {
@@ -592,9 +592,9 @@ public static partial class TypeMapper
                 return new("BOOLEAN", "{0} IN (0, 1)");
             case "numeric" or "decimal":
                 // Only a scale other than 0 gets the note, since whole numbers stay integers.
-                return new($"NUMERIC{Args()}", null, args.Length == 2 && args[1] != "0" ? $"{raw}: {scale}" : null);
+                return new($"NUMERIC{Args()}", null, args.Length == 2 && args[1] != "0" ? $"{raw}: {realNote}" : null);
             case "money" or "smallmoney":
-                return new("NUMERIC", null, $"{raw}: {scale}");
+                return new("NUMERIC", null, $"{raw}: {realNote}");
             case "real" or "float4":
                 return new("REAL");
             case "double precision" or "float" or "float8":
