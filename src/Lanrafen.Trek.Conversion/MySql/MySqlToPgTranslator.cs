@@ -135,7 +135,7 @@ internal sealed class MySqlToPgTranslator : IIntermediateTranslator
             ctx.Issue(code.Name.ToString(), message);
         }
 
-        var name2 = ctx.TargetName(code.Name);
+        var target = ctx.TargetName(code.Name);
         var directory = code.Kind switch
         {
             PortableCodeKind.View => "views",
@@ -145,7 +145,7 @@ internal sealed class MySqlToPgTranslator : IIntermediateTranslator
         };
         // The file name carries schema and name, for example "dbo.orders.sql", and the content
         // always ends in exactly one newline.
-        return new TranslatedCode(code, directory, name2.Schema + "." + name2.Name + ".sql",
+        return new TranslatedCode(code, directory, target.Schema + "." + target.Name + ".sql",
             SqliteToPgTranslator.Header(ctx.SourceDisplay, code, unsupported) + body.TrimEnd() + "\n",
             unsupported);
     }

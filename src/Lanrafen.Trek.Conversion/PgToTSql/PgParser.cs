@@ -2542,11 +2542,11 @@ internal sealed class PgParser
 
 		// The event is the next word, whatever it is: INSERT, UPDATE or DELETE. Only UPDATE can
 		// take an OF column list.
-		string evalue = Next().Value.ToUpperInvariant();
+		string triggerEvent = Next().Value.ToUpperInvariant();
 
 		var columns = new List<string>();
 
-		if (evalue == "UPDATE" && AcceptWord("of"))
+		if (triggerEvent == "UPDATE" && AcceptWord("of"))
 		{
 			do
 			{
@@ -2565,7 +2565,7 @@ internal sealed class PgParser
 		List<PgStatement> body = StatementsUntil(() => IsWord("end") && (IsPunct(";", 1) || Peek(1).Kind == TokenKind.End));
 
 		ExpectWord("end");
-		return new SqliteTriggerDef(name, timing, evalue, columns, table, when, body);
+		return new SqliteTriggerDef(name, timing, triggerEvent, columns, table, when, body);
 	}
 
 	public (string Name, IReadOnlyList<string> Columns, PgQuery Query) SqliteView()

@@ -70,11 +70,11 @@ internal sealed partial record PgTriggerDefinition(
             match.Groups["args"].Value.Trim());
 
         // Transition tables are named in the REFERENCING clause between the table and FOR EACH.
-        foreach (Match ref_ in Regex.Matches(
+        foreach (Match transition in Regex.Matches(
             trigger.Rest, @"(?<which>NEW|OLD)\s+TABLE\s+AS\s+(?<alias>\S+)", RegexOptions.IgnoreCase))
         {
             // A repeated alias keeps the last NEW or OLD seen for it.
-            trigger.TransitionTables[ref_.Groups["alias"].Value.Trim('"')] = ref_.Groups["which"].Value.ToLowerInvariant();
+            trigger.TransitionTables[transition.Groups["alias"].Value.Trim('"')] = transition.Groups["which"].Value.ToLowerInvariant();
         }
 
         return trigger;

@@ -1739,12 +1739,12 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
         // inside a trigger, inserted and deleted are the transition tables; one that the event
         // does not have reads as an empty copy of the trigger's table
         var relevant = bare.Equals("inserted", StringComparison.OrdinalIgnoreCase) ? scope.HasInserted : scope.HasDeleted;
-        var alias1 = n.Alias?.Value ?? bare.ToLowerInvariant();
+        var alias = n.Alias?.Value ?? bare.ToLowerInvariant();
         // The transition table an event has is referenced under its lowercase name. One it lacks
         // reads as an empty table of the same shape.
         return relevant
-          ? $"{bare.ToLowerInvariant()}{(n.Alias == null ? "" : " AS " + context.Ident(alias1))}"
-          : $"(SELECT * FROM {trigger} WHERE false) AS {context.Ident(alias1)}";
+          ? $"{bare.ToLowerInvariant()}{(n.Alias == null ? "" : " AS " + context.Ident(alias))}"
+          : $"(SELECT * FROM {trigger} WHERE false) AS {context.Ident(alias)}";
 
       case NamedTableReference n:
         return ObjectName(n.SchemaObject) + Alias(n.Alias);
