@@ -19,7 +19,7 @@ public static partial class TypeMapper
         _ => TSqlToPg(sourceType, ctx),
     };
 
-    /// <summary>Translates a PostgreSQL column type to SQL Server (ToTSql).</summary>
+    /// <summary>Translates a PostgreSQL column type to SQL Server (PgToTSql).</summary>
     public static TypeMapping PgToTSql(string type, ConversionContext ctx)
     {
         string raw = type.Trim();
@@ -150,7 +150,7 @@ public static partial class TypeMapper
         }
     }
 
-    /// <summary>Translates a SQL Server column type to PostgreSQL (ToPostgreSql).</summary>
+    /// <summary>Translates a SQL Server column type to PostgreSQL (TSqlToPg).</summary>
     public static TypeMapping TSqlToPg(string type, ConversionContext ctx)
     {
         string raw = type.Trim();
@@ -710,7 +710,7 @@ public static partial class TypeMapper
         return new(pg ? "numeric" : "decimal(38,10)", null, $"declared type {raw} has NUMERIC affinity: values may be integers or reals; check the precision");
     }
 
-    /// <summary>Translates between MySQL and MariaDB column types: MariaDB's own types (uuid, inet4, inet6) become text for MySQL, MySQL's vector becomes a blob for MariaDB (ToMySql, ToMariaDb).</summary>
+    /// <summary>Translates between MySQL and MariaDB column types: MariaDB's own types (uuid, inet4, inet6) become text for MySQL, MySQL's vector becomes a blob for MariaDB (BetweenMySqlAndMariaDb).</summary>
     public static TypeMapping BetweenMySqlAndMariaDb(string columnType, ConversionContext ctx)
     {
         string raw = columnType.Trim();

@@ -9,7 +9,7 @@ namespace Lanrafen.Trek.Conversion.PgToTSql;
 //  Grammar-interpreter style: a deliberately thin, tree-shaped description of
 //  the DML the translator accepts. Parsing (PgParser) only *builds* these
 //  nodes — all normalization and rewriting happens in a later pass — and
-//  emission (TSqlEmitter) only *prints* them, falling back to the original
+//  emission (PgToTSqlTranslator) only *prints* them, falling back to the original
 //  text for anything outside this grammar.
 
 /// <summary>Root of a PostgreSQL DML parse tree.</summary>
