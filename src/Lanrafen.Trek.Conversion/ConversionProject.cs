@@ -593,7 +593,7 @@ public static class ConversionProject
                 columns.Add(declaration.ToString());
                 if (mapping.Check != null)
                     constraints.Add($"CONSTRAINT {ctx.Quote(Unique(targetSchema, ss
-                        ? "CK_" + table.Name.Name + "_" + column.Name : Generated(table.Name.Name, column.Name + "_check"), table.Name.Name))} CHECK ({string.Format(System.Globalization.CultureInfo.InvariantCulture, mapping.Check, (object)col)})");
+                        ? "CK_" + table.Name.Name + "_" + column.Name : Generated(table.Name.Name, column.Name + "_check"), table.Name.Name))} CHECK ({string.Format(System.Globalization.CultureInfo.InvariantCulture, mapping.Check, col)})");
                 foreach (var check in (domain?.Checks ?? []))
                 {
                     // Domain checks name the value as VALUE. It is replaced with the column,

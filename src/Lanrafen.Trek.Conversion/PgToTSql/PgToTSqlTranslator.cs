@@ -2068,7 +2068,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
                 "min" or "mins" or "minute" or "minutes" or "m" => "minute",
                 "sec" or "secs" or "second" or "seconds" or "s" => "second",
                 "ms" or "millisecond" or "milliseconds" => "millisecond",
-                _ => (string)null,
+                _ => null,
             };
             if (part == null)
             {

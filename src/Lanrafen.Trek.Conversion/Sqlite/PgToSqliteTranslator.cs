@@ -201,7 +201,7 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         {
             var list = parts.Where(p => p != null).ToList();
             // Returns an empty string when every part is null; callers treat that as no condition.
-            return (list.Count == 0 ? string.Empty : string.Join(" AND ", list))!;
+            return list.Count == 0 ? string.Empty : string.Join(" AND ", list);
         }
 
         /// <summary>

@@ -115,7 +115,7 @@ internal sealed partial class SqlPrinter
 	private string JsonToMySql(PgBinary b)
 	{
 		var steps = new List<string>();
-		var node = (PgExpr)b;
+		PgExpr node = b;
 		// Each pass moves one operator to the left, so the path steps are inserted at the front.
 		// For a->'x'->'y' the outer operator adds "y" first and the inner one then puts "x" ahead
 		// of it.

@@ -92,7 +92,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
         foreach (string issue in issues.Distinct())
         {
-            this.context.Issue(code.Name!.ToString(), issue);
+            this.context.Issue(code.Name.ToString(), issue);
         }
 
         return result;
@@ -113,7 +113,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         issues = issues.Distinct().ToList();
         foreach (string issue in issues)
         {
-            this.context.Issue(code.Name!.ToString(), issue);
+            this.context.Issue(code.Name.ToString(), issue);
         }
 
         PortableName target = this.context.TargetName(code.Name);
@@ -163,7 +163,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         {
             if (code.Kind == PortableCodeKind.View)
             {
-                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition!, sqlite: true).SqliteView();
+                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition, sqlite: true).SqliteView();
 
                 string columnList = columns.Count == 0
                     ? string.Empty
@@ -195,14 +195,14 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         {
             // Reached both for a parse failure and for any kind other than a view or trigger, so
             // either way the original comes back commented out for manual review.
-            string commentedOut = Review.CommentedOut(code.Definition!, Review.Comment("not translated; rewrite it for PostgreSQL"));
+            string commentedOut = Review.CommentedOut(code.Definition, Review.Comment("not translated; rewrite it for PostgreSQL"));
             return [(code with { Definition = commentedOut }, commentedOut)];
         }
     }
 
     private List<(PortableCode Code, string Generated)> Trigger(PortableCode code, SqlPrinter printer, List<string> issues)
     {
-        SqliteTriggerDef definition = new PgParser(code.Definition!, sqlite: true).SqliteTrigger();
+        SqliteTriggerDef definition = new PgParser(code.Definition, sqlite: true).SqliteTrigger();
 
         string schema = this.context.Names.Schema(code.Table?.Schema ?? this.context.Schema.DefaultSchema);
         string table = printer.Table(definition.Table);
