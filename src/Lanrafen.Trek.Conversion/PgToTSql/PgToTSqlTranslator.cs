@@ -1590,8 +1590,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
         scope = new Scope(site.Owner);
         try
         {
-            var parse = new PgParser(expression);
-            var result = Value(parse.ExpressionOnly());
+            var result = Value(new PgParser(expression).ExpressionOnly());
             Flush();
             return result;
         }
@@ -1607,9 +1606,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
         scope = new Scope(site.Owner);
         try
         {
-            var parse = new PgParser(predicate);
-            var expr = parse.ExpressionOnly();
-            var result = Pred(expr);
+            var result = Pred(new PgParser(predicate).ExpressionOnly());
             Flush();
             return result;
         }
@@ -2441,13 +2438,12 @@ internal sealed class PgToTSqlTranslator : ITranslator
         }
 
         // FORMATMESSAGE takes printf-style %s markers; %I and %L lose their quoting.
-        var value = new PgLiteral(LiteralKind.String, template);
-        var quoting = value.Value.Contains("%I", System.StringComparison.Ordinal) || value.Value.Contains("%L", System.StringComparison.Ordinal)
+        var quoting = template.Contains("%I", System.StringComparison.Ordinal) || template.Contains("%L", System.StringComparison.Ordinal)
             ? Note("format() %I/%L became %s: identifiers and literals are no longer quoted") : string.Empty;
 
         // %I, %L and %s all become %s. Every argument is cast to nvarchar(4000) because
         // FORMATMESSAGE's %s takes strings.
-        var source = Regex.Replace(value.Value, "%[ILs]", "%s");
+        var source = Regex.Replace(template, "%[ILs]", "%s");
         var converted = args.Skip(1).Select(a => "CAST(" + Value(a) + " AS nvarchar(4000))");
         return "FORMATMESSAGE(" + string.Join(", ", new[] { ctx.Literal(source) }.Concat(converted)) + ")" + quoting;
     }
@@ -2459,8 +2455,6 @@ internal sealed class PgToTSqlTranslator : ITranslator
             return Unsupported("to_char with a computed format", "to_char(...)", "NULL");
         }
 
-        var f = new PgLiteral(LiteralKind.String, format);
-
         // Pattern-exact shortcuts, with CONVERT, are cheap; the general case is a FORMAT()
         // with a .NET format string.
         var convert = new Dictionary<string, string>(System.StringComparer.Ordinal)
@@ -2470,43 +2464,43 @@ internal sealed class PgToTSqlTranslator : ITranslator
             ["YYYY-MM-DD HH24:MI:SS"] = "CONVERT(varchar(19), {0}, 120)",
             ["HH24:MI:SS"] = "CONVERT(varchar(8), {0}, 108)",
         };
-        if (convert.TryGetValue(f.Value, out var pattern))
+        if (convert.TryGetValue(format, out var pattern))
         {
             return string.Format(System.Globalization.CultureInfo.InvariantCulture, pattern, Value(args[0]));
         }
 
         // A template with number placeholders and no date tokens is treated as a number format.
         // For example, '999,999.99' becomes the .NET pattern '###,###.##'.
-        if (Regex.IsMatch(f.Value, @"[9D0G]") && !Regex.IsMatch(f.Value, @"YY|MM|DD|HH|MI|SS|Day|Dy"))
+        if (Regex.IsMatch(format, @"[9D0G]") && !Regex.IsMatch(format, @"YY|MM|DD|HH|MI|SS|Day|Dy"))
         {
             // to_char(n, '999,999.99') formats to its own pattern; .NET formats the value.
-            return $"FORMAT({Value(args[0])}, {ctx.Literal(f.Value.Replace('9', '#').Replace('D', '.').Replace('G', ','))})"
+            return $"FORMAT({Value(args[0])}, {ctx.Literal(format.Replace('9', '#').Replace('D', '.').Replace('G', ','))})"
                 + Note("to_char number format translated to a .NET format; check it");
         }
 
         // Date templates: longest token first, and everything else taken literally.
         var net = new System.Text.StringBuilder();
-        for (var i = 0; i < f.Value.Length;)
+        for (var i = 0; i < format.Length;)
         {
             // DateTokens is scanned in order and the first match at this position wins, so longer
             // tokens must come before their prefixes (HH24 before HH, and Month before Mon and
             // MM).
-            var token = DateTokens.FirstOrDefault(t => string.CompareOrdinal(f.Value, i, t.Pg, 0, t.Pg.Length) == 0);
+            var token = DateTokens.FirstOrDefault(t => string.CompareOrdinal(format, i, t.Pg, 0, t.Pg.Length) == 0);
             if (token.Pg != null)
             {
                 net.Append(token.Net);
                 i += token.Pg.Length;
             }
-            else if (char.IsLetter(f.Value[i]))
+            else if (char.IsLetter(format[i]))
             {
                 // .NET treats letters as format specifiers: a literal letter in the template
                 // has to be escaped.
-                net.Append('\\').Append(f.Value[i]);
+                net.Append('\\').Append(format[i]);
                 i++;
             }
             else
             {
-                net.Append(f.Value[i]);
+                net.Append(format[i]);
                 i++;
             }
         }

@@ -1071,7 +1071,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
 
   private string Expr(ScalarExpression e)
   {
-    var text = e switch
+    return e switch
     {
       ParenthesisExpression p => $"({Expr(p.Expression)})",
       IntegerLiteral i => i.Value,
@@ -1120,8 +1120,6 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
         $"({Expr(a.DateValue)} AT TIME ZONE {Expr(a.TimeZone)})" + Note("AT TIME ZONE: SQL Server takes Windows time zone names, PostgreSQL IANA names"),
       _ => Unsupported(e, "expression not translated"),
     };
-
-    return text;
   }
 
   // a qualified object name can go straight into a literal for regclass, which happens when
