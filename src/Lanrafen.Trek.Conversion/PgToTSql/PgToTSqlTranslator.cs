@@ -136,7 +136,7 @@ internal sealed class PgToTSqlTranslator : ITranslator
         var header = new StringBuilder($"-- Converted by trek convert from PostgreSQL {code.Kind.ToString().ToLowerInvariant()} {code.Name}.");
         header.Append(issues.Count == 0
             ? " Check it before deploying.\n"
-            : $" {issues.Count} item(s) to review (search for '{"REVIEW trek convert"}').\n");
+            : $" {issues.Count} item(s) to review (search for '{Review.Marker}').\n");
         foreach (var issue in issues)
         {
             // Newlines are flattened so that each issue stays on one "-- *" comment line in the
