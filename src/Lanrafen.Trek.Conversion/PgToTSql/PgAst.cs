@@ -5,9 +5,6 @@ using System.Collections.Generic;
 /// <summary>
 /// A simple PostgreSQL <c>SELECT</c> …
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal sealed record PgSelectCore(
     bool Distinct,
     IReadOnlyList<PgExpr> DistinctOn,
@@ -20,26 +17,17 @@ internal sealed record PgSelectCore(
     /// <summary>
     /// An INTO clause target list, if present.
     /// </summary>
-    /// <remarks>
-    /// Since: v0.6 Sprint 175 Task 175.13.
-    /// </remarks>
     public IReadOnlyList<PgExpr> Into { get; init; } = [];
 
     /// <summary>
     /// Whether the query is <c>SELECT … INTO STRICT</c>.
     /// </summary>
-    /// <remarks>
-    /// Since: v0.6 Sprint 183 Task 183.4.
-    /// </remarks>
     public bool IntoStrict { get; init; }
 }
 
 /// <summary>
 /// A set operation: UNION / INTERSECT / EXCEPT.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal sealed record PgSetOp(
     string Op, // UNION, INTERSECT, EXCEPT
     bool All,
@@ -49,26 +37,17 @@ internal sealed record PgSetOp(
 /// <summary>
 /// A nested query expression in a query-body position.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal sealed record PgNestedQuery(PgQuery Query) : PgQueryBody;
 
 /// <summary>
 /// The inline VALUES body of a query.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.19.
-/// </remarks>
 internal sealed record PgValuesBody(
     IReadOnlyList<IReadOnlyList<PgExpr>> Rows) : PgQueryBody;
 
 /// <summary>
 /// A common table expression (<c>name AS (…)</c>) in a WITH clause.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal sealed record PgCte(
     string Name,
     IReadOnlyList<string> Columns,
@@ -78,9 +57,6 @@ internal sealed record PgCte(
 /// A PostgreSQL query: optional WITH, query body, then a trailing
 /// ORDER BY / LIMIT / OFFSET.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal sealed record PgQuery(
     IReadOnlyList<PgCte> With,
     bool Recursive,
@@ -93,18 +69,12 @@ internal sealed record PgQuery(
     /// Whether the query ends in a <c>FOR UPDATE</c> / <c>FOR SHARE</c>
     /// locking clause.
     /// </summary>
-    /// <remarks>
-    /// Since: v0.6 Sprint 183 Task 183.3.
-    /// </remarks>
     public bool LockingClause { get; init; }
 }
 
 /// <summary>
 /// A statement in a tree: either a query or a DML/command statement.
 /// </summary>
-/// <remarks>
-/// Since: v0.6 Sprint 175 Task 175.13.
-/// </remarks>
 internal abstract record PgStatement : PgNode
 {
     /// <summary>
