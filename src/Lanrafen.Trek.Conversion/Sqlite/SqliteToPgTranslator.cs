@@ -92,7 +92,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
         foreach (string issue in issues.Distinct())
         {
-            this.context.Issue(code.Name!.ToString(), issue);
+            this.context.Issue(code.Name.ToString(), issue);
         }
 
         return result;
@@ -113,7 +113,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         issues = issues.Distinct().ToList();
         foreach (string issue in issues)
         {
-            this.context.Issue(code.Name!.ToString(), issue);
+            this.context.Issue(code.Name.ToString(), issue);
         }
 
         PortableName target = this.context.TargetName(code.Name);
@@ -121,9 +121,9 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
 
         // The body's trailing whitespace is trimmed and exactly one newline appended, so every
         // file ends the same way.
-        string gatherered = Header("SQLite", code, issues) + body.TrimEnd() + "\n";
+        string script = Header("SQLite", code, issues) + body.TrimEnd() + "\n";
 
-        return new TranslatedCode(code, directory, target.Schema + "." + target.Name + ".sql", gatherered, issues);
+        return new TranslatedCode(code, directory, target.Schema + "." + target.Name + ".sql", script, issues);
     }
 
     /// <summary>
@@ -163,7 +163,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         {
             if (code.Kind == PortableCodeKind.View)
             {
-                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition!, sqlite: true).SqliteView();
+                (string _, IReadOnlyList<string> columns, PgQuery query) = new PgParser(code.Definition, sqlite: true).SqliteView();
 
                 string columnList = columns.Count == 0
                     ? string.Empty
@@ -195,14 +195,14 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
         {
             // Reached both for a parse failure and for any kind other than a view or trigger, so
             // either way the original comes back commented out for manual review.
-            string commentedOut = Review.CommentedOut(code.Definition!, Review.Comment("not translated; rewrite it for PostgreSQL"));
+            string commentedOut = Review.CommentedOut(code.Definition, Review.Comment("not translated; rewrite it for PostgreSQL"));
             return [(code with { Definition = commentedOut }, commentedOut)];
         }
     }
 
     private List<(PortableCode Code, string Generated)> Trigger(PortableCode code, SqlPrinter printer, List<string> issues)
     {
-        SqliteTriggerDef definition = new PgParser(code.Definition!, sqlite: true).SqliteTrigger();
+        SqliteTriggerDef definition = new PgParser(code.Definition, sqlite: true).SqliteTrigger();
 
         string schema = this.context.Names.Schema(code.Table?.Schema ?? this.context.Schema.DefaultSchema);
         string table = printer.Table(definition.Table);
@@ -236,7 +236,7 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
             + (definition.Columns.Count == 0 ? string.Empty : " OF " + string.Join(", ", definition.Columns.Select(this.context.Ident)));
         string condition = definition.When is null ? string.Empty : " WHEN (" + printer.Expr(definition.When) + ")";
 
-        string compatibility =
+        string createTrigger =
             $"CREATE TRIGGER {this.context.Quote(name)} {definition.Timing} {events} ON {table} FOR EACH ROW{condition} EXECUTE FUNCTION {functionName}();";
 
         // Without a known table on the code, the owner is the last part of the trigger's own table
@@ -254,13 +254,13 @@ internal sealed class SqliteToPgTranslator : IIntermediateTranslator, ITranslato
                 Language = "plpgsql",
             },
             functionCode + "\n"),
-            (new PortableCode(PortableCodeKind.Trigger, new PortableName(schema, name), compatibility)
+            (new PortableCode(PortableCodeKind.Trigger, new PortableName(schema, name), createTrigger)
             {
                 Language = "plpgsql",
                 Table = owner,
                 TriggerFunction = function,
             },
-            $"DROP TRIGGER IF EXISTS {this.context.Quote(name)} ON {table};\n{compatibility}\n"),
+            $"DROP TRIGGER IF EXISTS {this.context.Quote(name)} ON {table};\n{createTrigger}\n"),
         ];
     }
 

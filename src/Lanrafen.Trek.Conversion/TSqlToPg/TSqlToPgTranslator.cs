@@ -1071,7 +1071,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
 
   private string Expr(ScalarExpression e)
   {
-    var text = e switch
+    return e switch
     {
       ParenthesisExpression p => $"({Expr(p.Expression)})",
       IntegerLiteral i => i.Value,
@@ -1120,8 +1120,6 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
         $"({Expr(a.DateValue)} AT TIME ZONE {Expr(a.TimeZone)})" + Note("AT TIME ZONE: SQL Server takes Windows time zone names, PostgreSQL IANA names"),
       _ => Unsupported(e, "expression not translated"),
     };
-
-    return text;
   }
 
   // a qualified object name can go straight into a literal for regclass, which happens when
@@ -1739,12 +1737,12 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
         // inside a trigger, inserted and deleted are the transition tables; one that the event
         // does not have reads as an empty copy of the trigger's table
         var relevant = bare.Equals("inserted", StringComparison.OrdinalIgnoreCase) ? scope.HasInserted : scope.HasDeleted;
-        var alias1 = n.Alias?.Value ?? bare.ToLowerInvariant();
+        var alias = n.Alias?.Value ?? bare.ToLowerInvariant();
         // The transition table an event has is referenced under its lowercase name. One it lacks
         // reads as an empty table of the same shape.
         return relevant
-          ? $"{bare.ToLowerInvariant()}{(n.Alias == null ? "" : " AS " + context.Ident(alias1))}"
-          : $"(SELECT * FROM {trigger} WHERE false) AS {context.Ident(alias1)}";
+          ? $"{bare.ToLowerInvariant()}{(n.Alias == null ? "" : " AS " + context.Ident(alias))}"
+          : $"(SELECT * FROM {trigger} WHERE false) AS {context.Ident(alias)}";
 
       case NamedTableReference n:
         return ObjectName(n.SchemaObject) + Alias(n.Alias);
