@@ -797,10 +797,10 @@ public sealed class MigrationEngine
     private Dictionary<string, string> BuildScriptVariables()
     {
         var variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        // Volatile variables and those starting with "change" are left out, because these values
+        // Volatile variables and the change built-ins are left out, because these values
         // are resolved once, with no change context, and shared by every script.
         foreach (var variable in Preprocessor.Describe()
-                     .Where(v => !v.Volatile && !v.Name.Equals("change", StringComparison.OrdinalIgnoreCase) && !v.Name.StartsWith("change.", StringComparison.OrdinalIgnoreCase)))
+                     .Where(v => !v.Volatile && !ScriptPreprocessor.IsChangeVariable(v.Name)))
         {
             try
             {

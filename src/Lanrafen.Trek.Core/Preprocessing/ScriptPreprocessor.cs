@@ -15,6 +15,10 @@ public sealed partial class ScriptPreprocessor
     /// </summary>
     public static readonly IReadOnlyList<string> ReservedPrefixes = ["env", "db", "change", "trek", "plan", "deploy"];
 
+    /// <summary>The change built-ins, "change" and "change.*", which only have a value inside a change.</summary>
+    internal static bool IsChangeVariable(string name) =>
+        name.Equals("change", StringComparison.OrdinalIgnoreCase) || name.StartsWith("change.", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Matched case-insensitively after the leading "--" of the first non-blank line; EscapeLiteral
     /// writes it back as "-- trek:preprocess off".
@@ -249,7 +253,7 @@ public sealed partial class ScriptPreprocessor
 
         // The placeholder values registered for change.* built-ins are never returned as real
         // values when no context is given.
-        if (!variables.TryGetValue(canonical, out var info) || ((canonical.Equals("change", StringComparison.OrdinalIgnoreCase) || canonical.StartsWith("change.", StringComparison.OrdinalIgnoreCase)) && context is null))
+        if (!variables.TryGetValue(canonical, out var info) || (IsChangeVariable(canonical) && context is null))
         {
             return null;
         }
