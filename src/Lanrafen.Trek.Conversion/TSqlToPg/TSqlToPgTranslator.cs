@@ -810,6 +810,11 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
       _ => false,
     });
 
+  // true when the FROM clause names the target again: through an alias, or by the table's own name
+  private static bool RepeatsTarget(TableReference target, FromClause from, string table, string alias) =>
+    alias != table || target is not NamedTableReference named
+      || NamesTable(from.TableReferences, named.SchemaObject.BaseIdentifier.Value);
+
   private void Update(UpdateStatement update, Body body)
   {
     var spec = update.UpdateSpecification;
@@ -840,8 +845,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
     if (spec.FromClause != null)
     {
       // when the FROM clause names the target again, the written row is matched to it by ctid
-      var repeated = alias != table || spec.Target is not NamedTableReference named
-        || NamesTable(spec.FromClause.TableReferences, named.SchemaObject.BaseIdentifier.Value);
+      var repeated = RepeatsTarget(spec.Target, spec.FromClause, table, alias);
       var from = " FROM " + string.Join(", ", spec.FromClause.TableReferences.Select(TableRef));
       var where = (repeated ? " WHERE trek_target.ctid = " + alias + ".ctid" : "")
         + (spec.WhereClause?.SearchCondition is { } condition ? (repeated ? " AND (" : " WHERE (") + Bool(condition) + ")" : "");
@@ -870,8 +874,7 @@ internal sealed partial class TSqlToPgTranslator: IIntermediateTranslator, ITran
 
     if (spec.FromClause != null)
     {
-      var repeated = alias != table || spec.Target is not NamedTableReference named
-        || NamesTable(spec.FromClause.TableReferences, named.SchemaObject.BaseIdentifier.Value);
+      var repeated = RepeatsTarget(spec.Target, spec.FromClause, table, alias);
       var where = (repeated ? " WHERE trek_target.ctid = " + alias + ".ctid" : "")
         + (spec.WhereClause?.SearchCondition is { } condition ? (repeated ? " AND (" : " WHERE (") + Bool(condition) + ")" : "");
       body.Line($"{with}DELETE FROM {table}{(repeated ? " AS trek_target" : "")} USING {string.Join(", ", spec.FromClause.TableReferences.Select(TableRef))}{where}{Output(spec.OutputClause, spec.OutputIntoClause)};");
