@@ -27,6 +27,7 @@ public static class MySqlConnectionFactory
         var server = flavor == MySqlFlavor.MariaDb ? "MariaDB" : "MySQL";
         var problems = new List<string>();
         var where = environment.Name;
+        var readable = true;
 
         if (environment.ConnectionString is null && string.IsNullOrWhiteSpace(environment.Host))
         {
@@ -41,12 +42,13 @@ public static class MySqlConnectionFactory
             }
             catch (ArgumentException ex)
             {
+                readable = false;
                 problems.Add($"environment '{where}': invalid connectionString: {ex.Message}");
             }
         }
 
-        var database = ResolveDatabaseName(environment);
-        if (string.IsNullOrEmpty(database))
+        // A connection string reported unreadable above is not read again for its database or user.
+        if (readable && string.IsNullOrEmpty(ResolveDatabaseName(environment)))
         {
             problems.Add($"environment '{where}': set 'database': trek deploys to one {server} database (schema) and keeps its journal there.");
         }
@@ -82,7 +84,7 @@ public static class MySqlConnectionFactory
             {
                 // A user inside the connection string counts too, so 'user' may be left out when
                 // the string names one.
-                if (string.IsNullOrEmpty(environment.User) && !HasUser(environment.ConnectionString))
+                if (string.IsNullOrEmpty(environment.User) && readable && !HasUser(environment.ConnectionString))
                 {
                     problems.Add(entraFlow
                         ? $"environment '{where}': Entra sign-in to MySQL needs 'user': the Entra user, group or managed identity name the server knows."

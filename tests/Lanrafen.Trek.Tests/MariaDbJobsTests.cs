@@ -179,7 +179,7 @@ public sealed class MariaDbJobsTests : IDisposable
     {
         Trek_("deploy");
         Trek.Ok("-C", dir, "-e", "other", "deploy", "--to", "001-tables");
-        Exec("ALTER TABLE app_users ADD COLUMN email VARCHAR(80)", db);
+        Exec("ALTER TABLE app_users ADD COLUMN email VARCHAR(80), RENAME COLUMN name TO `full name`", db);
         Assert.Contains("+ column app_users.email", Trek_("diff-schema"));
         var against = Trek_("diff-schema", "--against", "other");
         Assert.Contains("- routine procedure add_user", against);
@@ -189,6 +189,7 @@ public sealed class MariaDbJobsTests : IDisposable
         var sql = File.ReadAllText(script);
         Assert.Contains("DROP TRIGGER IF EXISTS `trg_orders_total`", sql);
         Assert.Contains("ALTER TABLE `app_users` DROP COLUMN `email`", sql);
+        Assert.Contains("ALTER TABLE `app_users` RENAME COLUMN `full name` TO `name`", sql);
     }
 
     [Fact]
@@ -221,6 +222,7 @@ public sealed class MariaDbJobsTests : IDisposable
         Assert.Contains("connection ok.", Trek_("doctor"));
         Assert.Contains("target", Trek_("env", "status"));
         Assert.Contains("up to date", Trek_("env", "provision"));
+        Assert.Contains("invalid connectionString", Trek.Expect(1, "-C", dir, "--connection-string", "Server=127.0.0.1;Bogus", "status"));
     }
 
     [Fact]

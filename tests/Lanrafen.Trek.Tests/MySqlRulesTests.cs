@@ -1,6 +1,7 @@
 using Lanrafen.Trek.Core.Plan;
 using Lanrafen.Trek.Core.Providers;
 using Lanrafen.Trek.Providers.MySql;
+using Lanrafen.Trek.Providers.MySql.Metadata;
 
 namespace Lanrafen.Trek.Tests;
 
@@ -40,5 +41,13 @@ public class MySqlRulesTests
             CREATE FUNCTION f() RETURNS INT RETURN 1;
             """, new LintContext("c", "deploy", ChangeFlags.None));
         Assert.Equal([("TREK009", 2), ("TREK005", 3), ("TREK005", 4)], found.Select(d => (d.Code, d.Line)));
+    }
+
+    [Fact]
+    public void DefinitionParserSkipsTheDefinerAsTheServerWritesIt()
+    {
+        var parser = new MySqlDefinitionParser();
+        Assert.Equal("SET NEW.a = 1", parser.ParseTriggerDefinition("CREATE DEFINER=`root`@`localhost` TRIGGER t BEFORE INSERT ON x FOR EACH ROW SET NEW.a = 1").BodyDefinition);
+        Assert.Equal("SET NEW.a = 1", parser.ParseTriggerDefinition("CREATE DEFINER = `root`@`%` TRIGGER t BEFORE INSERT ON x FOR EACH ROW SET NEW.a = 1").BodyDefinition);
     }
 }

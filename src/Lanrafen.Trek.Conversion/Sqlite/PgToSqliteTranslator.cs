@@ -113,7 +113,8 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         {
             // A trigger on several events is split into one SQLite trigger per event, named with a
             // three-letter suffix such as "_ins", "_upd" or "_del".
-            string name = ctx.Quote(ctx.Names.Name(definition.Events.Count == 1 ? definition.Name : definition.Name + "_" + ev.ToLowerInvariant()[..3]));
+            string bare = ctx.Names.Name(definition.Events.Count == 1 ? definition.Name : definition.Name + "_" + ev.ToLowerInvariant()[..3]);
+            string name = ctx.Quote(bare);
             var printer = new SqlPrinter(ctx, issues);
             // TG_* variables are constants per generated trigger, so they are inlined as string
             // literals.
@@ -165,6 +166,17 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
             foreach (string statement in flattener.Statements.DefaultIfEmpty("SELECT NULL;"))
                 sql.Append("    ").Append(statement.Replace("\n", "\n    ", StringComparison.Ordinal)).Append('\n');
             sql.Append("END;\n\n");
+            // In an AFTER trigger RAISE(IGNORE) no longer skips the row, so the RETURN NULL paths of
+            // a BEFORE trigger moved to AFTER run in a BEFORE trigger of their own.
+            if (timing != definition.When && flattener.Skips.Count > 0)
+            {
+                string skip = ctx.Quote(bare + "_skip");
+                sql.Append($"DROP TRIGGER IF EXISTS {skip};\n");
+                sql.Append($"CREATE TRIGGER {skip} BEFORE {events} ON {table} FOR EACH ROW{when}\nBEGIN\n");
+                foreach (string? guard in flattener.Skips)
+                    sql.Append("    SELECT RAISE(IGNORE)" + (guard is null ? string.Empty : " WHERE " + guard) + ";\n");
+                sql.Append("END;\n\n");
+            }
         }
         return sql.ToString();
     }
@@ -194,6 +206,9 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
         }
 
         public List<string> Statements { get; }
+
+        /// <summary>The guards under which RETURN NULL skips the row in a BEFORE trigger; null when unguarded.</summary>
+        public List<string?> Skips { get; } = [];
 
         public bool WritesNew { get; private set; }
 
@@ -362,7 +377,10 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                     // In a BEFORE trigger, RETURN NULL skips the row, which SQLite spells
                     // RAISE(IGNORE).
                     if (timing == "BEFORE" && ret.Value is PgLiteral { Kind: LiteralKind.Null })
+                    {
                         Statements.Add("SELECT RAISE(IGNORE)" + (effective is null ? string.Empty : " WHERE " + effective) + ";");
+                        Skips.Add(effective);
+                    }
                     // An unguarded RETURN ends the function, so nothing after it is emitted.
                     if (guard is null)
                     {

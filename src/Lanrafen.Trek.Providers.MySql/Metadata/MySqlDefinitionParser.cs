@@ -156,8 +156,8 @@ public sealed partial class MySqlDefinitionParser
             return trimmed.EndsWith('\'');
         }
 
-        // Can contain token chars (user, @, host, digits, dots, dashes)
-        return trimmed.All(c => char.IsLetterOrDigit(c) || c == '@' || c == '.' || c == '-' || c == '_' || c == '\'');
+        // Can contain token chars (user, @, host, digits, dots, dashes, the % host wildcard)
+        return trimmed.All(c => char.IsLetterOrDigit(c) || c == '@' || c == '.' || c == '-' || c == '_' || c == '%' || c == '\'');
     }
 
     private static ParsedTriggerDefinition UnparsedTrigger() => new()
@@ -401,7 +401,7 @@ public sealed partial class MySqlDefinitionParser
             }
 
             var nextPos = Position + keyword.Length;
-            if (nextPos < _text.Length && !char.IsWhiteSpace(_text[nextPos]))
+            if (nextPos < _text.Length && (char.IsLetterOrDigit(_text[nextPos]) || _text[nextPos] == '_'))
             {
                 return false;
             }

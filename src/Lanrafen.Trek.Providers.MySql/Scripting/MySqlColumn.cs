@@ -3,7 +3,7 @@ namespace Lanrafen.Trek.Providers.MySql.Scripting;
 sealed record MySqlColumn(string Name, string Definition)
 {
     /// <summary>Everything after the column name in the definition.</summary>
-    public string Rest => Definition[(Definition.IndexOf(' ', StringComparison.Ordinal) + 1)..];
+    public string Rest => Definition[(MySqlModel.Q(Name).Length + 1)..];
 }
 
 sealed record MySqlIndex(string Name, string Definition)
