@@ -173,8 +173,8 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                 string skip = ctx.Quote(bare + "_skip");
                 sql.Append($"DROP TRIGGER IF EXISTS {skip};\n");
                 sql.Append($"CREATE TRIGGER {skip} BEFORE {events} ON {table} FOR EACH ROW{when}\nBEGIN\n");
-                foreach (string? guard in flattener.Skips)
-                    sql.Append("    SELECT RAISE(IGNORE)" + (guard is null ? string.Empty : " WHERE " + guard) + ";\n");
+                foreach (string statement in flattener.Skips)
+                    sql.Append("    ").Append(statement).Append('\n');
                 sql.Append("END;\n\n");
             }
         }
@@ -207,8 +207,8 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
 
         public List<string> Statements { get; }
 
-        /// <summary>The guards under which RETURN NULL skips the row in a BEFORE trigger; null when unguarded.</summary>
-        public List<string?> Skips { get; } = [];
+        /// <summary>The RAISE(IGNORE) statements by which RETURN NULL skips the row in a BEFORE trigger.</summary>
+        public List<string> Skips { get; } = [];
 
         public bool WritesNew { get; private set; }
 
@@ -378,8 +378,8 @@ internal sealed class PgToSqliteTranslator(ConversionContext ctx) : ITranslator
                     // RAISE(IGNORE).
                     if (timing == "BEFORE" && ret.Value is PgLiteral { Kind: LiteralKind.Null })
                     {
-                        Statements.Add("SELECT RAISE(IGNORE)" + (effective is null ? string.Empty : " WHERE " + effective) + ";");
-                        Skips.Add(effective);
+                        Skips.Add("SELECT RAISE(IGNORE)" + (effective is null ? string.Empty : " WHERE " + effective) + ";");
+                        Statements.Add(Skips[^1]);
                     }
                     // An unguarded RETURN ends the function, so nothing after it is emitted.
                     if (guard is null)
